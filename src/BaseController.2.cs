@@ -4,8 +4,6 @@ using Microsoft.CSharp.RuntimeBinder;
 using GARVEDOR.Dao;
 using GARVEDOR.Frame;
 using GARVEDOR.Model;
-using GARVEDOR.Util;
-using GARVEDOR.Util.Sms;
 using QRCoder;
 using System;
 using System.Collections;

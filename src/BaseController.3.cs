@@ -17,6 +17,64 @@ namespace GARVEDOR.Base
 	{
 		#region nplib
 		public CommonDao Dao { get; set; }		
+		public SessionUser SUserInfo { get; set; } = new SessionUser();
+		private bool? securev;
+		private const string EncKey = "ENCRYPTION_KEY_PLACEHOLDER";
+		public BaseController()
+		{
+			Dao = new CommonDao();
+			TopMenuNo = GetInt(GetConfig("topmenuno"));
+			PageRowCount = GetInt(GetConfig("pagerowcount") ?? "10");
+			IsDupCheck = GetInt(GetConfig("isdupcheck"));
+			MainSubDomain = GetConfig("mainsubdomain") ?? "";
+		}
+		public string GetConfig(string key)
+		{
+			return WebConfigurationManager.AppSettings[key];
+		}
+		/// <summary>
+		/// Checks the account; with the right password it stores a new login key and sets the session
+		/// cookies of this site. intv1 = 1 tells the caller the password was wrong (or the account disabled),
+		/// userno = -1 that the account belongs to another company site (subdomain).
+		/// </summary>
+		public Users GoLogin(string userid, string userpass, bool isSns = false)
+		{
+			var u = Dao.Get<Users>("users.login", new Hashtable() { { "userid", userid }, { "issns", isSns ? 1 : 0 } }).FirstOrDefault();
+			if (u == null)
+			{
+				return null;
+			}
+			string host = Request.Url.Host.Split('.')[0];
+			if (TopMenuNo == 2 && !string.IsNullOrEmpty(u.subdomain) && !u.subdomain.Equals(host, StringComparison.OrdinalIgnoreCase) && !u.subdomain.Equals(MainSubDomain, StringComparison.OrdinalIgnoreCase))
+			{
+				u.userno = -1;
+				return u;
+			}
+			if (u.status == 9 || (!isSns && u.userpass != Lib.KISA_SHA256.SHA256Hash(userpass)))
+			{
+				u.intv1 = 1;
+				return u;
+			}
+			if (u.intv1 != 0 || u.status == 8)
+			{
+				return u;
+			}
+			int loginkey = new Random().Next(1, int.MaxValue);
+			Dao.Save("users.loginkey.set", new Hashtable() { { "userno", u.userno }, { "loginkey", loginkey }, { "uip", GetUserIP() } });
+			string now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+			string v = string.Join("$", SUIDATE, u.userno, u.username, u.usertype, u.asno ?? 0, u.userid, loginkey, DateTime.Now.ToString("yyMMddHHmmss"), GetUserIP());
+			var sui = new HttpCookie(TopMenuNo == 1 ? SUI : SUIF, EncString(v)) { HttpOnly = true, Secure = IsSecure };
+			var suit = new HttpCookie(TopMenuNo == 1 ? SUIT : SUIFT, EncString(now)) { HttpOnly = true, Secure = IsSecure };
+			Response.Cookies.Set(sui);
+			Response.Cookies.Set(suit);
+			SUserInfo.UserNo = u.userno;
+			SUserInfo.UserName = u.username;
+			SUserInfo.UserType = u.usertype;
+			SUserInfo.ASNo = u.asno ?? 0;
+			SUserInfo.UserInfo = u.userid;
+			SUserInfo.LoginKey = loginkey;
+			return u;
+		}
 		public static string SIP
 		{
 			get 
@@ -44,19 +102,19 @@ namespace GARVEDOR.Base
 
 		public JsonResult JsonNoAuth()
 		{
-			return Json(new JsonRtn { code = (long)JSONCode.ELAU, msg = "권한부족" }, JsonRequestBehavior.AllowGet);
+			return Json(new JsonRtn { code = (long)JSONCode.NoAuth, msg = "권한부족" }, JsonRequestBehavior.AllowGet);
 		}
 		public JsonResult JsonNoData()
 		{
-			return Json(new JsonRtn { code = (long)JSONCode.ENOD, msg = "데이터없음" }, JsonRequestBehavior.AllowGet);
+			return Json(new JsonRtn { code = (long)JSONCode.NoData, msg = "데이터없음" }, JsonRequestBehavior.AllowGet);
 		}
 		public JsonResult JsonNoApply()
 		{
-			return Json(new JsonRtn { code = (long)JSONCode.ENOA, msg = "적용불가" }, JsonRequestBehavior.AllowGet);
+			return Json(new JsonRtn { code = (long)JSONCode.NoApply, msg = "적용불가" }, JsonRequestBehavior.AllowGet);
 		}
 		public JsonResult JsonNoApply(long rtn)
 		{
-			return Json(new JsonRtn { code = (long)JSONCode.ENOA, msg = "적용불가", obj = rtn }, JsonRequestBehavior.AllowGet);
+			return Json(new JsonRtn { code = (long)JSONCode.NoApply, msg = "적용불가", obj = rtn }, JsonRequestBehavior.AllowGet);
 		}
 		public JsonResult JsonBack<T>(T t) 
 		{
@@ -428,11 +486,11 @@ namespace GARVEDOR.Base
 			}
 		}
 		//관련 쿠키 모두 지우기
-		protected void CookieClear(string cid, bool isauthclear = false)
+		protected void CookieClear(string cid = null, bool myHttpContext = false)
 		{
 			var suiid = TopMenuNo == 1 ? SUI : SUIF;
 			var suitid = TopMenuNo == 1 ? SUIT : SUIFT;
-			if (isauthclear)
+			if (myHttpContext || cid == null)
 			{
 				ViewBag.SSUserNo=SUserInfo.UserNo = 0;
 				if (Request.Cookies[suiid] != null)

@@ -49,6 +49,7 @@ namespace GARVEDOR.Base
             // Every unhandled error sends the user to the error page with the NoLogin code,
             // whatever the actual cause.
             filterContext.Result = new RedirectResult("/Account/Error?_code=" + JSONCode.NoLogin.ToString() + "&_msg=인증없음");
+            filterContext.ExceptionHandled = true;
         }
         protected void SetError(string err)
         {

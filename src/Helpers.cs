@@ -394,11 +394,11 @@ public static class Helpers
     {
         bool result = false;
 
-        if (File.Exists(zipFilePath))
+        if (System.IO.File.Exists(zipFilePath))
         {
             try
             {
-                using (var stream = new ZipInputStream(File.OpenRead(zipFilePath)))
+                using (var stream = new ZipInputStream(System.IO.File.OpenRead(zipFilePath)))
                 {
                     if (!string.IsNullOrEmpty(password))
                         stream.Password = password;
@@ -419,7 +419,7 @@ public static class Helpers
                         {
                             string zipFileName = Path.Combine(unZipTargetFolderPath, theEntry.Name);
 
-                            using (FileStream streamWriter = File.Create(zipFileName))
+                            using (FileStream streamWriter = System.IO.File.Create(zipFileName))
                             {
                                 int size = 2048;
                                 byte[] data = new byte[2048];
@@ -437,7 +437,7 @@ public static class Helpers
 
                 if (isDeleteZipFile)
                 {
-                    File.Delete(zipFilePath);
+                    System.IO.File.Delete(zipFilePath);
                 }
             }
             catch

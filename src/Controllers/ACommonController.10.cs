@@ -4,7 +4,6 @@ using MySql.Data.MySqlClient;
 using GARVEDOR.Base.Auth;
 using GARVEDOR.Frame;
 using GARVEDOR.Model;
-using Popbill.Message;
 using System;
 using System.Collections;
 using System.Collections.Generic;

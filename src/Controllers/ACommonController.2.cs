@@ -9,7 +9,6 @@ using System.Web;
 using System.Web.Mvc;
 using System.Web.Security;
 using GARVEDOR.Base.Auth;
-using GARVEDOR.Base.Utils;
 using GARVEDOR.Frame;
 using GARVEDOR.Model;
 using ICSharpCode.SharpZipLib.Zip;

@@ -10,10 +10,8 @@ using System.Net.Http.Headers;
 using System.Web;
 using Newtonsoft.Json;
 using System.Web.Mvc;
-using GARVEDOR.Frame.Web;
 using GARVEDOR.Base.Auth;
 using GARVEDOR.Base.ENUM;
-using GARVEDOR.Base.Mapper;
 using GARVEDOR.Base.Popbill;
 using GARVEDOR.Model;
 using Popbill.Taxinvoice;
@@ -23,7 +21,6 @@ namespace GARVEDOR.Base.Controllers
     /// <summary>
     /// 공통 서브 함수를 구현
     /// </summary>
-    [CFilter]
     public partial class ACommonController : BaseController
     {
         #region 수강 접속

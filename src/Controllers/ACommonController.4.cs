@@ -6,28 +6,16 @@ using System.Web;
 using System.Web.Mvc;
 using GARVEDOR.Base.ENUM;
 using GARVEDOR.Base.Auth;
-using GARVEDOR.Base.Cache;
-using GARVEDOR.Base.Films;
-using GARVEDOR.Base.Helper;
-using GARVEDOR.Base.Img;
-using GARVEDOR.Base.Net;
 using GARVEDOR.Base.Popbill;
-using GARVEDOR.Base.Query;
 using GARVEDOR.Frame;
 using GARVEDOR.Model;
-using GARVEDOR.Base.Prize;
 using System.Data;
-using GARVEDOR.Base.Statistics;
-using GARVEDOR.Base.Pay;
-using GARVEDOR.Base.File;
-using GARVEDOR.Base.Policy;
 using System.Web.Script.Serialization;
 using System.Net.Http;
 
 namespace GARVEDOR.Base.Controllers
 {
-    [CFilter]
-    public class ACommonController : BaseController
+    public partial class ACommonController : BaseController
     {
         [HttpPost]
         public JsonResult PayTaxIssue(PayTax payTax)

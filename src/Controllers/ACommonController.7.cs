@@ -10,8 +10,7 @@ using GARVEDOR.Base.Auth;
 
 namespace GARVEDOR.Base.Controllers
 {
-    [CFilter]
-    public class ACommonController : BaseController
+    public partial class ACommonController : BaseController
     {
         [HttpPost]
         public JsonResult CMPCSave(VMCM vm) {

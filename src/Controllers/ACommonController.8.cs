@@ -1,6 +1,5 @@
 using GARVEDOR.Base.Lib;
 using GARVEDOR.Model;
-using GARVEDOR.Model.Enum;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -10,7 +9,6 @@ using System.Web.Script.Serialization;
 using System.Collections;
 using System.IO;
 using System.Text;
-using Excel;
 using System.Security.Cryptography;
 using System.Net.Mail;
 using System.Drawing.Imaging;

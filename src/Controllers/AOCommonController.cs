@@ -8,7 +8,6 @@ using System.Web;
 using System.Web.Mvc;
 using GARVEDOR.Model;
 using System.IO;
-using GARVEDOR.Frame.Helper;
 using System.Web.Caching;
 using GARVEDOR.Base.Lib;
 using Newtonsoft.Json;

@@ -1,0 +1,1 @@
+<%@ Application Inherits="GARVEDOR.Base.MvcApplication" Language="C#" %>

@@ -1,0 +1,22 @@
+using GARVEDOR.Base.ENUM;
+using GARVEDOR.Model;
+using System.Web.Mvc;
+
+namespace GARVEDOR.Base.Auth
+{
+    /// <summary>Lets through the admin site's common calls only with an administrator's session.</summary>
+    public class CFilterAttribute : ActionFilterAttribute
+    {
+        public override void OnActionExecuting(ActionExecutingContext context)
+        {
+            var b = context.Controller as BaseController;
+            if (context.Result == null && (b == null || b.SUserInfo.UserNo < 1 || b.SUserInfo.UserType <= 1))
+            {
+                context.Result = context.HttpContext.Request.IsAjaxRequest()
+                    ? (ActionResult)b.JsonBack(new JsonRtn { code = (long)JSONCode.NoLogin, msg = "인증없음" })
+                    : new RedirectResult("/Account/Index?returnUrl=" + context.HttpContext.Request.Url.PathAndQuery);
+            }
+            base.OnActionExecuting(context);
+        }
+    }
+}

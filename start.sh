@@ -1,0 +1,119 @@
+#!/bin/bash
+# (Re)starts the local stack: MariaDB with fresh databases `garvedor` and `mtsdb`, nginx serving
+# the admin site on https://127.0.0.1:8443 and the learner site on https://127.0.0.1:8444 (self-signed
+# certificate) through two fastcgi-mono-server4 processes. Build first (cd src && dotnet build).
+# `./start.sh stop` stops nginx and the two fastcgi servers (MariaDB keeps running).
+set -e
+ROOT=$(cd "$(dirname "$0")" && pwd)
+RUN=$ROOT/run
+SITES="admin:8443:9001 front:8444:9002"   # site:https port:fastcgi port
+
+stop_pid() {  # stop_pid PIDFILE: stops the process (group) we started and recorded there
+  local f=$1 p
+  [ -f "$f" ] || return 0
+  p=$(cat "$f")
+  if kill -0 "$p" 2>/dev/null; then
+    kill -- -"$p" 2>/dev/null || kill "$p" 2>/dev/null || true
+    for i in $(seq 50); do kill -0 "$p" 2>/dev/null || break; sleep 0.2; done
+    kill -9 -- -"$p" 2>/dev/null || kill -9 "$p" 2>/dev/null || true
+  fi
+  rm -f "$f"
+}
+
+stop() {
+  for s in $SITES; do stop_pid "$RUN/fcgi-${s%%:*}.pid"; done
+  if [ -f "$RUN/nginx.pid" ]; then
+    nginx -c "$RUN/nginx.conf" -e "$RUN/nginx-error.log" -s quit 2>/dev/null || true
+    for i in $(seq 50); do [ -f "$RUN/nginx.pid" ] || break; sleep 0.2; done
+    stop_pid "$RUN/nginx.pid"
+  fi
+}
+
+if [ "$1" = stop ]; then stop; echo "stopped"; exit 0; fi
+
+for s in admin front; do
+  [ -d "$ROOT/site/$s/bin" ] || { echo "site/$s/bin missing: build first (cd src && dotnet build)" >&2; exit 1; }
+done
+stop
+mkdir -p "$RUN/tmp" "$RUN/logs/admin" "$RUN/logs/front" "$RUN/mail/admin" "$RUN/mail/front"
+rm -f "$RUN"/mail/*/*.eml
+
+# --- MariaDB ---
+if ! mysqladmin ping --silent >/dev/null 2>&1; then
+  if [ ! -d /var/lib/mysql/mysql ]; then mariadb-install-db --user=mysql >/dev/null; fi
+  service mariadb start >/dev/null 2>&1 || {
+    mkdir -p /run/mysqld && chown mysql:mysql /run/mysqld
+    setsid mysqld_safe >/dev/null 2>&1 < /dev/null &
+  }
+  for i in $(seq 60); do mysqladmin ping --silent >/dev/null 2>&1 && break; sleep 0.5; done
+  mysqladmin ping --silent >/dev/null 2>&1 || { echo "MariaDB did not start" >&2; exit 1; }
+fi
+mysql -uroot <<'SQL'
+DROP DATABASE IF EXISTS garvedor;
+DROP DATABASE IF EXISTS mtsdb;
+CREATE DATABASE garvedor CHARACTER SET utf8mb4 COLLATE utf8mb4_general_ci;
+CREATE DATABASE mtsdb CHARACTER SET utf8mb4 COLLATE utf8mb4_general_ci;
+DROP USER IF EXISTS 'garvedor'@'localhost', 'garvedor'@'127.0.0.1';
+CREATE USER 'garvedor'@'localhost' IDENTIFIED BY 'garvedor';
+CREATE USER 'garvedor'@'127.0.0.1' IDENTIFIED BY 'garvedor';
+GRANT ALL ON garvedor.* TO 'garvedor'@'localhost', 'garvedor'@'127.0.0.1';
+GRANT ALL ON mtsdb.* TO 'garvedor'@'localhost', 'garvedor'@'127.0.0.1';
+SQL
+for f in schema seed; do
+  if [ -f "$ROOT/db/$f.sql" ]; then mysql -uroot --default-character-set=utf8mb4 garvedor < "$ROOT/db/$f.sql"; fi
+done
+if [ -f "$ROOT/db/mtsdb.sql" ]; then mysql -uroot --default-character-set=utf8mb4 mtsdb < "$ROOT/db/mtsdb.sql"; fi
+
+# --- Web.config paths: point run/logs and run/mail at this checkout ---
+for s in admin front; do
+  sed -i "s#\"[^\"]*/run/\(logs\|mail\)/#\"$RUN/\1/#g" "$ROOT/site/$s/Web.config"
+done
+
+# --- certificate and nginx ---
+[ -f "$RUN/cert.pem" ] || openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=127.0.0.1 \
+  -addext subjectAltName=IP:127.0.0.1 -keyout "$RUN/key.pem" -out "$RUN/cert.pem" 2>/dev/null
+{
+  if [ "$(id -u)" = 0 ]; then echo "user root;"; fi
+  echo "worker_processes 1; pid $RUN/nginx.pid; error_log $RUN/nginx-error.log;"
+  echo "events { worker_connections 256; }"
+  echo "http {"
+  echo "  access_log $RUN/nginx-access.log; client_max_body_size 100m;"
+  echo "  client_body_temp_path $RUN/tmp/body; fastcgi_temp_path $RUN/tmp/fastcgi;"
+  echo "  ssl_certificate $RUN/cert.pem; ssl_certificate_key $RUN/key.pem;"
+  for s in $SITES; do
+    IFS=: read -r name port fport <<< "$s"
+    echo "  server {"
+    echo "    listen 127.0.0.1:$port ssl; root $ROOT/site/$name;"
+    echo "    location / {"
+    echo "      fastcgi_pass 127.0.0.1:$fport; include /etc/nginx/fastcgi_params;"
+    echo "      fastcgi_param PATH_INFO \"\"; fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name;"
+    echo "    }"
+    echo "  }"
+  done
+  echo "}"
+} > "$RUN/nginx.conf"
+nginx -c "$RUN/nginx.conf" -e "$RUN/nginx-error.log"
+
+# --- the two sites ---
+export MONO_IOMAP=all
+for s in $SITES; do
+  IFS=: read -r name port fport <<< "$s"
+  setsid fastcgi-mono-server4 /applications=/:"$ROOT/site/$name" /socket=tcp:127.0.0.1:$fport \
+    > "$RUN/fcgi-$name.log" 2>&1 < /dev/null &
+  echo $! > "$RUN/fcgi-$name.pid"
+done
+
+# --- wait until both answer (the first request compiles Global.asax: several seconds) ---
+for s in $SITES; do
+  IFS=: read -r name port fport <<< "$s"
+  url=https://127.0.0.1:$port/FOCommon/IsAuth
+  for i in $(seq 120); do
+    code=$(curl -sk -o "$RUN/probe-$name.out" -w '%{http_code}' -X POST "$url" || true)
+    case $code in 2??|3??) break ;; esac
+    sleep 1
+  done
+  case $code in
+    2??|3??) echo "$name up: $url -> $code ($(date +%T))" ;;
+    *) echo "$name not answering ($code): see $RUN/probe-$name.out, $RUN/fcgi-$name.log" >&2; exit 1 ;;
+  esac
+done
