@@ -5,8 +5,12 @@
 # `./start.sh stop` stops nginx and the two fastcgi servers (MariaDB keeps running).
 set -e
 ROOT=$(cd "$(dirname "$0")" && pwd)
-RUN=$ROOT/run
-SITES="admin:8443:9001 front:8444:9002"   # site:https port:fastcgi port
+# SLOT=N (default 0) runs a second stack beside the first: ports +10*N, databases garvedorN and mtsdbN.
+SLOT=${SLOT:-0}
+SFX=$([ "$SLOT" = 0 ] || echo "$SLOT")
+RUN=$ROOT/run$SFX
+DB=garvedor$SFX MTS=mtsdb$SFX
+SITES="admin:$((8443+10*SLOT)):$((9001+10*SLOT)) front:$((8444+10*SLOT)):$((9002+10*SLOT))"   # site:https port:fastcgi port
 
 stop_pid() {  # stop_pid PIDFILE: stops the process (group) we started and recorded there
   local f=$1 p
@@ -48,25 +52,29 @@ if ! mysqladmin ping --silent >/dev/null 2>&1; then
   for i in $(seq 60); do mysqladmin ping --silent >/dev/null 2>&1 && break; sleep 0.5; done
   mysqladmin ping --silent >/dev/null 2>&1 || { echo "MariaDB did not start" >&2; exit 1; }
 fi
-mysql -uroot <<'SQL'
-DROP DATABASE IF EXISTS garvedor;
-DROP DATABASE IF EXISTS mtsdb;
-CREATE DATABASE garvedor CHARACTER SET utf8mb4 COLLATE utf8mb4_general_ci;
-CREATE DATABASE mtsdb CHARACTER SET utf8mb4 COLLATE utf8mb4_general_ci;
-DROP USER IF EXISTS 'garvedor'@'localhost', 'garvedor'@'127.0.0.1';
-CREATE USER 'garvedor'@'localhost' IDENTIFIED BY 'garvedor';
-CREATE USER 'garvedor'@'127.0.0.1' IDENTIFIED BY 'garvedor';
-GRANT ALL ON garvedor.* TO 'garvedor'@'localhost', 'garvedor'@'127.0.0.1';
-GRANT ALL ON mtsdb.* TO 'garvedor'@'localhost', 'garvedor'@'127.0.0.1';
+mysql -uroot <<SQL
+DROP DATABASE IF EXISTS $DB;
+DROP DATABASE IF EXISTS $MTS;
+CREATE DATABASE $DB CHARACTER SET utf8mb4 COLLATE utf8mb4_general_ci;
+CREATE DATABASE $MTS CHARACTER SET utf8mb4 COLLATE utf8mb4_general_ci;
+CREATE USER IF NOT EXISTS 'garvedor'@'localhost' IDENTIFIED BY 'garvedor';
+CREATE USER IF NOT EXISTS 'garvedor'@'127.0.0.1' IDENTIFIED BY 'garvedor';
+GRANT ALL ON \`garvedor%\`.* TO 'garvedor'@'localhost', 'garvedor'@'127.0.0.1';
+GRANT ALL ON \`mtsdb%\`.* TO 'garvedor'@'localhost', 'garvedor'@'127.0.0.1';
 SQL
 for f in schema seed; do
-  if [ -f "$ROOT/db/$f.sql" ]; then mysql -uroot --default-character-set=utf8mb4 garvedor < "$ROOT/db/$f.sql"; fi
+  if [ -f "$ROOT/db/$f.sql" ]; then mysql -uroot --default-character-set=utf8mb4 $DB < "$ROOT/db/$f.sql"; fi
 done
-if [ -f "$ROOT/db/mtsdb.sql" ]; then mysql -uroot --default-character-set=utf8mb4 mtsdb < "$ROOT/db/mtsdb.sql"; fi
+if [ -f "$ROOT/db/mtsdb.sql" ]; then mysql -uroot --default-character-set=utf8mb4 $MTS < "$ROOT/db/mtsdb.sql"; fi
 
-# --- Web.config paths: point run/logs and run/mail at this checkout ---
-for s in admin front; do
-  sed -i "s#\"[^\"]*/run/\(logs\|mail\)/#\"$RUN/\1/#g" "$ROOT/site/$s/Web.config"
+# --- the served site folders: bin/, App_Data and Global.asax of site/NAME, its Web.config pointed at
+#     this run folder, databases and ports ---
+for s in $SITES; do
+  IFS=: read -r name port fport <<< "$s"
+  d=$RUN/site-$name; rm -rf "$d"; mkdir -p "$d"
+  for f in "$ROOT"/site/$name/*; do [ "$(basename "$f")" = Web.config ] || ln -s "$f" "$d/"; done
+  sed -e "s#\"[^\"]*/run/\(logs\|mail\)/#\"$RUN/\1/#g" -e "s/Database=garvedor;/Database=$DB;/; s/Database=mtsdb;/Database=$MTS;/" \
+      -e "s#127.0.0.1:8443#127.0.0.1:$((8443+10*SLOT))#g; s#127.0.0.1:8444#127.0.0.1:$((8444+10*SLOT))#g" "$ROOT/site/$name/Web.config" > "$d/Web.config"
 done
 
 # --- certificate and nginx ---
@@ -83,7 +91,7 @@ done
   for s in $SITES; do
     IFS=: read -r name port fport <<< "$s"
     echo "  server {"
-    echo "    listen 127.0.0.1:$port ssl; root $ROOT/site/$name;"
+    echo "    listen 127.0.0.1:$port ssl; root $RUN/site-$name;"
     echo "    location / {"
     echo "      fastcgi_pass 127.0.0.1:$fport; include /etc/nginx/fastcgi_params;"
     echo "      fastcgi_param PATH_INFO \"\"; fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name;"
@@ -98,7 +106,7 @@ nginx -c "$RUN/nginx.conf" -e "$RUN/nginx-error.log"
 export MONO_IOMAP=all
 for s in $SITES; do
   IFS=: read -r name port fport <<< "$s"
-  setsid fastcgi-mono-server4 /applications=/:"$ROOT/site/$name" /socket=tcp:127.0.0.1:$fport \
+  setsid fastcgi-mono-server4 /applications=/:"$RUN/site-$name" /socket=tcp:127.0.0.1:$fport \
     > "$RUN/fcgi-$name.log" 2>&1 < /dev/null &
   echo $! > "$RUN/fcgi-$name.pid"
 done

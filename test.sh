@@ -8,10 +8,11 @@ if ! dpkg -s $PKGS >/dev/null 2>&1; then
 fi
 dotnet build tests/Tests.csproj -nologo -v q
 ./start.sh
+mkdir -p run
 RUNNER=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 set +e
-mono "$RUNNER" tests/bin/Debug/net48/Tests.dll -parallel none -noshadow | tee run/tests.log
+mono "$RUNNER" tests/bin/Debug/net48/Tests.dll -parallel none -noshadow | tee run/tests$SLOT.log
 rc=${PIPESTATUS[0]}
-sed -nE 's/.*Total: ([0-9]+), Errors: ([0-9]+), Failed: ([0-9]+), Skipped: ([0-9]+).*/\1 \2 \3 \4/p' run/tests.log | tail -1 |
+sed -nE 's/.*Total: ([0-9]+), Errors: ([0-9]+), Failed: ([0-9]+), Skipped: ([0-9]+).*/\1 \2 \3 \4/p' run/tests$SLOT.log | tail -1 |
   awk '{ printf "%d passed, %d failed, %d skipped\n", $1-$2-$3-$4, $2+$3, $4 }'
 exit $rc

@@ -16,10 +16,11 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData(Site.Admin, "admin", "Admin!2345", 2)]
-        [InlineData(Site.Front, "learner", "Learner!2345", 3)]
-        public void LoginSetsTheSessionOfEachSite(string url, string uid, string upw, int userno)
+        [InlineData(true, "admin", "Admin!2345", 2)]
+        [InlineData(false, "learner", "Learner!2345", 3)]
+        public void LoginSetsTheSessionOfEachSite(bool admin, string uid, string upw, int userno)
         {
+            var url = admin ? Site.Admin : Site.Front;
             var browser = new Site(url);
             var res = browser.Login(uid, upw);
             Assert.Equal(1000, (int)res["code"]);

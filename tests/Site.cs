@@ -11,9 +11,11 @@ namespace Tests
     /// <summary>A browser on one of the two sites: keeps its cookies, posts forms, reads the JSON.</summary>
     public class Site
     {
-        public const string Admin = "https://127.0.0.1:8443";
-        public const string Front = "https://127.0.0.1:8444";
-        public const string Db = "Server=127.0.0.1;Port=3306;Database=garvedor;Uid=garvedor;Pwd=garvedor;CharSet=utf8mb4;";
+        // SLOT=N: the stack that `SLOT=N ./start.sh` started.
+        static readonly int Slot = int.Parse(Environment.GetEnvironmentVariable("SLOT") ?? "0");
+        public static readonly string Admin = "https://127.0.0.1:" + (8443 + 10 * Slot);
+        public static readonly string Front = "https://127.0.0.1:" + (8444 + 10 * Slot);
+        public static readonly string Db = "Server=127.0.0.1;Port=3306;Database=garvedor" + (Slot == 0 ? "" : Slot.ToString()) + ";Uid=garvedor;Pwd=garvedor;SslMode=None;CharSet=utf8mb4;";
 
         public readonly string Url;
         public readonly CookieContainer Cookies = new CookieContainer();
