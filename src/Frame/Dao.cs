@@ -47,7 +47,9 @@ namespace GARVEDOR.Frame
                     {
                         foreach (var e in XDocument.Load(file).Root.Elements().Where(x => x.Attribute("id") != null))
                         {
-                            all[(string)e.Attribute("id")] = e;
+                            var id = (string)e.Attribute("id");
+                            if (all.ContainsKey(id)) throw new InvalidOperationException("SQL statement " + id + " is written twice");
+                            all[id] = e;
                         }
                     }
                     statements = all;
