@@ -47,9 +47,9 @@ namespace GARVEDOR.Frame
                     {
                         foreach (var e in XDocument.Load(file).Root.Elements().Where(x => x.Attribute("id") != null))
                         {
-                            var id = (string)e.Attribute("id");
-                            if (all.ContainsKey(id)) throw new InvalidOperationException("SQL statement " + id + " is written twice");
-                            all[id] = e;
+                            var sid = (string)e.Attribute("id");
+                            if (all.ContainsKey(sid)) throw new InvalidOperationException("SQL statement " + sid + " is written twice");
+                            all[sid] = e;
                         }
                     }
                     statements = all;
