@@ -19,3 +19,11 @@ INSERT INTO comcode (ccode, cgroup, cname, corder, isuse) VALUES
   (2, 'TYPEMAN', '교원', 2, 1),
   (11, 'TYPEEDU', '고졸', 1, 1),
   (12, 'TYPEEDU', '대졸', 2, 1);
+
+-- Boards and the learner site's content: codes of the learner site's search menu (SetFrontDepthHtml
+-- reads the groups typeman, typeedu, typegrade, typejob and typejob40..57 in lower case).
+INSERT INTO comcode (ccode, cgroup, cname, corder, isuse) VALUES
+  (9601, 'typegrade', '초급', 1, 1),
+  (9602, 'typegrade', '중급', 2, 1),
+  (9603, 'typejob', '건설', 1, 1),
+  (9604, 'typejob40', '토목', 1, 1);

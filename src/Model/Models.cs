@@ -67,8 +67,12 @@ namespace GARVEDOR.Model
     }
     public class Banner
     {
+        public int bno { get; set; }
+        public string btitle { get; set; }
+        public string burl { get; set; }
         public long fgno { get; set; }
         public long fgno2 { get; set; }
+        public int isopen { get; set; }
         public string uip { get; set; }
         public int uno { get; set; }
     }
@@ -79,27 +83,37 @@ namespace GARVEDOR.Model
     }
     public class Board
     {
+        public string bcontents { get; set; }
+        public int bmno { get; set; }
         public int bno { get; set; }
+        public string btitle { get; set; }
         public long? fgno { get; set; }
         public long? fgnothumb { get; set; }
+        public int? opno { get; set; }
         public int? pbno { get; set; }
         public string uip { get; set; }
         public int uno { get; set; }
     }
     public class BoardCMT
     {
+        public string bccontents { get; set; }
         public int bcno { get; set; }
+        public int bno { get; set; }
         public int isdel { get; set; }
         public string uip { get; set; }
         public int uno { get; set; }
     }
     public class BoardMaster
     {
+        public int? asno { get; set; }
         public string bmcode { get; set; }
+        public string bmname { get; set; }
         public int bmno { get; set; }
         public List<BoardMasterOpening> BMOs { get; set; }
         public int bmposition { get; set; }
         public string inquery { get; set; }
+        public int isdefault { get; set; }
+        public int isuse { get; set; }
         public int isuseopening { get; set; }
         public string uip { get; set; }
         public int uno { get; set; }
@@ -107,6 +121,7 @@ namespace GARVEDOR.Model
     }
     public class BoardMasterOpening
     {
+        public int bmno { get; set; }
         public int dsort { get; set; }
         public int isuse { get; set; }
         public string opname { get; set; }
@@ -682,6 +697,9 @@ namespace GARVEDOR.Model
     }
     public class MenuPage
     {
+        public string pcontents { get; set; }
+        public int pno { get; set; }
+        public string ptitle { get; set; }
         public string uip { get; set; }
         public int uno { get; set; }
     }
