@@ -34,7 +34,7 @@ namespace GARVEDOR.Frame
             ConnectionString = connectionString;
         }
 
-        public static string MapFolder => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "bin", "Sql");
+        public static string MapFolder { get; set; } = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "bin", "Sql");
 
         static XElement Statement(string id)
         {
