@@ -19,3 +19,63 @@ INSERT INTO comcode (ccode, cgroup, cname, corder, isuse) VALUES
   (2, 'TYPEMAN', '교원', 2, 1),
   (11, 'TYPEEDU', '고졸', 1, 1),
   (12, 'TYPEEDU', '대졸', 2, 1);
+
+-- ---------------------------------------------------------------------------------------------------
+-- learner site: courses, eligibility, schedules, study progress and attendance codes (issue 4).
+-- Test data, ids 4xxx: the codes the eligibility rules name (typeman 25/27/28, typeedu 29/30/31/35,
+-- typegrade 36-39), course categories 102-105, a master course 4001 with its courses 4002-4004
+-- (4002: sessions 4001 online, 4002 offline with schedules 4001-4004, 4003 online; quota 1), courses
+-- 4005-4007 the learner is also enrolled in (types chosen at application in pplog), course 4008 with
+-- twelve one-page sessions for the learner 'studier', and the learner 'applicant' holding schedule 4002.
+INSERT IGNORE INTO comcode (ccode, cgroup, cname, corder, isuse) VALUES
+  (25, 'typeman', '시공담당자', 3, 1), (27, 'typeman', '공무담당자', 4, 1), (28, 'typeman', '계약담당자', 5, 1),
+  (29, 'typeedu', '기본교육', 3, 1), (30, 'typeedu', '최초교육', 4, 1), (31, 'typeedu', '계속교육', 5, 1), (35, 'typeedu', '승급교육', 6, 1),
+  (36, 'typegrade', '초급', 1, 1), (37, 'typegrade', '중급', 2, 1), (38, 'typegrade', '고급', 3, 1), (39, 'typegrade', '특급', 4, 1),
+  (4041, 'typejob', '건축직', 1, 1), (4051, 'studyplace', '서울교육장', 1, 1), (4052, 'studyplace', '부산교육장', 2, 1);
+
+-- studier / Learner!2345, applicant / Learner!2345
+INSERT INTO users (userno, userid, userpass, username, usertype, asno, status, email, mobile) VALUES
+  (4001, 'studier', '4de235b5445e3168410960007b7a3cff438da2c7cf5b33bbf702bf1d497c0c88', '진도학습자', 1, 1, 1, 'studier@example.com', '01040010001'),
+  (4002, 'applicant', '4de235b5445e3168410960007b7a3cff438da2c7cf5b33bbf702bf1d497c0c88', '신청학습자', 1, 1, 1, 'applicant@example.com', '01040010002');
+
+INSERT INTO cg (cgno, cgcode, cgname) VALUES (4001, '102', '건축'), (4002, '103', '시공'), (4003, '104', '계약'), (4004, '105', '유관');
+
+INSERT INTO cm (cmno, cgno, cname, cshape, quota, isuse, ismaster, pcmno, rstime, retime, isseq, typeman, typeedu, typegrade, typejob) VALUES
+  (4001, 4002, '[i4] 혼합과정 마스터', 2, 0, 1, 1, NULL, NOW() - INTERVAL 1 DAY, NOW() + INTERVAL 60 DAY, 1, '25,28', '30,35', '36,38', '4041'),
+  (4002, 4002, '[i4] 혼합과정 1기', 2, 1, 1, 0, 4001, NOW() - INTERVAL 1 DAY, NOW() + INTERVAL 60 DAY, 1, '25,28', '30,35', '36,38', '4041'),
+  (4003, 4002, '[i4] 혼합과정 2기', 2, 1, 1, 0, 4001, NOW() - INTERVAL 1 DAY, NOW() + INTERVAL 60 DAY, 1, '25,28', '30,35', '36,38', '4041'),
+  (4004, 4002, '[i4] 혼합과정 3기(미사용)', 2, 1, 0, 0, 4001, NOW() - INTERVAL 1 DAY, NOW() + INTERVAL 60 DAY, 1, '25', '30', '36', '4041'),
+  (4005, 4003, '[i4] 계약 승급과정', 0, 0, 1, 0, NULL, NOW() - INTERVAL 1 DAY, NOW() + INTERVAL 60 DAY, 0, '28', '35', '38', '4041'),
+  (4006, 4001, '[i4] 건축 승급과정', 0, 0, 1, 0, NULL, NOW() - INTERVAL 1 DAY, NOW() + INTERVAL 60 DAY, 0, '28', '35', '38', '4041'),
+  (4007, 4004, '[i4] 유관 기본과정', 0, 0, 1, 0, NULL, NOW() - INTERVAL 1 DAY, NOW() + INTERVAL 60 DAY, 0, '27', '29', '36', '4041'),
+  (4008, 4002, '[i4] 진도제한 과정', 0, 0, 1, 0, NULL, NOW() - INTERVAL 1 DAY, NOW() + INTERVAL 60 DAY, 0, '25', '31', '36', '4041');
+INSERT INTO cmrelay (cmno, rcmno, ispre) VALUES (4002, 4005, 1), (4002, 4003, 0);
+
+INSERT INTO ct (ctno, ctname) VALUES (4001, '[i4] 두 쪽 콘텐츠'), (4002, '[i4] 한 쪽 콘텐츠');
+INSERT INTO ctpage (cpno, ctno, pseq, cpname, srcp, srcm) VALUES
+  (4001, 4001, 1, '1쪽', '/contents/4001/p1.html', '/contents/4001/m1.html'),
+  (4002, 4001, 2, '2쪽', '/contents/4001/p2.html', '/contents/4001/m2.html'),
+  (4003, 4002, 1, '1쪽', '/contents/4002/p1.html', '/contents/4002/m1.html');
+
+INSERT INTO cminning (cmino, cmno, ctno, iseq, ititle, isonline, isscd) VALUES
+  (4001, 4002, 4001, 1, '1차시 온라인', 1, 0), (4002, 4002, NULL, 2, '2차시 집합교육', 0, 1), (4003, 4002, 4001, 3, '3차시 온라인', 1, 0),
+  (4011, 4008, 4002, 1, '1차시', 1, 0), (4012, 4008, 4002, 2, '2차시', 1, 0), (4013, 4008, 4002, 3, '3차시', 1, 0),
+  (4014, 4008, 4002, 4, '4차시', 1, 0), (4015, 4008, 4002, 5, '5차시', 1, 0), (4016, 4008, 4002, 6, '6차시', 1, 0),
+  (4017, 4008, 4002, 7, '7차시', 1, 0), (4018, 4008, 4002, 8, '8차시', 1, 0), (4019, 4008, 4002, 9, '9차시', 1, 0),
+  (4020, 4008, 4002, 10, '10차시', 1, 0), (4021, 4008, 4002, 11, '11차시', 1, 0), (4022, 4008, 4002, 12, '12차시', 1, 0);
+INSERT INTO cminningscd (cmisno, cmino, estart, eend, studyplace) VALUES
+  (4001, 4002, DATE(NOW() + INTERVAL 10 DAY) + INTERVAL 10 HOUR, DATE(NOW() + INTERVAL 10 DAY) + INTERVAL 18 HOUR, 4051),
+  (4002, 4002, DATE(NOW() + INTERVAL 20 DAY) + INTERVAL 10 HOUR, DATE(NOW() + INTERVAL 20 DAY) + INTERVAL 18 HOUR, 4052),
+  (4003, 4002, NOW() + INTERVAL 1 DAY, NOW() + INTERVAL 1 DAY + INTERVAL 8 HOUR, 4051),
+  (4004, 4002, NOW() - INTERVAL 5 DAY, NOW() - INTERVAL 5 DAY + INTERVAL 8 HOUR, 4051);
+
+INSERT INTO pplog (pplno, typeman, typeedu, typegrade, typejob) VALUES
+  (4001, 25, 30, 36, 4041), (4002, 28, 35, 38, 4041), (4003, 28, 35, 38, 4041), (4004, 27, 29, 36, 4041);
+INSERT INTO pay (payno, userno, pplno) VALUES (4001, 3, 4001), (4002, 3, 4002), (4003, 3, 4003), (4004, 3, 4004);
+INSERT INTO lect (lectno, userno, cmno, status, sdate, edate, payno, cmisno, iscomplete) VALUES
+  (4001, 3, 4002, 1, NOW(), NOW() + INTERVAL 30 DAY, 4001, 4001, 0),
+  (4002, 3, 4005, 1, NOW(), NOW() + INTERVAL 30 DAY, 4002, NULL, 0),
+  (4003, 3, 4006, 1, NOW(), NOW() + INTERVAL 30 DAY, 4003, NULL, 0),
+  (4004, 3, 4007, 1, NOW() - INTERVAL 60 DAY, NOW() - INTERVAL 1 DAY, 4004, NULL, 1),
+  (4005, 4002, 4002, 2, NOW(), NOW() + INTERVAL 30 DAY, NULL, 4002, 0),
+  (4006, 4001, 4008, 1, NOW(), NOW() + INTERVAL 30 DAY, NULL, NULL, 0);
