@@ -14,12 +14,6 @@ INSERT INTO menu (menuno, pmenuno, topmenuno, menuname, menuurl, menulevel, ishi
   (110, 100, 1, '회원관리', '/User/Index', 2, 0, '100,110', 2);
 INSERT INTO menuauth (menuno, usertype) VALUES (100, 99), (110, 99);
 
-INSERT INTO comcode (ccode, cgroup, cname, corder, isuse) VALUES
-  (1, 'TYPEMAN', '일반', 1, 1),
-  (2, 'TYPEMAN', '교원', 2, 1),
-  (11, 'TYPEEDU', '고졸', 1, 1),
-  (12, 'TYPEEDU', '대졸', 2, 1);
-
 -- Boards and the learner site's content: codes of the learner site's search menu (SetFrontDepthHtml
 -- reads the groups typeman, typeedu, typegrade, typejob and typejob40..57 in lower case).
 INSERT INTO comcode (ccode, cgroup, cname, corder, isuse) VALUES
