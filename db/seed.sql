@@ -19,3 +19,24 @@ INSERT INTO comcode (ccode, cgroup, cname, corder, isuse) VALUES
   (2, 'TYPEMAN', '교원', 2, 1),
   (11, 'TYPEEDU', '고졸', 1, 1),
   (12, 'TYPEEDU', '대졸', 2, 1);
+
+-- Enrolment, completion and offline attendance (issue 9): courses 901 and 902 with offline sessions
+-- (cminning 9011, 9012, 9021) and a schedule (cminningscd 9011), package 903 of both courses, the codes the
+-- completion record names, and a past completion document.
+INSERT IGNORE INTO cm (cmno, cname, cshape, quota, fee) VALUES
+  (901, '오프라인 안전교육', 1, 0, 50000),
+  (902, '오프라인 심화교육', 1, 0, 70000),
+  (903, '안전교육 패키지', 1, 0, 100000);
+INSERT IGNORE INTO cmpccm (pcno, cmno, dseq) VALUES (903, 901, 1), (903, 902, 2);
+INSERT IGNORE INTO cminning (cmino, cmno, iseq, ititle, isonline, isscd) VALUES
+  (9011, 901, 1, '1차시 집합교육', 0, 1),
+  (9012, 901, 2, '2차시 집합교육', 0, 1),
+  (9021, 902, 1, '1차시 집합교육', 0, 1);
+INSERT IGNORE INTO cminningscd (cmisno, cmino, estart, eend) VALUES
+  (9011, 9011, CURDATE() + INTERVAL 7 DAY + INTERVAL 9 HOUR, CURDATE() + INTERVAL 7 DAY + INTERVAL 18 HOUR);
+INSERT IGNORE INTO comcode (ccode, cgroup, cname, corder, isuse) VALUES
+  (901, 'TYPEGRADE', '초급', 1, 1),
+  (902, 'TYPEJOB', '사무직', 1, 1),
+  (903, 'STUDYPLACE', '본사 교육장', 1, 1);
+INSERT IGNORE INTO document (no, userpno, username, cg, cgname, kind, ssdate, sedate) VALUES
+  (901, '8001011234567', '홍길동', 'S01', '안전교육', '수료증', '2015-03-02', '2015-03-31');

@@ -334,6 +334,8 @@ namespace GARVEDOR.Model
         public int uno { get; set; }
         public int userno { get; set; }
         public string userpno { get; set; }
+        // The enrolment the record belongs to (Completion, CompletionUpdate).
+        public long lectno { get; set; }
     }
     public class Councel
     {
@@ -430,6 +432,8 @@ namespace GARVEDOR.Model
         public string uip { get; set; }
         public int uno { get; set; }
         public string userpno { get; set; }
+        // The document row (DocumnetsPast, DocumnetsPastUpdate).
+        public long no { get; set; }
     }
     public class EmailSend
     {
@@ -617,6 +621,11 @@ namespace GARVEDOR.Model
         public int istatus { get; set; }
         public long precmino { get; set; }
         public int preistatus { get; set; }
+        // The learner row of a session list (CMInningGetForOff).
+        public long lectno { get; set; }
+        public string username { get; set; }
+        public string attin { get; set; }
+        public string attout { get; set; }
     }
     public class LectInningPage
     {
