@@ -349,6 +349,8 @@ namespace GARVEDOR.Model
         public int uno { get; set; }
         public int userno { get; set; }
         public string userpno { get; set; }
+        // The enrolment the record belongs to (Completion, CompletionUpdate).
+        public long lectno { get; set; }
     }
     public class Councel
     {
@@ -445,6 +447,8 @@ namespace GARVEDOR.Model
         public string uip { get; set; }
         public int uno { get; set; }
         public string userpno { get; set; }
+        // The document row (DocumnetsPast, DocumnetsPastUpdate).
+        public long no { get; set; }
     }
     public class EmailSend
     {
@@ -632,6 +636,11 @@ namespace GARVEDOR.Model
         public int istatus { get; set; }
         public long precmino { get; set; }
         public int preistatus { get; set; }
+        // The learner row of a session list (CMInningGetForOff).
+        public long lectno { get; set; }
+        public string username { get; set; }
+        public string attin { get; set; }
+        public string attout { get; set; }
     }
     public class LectInningPage
     {
