@@ -14,6 +14,12 @@ INSERT INTO menu (menuno, pmenuno, topmenuno, menuname, menuurl, menulevel, ishi
   (110, 100, 1, '회원관리', '/User/Index', 2, 0, '100,110', 2);
 INSERT INTO menuauth (menuno, usertype) VALUES (100, 99), (110, 99);
 
+INSERT INTO comcode (ccode, cgroup, cname, corder, isuse) VALUES
+  (1, 'typeman', '일반', 1, 1),
+  (2, 'typeman', '교원', 2, 1),
+  (11, 'typeedu', '고졸', 1, 1),
+  (12, 'typeedu', '대졸', 2, 1);
+
 -- Boards and the learner site's content: codes of the learner site's search menu (SetFrontDepthHtml
 -- reads the groups typeman, typeedu, typegrade, typejob and typejob40..57 in lower case).
 INSERT INTO comcode (ccode, cgroup, cname, corder, isuse) VALUES
@@ -80,10 +86,6 @@ INSERT INTO lect (lectno, userno, cmno, status, sdate, edate, payno, cmisno, isc
   (4004, 3, 4007, 1, NOW() - INTERVAL 60 DAY, NOW() - INTERVAL 1 DAY, 4004, NULL, 1),
   (4005, 4002, 4002, 2, NOW(), NOW() + INTERVAL 30 DAY, NULL, 4002, 0),
   (4006, 4001, 4008, 1, NOW(), NOW() + INTERVAL 30 DAY, NULL, NULL, 0);
-  (1, 'TYPEMAN', '일반', 1, 1),
-  (2, 'TYPEMAN', '교원', 2, 1),
-  (11, 'TYPEEDU', '고졸', 1, 1),
-  (12, 'TYPEEDU', '대졸', 2, 1);
 
 -- Enrolment, completion and offline attendance (issue 9): courses 901 and 902 with offline sessions
 -- (cminning 9011, 9012, 9021) and a schedule (cminningscd 9011), package 903 of both courses, the codes the

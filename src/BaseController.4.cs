@@ -23,12 +23,6 @@ namespace GARVEDOR.Base
 {
     public partial class BaseController : Controller
     {
-        /// <summary>The controller works on a request context whose Request.Files has GetMultiple (see Frame.FilesHttpContext).</summary>
-        protected override void Initialize(System.Web.Routing.RequestContext requestContext)
-        {
-            base.Initialize(System.Web.HttpContext.Current == null ? requestContext
-                : new System.Web.Routing.RequestContext(new GARVEDOR.Frame.FilesHttpContext(System.Web.HttpContext.Current), requestContext.RouteData));
-        }
         /// <summary>
         /// Records the full URL plus every request parameter (query string, form fields, cookies
         /// and server variables), so the stored text can grow large.

@@ -85,8 +85,8 @@ namespace Tests
             Assert.Equal("[0, 이전에 아무것도 수강신청한 내역이 없음]", Raw(s, "CheckUserLectInfo", "userno=2&" + T("28,102,35,38,4003") + "&pcmno=4001"));
             Assert.Equal(0, (int)J(s, "GetCheckLectIs_stay", T("28,103,31,36,4003") + "&pcmno=4001")["obj"]);
 
-            Assert.Equal(1, (int)J(s, "GetCheckLectIsComplete", "cmno=4002")["obj"]);
-            Assert.Equal(0, (int)J(s, "GetCheckLectIsComplete", "cmno=4007")["obj"]);
+            Assert.Equal(0, (int)J(s, "GetCheckLectIsComplete", "cmno=4002")["obj"]);
+            Assert.Equal(1, (int)J(s, "GetCheckLectIsComplete", "cmno=4007")["obj"]);
         }
 
         [Fact]
