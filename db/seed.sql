@@ -19,3 +19,9 @@ INSERT INTO comcode (ccode, cgroup, cname, corder, isuse) VALUES
   (2, 'TYPEMAN', '교원', 2, 1),
   (11, 'TYPEEDU', '고졸', 1, 1),
   (12, 'TYPEEDU', '대졸', 2, 1);
+
+-- admin: users, counselling records, companies and page logs
+-- a default board (isdefault 2): AssignSiteSave gives each company its own copy
+INSERT IGNORE INTO boardmaster (bmcode, bmname, bmposition, isdefault) VALUES ('asnotice', '공지사항', 0, 2);
+-- one page the administrator opened (written by AFilter on the admin site's pages), read back by PageLogs
+INSERT INTO pagelog (uno, uip, logsite, menuno, loginfo, cdt) VALUES (2, '127.0.0.1', 0, 110, '회원관리', '2024-01-02 10:00:00');

@@ -232,6 +232,35 @@ namespace GARVEDOR.Base
 		}
 
 		/// <summary>
+		/// Mono's System.Web has no HttpFileCollectionBase.GetMultiple (it throws NotImplementedException), which the
+		/// upload jobs call on Request.Files: the request is served through wrappers whose Files has it.
+		/// </summary>
+		protected override void Initialize(System.Web.Routing.RequestContext requestContext)
+		{
+			base.Initialize(System.Web.HttpContext.Current == null ? requestContext : new System.Web.Routing.RequestContext(new UploadContext(System.Web.HttpContext.Current), requestContext.RouteData));
+		}
+		class UploadContext : HttpContextWrapper
+		{
+			readonly HttpRequestBase request;
+			public UploadContext(HttpContext c) : base(c) { request = new UploadRequest(c.Request); }
+			public override HttpRequestBase Request { get { return request; } }
+		}
+		class UploadRequest : HttpRequestWrapper
+		{
+			readonly HttpFileCollectionBase files;
+			public UploadRequest(HttpRequest r) : base(r) { files = new UploadFiles(r.Files); }
+			public override HttpFileCollectionBase Files { get { return files; } }
+		}
+		class UploadFiles : HttpFileCollectionWrapper
+		{
+			public UploadFiles(HttpFileCollection f) : base(f) { }
+			public override IList<HttpPostedFileBase> GetMultiple(string name)
+			{
+				return Enumerable.Range(0, Count).Where(i => string.Equals(AllKeys[i], name, StringComparison.OrdinalIgnoreCase)).Select(i => this[i]).ToList();
+			}
+		}
+
+		/// <summary>
 		/// 파일 묶기 : writes the files into the zip at zipFilePath (a site path, mapped with Server.MapPath),
 		/// each under its orgname. A file is read from Server.MapPath(fullurl), else from fileurl when it is
 		/// already a path on disk, else from Server.MapPath(Model.Base.Files + fileurl). Missing files are

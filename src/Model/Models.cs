@@ -43,6 +43,9 @@ namespace GARVEDOR.Model
     }
     public class AssignFee
     {
+        public int asno { get; set; }
+        public int cmno { get; set; }
+        public int fee { get; set; }
         public string uip { get; set; }
         public int uno { get; set; }
     }
@@ -338,6 +341,7 @@ namespace GARVEDOR.Model
     public class Councel
     {
         public int bno { get; set; }
+        public string contents { get; set; }
         public string uip { get; set; }
         public int uno { get; set; }
         public int userno { get; set; }
@@ -727,6 +731,7 @@ namespace GARVEDOR.Model
     }
     public class PageLog
     {
+        public string cdt { get; set; }
         public string loginfo { get; set; }
         public int logsite { get; set; }
         public int? menuno { get; set; }
