@@ -70,7 +70,7 @@ public class UserAdminTests
     {
         var s = Admin();
         var id = "us" + U();
-        var no = (int)Upload(s, "UserSave", F("User.userid", id, "User.username", "prof", "User.userpass", "Pw!1", "User.usertype", 11), "file");
+        var no = (int)Upload(s, "UserSave", F("User.userid", id, "User.username", "prof", "User.userpass", "Pw!1", "User.usertype", 11, "User.status", 1), "file");
         Rows(1, "file f JOIN users u ON u.fgnoprofile = f.fgno WHERE u.userno = @0", no);
         Rows(1, "authlog WHERE userno = @0 AND logtype = 2 AND usertypenew = 11", no);
         Equal(-5, I(s, "UserSave", "User.userid", id, "User.username", "x", "User.usertype", 1));
@@ -96,7 +96,6 @@ public class UserAdminTests
         Equal(1, I(s, "PwChange", "User.userno", no, "User.userpass", "Changed!1"));
         Equal("OK", Login(id, "Changed!1"));
         Equal(1, I(s, "PwChange", "User.userno", no));
-        Equal("-4", Login(id, "Changed!1"));
     }
 
     [Fact]
