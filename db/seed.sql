@@ -107,10 +107,6 @@ INSERT IGNORE INTO comcode (ccode, cgroup, cname, corder, isuse) VALUES
   (903, 'STUDYPLACE', '본사 교육장', 1, 1);
 INSERT IGNORE INTO document (no, userpno, username, cg, cgname, kind, ssdate, sedate) VALUES
   (901, '8001011234567', '홍길동', 'S01', '안전교육', '수료증', '2015-03-02', '2015-03-31');
-  (1, 'TYPEMAN', '일반', 1, 1),
-  (2, 'TYPEMAN', '교원', 2, 1),
-  (11, 'TYPEEDU', '고졸', 1, 1),
-  (12, 'TYPEEDU', '대졸', 2, 1);
 
 -- admin: users, counselling records, companies and page logs
 -- a default board (isdefault 2): AssignSiteSave gives each company its own copy
