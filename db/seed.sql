@@ -19,3 +19,9 @@ INSERT INTO comcode (ccode, cgroup, cname, corder, isuse) VALUES
   (2, 'TYPEMAN', '교원', 2, 1),
   (11, 'TYPEEDU', '고졸', 1, 1),
   (12, 'TYPEEDU', '대졸', 2, 1);
+
+-- Admin: course sessions, tests, assignments, surveys and the question bank (issue 8). CMSave (the
+-- course's own job) is not in this tree: one course the session/test/survey jobs hang on, and one
+-- content item in use that ContentFind finds.
+INSERT INTO cm (cmno, cname) VALUES (8001, '과정운영 시험과정');
+INSERT INTO ct (cmno, ctype, ccode, ctname, isuse) VALUES (8001, 1, 'I8CT01', '과정운영 콘텐츠', 1);

@@ -185,6 +185,12 @@ namespace GARVEDOR.Model
     }
     public class CMEV
     {
+        public int cmno { get; set; }
+        public int passpoint { get; set; }
+        public int rattend { get; set; }
+        public int rexam { get; set; }
+        public int rprogress { get; set; }
+        public int rsd { get; set; }
         public string uip { get; set; }
         public int uno { get; set; }
     }
@@ -274,6 +280,12 @@ namespace GARVEDOR.Model
     public class CMMenu
     {
         public string bmnos { get; set; }
+        public int cmno { get; set; }
+        public int menuexam { get; set; }
+        public int menugrade { get; set; }
+        public int menuplan { get; set; }
+        public int menuresearch { get; set; }
+        public int menustudy { get; set; }
         public string uip { get; set; }
         public int uno { get; set; }
     }
@@ -290,6 +302,7 @@ namespace GARVEDOR.Model
     {
         public long cmino { get; set; }
         public int cmno { get; set; }
+        public int rscno { get; set; }
         public int rscondition { get; set; }
         public int rsno { get; set; }
         public int rstype { get; set; }
@@ -298,8 +311,13 @@ namespace GARVEDOR.Model
     }
     public class CMSD
     {
+        public int cmno { get; set; }
         public long? fgno { get; set; }
+        public string sdcontent { get; set; }
         public int sdno { get; set; }
+        public string sdtitle { get; set; }
+        public int sdtype { get; set; }
+        public int tpoint { get; set; }
         public string uip { get; set; }
         public int uno { get; set; }
     }
@@ -360,6 +378,7 @@ namespace GARVEDOR.Model
         public string cpname { get; set; }
         public string ctindex { get; set; }
         public string ctname { get; set; }
+        public int ctno { get; set; }
         public int ctype { get; set; }
         public List<CTPage> Ds { get; set; }
         public int ismenu { get; set; }
@@ -938,6 +957,7 @@ namespace GARVEDOR.Model
         public List<RSCQ> Dsup { get; set; }
         public string QNosin { get; set; }
         public string QNosup { get; set; }
+        public string rscname { get; set; }
         public int rscno { get; set; }
         public string uip { get; set; }
         public int uno { get; set; }
