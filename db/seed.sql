@@ -113,10 +113,6 @@ INSERT IGNORE INTO document (no, userpno, username, cg, cgname, kind, ssdate, se
 INSERT IGNORE INTO boardmaster (bmcode, bmname, bmposition, isdefault) VALUES ('asnotice', '공지사항', 0, 2);
 -- one page the administrator opened (written by AFilter on the admin site's pages), read back by PageLogs
 INSERT INTO pagelog (uno, uip, logsite, menuno, loginfo, cdt) VALUES (2, '127.0.0.1', 0, 110, '회원관리', '2024-01-02 10:00:00');
-  (1, 'TYPEMAN', '일반', 1, 1),
-  (2, 'TYPEMAN', '교원', 2, 1),
-  (11, 'TYPEEDU', '고졸', 1, 1),
-  (12, 'TYPEEDU', '대졸', 2, 1);
 
 -- Admin: course sessions, tests, assignments, surveys and the question bank (issue 8). CMSave (the
 -- course's own job) is not in this tree: one course the session/test/survey jobs hang on, and one

@@ -28,51 +28,6 @@ namespace GARVEDOR.Base
 			IsDupCheck = GetInt(GetConfig("isdupcheck"));
 			MainSubDomain = GetConfig("mainsubdomain") ?? "";
 		}
-		/// <summary>Mono's System.Web leaves Request.Files.GetMultiple unimplemented: the request's files come through UploadFiles.</summary>
-		protected override void Initialize(System.Web.Routing.RequestContext requestContext)
-		{
-			var c = System.Web.HttpContext.Current;
-			base.Initialize(c == null ? requestContext : new System.Web.Routing.RequestContext(new UploadContext(c), requestContext.RouteData));
-		}
-		class UploadContext : HttpContextWrapper
-		{
-			readonly HttpRequestBase request;
-			public UploadContext(HttpContext c) : base(c) { request = new UploadRequest(c); }
-			public override HttpRequestBase Request => request;
-		}
-		class UploadRequest : HttpRequestWrapper
-		{
-			readonly HttpFileCollectionBase files;
-			readonly UnvalidatedRequestValuesBase unvalidated;
-			public UploadRequest(HttpContext c) : base(c.Request) { files = new UploadFiles(c.Request.Files); unvalidated = new Unvalidated(c); }
-			public override HttpFileCollectionBase Files => files;
-			public override UnvalidatedRequestValuesBase Unvalidated => unvalidated;
-		}
-		/// <summary>
-		/// ValidateInput(false): Mono's Request.Unvalidated gives the form that Microsoft.Web.Infrastructure replaced
-		/// with a validating one; the unvalidated form and query string are the ones it keeps in HttpContext.Items.
-		/// </summary>
-		class Unvalidated : UnvalidatedRequestValuesWrapper
-		{
-			readonly object[] kept;
-			public Unvalidated(HttpContext c) : base(c.Request.Unvalidated) { kept = c.Items["__MWI_UNVALIDATED_DATA_KEY"] as object[]; }
-			public override System.Collections.Specialized.NameValueCollection Form => kept?[0] as System.Collections.Specialized.NameValueCollection ?? base.Form;
-			public override System.Collections.Specialized.NameValueCollection QueryString => kept?[1] as System.Collections.Specialized.NameValueCollection ?? base.QueryString;
-		}
-		class UploadFiles : HttpFileCollectionWrapper
-		{
-			readonly HttpFileCollection files;
-			public UploadFiles(HttpFileCollection f) : base(f) { files = f; }
-			public override IList<HttpPostedFileBase> GetMultiple(string name)
-			{
-				var list = new List<HttpPostedFileBase>();
-				for (int i = 0; i < files.Count; i++)
-				{
-					if (string.Equals(files.GetKey(i), name, StringComparison.OrdinalIgnoreCase)) list.Add(new HttpPostedFileWrapper(files.Get(i)));
-				}
-				return list;
-			}
-		}
 		public string GetConfig(string key)
 		{
 			return WebConfigurationManager.AppSettings[key];
