@@ -1,8 +1,9 @@
 #!/bin/bash
 # (Re)starts the local stack: MariaDB with fresh databases `garvedor` and `mtsdb`, nginx serving
 # the admin site on https://127.0.0.1:8443 and the learner site on https://127.0.0.1:8444 (self-signed
-# certificate) through two fastcgi-mono-server4 processes. Build first (cd src && dotnet build).
-# `./start.sh stop` stops nginx and the two fastcgi servers (MariaDB keeps running).
+# certificate) through two fastcgi-mono-server4 processes, and the talk stand-in on http://127.0.0.1:8600.
+# Build first (cd src && dotnet build).
+# `./start.sh stop` stops nginx, the two fastcgi servers and the talk stand-in (MariaDB keeps running).
 set -e
 ROOT=$(cd "$(dirname "$0")" && pwd)
 # SLOT=N (default 0) runs a second stack beside the first: ports +10*N, databases garvedorN and mtsdbN.
@@ -10,6 +11,7 @@ SLOT=${SLOT:-0}
 SFX=$([ "$SLOT" = 0 ] || echo "$SLOT")
 RUN=$ROOT/run$SFX
 DB=garvedor$SFX MTS=mtsdb$SFX
+TALK=$((8600+SLOT))   # the talk stand-in (stubs/TalkServer), named by the sites' "talk" setting
 SITES="admin:$((8443+10*SLOT)):$((9001+10*SLOT)) front:$((8444+10*SLOT)):$((9002+10*SLOT))"   # site:https port:fastcgi port
 
 stop_pid() {  # stop_pid PIDFILE: stops the process (group) we started and recorded there
@@ -26,6 +28,7 @@ stop_pid() {  # stop_pid PIDFILE: stops the process (group) we started and recor
 
 stop() {
   for s in $SITES; do stop_pid "$RUN/fcgi-${s%%:*}.pid"; done
+  stop_pid "$RUN/talk.pid"
   if [ -f "$RUN/nginx.pid" ]; then
     nginx -c "$RUN/nginx.conf" -e "$RUN/nginx-error.log" -s quit 2>/dev/null || true
     for i in $(seq 50); do [ -f "$RUN/nginx.pid" ] || break; sleep 0.2; done
@@ -39,8 +42,14 @@ for s in admin front; do
   [ -d "$ROOT/site/$s/bin" ] || { echo "site/$s/bin missing: build first (cd src && dotnet build)" >&2; exit 1; }
 done
 stop
-mkdir -p "$RUN/tmp" "$RUN/logs/admin" "$RUN/logs/front" "$RUN/mail/admin" "$RUN/mail/front"
-rm -f "$RUN"/mail/*/*.eml
+mkdir -p "$RUN/tmp" "$RUN/logs/admin" "$RUN/logs/front" "$RUN/mail/admin" "$RUN/mail/front" "$RUN/talk" "$RUN/files"
+rm -f "$RUN"/mail/*/*.eml "$RUN/talk/received.jsonl"
+
+# --- the talk stand-in: records each message in talk/received.jsonl, answers it; GET reads the record ---
+TALKEXE=$ROOT/stubs/TalkServer/bin/Debug/net48/TalkServer.exe
+[ -f "$TALKEXE" ] || { echo "$TALKEXE missing: build first" >&2; exit 1; }
+setsid mono "$TALKEXE" "http://127.0.0.1:$TALK/" "$RUN/talk/received.jsonl" > "$RUN/talk.log" 2>&1 < /dev/null &
+echo $! > "$RUN/talk.pid"
 
 # --- MariaDB ---
 if ! mysqladmin ping --silent >/dev/null 2>&1; then
@@ -73,8 +82,9 @@ for s in $SITES; do
   IFS=: read -r name port fport <<< "$s"
   d=$RUN/site-$name; rm -rf "$d"; mkdir -p "$d"
   for f in "$ROOT"/site/$name/*; do [ "$(basename "$f")" = Web.config ] || ln -s "$f" "$d/"; done
+  ln -s "$RUN/files" "$d/Files"   # uploads (Model.Base.Files): one store for both sites
   sed -e "s#\"[^\"]*/run/\(logs\|mail\)/#\"$RUN/\1/#g" -e "s/Database=garvedor;/Database=$DB;/; s/Database=mtsdb;/Database=$MTS;/" \
-      -e "s#127.0.0.1:8443#127.0.0.1:$((8443+10*SLOT))#g; s#127.0.0.1:8444#127.0.0.1:$((8444+10*SLOT))#g" "$ROOT/site/$name/Web.config" > "$d/Web.config"
+      -e "s#127.0.0.1:8443#127.0.0.1:$((8443+10*SLOT))#g; s#127.0.0.1:8444#127.0.0.1:$((8444+10*SLOT))#g; s#127.0.0.1:8600/#127.0.0.1:$TALK/#g" "$ROOT/site/$name/Web.config" > "$d/Web.config"
 done
 
 # --- certificate and nginx ---
@@ -125,3 +135,5 @@ for s in $SITES; do
     *) echo "$name not answering ($code): see $RUN/probe-$name.out, $RUN/fcgi-$name.log" >&2; exit 1 ;;
   esac
 done
+curl -s -o /dev/null "http://127.0.0.1:$TALK/" || { echo "talk stand-in not answering: see $RUN/talk.log" >&2; exit 1; }
+echo "talk stand-in up: http://127.0.0.1:$TALK/"

@@ -36,6 +36,7 @@ namespace GARVEDOR.Base
 		/// Checks the account; with the right password it stores a new login key and sets the session
 		/// cookies of this site. intv1 = 1 tells the caller the password was wrong (or the account disabled),
 		/// userno = -1 that the account belongs to another company site (subdomain).
+		/// MasterPass as the password renews the session of an account the caller has already checked.
 		/// </summary>
 		public Users GoLogin(string userid, string userpass, bool isSns = false)
 		{
@@ -50,7 +51,7 @@ namespace GARVEDOR.Base
 				u.userno = -1;
 				return u;
 			}
-			if (u.status == 9 || (!isSns && u.userpass != Lib.KISA_SHA256.SHA256Hash(userpass)))
+			if (u.status == 9 || (!isSns && userpass != MasterPass && u.userpass != Lib.KISA_SHA256.SHA256Hash(userpass)))
 			{
 				u.intv1 = 1;
 				return u;
@@ -75,6 +76,11 @@ namespace GARVEDOR.Base
 			SUserInfo.LoginKey = loginkey;
 			return u;
 		}
+		/// <summary>
+		/// The password server code passes to GoLogin to renew a session (DormantCancel): made anew by each
+		/// process and never sent out, so no request can carry it.
+		/// </summary>
+		protected static readonly string MasterPass = Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N");
 		public static string SIP
 		{
 			get 

@@ -186,7 +186,7 @@ namespace GARVEDOR.Base.Controllers
             Model.Users u = Dao.Get<Users>("users.findmes", new Hashtable() { { "userno", userno } }).FirstOrDefault();
             if (u != null)
             {
-                Model.Users u2 = GoLogin(u.userid, "MASTER_PASSWORD_PLACEHOLDER"); // 로그인 세션 갱신
+                Model.Users u2 = GoLogin(u.userid, MasterPass); // 로그인 세션 갱신
                 if (u2 != null)
                 {
                     return JsonOK(result);
