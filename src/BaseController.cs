@@ -51,11 +51,6 @@ namespace GARVEDOR.Base
             filterContext.Result = new RedirectResult("/Account/Error?_code=" + JSONCode.NoLogin.ToString() + "&_msg=인증없음");
             filterContext.ExceptionHandled = true;
         }
-        protected override void Initialize(System.Web.Routing.RequestContext requestContext)
-        {
-            // Request.Files.GetMultiple must work on Mono (see Frame.UploadContext).
-            base.Initialize(System.Web.HttpContext.Current == null ? requestContext : new System.Web.Routing.RequestContext(new UploadContext(System.Web.HttpContext.Current), requestContext.RouteData));
-        }
         protected void SetError(string err)
         {
             Dao.Save("sys.error", new Hashtable() { { "err", err } ,{ "userno",SUserInfo.UserNo }});

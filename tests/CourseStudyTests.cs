@@ -231,7 +231,7 @@ namespace Tests
             var authno = (long)J(s, "SendLakey", "lectno=4006&mobile=010-4001-0001")["obj"];
             var key = (string)Site.Scalar("SELECT lakey FROM smsauth WHERE authno = @0 AND lectno = 4006", authno);
             Assert.Matches("^[0-9]{6}$", key);
-            Assert.Equal(1, Db("SELECT COUNT(*) FROM " + Site.Db.Split(';')[2].Replace("Database=garvedor", "mtsdb") + ".mts_sms_msg WHERE tran_phone = '01040010001' AND tran_msg LIKE @0", "%[" + key + "]%"));
+            Assert.Contains("[" + key + "]", new System.Net.Http.HttpClient().GetStringAsync("http://127.0.0.1:" + (8600 + int.Parse(Environment.GetEnvironmentVariable("SLOT") ?? "0")) + "/").Result);
 
             Func<string, string, int> chk = (action, f) => (int)J(s, action, "authno=" + authno + "&lakey=" + key + f)["code"];
             Assert.Equal(9995, (int)J(s, "ChkLakey", "lakey=x&authno=" + authno)["code"]);
@@ -244,7 +244,7 @@ namespace Tests
             Assert.Equal(1000, chk("ChkLakeyForLectinning", "&cmino=4013"));
             Assert.Equal(1, Db("SELECT isattcheck FROM lectinning WHERE lectno = 4006 AND cmino = 4013"));
 
-            Site.Scalar("UPDATE smsauth SET cdt = NOW() - INTERVAL 4 MINUTE WHERE authno = @0", authno);
+            Site.Scalar("UPDATE smsauth SET atime = NOW() - INTERVAL 4 MINUTE WHERE authno = @0", authno);
             Assert.Equal(1, chk("ChkLakey", ""));   // older than three minutes
             Assert.Equal(1, chk("ChkLakeyForLectinning", "&cmino=4013"));
             Assert.Equal(1, (int)J(s, "ExtendLakey", "authno=" + authno)["obj"]);
