@@ -23,6 +23,11 @@ namespace GARVEDOR.Base
 {
     public partial class BaseController : Controller
     {
+        protected override void Initialize(System.Web.Routing.RequestContext requestContext)
+        {
+            base.Initialize(GARVEDOR.Base.Lib.MonoFilesContext.Wrap(requestContext));
+        }
+
         /// <summary>
         /// Records the full URL plus every request parameter (query string, form fields, cookies
         /// and server variables), so the stored text can grow large.

@@ -114,6 +114,7 @@ namespace GARVEDOR.Model
     }
     public class Book
     {
+        public string bkname { get; set; }
         public long bkno { get; set; }
         public long? fgno { get; set; }
         public long? fgnothumb { get; set; }
@@ -123,8 +124,11 @@ namespace GARVEDOR.Model
     public class CG
     {
         public string cgcode { get; set; }
+        public string cgname { get; set; }
         public int cgno { get; set; }
         public int isdel { get; set; }
+        public int isuse { get; set; }
+        public int pcgno { get; set; }
         public string saveflag { get; set; }
         public string uip { get; set; }
         public int uno { get; set; }
@@ -170,6 +174,7 @@ namespace GARVEDOR.Model
         public DateTime? setime { get; set; }
         public string setimeymd { get; set; }
         public DateTime? sstime { get; set; }
+        public int? tmno { get; set; }
         public string typeedu { get; set; }
         public string typeedus { get; set; }
         public string typegrade { get; set; }
@@ -696,7 +701,8 @@ namespace GARVEDOR.Model
         public string ncsname { get; set; }
         public int ncsno { get; set; }
         public int ndepth { get; set; }
-        public string ndepthname { get; set; }
+        /// <summary>The depth's letter in the statement ids and keys: t, m, b, d, u for ndepth 0..4.</summary>
+        public string ndepthname { get { return ndepth >= 0 && ndepth < 5 ? "tmbdu".Substring(ndepth, 1) : ""; } }
         public int ndno { get; set; }
         public int nmno { get; set; }
         public int? notno { get; set; }
