@@ -470,6 +470,7 @@ namespace GARVEDOR.Model
         public DateTime certindate { get; set; }
         public DateTime eetime { get; set; }
         public DateTime estime { get; set; }
+        public string exname { get; set; }
         public int exno { get; set; }
         public long? fgno { get; set; }
         public DateTime retime { get; set; }
@@ -505,6 +506,14 @@ namespace GARVEDOR.Model
     }
     public class ExamUserRenew
     {
+        public DateTime cdt { get; set; }
+        public DateTime certdate { get; set; }
+        public DateTime certindate { get; set; }
+        public int exno { get; set; }
+        public long renewno { get; set; }
+        public string renewreason { get; set; }
+        public int uno { get; set; }
+        public int userno { get; set; }
     }
     public class ExcelUpload
     {
@@ -607,22 +616,33 @@ namespace GARVEDOR.Model
     }
     public class LectEX
     {
+        public DateTime? cdt { get; set; }
         public long cmino { get; set; }
         public int cmno { get; set; }
         public string cname { get; set; }
+        public int estate { get; set; }
         public string exname { get; set; }
         public int exno { get; set; }
         public int iscomplete { get; set; }
         public long lectno { get; set; }
+        public int pagetotalcount { get; set; }
+        public int rno { get; set; }
         public int tpoint { get; set; }
         public string uip { get; set; }
         public int uno { get; set; }
+        public string userid { get; set; }
+        public string username { get; set; }
         public int userno { get; set; }
     }
     public class LectEXQ
     {
+        public string atext { get; set; }
+        public int cpoint { get; set; }
         public int eqno { get; set; }
+        public int? iscorrect { get; set; }
         public int qno { get; set; }
+        public int qseq { get; set; }
+        public int rpoint { get; set; }
     }
     public class LectInning
     {
@@ -649,10 +669,22 @@ namespace GARVEDOR.Model
     {
         public int ccount { get; set; }
         public int cmno { get; set; }
+        public string cname { get; set; }
+        public int dcount { get; set; }
         public long? fgno { get; set; }
+        public long? fgnoadmin { get; set; }
         public string fileurl { get; set; }
         public int? isproduct { get; set; }
+        public long lectno { get; set; }
         public string lectnos { get; set; }
+        public int pagetotalcount { get; set; }
+        public int rno { get; set; }
+        public string scomment { get; set; }
+        public string scomment2 { get; set; }
+        public int sdno { get; set; }
+        public int sdstate { get; set; }
+        public int spoint { get; set; }
+        public int? spoint2 { get; set; }
         public string uip { get; set; }
         public int uno { get; set; }
         public string userid { get; set; }
@@ -662,6 +694,13 @@ namespace GARVEDOR.Model
     }
     public class LectSDBoard
     {
+        public string bcontent { get; set; }
+        public DateTime cdt { get; set; }
+        public long lectno { get; set; }
+        public long sbno { get; set; }
+        public int sdno { get; set; }
+        public string username { get; set; }
+        public int userno { get; set; }
     }
     public class Memo
     {
