@@ -43,6 +43,9 @@ namespace GARVEDOR.Model
     }
     public class AssignFee
     {
+        public int asno { get; set; }
+        public int cmno { get; set; }
+        public int fee { get; set; }
         public string uip { get; set; }
         public int uno { get; set; }
     }
@@ -200,6 +203,12 @@ namespace GARVEDOR.Model
     }
     public class CMEV
     {
+        public int cmno { get; set; }
+        public int passpoint { get; set; }
+        public int rattend { get; set; }
+        public int rexam { get; set; }
+        public int rprogress { get; set; }
+        public int rsd { get; set; }
         public string uip { get; set; }
         public int uno { get; set; }
     }
@@ -289,6 +298,12 @@ namespace GARVEDOR.Model
     public class CMMenu
     {
         public string bmnos { get; set; }
+        public int cmno { get; set; }
+        public int menuexam { get; set; }
+        public int menugrade { get; set; }
+        public int menuplan { get; set; }
+        public int menuresearch { get; set; }
+        public int menustudy { get; set; }
         public string uip { get; set; }
         public int uno { get; set; }
     }
@@ -305,6 +320,7 @@ namespace GARVEDOR.Model
     {
         public long cmino { get; set; }
         public int cmno { get; set; }
+        public int rscno { get; set; }
         public int rscondition { get; set; }
         public int rsno { get; set; }
         public int rstype { get; set; }
@@ -313,8 +329,13 @@ namespace GARVEDOR.Model
     }
     public class CMSD
     {
+        public int cmno { get; set; }
         public long? fgno { get; set; }
+        public string sdcontent { get; set; }
         public int sdno { get; set; }
+        public string sdtitle { get; set; }
+        public int sdtype { get; set; }
+        public int tpoint { get; set; }
         public string uip { get; set; }
         public int uno { get; set; }
     }
@@ -349,10 +370,13 @@ namespace GARVEDOR.Model
         public int uno { get; set; }
         public int userno { get; set; }
         public string userpno { get; set; }
+        // The enrolment the record belongs to (Completion, CompletionUpdate).
+        public long lectno { get; set; }
     }
     public class Councel
     {
         public int bno { get; set; }
+        public string contents { get; set; }
         public string uip { get; set; }
         public int uno { get; set; }
         public int userno { get; set; }
@@ -375,6 +399,7 @@ namespace GARVEDOR.Model
         public string cpname { get; set; }
         public string ctindex { get; set; }
         public string ctname { get; set; }
+        public int ctno { get; set; }
         public int ctype { get; set; }
         public List<CTPage> Ds { get; set; }
         public int ismenu { get; set; }
@@ -445,6 +470,8 @@ namespace GARVEDOR.Model
         public string uip { get; set; }
         public int uno { get; set; }
         public string userpno { get; set; }
+        // The document row (DocumnetsPast, DocumnetsPastUpdate).
+        public long no { get; set; }
     }
     public class EmailSend
     {
@@ -652,6 +679,11 @@ namespace GARVEDOR.Model
         public int istatus { get; set; }
         public long precmino { get; set; }
         public int preistatus { get; set; }
+        // The learner row of a session list (CMInningGetForOff).
+        public long lectno { get; set; }
+        public string username { get; set; }
+        public string attin { get; set; }
+        public string attout { get; set; }
     }
     public class LectInningPage
     {
@@ -784,6 +816,7 @@ namespace GARVEDOR.Model
     }
     public class PageLog
     {
+        public string cdt { get; set; }
         public string loginfo { get; set; }
         public int logsite { get; set; }
         public int? menuno { get; set; }
@@ -995,6 +1028,7 @@ namespace GARVEDOR.Model
         public List<RSCQ> Dsup { get; set; }
         public string QNosin { get; set; }
         public string QNosup { get; set; }
+        public string rscname { get; set; }
         public int rscno { get; set; }
         public string uip { get; set; }
         public int uno { get; set; }
