@@ -1,7 +1,7 @@
 #!/bin/bash
 # (Re)starts the local stack: MariaDB with fresh databases `garvedor` and `mtsdb`, nginx serving
 # the admin site on https://127.0.0.1:8443 and the learner site on https://127.0.0.1:8444 (self-signed
-# certificate) through two fastcgi-mono-server4 processes. Build first (cd src && dotnet build).
+# certificate) through two fastcgi-mono-server4 processes, and the Alimtalk stand-in on 127.0.0.1:8600. Build first (cd src && dotnet build).
 # `./start.sh stop` stops nginx and the two fastcgi servers (MariaDB keeps running).
 set -e
 ROOT=$(cd "$(dirname "$0")" && pwd)
@@ -26,6 +26,7 @@ stop_pid() {  # stop_pid PIDFILE: stops the process (group) we started and recor
 
 stop() {
   for s in $SITES; do stop_pid "$RUN/fcgi-${s%%:*}.pid"; done
+  stop_pid "$RUN/talk.pid"
   if [ -f "$RUN/nginx.pid" ]; then
     nginx -c "$RUN/nginx.conf" -e "$RUN/nginx-error.log" -s quit 2>/dev/null || true
     for i in $(seq 50); do [ -f "$RUN/nginx.pid" ] || break; sleep 0.2; done
@@ -74,7 +75,8 @@ for s in $SITES; do
   d=$RUN/site-$name; rm -rf "$d"; mkdir -p "$d"
   for f in "$ROOT"/site/$name/*; do [ "$(basename "$f")" = Web.config ] || ln -s "$f" "$d/"; done
   sed -e "s#\"[^\"]*/run/\(logs\|mail\)/#\"$RUN/\1/#g" -e "s/Database=garvedor;/Database=$DB;/; s/Database=mtsdb;/Database=$MTS;/" \
-      -e "s#127.0.0.1:8443#127.0.0.1:$((8443+10*SLOT))#g; s#127.0.0.1:8444#127.0.0.1:$((8444+10*SLOT))#g" "$ROOT/site/$name/Web.config" > "$d/Web.config"
+      -e "s#127.0.0.1:8443#127.0.0.1:$((8443+10*SLOT))#g; s#127.0.0.1:8444#127.0.0.1:$((8444+10*SLOT))#g" \
+      -e "s#127.0.0.1:8600/#127.0.0.1:$((8600+SLOT))/#g" "$ROOT/site/$name/Web.config" > "$d/Web.config"
 done
 
 # --- certificate and nginx ---
@@ -101,6 +103,12 @@ done
   echo "}"
 } > "$RUN/nginx.conf"
 nginx -c "$RUN/nginx.conf" -e "$RUN/nginx-error.log"
+
+# --- the Alimtalk stand-in (appSetting talk), recording what it gets in talk.log; the templates
+#     registered for the profile (not "alarm": the auth codes go by the SMS fallback) ---
+rm -f "$RUN/talk.log"
+setsid python3 "$ROOT/stubs/TalkServer/talk.py" $((8600+SLOT)) "$RUN/talk.log" alimtalktest_001,encourage1,encourage7,encourage8,delivery1 > "$RUN/talk-server.log" 2>&1 < /dev/null &
+echo $! > "$RUN/talk.pid"
 
 # --- the two sites ---
 export MONO_IOMAP=all

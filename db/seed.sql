@@ -80,3 +80,17 @@ INSERT INTO lect (lectno, userno, cmno, status, sdate, edate, payno, cmisno, isc
   (4004, 3, 4007, 1, NOW() - INTERVAL 60 DAY, NOW() - INTERVAL 1 DAY, 4004, NULL, 1),
   (4005, 4002, 4002, 2, NOW(), NOW() + INTERVAL 30 DAY, NULL, 4002, 0),
   (4006, 4001, 4008, 1, NOW(), NOW() + INTERVAL 30 DAY, NULL, NULL, 0);
+
+-- ---------------------------------------------------------------------------------------------------
+-- admin: SMS, talk and mail to users (issue 12). Users 12001-12004 (password Learner!2345), all in
+-- course 12001: msg1 has a mobile and accepts mail; msg2 declines mail (isacceptemail 0); msg3 has no
+-- mobile and an address that declined mail (emailban, sendno 0); msg4 has a mobile the talk stand-in
+-- refuses (ends in 0000) and no valid e-mail address.
+INSERT INTO users (userno, userid, userpass, username, usertype, asno, status, email, mobile, isacceptemail) VALUES
+  (12001, 'msg1', '4de235b5445e3168410960007b7a3cff438da2c7cf5b33bbf702bf1d497c0c88', '메시지일', 1, 1, 1, 'msg1@example.com', '010-1200-0001', 1),
+  (12002, 'msg2', '4de235b5445e3168410960007b7a3cff438da2c7cf5b33bbf702bf1d497c0c88', '메시지이', 1, 1, 1, 'msg2@example.com', '01012000002', 0),
+  (12003, 'msg3', '4de235b5445e3168410960007b7a3cff438da2c7cf5b33bbf702bf1d497c0c88', '메시지삼', 1, 1, 1, 'declined@example.com', NULL, 1),
+  (12004, 'msg4', '4de235b5445e3168410960007b7a3cff438da2c7cf5b33bbf702bf1d497c0c88', '메시지사', 1, 1, 1, 'not-an-address', '010-1200-0000', 1);
+INSERT INTO emailban (sendno, semail) VALUES (0, 'declined@example.com');
+INSERT INTO cm (cmno, cname) VALUES (12001, '메시지 발송 과정');
+INSERT INTO lect (lectno, userno, cmno, status) VALUES (12001, 12001, 12001, 1), (12002, 12002, 12001, 1), (12003, 12003, 12001, 1), (12004, 12004, 12001, 1);
