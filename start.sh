@@ -11,7 +11,7 @@ SLOT=${SLOT:-0}
 SFX=$([ "$SLOT" = 0 ] || echo "$SLOT")
 RUN=$ROOT/run$SFX
 DB=garvedor$SFX MTS=mtsdb$SFX
-TALK=$((8600+SLOT))   # the talk stand-in (stubs/TalkServer), named by the sites' "talk" setting
+TALK=$((8600+SLOT))   # the talk stand-in (stubs/TalkServer/talk.py), named by the sites' "talk" setting
 SITES="admin:$((8443+10*SLOT)):$((9001+10*SLOT)) front:$((8444+10*SLOT)):$((9002+10*SLOT))"   # site:https port:fastcgi port
 
 stop_pid() {  # stop_pid PIDFILE: stops the process (group) we started and recorded there
@@ -42,14 +42,8 @@ for s in admin front; do
   [ -d "$ROOT/site/$s/bin" ] || { echo "site/$s/bin missing: build first (cd src && dotnet build)" >&2; exit 1; }
 done
 stop
-mkdir -p "$RUN/tmp" "$RUN/logs/admin" "$RUN/logs/front" "$RUN/mail/admin" "$RUN/mail/front" "$RUN/talk" "$RUN/files"
-rm -f "$RUN"/mail/*/*.eml "$RUN/talk/received.jsonl"
-
-# --- the talk stand-in: records each message in talk/received.jsonl, answers it; GET reads the record ---
-TALKEXE=$ROOT/stubs/TalkServer/bin/Debug/net48/TalkServer.exe
-[ -f "$TALKEXE" ] || { echo "$TALKEXE missing: build first" >&2; exit 1; }
-setsid mono "$TALKEXE" "http://127.0.0.1:$TALK/" "$RUN/talk/received.jsonl" > "$RUN/talk.log" 2>&1 < /dev/null &
-echo $! > "$RUN/talk.pid"
+mkdir -p "$RUN/tmp" "$RUN/logs/admin" "$RUN/logs/front" "$RUN/mail/admin" "$RUN/mail/front" "$RUN/files"
+rm -f "$RUN"/mail/*/*.eml
 
 # --- MariaDB ---
 if ! mysqladmin ping --silent >/dev/null 2>&1; then
@@ -111,6 +105,12 @@ done
   echo "}"
 } > "$RUN/nginx.conf"
 nginx -c "$RUN/nginx.conf" -e "$RUN/nginx-error.log"
+
+# --- the Alimtalk stand-in (appSetting talk), recording what it gets in talk.log (GET reads it); the
+#     templates registered for the profile ---
+rm -f "$RUN/talk.log"
+setsid python3 "$ROOT/stubs/TalkServer/talk.py" $TALK "$RUN/talk.log" alarm,alimtalktest_001,encourage1,encourage7,encourage8,delivery1 > "$RUN/talk-server.log" 2>&1 < /dev/null &
+echo $! > "$RUN/talk.pid"
 
 # --- the two sites ---
 export MONO_IOMAP=all

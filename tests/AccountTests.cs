@@ -230,7 +230,7 @@ public class AccountTests
         var authno = O(admin, "/AOCommon/SendLakey", "mobile", mobile, "no", "2") + "";
         var code = Q("SELECT lakey FROM smsauth WHERE authno = @0 AND userno = 2", authno) + "";
         var talk = JObject.Parse(Talked().Single(l => l.Contains(mobile)));
-        Eq("alarm|local-talk-key|True", $"{talk["tmplId"]}|{talk["userid"]}|{talk["msg"].ToString().Contains("[" + code + "]")}");
+        Eq("alarm|localtalkkey|True", $"{talk["tmplId"]}|{talk["userid"]}|{talk["msg"].ToString().Contains("[" + code + "]")}");
 
         JObject chk(string k) => admin.Json("/AOCommon/ChkLakey", F("lakey", k, "authno", authno));
         Eq(code, chk(code.Insert(3, " "))["obj"]["strval"]);
