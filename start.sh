@@ -1,8 +1,9 @@
 #!/bin/bash
 # (Re)starts the local stack: MariaDB with fresh databases `garvedor` and `mtsdb`, nginx serving
 # the admin site on https://127.0.0.1:8443 and the learner site on https://127.0.0.1:8444 (self-signed
-# certificate) through two fastcgi-mono-server4 processes. Build first (cd src && dotnet build).
-# `./start.sh stop` stops nginx and the two fastcgi servers (MariaDB keeps running).
+# certificate) through two fastcgi-mono-server4 processes, and the SmartBill stand-in on http://127.0.0.1:8700. Build
+# first (cd src && dotnet build). `./start.sh stop` stops nginx, the two fastcgi servers and the SmartBill stand-in
+# (MariaDB keeps running).
 set -e
 ROOT=$(cd "$(dirname "$0")" && pwd)
 # SLOT=N (default 0) runs a second stack beside the first: ports +10*N, databases garvedorN and mtsdbN.
@@ -10,6 +11,7 @@ SLOT=${SLOT:-0}
 SFX=$([ "$SLOT" = 0 ] || echo "$SLOT")
 RUN=$ROOT/run$SFX
 DB=garvedor$SFX MTS=mtsdb$SFX
+SMARTBILL=$((8700+SLOT))   # the SmartBill stand-in (stubs/SmartBill), the sites' HTTP proxy (Web.config defaultProxy)
 SITES="admin:$((8443+10*SLOT)):$((9001+10*SLOT)) front:$((8444+10*SLOT)):$((9002+10*SLOT))"   # site:https port:fastcgi port
 
 stop_pid() {  # stop_pid PIDFILE: stops the process (group) we started and recorded there
@@ -26,6 +28,7 @@ stop_pid() {  # stop_pid PIDFILE: stops the process (group) we started and recor
 
 stop() {
   for s in $SITES; do stop_pid "$RUN/fcgi-${s%%:*}.pid"; done
+  stop_pid "$RUN/smartbill.pid"
   if [ -f "$RUN/nginx.pid" ]; then
     nginx -c "$RUN/nginx.conf" -e "$RUN/nginx-error.log" -s quit 2>/dev/null || true
     for i in $(seq 50); do [ -f "$RUN/nginx.pid" ] || break; sleep 0.2; done
@@ -41,6 +44,13 @@ done
 stop
 mkdir -p "$RUN/tmp" "$RUN/logs/admin" "$RUN/logs/front" "$RUN/mail/admin" "$RUN/mail/front"
 rm -f "$RUN"/mail/*/*.eml
+rm -rf "$RUN/popbill"   # the Popbill stand-in's invoices (Popbill.Store) belong to the fresh database
+
+# --- the SmartBill stand-in: answers SmartTaxView's status requests from stubs/SmartBill/data.json ---
+SMARTBILLEXE=$ROOT/stubs/SmartBill/bin/Debug/net48/SmartBill.exe
+[ -f "$SMARTBILLEXE" ] || { echo "$SMARTBILLEXE missing: build first" >&2; exit 1; }
+setsid mono "$SMARTBILLEXE" $SMARTBILL "$ROOT/stubs/SmartBill/data.json" > "$RUN/smartbill.log" 2>&1 < /dev/null &
+echo $! > "$RUN/smartbill.pid"
 
 # --- MariaDB ---
 if ! mysqladmin ping --silent >/dev/null 2>&1; then
@@ -73,8 +83,8 @@ for s in $SITES; do
   IFS=: read -r name port fport <<< "$s"
   d=$RUN/site-$name; rm -rf "$d"; mkdir -p "$d"
   for f in "$ROOT"/site/$name/*; do [ "$(basename "$f")" = Web.config ] || ln -s "$f" "$d/"; done
-  sed -e "s#\"[^\"]*/run/\(logs\|mail\)/#\"$RUN/\1/#g" -e "s/Database=garvedor;/Database=$DB;/; s/Database=mtsdb;/Database=$MTS;/" \
-      -e "s#127.0.0.1:8443#127.0.0.1:$((8443+10*SLOT))#g; s#127.0.0.1:8444#127.0.0.1:$((8444+10*SLOT))#g" "$ROOT/site/$name/Web.config" > "$d/Web.config"
+  sed -e "s#\"[^\"]*/run/\(logs\|mail\|popbill\|xpay\)/#\"$RUN/\1/#g" -e "s/Database=garvedor;/Database=$DB;/; s/Database=mtsdb;/Database=$MTS;/" \
+      -e "s#127.0.0.1:8443#127.0.0.1:$((8443+10*SLOT))#g; s#127.0.0.1:8444#127.0.0.1:$((8444+10*SLOT))#g; s#127.0.0.1:8700\"#127.0.0.1:$SMARTBILL\"#g" "$ROOT/site/$name/Web.config" > "$d/Web.config"
 done
 
 # --- certificate and nginx ---
@@ -106,6 +116,8 @@ nginx -c "$RUN/nginx.conf" -e "$RUN/nginx-error.log"
 export MONO_IOMAP=all
 for s in $SITES; do
   IFS=: read -r name port fport <<< "$s"
+  # Mono's HttpClient takes its proxy from http_proxy, not from Web.config's defaultProxy: the same SmartBill stand-in.
+  http_proxy=http://127.0.0.1:$SMARTBILL no_proxy=127.0.0.1,localhost \
   setsid fastcgi-mono-server4 /applications=/:"$RUN/site-$name" /socket=tcp:127.0.0.1:$fport \
     > "$RUN/fcgi-$name.log" 2>&1 < /dev/null &
   echo $! > "$RUN/fcgi-$name.pid"
@@ -125,3 +137,5 @@ for s in $SITES; do
     *) echo "$name not answering ($code): see $RUN/probe-$name.out, $RUN/fcgi-$name.log" >&2; exit 1 ;;
   esac
 done
+curl -s -o /dev/null "http://127.0.0.1:$SMARTBILL/" || { echo "SmartBill stand-in not answering: see $RUN/smartbill.log" >&2; exit 1; }
+echo "SmartBill stand-in up: http://127.0.0.1:$SMARTBILL/"

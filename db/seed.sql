@@ -27,3 +27,20 @@ INSERT INTO comcode (ccode, cgroup, cname, corder, isuse) VALUES
   (9602, 'typegrade', '중급', 2, 1),
   (9603, 'typejob', '건설', 1, 1),
   (9604, 'typejob40', '토목', 1, 1);
+
+-- Payments, refunds and tax invoices (issue 11). The payment jobs need payments; the learner site's checkout (card
+-- payments through the PG, book orders) is not in this code, so two are seeded for the learner (userno 3), and the
+-- tests make the others through LectBatch on course 1101.
+--   1101: two books (payitem ptype 2) paid by transfer, with a delivery fee;
+--   1102: course 1101 paid by card through the PG (ispg 1, pgkey: the PG's transaction id).
+INSERT INTO cm (cmno, cname) VALUES (1101, '결제 시험과정');
+INSERT INTO book (bkno, bkname) VALUES (1101, '결제 교재 상'), (1102, '결제 교재 하');
+INSERT INTO pay (payno, userno, username, ptype, pstatus, rstatus, orgamt, isinmoney, payamt, deliamt, payoktime, uno) VALUES
+  (1101, 3, '학습자', 2, 1, 0, 33000, 1, 33000, 3000, '2024-03-04 10:00:00', 3);
+INSERT INTO pay (payno, userno, username, ptype, pstatus, rstatus, orgamt, isinmoney, payamt, cmno, cmnos, payoktime, ispg, pgkey, uno) VALUES
+  (1102, 3, '학습자', 1, 1, 0, 55000, 1, 55000, 1101, '1101', '2024-03-05 11:00:00', 1, 'tlgdacomxpay2024030511000001', 3);
+INSERT INTO payitem (pino, payno, ptype, itemno, userno, status, pstatus, rstatus, pcnt, orgamt, payamt, uno) VALUES
+  (1101, 1101, 2, 1101, 3, 1, 1, 0, 1, 15000, 15000, 3),
+  (1102, 1101, 2, 1102, 3, 1, 1, 0, 1, 15000, 15000, 3),
+  (1103, 1102, 0, 1101, 3, 1, 1, 0, 1, 55000, 55000, 3);
+INSERT INTO lect (lectno, userno, cmno, status, payno, pino) VALUES (1101, 3, 1101, 1, 1102, 1103);

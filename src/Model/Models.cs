@@ -786,10 +786,15 @@ namespace GARVEDOR.Model
     }
     public class PayDVR
     {
+        public string address1 { get; set; }
+        public string address2 { get; set; }
         public string bkname { get; set; }
         public string dvrcode { get; set; }
         public int dvrcount { get; set; }
         public string mobile { get; set; }
+        public long payno { get; set; }
+        public string post { get; set; }
+        public string rname { get; set; }
         public string uip { get; set; }
         public int uno { get; set; }
         public string username { get; set; }
@@ -827,7 +832,13 @@ namespace GARVEDOR.Model
     }
     public class PayRfd
     {
+        public long payno { get; set; }
+        public string rbank { get; set; }
+        public string rbankaccnum { get; set; }
+        public int rfdamt { get; set; }
+        public string rfdreason { get; set; }
         public int rstatus { get; set; }
+        public string tbankuser { get; set; }
         public string uip { get; set; }
         public int uno { get; set; }
     }
