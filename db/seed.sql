@@ -107,3 +107,36 @@ INSERT IGNORE INTO comcode (ccode, cgroup, cname, corder, isuse) VALUES
   (903, 'STUDYPLACE', '본사 교육장', 1, 1);
 INSERT IGNORE INTO document (no, userpno, username, cg, cgname, kind, ssdate, sedate) VALUES
   (901, '8001011234567', '홍길동', 'S01', '안전교육', '수료증', '2015-03-02', '2015-03-31');
+
+-- Admin: Excel uploads (issue 13): what the upload sheets of the tests refer to, ids 13xxx. Question / content codes
+-- (ccdiff, cc1, cc2); the instructor i13prof, the learner i13grader (resident no 1301011300001), exam takers
+-- i13taker1/2 (exam 13002, pstatus 1) and i13enrolled; master course 13001; course 13002; package 13003 of courses
+-- 13004, 13005; course 13006 (instructor i13prof, content I13-CT1), 13008 (an enrolment), 13009 (a
+-- session with a schedule); course 13010 with its final test (tpoint 80) ending i13grader's enrolment on 2024-05-31;
+-- exam 13001; the NCS tree of type 13 down to depth-3 code 13010203 with its unit U13001.
+INSERT IGNORE INTO comcode (ccode, cgroup, cname, corder, isuse) VALUES
+  (13001, 'ccdiff', '상', 1, 1), (13002, 'ccdiff', '하', 2, 1), (13011, 'cc1', '건축일반', 1, 1), (13021, 'cc2', '법규', 1, 1);
+INSERT INTO users (userno, userid, userpass, username, usertype, asno, status, email, mobile, userpno) VALUES
+  (13001, 'i13prof', '4de235b5445e3168410960007b7a3cff438da2c7cf5b33bbf702bf1d497c0c88', '업로드강사', 10, 1, 1, 'i13prof@example.com', '01013000001', NULL),
+  (13002, 'i13grader', '4de235b5445e3168410960007b7a3cff438da2c7cf5b33bbf702bf1d497c0c88', '성적학습자', 1, 1, 1, 'i13grader@example.com', '01013000002', '1301011300001'),
+  (13003, 'i13taker1', '4de235b5445e3168410960007b7a3cff438da2c7cf5b33bbf702bf1d497c0c88', '응시자일', 1, 1, 1, 'i13taker1@example.com', '01013000003', NULL),
+  (13004, 'i13taker2', '4de235b5445e3168410960007b7a3cff438da2c7cf5b33bbf702bf1d497c0c88', '응시자이', 1, 1, 1, 'i13taker2@example.com', '01013000004', NULL),
+  (13005, 'i13enrolled', '4de235b5445e3168410960007b7a3cff438da2c7cf5b33bbf702bf1d497c0c88', '수강중', 1, 1, 1, 'i13enrolled@example.com', '01013000005', NULL);
+INSERT INTO cm (cmno, cname, cshape, ismaster) VALUES
+  (13001, '[i13] 마스터과정', 0, 1), (13002, '[i13] 일반과정', 0, 0), (13003, '[i13] 패키지', 0, 0), (13004, '[i13] 패키지 1과정', 0, 0),
+  (13005, '[i13] 패키지 2과정', 0, 0), (13006, '[i13] 회차등록과정', 0, 0), (13008, '[i13] 수강생있는과정', 0, 0),
+  (13009, '[i13] 일정있는과정', 1, 0), (13010, '[i13] 성적과정', 0, 0);
+INSERT INTO cmpccm (pcno, cmno, dseq) VALUES (13003, 13004, 1), (13003, 13005, 2);
+INSERT INTO cmpr (cmno, userno) VALUES (13006, 13001);
+INSERT INTO cmex (exno, cmno, extype, tpoint) VALUES (13001, 13010, 1, 80);
+INSERT INTO ct (ctno, ccode, ctname, isuse) VALUES (13001, 'I13-CT1', '[i13] 회차 콘텐츠', 1);
+INSERT INTO lect (lectno, userno, cmno, status, edate) VALUES
+  (13001, 13005, 13002, 1, NOW() + INTERVAL 30 DAY), (13002, 13005, 13004, 1, NOW() + INTERVAL 30 DAY),
+  (13003, 13002, 13010, 1, '2024-05-31 23:59:59'), (13004, 3, 13008, 1, NOW() + INTERVAL 30 DAY);
+INSERT INTO cminning (cmino, cmno, iseq, ititle, isonline) VALUES (13001, 13009, 1, '1차시 집합교육', 0);
+INSERT INTO cminningscd (cmisno, cmino) VALUES (13001, 13001);
+INSERT INTO exam (exno, exname, certdate, certindate) VALUES (13001, '[i13] 자격시험', '2024-01-01', '2026-12-31'), (13002, '[i13] 점수시험', '2024-01-01', '2026-12-31');
+INSERT INTO examuser (exno, userno, status, pstatus) VALUES (13002, 13003, 1, 1), (13002, 13004, 1, 1);
+INSERT INTO ncs (ncsno, ndepth, pno, ncscode, acode, ncsname) VALUES
+  (13001, 0, 13, '13', '13', '건설'), (13002, 1, 13001, '01', '1301', '건축'), (13003, 2, 13002, '02', '130102', '건축시공'),
+  (13004, 3, 13003, '03', '13010203', '건축마감'), (13005, 4, 13004, 'U13001', 'U13001', '기존능력단위');
