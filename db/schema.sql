@@ -1,58 +1,219 @@
 -- Tables the named statements use (src/Sql/*.xml), only the columns they use.
+--
+-- Meanings the statements rely on:
+-- users.status: 1 in use, 7 leave requested (userleave: 0 requested, 1 left, 2 refused), 8 dormant (userdormant),
+--   9 left / disabled; usertype 1 learner, above 90 system administrator; isacceptemail 0: declines mass mail.
+-- cg.pcgno: the parent category (0 for a top one). cm: a package (ispc 1) is a cm row too, its courses in cmpccm;
+--   ismaster 0 a course, 1 a master, 2 a course made from a master (pcmno); typeman..typejob: comma lists of
+--   comcode ccodes; isseq 1: sessions studied in order. cmrelay: prerequisite (ispre 1) and follow-up courses.
+--   cmpr: a course's instructors and their fees.
+-- lectinning: a learner's row for one session: istatus NULL not marked, 0 absent, 1 entered / studying, 2 done.
+-- lectex.estate 0 not taken, 1 taking, 2 submitted, 3 graded; lectexq.iscorrect NULL until determined;
+--   lectsd.sdstate 0 saved, 1 submitted, 2 graded; examuser.pstatus 4 unpaid, 1 paid, 9 cancelled.
+-- pay.pstatus 0 waiting for the money, 1 paid, 9 cancelled; pay.rstatus / payitem.rstatus 0 none, 1 refund asked
+--   (payrfd), 2 refunded; payitem.ptype 0 course, 2 book, 3 certification exam; lect.status 9: cancelled.
+--   paytax.state 0 ready, 1 issued, 2 cancelled; mgtkey / statecode: the Popbill invoice.
+-- ncs: the NCS code tree, depth 0 under pno = the NCS type, 1-3 under their parent's ncsno, 4 (units) under
+--   their depth-3 code; acode: the code with its parents' codes.
+-- sms / smsuser: a talk or SMS send and its recipients (isok 1 sent, 0 refused, -1 no mobile, -2 API not reached);
+--   emailban: addresses a mass mail skips. smsauth: an SMS/talk code, atime = issued or extended.
 SET NAMES utf8mb4;
 
+CREATE TABLE actlog (
+  logno BIGINT NOT NULL AUTO_INCREMENT,
+  logtype INT NOT NULL,
+  logtarget INT NOT NULL,
+  logdata TEXT,
+  userno INT,
+  uno INT NOT NULL,
+  uip VARCHAR(50),
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (logno)
+);
+
 CREATE TABLE assign (
-  asno INT AUTO_INCREMENT PRIMARY KEY,
+  asno INT NOT NULL AUTO_INCREMENT,
   asname VARCHAR(100) NOT NULL,
-  subdomain VARCHAR(50) NULL,
+  subdomain VARCHAR(50),
   issite INT NOT NULL DEFAULT 0,
-  sitelogo BIGINT NULL
-);
-
-CREATE TABLE users (
-  userno INT AUTO_INCREMENT PRIMARY KEY,
-  userid VARCHAR(50) NOT NULL UNIQUE,
-  userpass VARCHAR(128) NOT NULL,
-  username VARCHAR(50) NOT NULL,
-  usertype INT NOT NULL DEFAULT 1,
-  asno INT NULL,
+  sitelogo BIGINT,
+  ascode INT NOT NULL DEFAULT 0,
+  brno VARCHAR(20),
+  grno VARCHAR(20),
+  ceoname VARCHAR(50),
+  btype VARCHAR(100),
+  bkind VARCHAR(100),
+  eino VARCHAR(20),
+  post VARCHAR(10),
+  address1 VARCHAR(200),
+  address2 VARCHAR(200),
+  mname VARCHAR(50),
+  mphone VARCHAR(20),
+  taxemail VARCHAR(100),
+  fgnobno BIGINT,
+  fgnobank BIGINT,
+  isjoin INT NOT NULL DEFAULT 0,
+  joinprice INT NOT NULL DEFAULT 0,
+  salesamount BIGINT NOT NULL DEFAULT 0,
+  mcount INT NOT NULL DEFAULT 0,
   status INT NOT NULL DEFAULT 1,
-  email VARCHAR(100) NULL,
-  mobile VARCHAR(20) NULL,
-  snsid VARCHAR(100) NULL,
-  jointype INT NOT NULL DEFAULT 0,
-  loginkey INT NOT NULL DEFAULT 0,
-  logintime DATETIME NULL,
-  loginip VARCHAR(50) NULL,
-  udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
-  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
-);
-
-CREATE TABLE memo (
-  mno BIGINT AUTO_INCREMENT PRIMARY KEY,
-  mtitle VARCHAR(200) NULL,
-  mcontents TEXT NULL,
+  isdel INT NOT NULL DEFAULT 0,
   uno INT NOT NULL DEFAULT 0,
-  uip VARCHAR(50) NULL,
-  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
+  uip VARCHAR(50),
+  udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (asno)
 );
 
-CREATE TABLE memouser (
-  mno BIGINT NOT NULL,
+CREATE TABLE assignfee (
+  asno INT NOT NULL,
+  cmno INT NOT NULL,
+  fee INT NOT NULL DEFAULT 0,
+  uno INT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
+  udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (asno,cmno)
+);
+
+CREATE TABLE assignman (
+  asmno INT NOT NULL AUTO_INCREMENT,
+  asno INT NOT NULL DEFAULT 0,
+  mtype INT NOT NULL DEFAULT 0,
+  jtype INT NOT NULL DEFAULT 0,
+  mname VARCHAR(50),
+  isdel INT NOT NULL DEFAULT 0,
+  uno INT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
+  udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (asmno)
+);
+
+CREATE TABLE authkey (
+  authtype INT NOT NULL,
   userno INT NOT NULL,
-  isread INT NOT NULL DEFAULT 0,
-  PRIMARY KEY (mno, userno)
+  jobkey VARCHAR(100) NOT NULL,
+  randkey INT NOT NULL DEFAULT 0,
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (authtype,userno,jobkey)
+);
+
+CREATE TABLE authlog (
+  alno BIGINT NOT NULL AUTO_INCREMENT,
+  logtype INT NOT NULL,
+  userno INT NOT NULL,
+  usertypeorg INT,
+  usertypenew INT,
+  uno INT NOT NULL,
+  uip VARCHAR(50),
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (alno)
+);
+
+CREATE TABLE banner (
+  bno INT NOT NULL AUTO_INCREMENT,
+  btitle VARCHAR(200),
+  burl VARCHAR(500),
+  isopen INT NOT NULL DEFAULT 0,
+  fgno BIGINT,
+  fgno2 BIGINT,
+  uno INT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
+  udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (bno)
+);
+
+CREATE TABLE board (
+  bno INT NOT NULL AUTO_INCREMENT,
+  bmno INT NOT NULL DEFAULT 0,
+  pbno INT,
+  opno INT,
+  btitle VARCHAR(200),
+  bcontents MEDIUMTEXT,
+  fgno BIGINT,
+  fgnothumb BIGINT,
+  cmtcnt INT NOT NULL DEFAULT 0,
+  isdel INT NOT NULL DEFAULT 0,
+  uno INT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
+  udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (bno)
+);
+
+CREATE TABLE boardcmt (
+  bcno INT NOT NULL AUTO_INCREMENT,
+  bno INT NOT NULL DEFAULT 0,
+  bccontents TEXT,
+  isdel INT NOT NULL DEFAULT 0,
+  uno INT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
+  udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (bcno)
+);
+
+CREATE TABLE boardmaster (
+  bmno INT NOT NULL AUTO_INCREMENT,
+  bmcode VARCHAR(50) NOT NULL DEFAULT '',
+  bmname VARCHAR(100),
+  bmposition INT NOT NULL DEFAULT 0,
+  isdefault INT NOT NULL DEFAULT 0,
+  asno INT,
+  isuseopening INT NOT NULL DEFAULT 0,
+  isuse INT NOT NULL DEFAULT 1,
+  uno INT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
+  udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (bmno)
+);
+
+CREATE TABLE boardmasteropening (
+  opno INT NOT NULL AUTO_INCREMENT,
+  bmno INT NOT NULL DEFAULT 0,
+  opname VARCHAR(100),
+  isuse INT NOT NULL DEFAULT 1,
+  isdel INT NOT NULL DEFAULT 0,
+  dsort INT NOT NULL DEFAULT 0,
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  cuno INT NOT NULL DEFAULT 0,
+  udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  uno INT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
+  PRIMARY KEY (opno)
+);
+
+CREATE TABLE book (
+  bkno BIGINT NOT NULL AUTO_INCREMENT,
+  bkname VARCHAR(200),
+  fgno BIGINT,
+  fgnothumb BIGINT,
+  isuse INT NOT NULL DEFAULT 1,
+  uno INT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
+  udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (bkno)
 );
 
 CREATE TABLE cg (
-  cgno INT AUTO_INCREMENT PRIMARY KEY,
-  cgcode VARCHAR(20) NULL,
-  cgname VARCHAR(100) NULL
+  cgno INT NOT NULL AUTO_INCREMENT,
+  cgcode VARCHAR(20),
+  cgname VARCHAR(100),
+  pcgno INT,
+  isuse INT NOT NULL DEFAULT 1,
+  isdel INT NOT NULL DEFAULT 0,
+  uno INT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
+  udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (cgno)
 );
 
 CREATE TABLE cm (
-  cmno INT AUTO_INCREMENT PRIMARY KEY,
-  cgno INT NULL,
+  cmno INT NOT NULL AUTO_INCREMENT,
+  cgno INT,
   cname VARCHAR(200) NOT NULL,
   cshape INT NOT NULL DEFAULT 0,
   tyear INT NOT NULL DEFAULT 0,
@@ -63,122 +224,629 @@ CREATE TABLE cm (
   menuexam INT NOT NULL DEFAULT 1,
   menuresearch INT NOT NULL DEFAULT 1,
   menugrade INT NOT NULL DEFAULT 1,
-  bmnos VARCHAR(200) NULL
+  bmnos VARCHAR(200),
+  studyplace INT,
+  quota INT NOT NULL DEFAULT 0,
+  isuse INT NOT NULL DEFAULT 1,
+  ismaster INT NOT NULL DEFAULT 0,
+  pcmno INT,
+  tmno INT,
+  rstime DATETIME,
+  retime DATETIME,
+  isseq INT NOT NULL DEFAULT 0,
+  fee INT NOT NULL DEFAULT 0,
+  infee INT NOT NULL DEFAULT 0,
+  outfee INT NOT NULL DEFAULT 0,
+  isrefund INT NOT NULL DEFAULT 0,
+  isjoin INT NOT NULL DEFAULT 0,
+  ispc INT NOT NULL DEFAULT 0,
+  isdel INT NOT NULL DEFAULT 0,
+  typeman VARCHAR(200),
+  typeedu VARCHAR(200),
+  typegrade VARCHAR(200),
+  typejob VARCHAR(200),
+  sstime DATETIME,
+  setime DATETIME,
+  gstime DATETIME,
+  getime DATETIME,
+  fgnocm BIGINT,
+  uno INT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
+  udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (cmno)
 );
 
-CREATE TABLE lect (
-  lectno BIGINT AUTO_INCREMENT PRIMARY KEY,
-  userno INT NOT NULL,
+CREATE TABLE cmbook (
   cmno INT NOT NULL,
-  status INT NOT NULL DEFAULT 1,
-  sdate DATETIME NULL,
-  edate DATETIME NULL
+  bkno BIGINT NOT NULL,
+  uno INT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (cmno,bkno)
 );
 
-CREATE TABLE cmex (exno INT AUTO_INCREMENT PRIMARY KEY, cmno INT NULL);
-CREATE TABLE cmexq (eqno INT AUTO_INCREMENT PRIMARY KEY, exno INT NOT NULL, qno INT NOT NULL);
-CREATE TABLE lectex (lexno BIGINT AUTO_INCREMENT PRIMARY KEY, lectno BIGINT NOT NULL, exno INT NOT NULL);
-CREATE TABLE lectsd (lsdno BIGINT AUTO_INCREMENT PRIMARY KEY, lectno BIGINT NOT NULL, sdno INT NOT NULL);
-CREATE TABLE cmrs (rsno INT AUTO_INCREMENT PRIMARY KEY, cmno INT NULL, rscno INT NULL);
-CREATE TABLE lectrs (lrsno BIGINT AUTO_INCREMENT PRIMARY KEY, lectno BIGINT NOT NULL, rsno INT NOT NULL);
+CREATE TABLE cmev (
+  cmno INT NOT NULL,
+  rprogress INT NOT NULL DEFAULT 0,
+  rexam INT NOT NULL DEFAULT 0,
+  rsd INT NOT NULL DEFAULT 0,
+  rattend INT NOT NULL DEFAULT 0,
+  passpoint INT NOT NULL DEFAULT 0,
+  uno INT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
+  udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (cmno)
+);
+
+CREATE TABLE cmex (
+  exno INT NOT NULL AUTO_INCREMENT,
+  cmno INT,
+  extype INT NOT NULL DEFAULT 0,
+  eqtype INT NOT NULL DEFAULT 0,
+  tpoint INT NOT NULL DEFAULT 0,
+  qcount INT NOT NULL DEFAULT 0,
+  testsdate DATETIME,
+  testedate DATETIME,
+  uno INT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
+  udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (exno)
+);
+
+CREATE TABLE cmexlayer (
+  exlno INT NOT NULL AUTO_INCREMENT,
+  exno INT NOT NULL,
+  qdiff INT NOT NULL DEFAULT 0,
+  cc1 INT NOT NULL DEFAULT 0,
+  cc2 INT NOT NULL DEFAULT 0,
+  cc3 INT NOT NULL DEFAULT 0,
+  cc4 INT NOT NULL DEFAULT 0,
+  cc5 INT NOT NULL DEFAULT 0,
+  qcount INT NOT NULL DEFAULT 0,
+  rpoint INT NOT NULL DEFAULT 0,
+  PRIMARY KEY (exlno),
+  KEY ix_cmexlayer_exno (exno)
+);
+
+CREATE TABLE cmexq (
+  eqno INT NOT NULL AUTO_INCREMENT,
+  exno INT NOT NULL,
+  qno INT NOT NULL,
+  qseq INT NOT NULL DEFAULT 0,
+  rpoint INT NOT NULL DEFAULT 0,
+  PRIMARY KEY (eqno)
+);
+
+CREATE TABLE cminning (
+  cmino BIGINT NOT NULL AUTO_INCREMENT,
+  cmno INT,
+  ctno INT,
+  iseq INT NOT NULL DEFAULT 0,
+  ititle VARCHAR(200),
+  isonline INT NOT NULL DEFAULT 1,
+  isscd INT NOT NULL DEFAULT 0,
+  fgno BIGINT,
+  fgnooff BIGINT,
+  uno BIGINT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
+  udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  icontent MEDIUMTEXT,
+  scdtype INT NOT NULL DEFAULT 0,
+  istaste INT NOT NULL DEFAULT 0,
+  atime INT NOT NULL DEFAULT 0,
+  week INT NOT NULL DEFAULT 0,
+  iday INT NOT NULL DEFAULT 0,
+  idate DATETIME,
+  ist VARCHAR(20),
+  iet VARCHAR(20),
+  sttime INT NOT NULL DEFAULT 0,
+  mstime INT NOT NULL DEFAULT 0,
+  metime INT NOT NULL DEFAULT 0,
+  fgnotf BIGINT,
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  userno INT,
+  PRIMARY KEY (cmino)
+);
+
+CREATE TABLE cminningscd (
+  cmisno BIGINT NOT NULL AUTO_INCREMENT,
+  cmino BIGINT,
+  estart DATETIME,
+  eend DATETIME,
+  studyplace INT,
+  uno INT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
+  udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (cmisno)
+);
+
+CREATE TABLE cmmenu (
+  cmno INT NOT NULL,
+  bmnos VARCHAR(200),
+  uno INT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (cmno)
+);
+
+CREATE TABLE cmncs (
+  cmno INT NOT NULL,
+  ndno INT NOT NULL,
+  uno INT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (cmno,ndno)
+);
+
+CREATE TABLE cmpccm (
+  pcno INT NOT NULL,
+  cmno INT NOT NULL,
+  dseq INT NOT NULL DEFAULT 0,
+  orginfee INT NOT NULL DEFAULT 0,
+  orgoutfee INT NOT NULL DEFAULT 0,
+  drate INT NOT NULL DEFAULT 0,
+  infee INT NOT NULL DEFAULT 0,
+  outfee INT NOT NULL DEFAULT 0,
+  cuno INT NOT NULL DEFAULT 0,
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  uno INT NOT NULL DEFAULT 0,
+  udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  uip VARCHAR(50),
+  PRIMARY KEY (pcno,cmno)
+);
+
+CREATE TABLE cmpr (
+  cmno INT NOT NULL,
+  userno INT NOT NULL,
+  pfee INT NOT NULL DEFAULT 0,
+  uno INT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
+  udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (cmno,userno)
+);
+
+CREATE TABLE cmrelay (
+  cmno INT NOT NULL,
+  rcmno INT NOT NULL,
+  ispre INT NOT NULL DEFAULT 0,
+  uno INT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (cmno,rcmno)
+);
+
+CREATE TABLE cmrs (
+  rsno INT NOT NULL AUTO_INCREMENT,
+  cmno INT,
+  rscno INT,
+  rstype INT NOT NULL DEFAULT 0,
+  cmino BIGINT NOT NULL DEFAULT 0,
+  rscondition INT NOT NULL DEFAULT 0,
+  uno INT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
+  udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (rsno)
+);
+
+CREATE TABLE cmsd (
+  sdno INT NOT NULL AUTO_INCREMENT,
+  cmno INT NOT NULL DEFAULT 0,
+  sdtype INT NOT NULL DEFAULT 0,
+  sdtitle VARCHAR(200),
+  sdcontent MEDIUMTEXT,
+  tpoint INT NOT NULL DEFAULT 0,
+  fgno BIGINT,
+  uno INT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
+  udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (sdno)
+);
 
 CREATE TABLE comcode (
-  ccode INT PRIMARY KEY,
+  ccode INT NOT NULL,
   cgroup VARCHAR(50) NOT NULL,
   cname VARCHAR(100) NOT NULL,
   corder INT NOT NULL DEFAULT 0,
   isuse INT NOT NULL DEFAULT 1,
-  pcode VARCHAR(50) NULL,
-  refcode VARCHAR(50) NULL
+  pcode VARCHAR(50),
+  refcode VARCHAR(50),
+  uno INT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
+  udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (ccode)
+);
+
+CREATE TABLE councel (
+  bno INT NOT NULL AUTO_INCREMENT,
+  userno INT NOT NULL DEFAULT 0,
+  contents TEXT,
+  isdel INT NOT NULL DEFAULT 0,
+  uno INT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
+  udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (bno)
+);
+
+CREATE TABLE ct (
+  ctno INT NOT NULL AUTO_INCREMENT,
+  cmno INT,
+  ctype INT NOT NULL DEFAULT 0,
+  ccode VARCHAR(50),
+  ctname VARCHAR(200),
+  tfurl VARCHAR(500),
+  qdiff INT,
+  cc1 INT,
+  cc2 INT,
+  cc3 INT,
+  cc4 INT,
+  cc5 INT,
+  ismenu INT NOT NULL DEFAULT 0,
+  isuse INT NOT NULL DEFAULT 1,
+  uno BIGINT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
+  udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (ctno)
+);
+
+CREATE TABLE ctpage (
+  cpno INT NOT NULL AUTO_INCREMENT,
+  ctno INT NOT NULL,
+  pseq INT NOT NULL DEFAULT 0,
+  cpname VARCHAR(200),
+  srcp VARCHAR(500),
+  srcm VARCHAR(500),
+  PRIMARY KEY (cpno),
+  KEY ix_ctpage_ctno (ctno)
+);
+
+CREATE TABLE document (
+  no BIGINT NOT NULL AUTO_INCREMENT,
+  userpno VARCHAR(20),
+  username VARCHAR(50),
+  cg VARCHAR(20),
+  cgname VARCHAR(100),
+  kind VARCHAR(50),
+  ssdate DATETIME,
+  sedate DATETIME,
+  uno INT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
+  udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (no)
+);
+
+CREATE TABLE emailban (
+  ebno BIGINT NOT NULL AUTO_INCREMENT,
+  sendno BIGINT NOT NULL DEFAULT 0,
+  semail VARCHAR(100),
+  uno INT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (ebno)
+);
+
+CREATE TABLE emailsend (
+  sendno BIGINT NOT NULL AUTO_INCREMENT,
+  cmno INT,
+  etitle VARCHAR(300),
+  ehtml MEDIUMTEXT,
+  fgno BIGINT,
+  rcvcount INT NOT NULL DEFAULT 0,
+  rcvs MEDIUMTEXT,
+  readcount INT NOT NULL DEFAULT 0,
+  reademails MEDIUMTEXT,
+  sendeds MEDIUMTEXT,
+  bans MEDIUMTEXT,
+  uno INT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (sendno)
+);
+
+CREATE TABLE exam (
+  exno INT NOT NULL AUTO_INCREMENT,
+  exname VARCHAR(200),
+  retime DATETIME,
+  estime DATETIME,
+  eetime DATETIME,
+  certdate DATETIME,
+  certindate DATETIME,
+  fgno BIGINT,
+  isresultopen INT NOT NULL DEFAULT 0,
+  isdel INT NOT NULL DEFAULT 0,
+  uno INT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
+  udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (exno)
+);
+
+CREATE TABLE examuser (
+  exno INT NOT NULL,
+  userno INT NOT NULL,
+  status INT NOT NULL DEFAULT 1,
+  pstatus INT NOT NULL DEFAULT 4,
+  avrg FLOAT NOT NULL DEFAULT 0,
+  epoint1 FLOAT,
+  epoint2 FLOAT,
+  epoint3 FLOAT,
+  ispass INT NOT NULL DEFAULT 0,
+  certdate DATETIME,
+  certindate DATETIME,
+  payno BIGINT,
+  pino BIGINT,
+  uno INT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
+  udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (exno,userno)
+);
+
+CREATE TABLE examuserrenew (
+  renewno BIGINT NOT NULL AUTO_INCREMENT,
+  exno INT NOT NULL,
+  userno INT NOT NULL,
+  certdate DATETIME,
+  certindate DATETIME,
+  renewreason VARCHAR(500),
+  uno INT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (renewno)
+);
+
+CREATE TABLE file (
+  fileno BIGINT NOT NULL AUTO_INCREMENT,
+  fgno BIGINT NOT NULL,
+  cno BIGINT,
+  orgname VARCHAR(255) NOT NULL,
+  fileurl VARCHAR(255) NOT NULL,
+  filesize INT NOT NULL DEFAULT 0,
+  extension VARCHAR(20),
+  isdel INT NOT NULL DEFAULT 0,
+  downcount INT NOT NULL DEFAULT 0,
+  uno INT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (fileno)
+);
+
+CREATE TABLE filegroup (
+  fgno BIGINT NOT NULL AUTO_INCREMENT,
+  tablename VARCHAR(50),
+  columnname VARCHAR(50),
+  uno INT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (fgno)
+);
+
+CREATE TABLE lect (
+  lectno BIGINT NOT NULL AUTO_INCREMENT,
+  userno INT NOT NULL,
+  cmno INT NOT NULL,
+  status INT NOT NULL DEFAULT 1,
+  sdate DATETIME,
+  edate DATETIME,
+  payno BIGINT,
+  pino BIGINT,
+  cmisno BIGINT,
+  uno INT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  iscomplete INT NOT NULL DEFAULT 0,
+  isatt INT NOT NULL DEFAULT 0,
+  lakey VARCHAR(10),
+  completetime DATETIME,
+  studyplace INT,
+  udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (lectno)
+);
+
+CREATE TABLE lectex (
+  lexno BIGINT NOT NULL AUTO_INCREMENT,
+  lectno BIGINT NOT NULL,
+  exno INT NOT NULL,
+  tpoint INT NOT NULL DEFAULT 0,
+  estate INT NOT NULL DEFAULT 0,
+  recount INT NOT NULL DEFAULT 0,
+  uno INT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
+  udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (lexno)
+);
+
+CREATE TABLE lectexlog (
+  lexlno BIGINT NOT NULL AUTO_INCREMENT,
+  lectno BIGINT NOT NULL,
+  exno INT NOT NULL,
+  tpoint INT NOT NULL DEFAULT 0,
+  estate INT NOT NULL DEFAULT 0,
+  uno INT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (lexlno)
+);
+
+CREATE TABLE lectexq (
+  lexqno BIGINT NOT NULL AUTO_INCREMENT,
+  lectno BIGINT NOT NULL,
+  exno INT NOT NULL,
+  eqno INT NOT NULL,
+  atext MEDIUMTEXT,
+  iscorrect INT,
+  cpoint INT NOT NULL DEFAULT 0,
+  uno INT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
+  PRIMARY KEY (lexqno)
+);
+
+CREATE TABLE lectinning (
+  lectno BIGINT NOT NULL,
+  cmino BIGINT NOT NULL,
+  userno INT,
+  istatus INT DEFAULT 0,
+  progress INT NOT NULL DEFAULT 0,
+  edate DATETIME,
+  isattcheck INT NOT NULL DEFAULT 0,
+  attr INT,
+  attin DATETIME,
+  attout DATETIME,
+  statusreason VARCHAR(200),
+  uno INT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
+  udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (lectno,cmino),
+  UNIQUE KEY ux_lectinning_lect_cmi (lectno,cmino)
+);
+
+CREATE TABLE lectinningpage (
+  logno BIGINT NOT NULL AUTO_INCREMENT,
+  lectno BIGINT,
+  cmino BIGINT,
+  cpno INT,
+  userno INT,
+  ispc INT NOT NULL DEFAULT 0,
+  webkitinfo VARCHAR(500),
+  psec INT NOT NULL DEFAULT 0,
+  studysec INT NOT NULL DEFAULT 0,
+  isclose INT NOT NULL DEFAULT 0,
+  uno INT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (logno)
+);
+
+CREATE TABLE lectrs (
+  lrsno BIGINT NOT NULL AUTO_INCREMENT,
+  lectno BIGINT NOT NULL,
+  rsno INT NOT NULL,
+  PRIMARY KEY (lrsno)
+);
+
+CREATE TABLE lectsd (
+  lsdno BIGINT NOT NULL AUTO_INCREMENT,
+  lectno BIGINT NOT NULL,
+  sdno INT NOT NULL,
+  fgno BIGINT,
+  sdtext MEDIUMTEXT,
+  sdstate INT NOT NULL DEFAULT 0,
+  spoint INT NOT NULL DEFAULT 0,
+  scomment MEDIUMTEXT,
+  ccount INT NOT NULL DEFAULT 0,
+  spoint2 INT,
+  scomment2 MEDIUMTEXT,
+  fgnoadmin BIGINT,
+  isadminfile VARCHAR(1) NOT NULL DEFAULT '',
+  uno INT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
+  udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (lsdno)
+);
+
+CREATE TABLE lectsdboard (
+  sbno BIGINT NOT NULL AUTO_INCREMENT,
+  sdno INT NOT NULL,
+  lectno BIGINT NOT NULL,
+  userno INT NOT NULL,
+  bcontent MEDIUMTEXT,
+  isdel INT NOT NULL DEFAULT 0,
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (sbno)
+);
+
+CREATE TABLE memo (
+  mno BIGINT NOT NULL AUTO_INCREMENT,
+  mtitle VARCHAR(200),
+  mcontents TEXT,
+  uno INT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (mno)
+);
+
+CREATE TABLE memouser (
+  mno BIGINT NOT NULL,
+  userno INT NOT NULL,
+  isread INT NOT NULL DEFAULT 0,
+  PRIMARY KEY (mno,userno)
 );
 
 CREATE TABLE menu (
-  menuno INT PRIMARY KEY,
+  menuno INT NOT NULL,
   pmenuno INT NOT NULL DEFAULT 0,
   topmenuno INT NOT NULL,
   menuname VARCHAR(100) NOT NULL,
   menuurl VARCHAR(200) NOT NULL,
   menulevel INT NOT NULL DEFAULT 1,
   ishid INT NOT NULL DEFAULT 0,
-  menurout VARCHAR(100) NULL,
-  dseq INT NOT NULL DEFAULT 0
+  menurout VARCHAR(100),
+  dseq INT NOT NULL DEFAULT 0,
+  PRIMARY KEY (menuno)
 );
 
 CREATE TABLE menuauth (
   menuno INT NOT NULL,
   usertype INT NOT NULL,
-  PRIMARY KEY (menuno, usertype)
+  PRIMARY KEY (menuno,usertype)
 );
 
-CREATE TABLE actlog (
-  logno BIGINT AUTO_INCREMENT PRIMARY KEY,
-  logtype INT NOT NULL,
-  logtarget INT NOT NULL,
-  logdata TEXT NULL,
-  userno INT NULL,
-  uno INT NOT NULL,
-  uip VARCHAR(50) NULL,
-  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
+CREATE TABLE menupage (
+  pno INT NOT NULL AUTO_INCREMENT,
+  ptitle VARCHAR(200),
+  pcontents MEDIUMTEXT,
+  uno INT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
+  udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (pno)
 );
 
-CREATE TABLE authlog (
-  alno BIGINT AUTO_INCREMENT PRIMARY KEY,
-  logtype INT NOT NULL,
-  userno INT NOT NULL,
-  usertypeorg INT NULL,
-  usertypenew INT NULL,
-  uno INT NOT NULL,
-  uip VARCHAR(50) NULL,
-  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
+CREATE TABLE ncs (
+  ncsno INT NOT NULL AUTO_INCREMENT,
+  ndepth INT NOT NULL DEFAULT 4,
+  pno INT NOT NULL DEFAULT 0,
+  ncscode VARCHAR(50),
+  acode VARCHAR(50),
+  ncsname VARCHAR(200),
+  ncsname2 VARCHAR(200),
+  cuno INT NOT NULL DEFAULT 0,
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  uno INT NOT NULL DEFAULT 0,
+  udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  uip VARCHAR(50),
+  PRIMARY KEY (ncsno)
+);
+
+CREATE TABLE okcert3 (
+  no BIGINT NOT NULL,
+  sn VARCHAR(50) NOT NULL,
+  rslt MEDIUMTEXT,
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (no,sn)
 );
 
 CREATE TABLE pagelog (
-  plno BIGINT AUTO_INCREMENT PRIMARY KEY,
+  plno BIGINT NOT NULL AUTO_INCREMENT,
   uno BIGINT NOT NULL,
-  uip VARCHAR(50) NULL,
+  uip VARCHAR(50),
   logsite INT NOT NULL,
-  menuno INT NULL,
-  loginfo TEXT NULL,
-  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
+  menuno INT,
+  loginfo TEXT,
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (plno)
 );
 
-CREATE TABLE syserror (
-  errno BIGINT AUTO_INCREMENT PRIMARY KEY,
-  err MEDIUMTEXT NULL,
-  userno INT NULL,
-  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
-);
-
-CREATE TABLE filegroup (
-  fgno BIGINT AUTO_INCREMENT PRIMARY KEY,
-  tablename VARCHAR(50) NULL,
-  columnname VARCHAR(50) NULL,
-  uno INT NOT NULL DEFAULT 0,
-  uip VARCHAR(50) NULL,
-  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
-);
-
-CREATE TABLE file (
-  fileno BIGINT AUTO_INCREMENT PRIMARY KEY,
-  fgno BIGINT NOT NULL,
-  cno BIGINT NULL,
-  orgname VARCHAR(255) NOT NULL,
-  fileurl VARCHAR(255) NOT NULL,
-  filesize INT NOT NULL DEFAULT 0,
-  extension VARCHAR(20) NULL,
-  isdel INT NOT NULL DEFAULT 0,
-  downcount INT NOT NULL DEFAULT 0,
-  uno INT NOT NULL DEFAULT 0,
-  uip VARCHAR(50) NULL,
-  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
-);
-
--- CommonDao's multi-statement writes (src/Sql/pay.xml pay.pay.*/pay.payitem*/pay.lect.*/pay.batch.*,
--- src/Sql/cm.save.xml cm.exam*/cm.question*/cm.ct*).
 CREATE TABLE pay (
-  payno BIGINT AUTO_INCREMENT PRIMARY KEY,
+  payno BIGINT NOT NULL AUTO_INCREMENT,
   userno INT NOT NULL,
-  username VARCHAR(50) NULL,
+  username VARCHAR(50),
   ptype INT NOT NULL DEFAULT 0,
   pstatus INT NOT NULL DEFAULT 1,
   rstatus INT NOT NULL DEFAULT 0,
@@ -186,24 +854,51 @@ CREATE TABLE pay (
   orgamt INT NOT NULL DEFAULT 0,
   isinmoney INT NOT NULL DEFAULT 0,
   payamt INT NOT NULL DEFAULT 0,
-  cmno INT NULL,
-  cmnos VARCHAR(500) NULL,
+  cmno INT,
+  cmnos VARCHAR(500),
   iscashrct INT NOT NULL DEFAULT 0,
-  pplno BIGINT NULL,
-  cmisno BIGINT NULL,
-  person VARCHAR(50) NULL,
+  pplno BIGINT,
+  cmisno BIGINT,
+  person VARCHAR(50),
   uno INT NOT NULL DEFAULT 0,
-  uip VARCHAR(50) NULL,
+  uip VARCHAR(50),
   udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
-  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  exno INT,
+  payoktime DATETIME,
+  ispg INT NOT NULL DEFAULT 0,
+  pgkey VARCHAR(100),
+  deliamt INT NOT NULL DEFAULT 0,
+  isrefunddvr INT NOT NULL DEFAULT 0,
+  iscanceled INT NOT NULL DEFAULT 0,
+  refundamt INT NOT NULL DEFAULT 0,
+  refundtime DATETIME,
+  istax INT NOT NULL DEFAULT 1,
+  PRIMARY KEY (payno)
+);
+
+CREATE TABLE paydvr (
+  payno BIGINT NOT NULL,
+  rname VARCHAR(50),
+  mobile VARCHAR(20),
+  post VARCHAR(10),
+  address1 VARCHAR(200),
+  address2 VARCHAR(200),
+  dvrcode VARCHAR(50),
+  dvrtime DATETIME,
+  uno INT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
+  udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (payno)
 );
 
 CREATE TABLE payitem (
-  pino BIGINT AUTO_INCREMENT PRIMARY KEY,
+  pino BIGINT NOT NULL AUTO_INCREMENT,
   payno BIGINT NOT NULL,
   ptype INT NOT NULL DEFAULT 0,
   itemno INT NOT NULL,
-  pcno INT NULL,
+  pcno INT,
   userno INT NOT NULL,
   status INT NOT NULL DEFAULT 1,
   ispc INT NOT NULL DEFAULT 0,
@@ -214,64 +909,125 @@ CREATE TABLE payitem (
   payamt INT NOT NULL DEFAULT 0,
   payamtcash INT NOT NULL DEFAULT 0,
   payamtcard INT NOT NULL DEFAULT 0,
-  cmisno BIGINT NULL,
+  cmisno BIGINT,
   isrebate INT NOT NULL DEFAULT 0,
   isjoin INT NOT NULL DEFAULT 0,
-  rbank VARCHAR(50) NULL,
-  rbankaccnum VARCHAR(50) NULL,
-  tbankuser VARCHAR(50) NULL,
+  rbank VARCHAR(50),
+  rbankaccnum VARCHAR(50),
+  tbankuser VARCHAR(50),
   uno INT NOT NULL DEFAULT 0,
-  uip VARCHAR(50) NULL,
+  uip VARCHAR(50),
   cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  refundamt INT NOT NULL DEFAULT 0,
+  refundtime DATETIME,
+  refundinfo VARCHAR(500),
+  refundstatus INT NOT NULL DEFAULT 0,
+  udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (pino),
   KEY ix_payitem_payno (payno)
 );
 
--- An enrolment made by a payment item (SavePay / SavePayBatch) keeps its payment and item.
-ALTER TABLE lect
-  ADD COLUMN IF NOT EXISTS payno BIGINT NULL,
-  ADD COLUMN IF NOT EXISTS pino BIGINT NULL,
-  ADD COLUMN IF NOT EXISTS cmisno BIGINT NULL,
-  ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0,
-  ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL,
-  ADD COLUMN IF NOT EXISTS cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-
--- The course test (cmex), its fixed questions (cmexq) and its random-draw layers (cmexlayer).
-ALTER TABLE cmex
-  ADD COLUMN IF NOT EXISTS extype INT NOT NULL DEFAULT 0,
-  ADD COLUMN IF NOT EXISTS eqtype INT NOT NULL DEFAULT 0,
-  ADD COLUMN IF NOT EXISTS tpoint INT NOT NULL DEFAULT 0,
-  ADD COLUMN IF NOT EXISTS qcount INT NOT NULL DEFAULT 0,
-  ADD COLUMN IF NOT EXISTS testsdate DATETIME NULL,
-  ADD COLUMN IF NOT EXISTS testedate DATETIME NULL,
-  ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0,
-  ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL,
-  ADD COLUMN IF NOT EXISTS udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
-  ADD COLUMN IF NOT EXISTS cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-
-ALTER TABLE cmexq
-  ADD COLUMN IF NOT EXISTS qseq INT NOT NULL DEFAULT 0,
-  ADD COLUMN IF NOT EXISTS rpoint INT NOT NULL DEFAULT 0;
-
-CREATE TABLE cmexlayer (
-  exlno INT AUTO_INCREMENT PRIMARY KEY,
-  exno INT NOT NULL,
-  qdiff INT NOT NULL DEFAULT 0,
-  cc1 INT NOT NULL DEFAULT 0,
-  cc2 INT NOT NULL DEFAULT 0,
-  cc3 INT NOT NULL DEFAULT 0,
-  cc4 INT NOT NULL DEFAULT 0,
-  cc5 INT NOT NULL DEFAULT 0,
-  qcount INT NOT NULL DEFAULT 0,
-  rpoint INT NOT NULL DEFAULT 0,
-  KEY ix_cmexlayer_exno (exno)
+CREATE TABLE payrfd (
+  payno BIGINT NOT NULL,
+  rstatus INT NOT NULL DEFAULT 1,
+  rfdamt INT NOT NULL DEFAULT 0,
+  rfdreason VARCHAR(500),
+  rbank VARCHAR(50),
+  rbankaccnum VARCHAR(50),
+  tbankuser VARCHAR(50),
+  uno INT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
+  udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (payno)
 );
 
--- The question bank: a question and its options / answers (qiseq keeps their order).
+CREATE TABLE paytax (
+  taxno INT NOT NULL AUTO_INCREMENT,
+  payno BIGINT NOT NULL DEFAULT 0,
+  cno BIGINT NOT NULL DEFAULT 0,
+  taxdate DATETIME,
+  mgtkey VARCHAR(24),
+  statecode INT NOT NULL DEFAULT 0,
+  iscancel INT NOT NULL DEFAULT 0,
+  ischeck INT NOT NULL DEFAULT 0,
+  state INT NOT NULL DEFAULT 0,
+  uno BIGINT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
+  udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (taxno)
+);
+
+CREATE TABLE popup (
+  pno INT NOT NULL AUTO_INCREMENT,
+  ptitle VARCHAR(200),
+  leftpx INT NOT NULL DEFAULT 0,
+  toppx INT NOT NULL DEFAULT 0,
+  zindex INT NOT NULL DEFAULT 0,
+  pwidth INT NOT NULL DEFAULT 0,
+  pheight INT NOT NULL DEFAULT 0,
+  isopen INT NOT NULL DEFAULT 0,
+  purl VARCHAR(500),
+  pcontents MEDIUMTEXT,
+  uno INT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
+  udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (pno)
+);
+
+CREATE TABLE pplog (
+  pplno BIGINT NOT NULL AUTO_INCREMENT,
+  typeman INT,
+  typeedu INT,
+  typegrade INT,
+  typejob INT,
+  cmno INT,
+  userno INT,
+  asno INT,
+  cmisno BIGINT,
+  isready INT NOT NULL DEFAULT 0,
+  isrebate INT,
+  rbankname VARCHAR(50),
+  rbankacc VARCHAR(50),
+  rbankowner VARCHAR(50),
+  cgcode VARCHAR(20),
+  cgno INT,
+  cshape INT NOT NULL DEFAULT 0,
+  userpno VARCHAR(20),
+  mobile VARCHAR(20),
+  email VARCHAR(100),
+  upost VARCHAR(10),
+  uaddress1 VARCHAR(200),
+  uaddress2 VARCHAR(200),
+  isassignuser INT NOT NULL DEFAULT 0,
+  uduty VARCHAR(50),
+  slevel INT NOT NULL DEFAULT 0,
+  asname VARCHAR(100),
+  brno VARCHAR(20),
+  ceoname VARCHAR(50),
+  post VARCHAR(10),
+  address1 VARCHAR(200),
+  address2 VARCHAR(200),
+  btype VARCHAR(100),
+  bkind VARCHAR(100),
+  fgnobno BIGINT,
+  eino VARCHAR(50),
+  mname VARCHAR(50),
+  mphone VARCHAR(20),
+  taxemail VARCHAR(100),
+  typejobitem VARCHAR(50),
+  uno INT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (pplno)
+);
+
 CREATE TABLE question (
-  qno INT AUTO_INCREMENT PRIMARY KEY,
-  cmno INT NULL,
-  qtext MEDIUMTEXT NULL,
-  qtextstring MEDIUMTEXT NULL,
+  qno INT NOT NULL AUTO_INCREMENT,
+  cmno INT,
+  qtext MEDIUMTEXT,
+  qtextstring MEDIUMTEXT,
   qdiff INT NOT NULL DEFAULT 0,
   cc1 INT NOT NULL DEFAULT 0,
   cc2 INT NOT NULL DEFAULT 0,
@@ -284,1288 +1040,158 @@ CREATE TABLE question (
   rightcount INT NOT NULL DEFAULT 0,
   isuse INT NOT NULL DEFAULT 1,
   uno INT NOT NULL DEFAULT 0,
-  uip VARCHAR(50) NULL,
+  uip VARCHAR(50),
   udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
-  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (qno)
 );
 
 CREATE TABLE questionitem (
-  qino INT AUTO_INCREMENT PRIMARY KEY,
+  qino INT NOT NULL AUTO_INCREMENT,
   qno INT NOT NULL,
   qiseq INT NOT NULL DEFAULT 0,
-  fgno BIGINT NULL,
+  fgno BIGINT,
   isright INT NOT NULL DEFAULT 0,
-  qitext MEDIUMTEXT NULL,
+  qitext MEDIUMTEXT,
+  PRIMARY KEY (qino),
   KEY ix_questionitem_qno (qno)
 );
 
--- Learning contents (ct) and their pages (ctpage).
-CREATE TABLE ct (
-  ctno INT AUTO_INCREMENT PRIMARY KEY,
-  cmno INT NULL,
-  ctype INT NOT NULL DEFAULT 0,
-  ccode VARCHAR(50) NULL,
-  ctname VARCHAR(200) NULL,
-  tfurl VARCHAR(500) NULL,
-  qdiff INT NULL,
-  cc1 INT NULL,
-  cc2 INT NULL,
-  cc3 INT NULL,
-  cc4 INT NULL,
-  cc5 INT NULL,
-  ismenu INT NOT NULL DEFAULT 0,
-  isuse INT NOT NULL DEFAULT 1,
-  uno BIGINT NOT NULL DEFAULT 0,
-  uip VARCHAR(50) NULL,
+CREATE TABLE rsc (
+  rscno INT NOT NULL AUTO_INCREMENT,
+  rscname VARCHAR(200),
+  uno INT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
   udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
-  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (rscno)
 );
 
-CREATE TABLE ctpage (
-  cpno INT AUTO_INCREMENT PRIMARY KEY,
-  ctno INT NOT NULL,
-  pseq INT NOT NULL DEFAULT 0,
-  cpname VARCHAR(200) NULL,
-  srcp VARCHAR(500) NULL,
-  srcm VARCHAR(500) NULL,
-  KEY ix_ctpage_ctno (ctno)
+CREATE TABLE rscq (
+  rscqno INT NOT NULL AUTO_INCREMENT,
+  rscno INT NOT NULL DEFAULT 0,
+  dseq INT NOT NULL DEFAULT 0,
+  qno INT NOT NULL DEFAULT 0,
+  PRIMARY KEY (rscqno)
 );
 
--- Boards and the learner site's content (admin: BoardMasterSave, BoardSave, BoardCMTSave, SavePopup,
--- SaveBanner, SaveMenuPage, SaveCCode). A board (boardmaster) has opening rows (its categories),
--- posts (board) and comments (boardcmt); isdel marks a removed row.
--- admin: users, counselling records, companies and page logs
--- users.status: 1 in use, 7 leave requested (users.exitjoin), 8 dormant (users.dormant), 9 left / disabled.
-CREATE TABLE IF NOT EXISTS users (userno INT AUTO_INCREMENT, PRIMARY KEY (userno));
-ALTER TABLE users ADD COLUMN IF NOT EXISTS userid VARCHAR(50) NOT NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS userpass VARCHAR(128) NOT NULL DEFAULT '';
-ALTER TABLE users ADD COLUMN IF NOT EXISTS username VARCHAR(50) NOT NULL DEFAULT '';
--- learner accounts, pages and the admin login's second step (issue 3)
-CREATE TABLE IF NOT EXISTS users (userno INT AUTO_INCREMENT, PRIMARY KEY (userno));
-ALTER TABLE users ADD COLUMN IF NOT EXISTS userid VARCHAR(50) NOT NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS userpass VARCHAR(128) NOT NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS username VARCHAR(50) NOT NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS usertype INT NOT NULL DEFAULT 1;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS asno INT NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS status INT NOT NULL DEFAULT 1;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS email VARCHAR(100) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS mobile VARCHAR(20) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS telno VARCHAR(20) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS birthday VARCHAR(10) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS userpno VARCHAR(20) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS post VARCHAR(10) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS address1 VARCHAR(200) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS address2 VARCHAR(200) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS depart VARCHAR(100) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS uduty VARCHAR(100) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS slevel INT NOT NULL DEFAULT 0;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS isassignuser INT NOT NULL DEFAULT 0;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS fgnoprofile BIGINT NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS loginkey INT NOT NULL DEFAULT 0;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-
--- the dormant list (users.dormant puts a user in, users.dormant.cancel / users.dormant.delete take him out)
-CREATE TABLE IF NOT EXISTS userdormant (userno INT NOT NULL, PRIMARY KEY (userno));
-ALTER TABLE userdormant ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE userdormant ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE userdormant ADD COLUMN IF NOT EXISTS cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-
--- leave requests (users.exitjoin); status 0 requested, 1 left, 2 refused (users.leave.update)
-CREATE TABLE IF NOT EXISTS userleave (userno INT NOT NULL, PRIMARY KEY (userno));
-ALTER TABLE userleave ADD COLUMN IF NOT EXISTS status INT NOT NULL DEFAULT 0;
-ALTER TABLE userleave ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE userleave ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE userleave ADD COLUMN IF NOT EXISTS udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-ALTER TABLE userleave ADD COLUMN IF NOT EXISTS cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-
-CREATE TABLE IF NOT EXISTS councel (bno INT AUTO_INCREMENT, PRIMARY KEY (bno));
-ALTER TABLE councel ADD COLUMN IF NOT EXISTS userno INT NOT NULL DEFAULT 0;
-ALTER TABLE councel ADD COLUMN IF NOT EXISTS contents TEXT NULL;
-ALTER TABLE councel ADD COLUMN IF NOT EXISTS isdel INT NOT NULL DEFAULT 0;
-ALTER TABLE councel ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE councel ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE councel ADD COLUMN IF NOT EXISTS udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-ALTER TABLE councel ADD COLUMN IF NOT EXISTS cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-
-CREATE TABLE IF NOT EXISTS assign (asno INT AUTO_INCREMENT, PRIMARY KEY (asno));
-ALTER TABLE assign ADD COLUMN IF NOT EXISTS ascode INT NOT NULL DEFAULT 0;
-ALTER TABLE assign ADD COLUMN IF NOT EXISTS asname VARCHAR(100) NOT NULL DEFAULT '';
-ALTER TABLE assign ADD COLUMN IF NOT EXISTS brno VARCHAR(20) NULL;
-ALTER TABLE assign ADD COLUMN IF NOT EXISTS grno VARCHAR(20) NULL;
-ALTER TABLE assign ADD COLUMN IF NOT EXISTS ceoname VARCHAR(50) NULL;
-ALTER TABLE assign ADD COLUMN IF NOT EXISTS btype VARCHAR(100) NULL;
-ALTER TABLE assign ADD COLUMN IF NOT EXISTS bkind VARCHAR(100) NULL;
-ALTER TABLE assign ADD COLUMN IF NOT EXISTS eino VARCHAR(20) NULL;
-ALTER TABLE assign ADD COLUMN IF NOT EXISTS post VARCHAR(10) NULL;
-ALTER TABLE assign ADD COLUMN IF NOT EXISTS address1 VARCHAR(200) NULL;
-ALTER TABLE assign ADD COLUMN IF NOT EXISTS address2 VARCHAR(200) NULL;
-ALTER TABLE assign ADD COLUMN IF NOT EXISTS mname VARCHAR(50) NULL;
-ALTER TABLE assign ADD COLUMN IF NOT EXISTS mphone VARCHAR(20) NULL;
-ALTER TABLE assign ADD COLUMN IF NOT EXISTS taxemail VARCHAR(100) NULL;
-ALTER TABLE assign ADD COLUMN IF NOT EXISTS fgnobno BIGINT NULL;
-ALTER TABLE assign ADD COLUMN IF NOT EXISTS fgnobank BIGINT NULL;
-ALTER TABLE assign ADD COLUMN IF NOT EXISTS issite INT NOT NULL DEFAULT 0;
-ALTER TABLE assign ADD COLUMN IF NOT EXISTS subdomain VARCHAR(50) NULL;
-ALTER TABLE assign ADD COLUMN IF NOT EXISTS sitelogo BIGINT NULL;
-ALTER TABLE assign ADD COLUMN IF NOT EXISTS isjoin INT NOT NULL DEFAULT 0;
-ALTER TABLE assign ADD COLUMN IF NOT EXISTS joinprice INT NOT NULL DEFAULT 0;
-ALTER TABLE assign ADD COLUMN IF NOT EXISTS salesamount BIGINT NOT NULL DEFAULT 0;
-ALTER TABLE assign ADD COLUMN IF NOT EXISTS mcount INT NOT NULL DEFAULT 0;
-ALTER TABLE assign ADD COLUMN IF NOT EXISTS status INT NOT NULL DEFAULT 1;
-ALTER TABLE assign ADD COLUMN IF NOT EXISTS isdel INT NOT NULL DEFAULT 0;
-ALTER TABLE assign ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE assign ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE assign ADD COLUMN IF NOT EXISTS udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-ALTER TABLE assign ADD COLUMN IF NOT EXISTS cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-
--- a company's instructors and course managers (mtype); jtype 0 is the one in charge (one per mtype)
-CREATE TABLE IF NOT EXISTS assignman (asmno INT AUTO_INCREMENT, PRIMARY KEY (asmno));
-ALTER TABLE assignman ADD COLUMN IF NOT EXISTS asno INT NOT NULL DEFAULT 0;
-ALTER TABLE assignman ADD COLUMN IF NOT EXISTS mtype INT NOT NULL DEFAULT 0;
-ALTER TABLE assignman ADD COLUMN IF NOT EXISTS jtype INT NOT NULL DEFAULT 0;
-ALTER TABLE assignman ADD COLUMN IF NOT EXISTS mname VARCHAR(50) NULL;
-ALTER TABLE assignman ADD COLUMN IF NOT EXISTS isdel INT NOT NULL DEFAULT 0;
-ALTER TABLE assignman ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE assignman ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE assignman ADD COLUMN IF NOT EXISTS udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-ALTER TABLE assignman ADD COLUMN IF NOT EXISTS cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-
--- a company's own fee for a course
-CREATE TABLE IF NOT EXISTS assignfee (asno INT NOT NULL, cmno INT NOT NULL, PRIMARY KEY (asno, cmno));
-ALTER TABLE assignfee ADD COLUMN IF NOT EXISTS fee INT NOT NULL DEFAULT 0;
-ALTER TABLE assignfee ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE assignfee ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE assignfee ADD COLUMN IF NOT EXISTS udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-
--- a company's boards (board.bmassign.save / save2): copies (isdefault 3, asno) of the default boards (isdefault 2)
-CREATE TABLE IF NOT EXISTS boardmaster (bmno INT AUTO_INCREMENT, PRIMARY KEY (bmno));
-ALTER TABLE boardmaster ADD COLUMN IF NOT EXISTS bmcode VARCHAR(50) NOT NULL DEFAULT '';
-ALTER TABLE boardmaster ADD COLUMN IF NOT EXISTS bmname VARCHAR(100) NULL;
-ALTER TABLE boardmaster ADD COLUMN IF NOT EXISTS bmposition INT NOT NULL DEFAULT 0;
-ALTER TABLE boardmaster ADD COLUMN IF NOT EXISTS isdefault INT NOT NULL DEFAULT 0;
-ALTER TABLE boardmaster ADD COLUMN IF NOT EXISTS asno INT NULL;
-ALTER TABLE boardmaster ADD COLUMN IF NOT EXISTS isuseopening INT NOT NULL DEFAULT 0;
-ALTER TABLE boardmaster ADD COLUMN IF NOT EXISTS isuse INT NOT NULL DEFAULT 1;
-ALTER TABLE boardmaster ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE boardmaster ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE boardmaster ADD COLUMN IF NOT EXISTS udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-ALTER TABLE boardmaster ADD COLUMN IF NOT EXISTS cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-
-CREATE TABLE IF NOT EXISTS boardmasteropening (opno INT AUTO_INCREMENT, PRIMARY KEY (opno));
-ALTER TABLE boardmasteropening ADD COLUMN IF NOT EXISTS bmno INT NOT NULL DEFAULT 0;
-ALTER TABLE boardmasteropening ADD COLUMN IF NOT EXISTS opname VARCHAR(100) NULL;
-ALTER TABLE boardmasteropening ADD COLUMN IF NOT EXISTS isuse INT NOT NULL DEFAULT 1;
-ALTER TABLE boardmasteropening ADD COLUMN IF NOT EXISTS isdel INT NOT NULL DEFAULT 0;
-ALTER TABLE boardmasteropening ADD COLUMN IF NOT EXISTS dsort INT NOT NULL DEFAULT 0;
-ALTER TABLE boardmasteropening ADD COLUMN IF NOT EXISTS cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-ALTER TABLE boardmasteropening ADD COLUMN IF NOT EXISTS cuno INT NOT NULL DEFAULT 0;
-ALTER TABLE boardmasteropening ADD COLUMN IF NOT EXISTS udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-ALTER TABLE boardmasteropening ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE boardmasteropening ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-
-CREATE TABLE IF NOT EXISTS board (bno INT AUTO_INCREMENT, PRIMARY KEY (bno));
-ALTER TABLE board ADD COLUMN IF NOT EXISTS bmno INT NOT NULL DEFAULT 0;
-ALTER TABLE board ADD COLUMN IF NOT EXISTS pbno INT NULL;
-ALTER TABLE board ADD COLUMN IF NOT EXISTS opno INT NULL;
-ALTER TABLE board ADD COLUMN IF NOT EXISTS btitle VARCHAR(200) NULL;
-ALTER TABLE board ADD COLUMN IF NOT EXISTS bcontents MEDIUMTEXT NULL;
-ALTER TABLE board ADD COLUMN IF NOT EXISTS fgno BIGINT NULL;
-ALTER TABLE board ADD COLUMN IF NOT EXISTS fgnothumb BIGINT NULL;
-ALTER TABLE board ADD COLUMN IF NOT EXISTS cmtcnt INT NOT NULL DEFAULT 0;
-ALTER TABLE board ADD COLUMN IF NOT EXISTS isdel INT NOT NULL DEFAULT 0;
-ALTER TABLE board ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE board ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE board ADD COLUMN IF NOT EXISTS udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-ALTER TABLE board ADD COLUMN IF NOT EXISTS cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-
-CREATE TABLE IF NOT EXISTS boardcmt (bcno INT AUTO_INCREMENT, PRIMARY KEY (bcno));
-ALTER TABLE boardcmt ADD COLUMN IF NOT EXISTS bno INT NOT NULL DEFAULT 0;
-ALTER TABLE boardcmt ADD COLUMN IF NOT EXISTS bccontents TEXT NULL;
-ALTER TABLE boardcmt ADD COLUMN IF NOT EXISTS isdel INT NOT NULL DEFAULT 0;
-ALTER TABLE boardcmt ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE boardcmt ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE boardcmt ADD COLUMN IF NOT EXISTS udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-ALTER TABLE boardcmt ADD COLUMN IF NOT EXISTS cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-
-CREATE TABLE IF NOT EXISTS popup (pno INT AUTO_INCREMENT, PRIMARY KEY (pno));
-ALTER TABLE popup ADD COLUMN IF NOT EXISTS ptitle VARCHAR(200) NULL;
-ALTER TABLE popup ADD COLUMN IF NOT EXISTS leftpx INT NOT NULL DEFAULT 0;
-ALTER TABLE popup ADD COLUMN IF NOT EXISTS toppx INT NOT NULL DEFAULT 0;
-ALTER TABLE popup ADD COLUMN IF NOT EXISTS zindex INT NOT NULL DEFAULT 0;
-ALTER TABLE popup ADD COLUMN IF NOT EXISTS pwidth INT NOT NULL DEFAULT 0;
-ALTER TABLE popup ADD COLUMN IF NOT EXISTS pheight INT NOT NULL DEFAULT 0;
-ALTER TABLE popup ADD COLUMN IF NOT EXISTS isopen INT NOT NULL DEFAULT 0;
-ALTER TABLE popup ADD COLUMN IF NOT EXISTS purl VARCHAR(500) NULL;
-ALTER TABLE popup ADD COLUMN IF NOT EXISTS pcontents MEDIUMTEXT NULL;
-ALTER TABLE popup ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE popup ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE popup ADD COLUMN IF NOT EXISTS udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-
-CREATE TABLE IF NOT EXISTS banner (bno INT AUTO_INCREMENT, PRIMARY KEY (bno));
-ALTER TABLE banner ADD COLUMN IF NOT EXISTS btitle VARCHAR(200) NULL;
-ALTER TABLE banner ADD COLUMN IF NOT EXISTS burl VARCHAR(500) NULL;
-ALTER TABLE banner ADD COLUMN IF NOT EXISTS isopen INT NOT NULL DEFAULT 0;
-ALTER TABLE banner ADD COLUMN IF NOT EXISTS fgno BIGINT NULL;
-ALTER TABLE banner ADD COLUMN IF NOT EXISTS fgno2 BIGINT NULL;
-ALTER TABLE banner ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE banner ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE banner ADD COLUMN IF NOT EXISTS udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-
-CREATE TABLE IF NOT EXISTS menupage (pno INT AUTO_INCREMENT, PRIMARY KEY (pno));
-ALTER TABLE menupage ADD COLUMN IF NOT EXISTS ptitle VARCHAR(200) NULL;
-ALTER TABLE menupage ADD COLUMN IF NOT EXISTS pcontents MEDIUMTEXT NULL;
-ALTER TABLE menupage ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE menupage ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE menupage ADD COLUMN IF NOT EXISTS udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-
-CREATE TABLE IF NOT EXISTS comcode (ccode INT, PRIMARY KEY (ccode));
-ALTER TABLE comcode ADD COLUMN IF NOT EXISTS cgroup VARCHAR(50) NOT NULL DEFAULT '';
-ALTER TABLE comcode ADD COLUMN IF NOT EXISTS cname VARCHAR(100) NOT NULL DEFAULT '';
-ALTER TABLE comcode ADD COLUMN IF NOT EXISTS corder INT NOT NULL DEFAULT 0;
-ALTER TABLE comcode ADD COLUMN IF NOT EXISTS isuse INT NOT NULL DEFAULT 1;
-ALTER TABLE comcode ADD COLUMN IF NOT EXISTS refcode VARCHAR(50) NULL;
-ALTER TABLE comcode ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE comcode ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE comcode ADD COLUMN IF NOT EXISTS udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-
--- Admin: grading tests, assignments and discussions, and certification exams (issue 10).
--- lectex: a learner's sitting of a course test (estate 0 not taken, 1 taking, 2 submitted, 3 graded; recount: retakes);
--- lectexq: the learner's answer to one test question (atext; iscorrect NULL until determined; cpoint given);
--- lectexlog: a sitting kept before a retake; lectsd: a learner's assignment / discussion entry (sdstate 0 saved,
--- 1 submitted, 2 graded; spoint/scomment the grading, spoint2/scomment2 the second one, fgnoadmin the grader's
--- file, isadminfile 'T' when there is one); lectsdboard: discussion posts; exam/examuser/examuserrenew: the
--- certification exams, their takers (pstatus 4 unpaid, 1 paid) and the renewals of a taker's certificate.
-CREATE TABLE IF NOT EXISTS users (userno INT AUTO_INCREMENT, PRIMARY KEY (userno));
-ALTER TABLE users ADD COLUMN IF NOT EXISTS userid VARCHAR(50) NOT NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS userpass VARCHAR(128) NOT NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS username VARCHAR(50) NOT NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS usertype INT NOT NULL DEFAULT 1;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS asno INT NULL;
-CREATE TABLE IF NOT EXISTS assign (asno INT AUTO_INCREMENT, PRIMARY KEY (asno));
-ALTER TABLE assign ADD COLUMN IF NOT EXISTS asname VARCHAR(100) NOT NULL;
-CREATE TABLE IF NOT EXISTS cm (cmno INT AUTO_INCREMENT, PRIMARY KEY (cmno));
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS cname VARCHAR(200) NOT NULL DEFAULT '';
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS cshape INT NOT NULL DEFAULT 0;
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS studyplace INT NULL;
-CREATE TABLE IF NOT EXISTS lect (lectno BIGINT AUTO_INCREMENT, PRIMARY KEY (lectno));
-ALTER TABLE lect ADD COLUMN IF NOT EXISTS userno INT NOT NULL;
-ALTER TABLE lect ADD COLUMN IF NOT EXISTS cmno INT NOT NULL;
-ALTER TABLE lect ADD COLUMN IF NOT EXISTS sdate DATETIME NULL;
-ALTER TABLE lect ADD COLUMN IF NOT EXISTS edate DATETIME NULL;
-ALTER TABLE lect ADD COLUMN IF NOT EXISTS iscomplete INT NOT NULL DEFAULT 0;
-ALTER TABLE lect ADD COLUMN IF NOT EXISTS pino BIGINT NULL;
-CREATE TABLE IF NOT EXISTS payitem (pino BIGINT AUTO_INCREMENT, PRIMARY KEY (pino));
-ALTER TABLE payitem ADD COLUMN IF NOT EXISTS payno BIGINT NOT NULL;
-ALTER TABLE payitem ADD COLUMN IF NOT EXISTS ptype INT NOT NULL DEFAULT 0;
-ALTER TABLE payitem ADD COLUMN IF NOT EXISTS itemno INT NOT NULL;
-ALTER TABLE payitem ADD COLUMN IF NOT EXISTS userno INT NOT NULL;
-ALTER TABLE payitem ADD COLUMN IF NOT EXISTS pstatus INT NOT NULL DEFAULT 1;
-ALTER TABLE payitem ADD COLUMN IF NOT EXISTS isrebate INT NOT NULL DEFAULT 0;
-ALTER TABLE payitem ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE payitem ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-CREATE TABLE IF NOT EXISTS pay (payno BIGINT AUTO_INCREMENT, PRIMARY KEY (payno));
-ALTER TABLE pay ADD COLUMN IF NOT EXISTS userno INT NOT NULL;
-ALTER TABLE pay ADD COLUMN IF NOT EXISTS username VARCHAR(50) NULL;
-ALTER TABLE pay ADD COLUMN IF NOT EXISTS ptype INT NOT NULL DEFAULT 0;
-ALTER TABLE pay ADD COLUMN IF NOT EXISTS pstatus INT NOT NULL DEFAULT 1;
-ALTER TABLE pay ADD COLUMN IF NOT EXISTS isinmoney INT NOT NULL DEFAULT 0;
-ALTER TABLE pay ADD COLUMN IF NOT EXISTS exno INT NULL;
-ALTER TABLE pay ADD COLUMN IF NOT EXISTS payoktime DATETIME NULL;
-ALTER TABLE pay ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE pay ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE pay ADD COLUMN IF NOT EXISTS udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-CREATE TABLE IF NOT EXISTS cmex (exno INT AUTO_INCREMENT, PRIMARY KEY (exno));
-ALTER TABLE cmex ADD COLUMN IF NOT EXISTS cmno INT NULL;
-ALTER TABLE cmex ADD COLUMN IF NOT EXISTS extype INT NOT NULL DEFAULT 0;
-ALTER TABLE cmex ADD COLUMN IF NOT EXISTS tpoint INT NOT NULL DEFAULT 0;
-CREATE TABLE IF NOT EXISTS cmexq (eqno INT AUTO_INCREMENT, PRIMARY KEY (eqno));
-ALTER TABLE cmexq ADD COLUMN IF NOT EXISTS exno INT NOT NULL DEFAULT 0;
-ALTER TABLE cmexq ADD COLUMN IF NOT EXISTS qno INT NOT NULL DEFAULT 0;
-ALTER TABLE cmexq ADD COLUMN IF NOT EXISTS qseq INT NOT NULL DEFAULT 0;
-ALTER TABLE cmexq ADD COLUMN IF NOT EXISTS rpoint INT NOT NULL DEFAULT 0;
-CREATE TABLE IF NOT EXISTS question (qno INT AUTO_INCREMENT, PRIMARY KEY (qno));
-ALTER TABLE question ADD COLUMN IF NOT EXISTS qtext MEDIUMTEXT NULL;
-ALTER TABLE question ADD COLUMN IF NOT EXISTS atype INT NOT NULL DEFAULT 0;
-ALTER TABLE question ADD COLUMN IF NOT EXISTS ispassspace INT NOT NULL DEFAULT 0;
-ALTER TABLE question ADD COLUMN IF NOT EXISTS isignorecase INT NOT NULL DEFAULT 0;
-CREATE TABLE IF NOT EXISTS questionitem (qino INT AUTO_INCREMENT, PRIMARY KEY (qino));
-ALTER TABLE questionitem ADD COLUMN IF NOT EXISTS qno INT NOT NULL DEFAULT 0;
-ALTER TABLE questionitem ADD COLUMN IF NOT EXISTS qiseq INT NOT NULL DEFAULT 0;
-ALTER TABLE questionitem ADD COLUMN IF NOT EXISTS fgno BIGINT NULL;
-ALTER TABLE questionitem ADD COLUMN IF NOT EXISTS isright INT NOT NULL DEFAULT 0;
-ALTER TABLE questionitem ADD COLUMN IF NOT EXISTS qitext MEDIUMTEXT NULL;
-CREATE TABLE IF NOT EXISTS lectex (lexno BIGINT AUTO_INCREMENT, PRIMARY KEY (lexno));
-ALTER TABLE lectex ADD COLUMN IF NOT EXISTS lectno BIGINT NOT NULL;
-ALTER TABLE lectex ADD COLUMN IF NOT EXISTS exno INT NOT NULL DEFAULT 0;
-ALTER TABLE lectex ADD COLUMN IF NOT EXISTS tpoint INT NOT NULL DEFAULT 0;
-ALTER TABLE lectex ADD COLUMN IF NOT EXISTS estate INT NOT NULL DEFAULT 0;
-ALTER TABLE lectex ADD COLUMN IF NOT EXISTS recount INT NOT NULL DEFAULT 0;
-ALTER TABLE lectex ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE lectex ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE lectex ADD COLUMN IF NOT EXISTS udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-CREATE TABLE IF NOT EXISTS lectexq (lexqno BIGINT AUTO_INCREMENT, PRIMARY KEY (lexqno));
-ALTER TABLE lectexq ADD COLUMN IF NOT EXISTS lectno BIGINT NOT NULL;
-ALTER TABLE lectexq ADD COLUMN IF NOT EXISTS exno INT NOT NULL;
-ALTER TABLE lectexq ADD COLUMN IF NOT EXISTS eqno INT NOT NULL;
-ALTER TABLE lectexq ADD COLUMN IF NOT EXISTS atext MEDIUMTEXT NULL;
-ALTER TABLE lectexq ADD COLUMN IF NOT EXISTS iscorrect INT NULL;
-ALTER TABLE lectexq ADD COLUMN IF NOT EXISTS cpoint INT NOT NULL DEFAULT 0;
-ALTER TABLE lectexq ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE lectexq ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-CREATE TABLE IF NOT EXISTS lectexlog (lexlno BIGINT AUTO_INCREMENT, PRIMARY KEY (lexlno));
-ALTER TABLE lectexlog ADD COLUMN IF NOT EXISTS lectno BIGINT NOT NULL;
-ALTER TABLE lectexlog ADD COLUMN IF NOT EXISTS exno INT NOT NULL;
-ALTER TABLE lectexlog ADD COLUMN IF NOT EXISTS tpoint INT NOT NULL DEFAULT 0;
-ALTER TABLE lectexlog ADD COLUMN IF NOT EXISTS estate INT NOT NULL DEFAULT 0;
-ALTER TABLE lectexlog ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE lectexlog ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE lectexlog ADD COLUMN IF NOT EXISTS cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
--- learner site: courses, eligibility, schedules, study progress and attendance codes
--- (src/Sql cm.cminnings, cm.cminningscd*, cm.cms, cm.cmrelays, cm.subcms, cm.cmuser, cm.lectcheckuser,
--- cm.lectcmisno.up, cr.*, lect.count.user*, lect.enroll.get, lect.isatt.in, lect.lectinning.isatt.in,
--- common.smsauth, common.sms.*). cg.pcgno: the parent category; cm.pcmno: the master course a course was
--- made from; cm.isseq 1: its sessions are studied in order; cm.typeman/typeedu/typegrade/typejob: comma
--- lists of comcode ccodes; cmrelay: prerequisite (ispre 1) and follow-up (ispre 0) courses;
--- cminningscd.studyplace: comcode group studyplace; pplog.type*: the types chosen at application;
--- lectinning: a learner's state in one session (istatus 0 none, 1 studying, 2 done; edate: when done).
-CREATE TABLE IF NOT EXISTS users (userno INT AUTO_INCREMENT, PRIMARY KEY (userno));
-ALTER TABLE users ADD COLUMN IF NOT EXISTS userid VARCHAR(50) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS userpass VARCHAR(128) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS username VARCHAR(50) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS usertype INT NOT NULL DEFAULT 1;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS asno INT NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS status INT NOT NULL DEFAULT 1;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS email VARCHAR(100) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS mobile VARCHAR(20) NULL;
-
-CREATE TABLE IF NOT EXISTS comcode (ccode INT NOT NULL, PRIMARY KEY (ccode));
-ALTER TABLE comcode ADD COLUMN IF NOT EXISTS cgroup VARCHAR(50) NULL;
-ALTER TABLE comcode ADD COLUMN IF NOT EXISTS cname VARCHAR(100) NULL;
-ALTER TABLE comcode ADD COLUMN IF NOT EXISTS corder INT NOT NULL DEFAULT 0;
-ALTER TABLE comcode ADD COLUMN IF NOT EXISTS isuse INT NOT NULL DEFAULT 1;
-
-CREATE TABLE IF NOT EXISTS cg (cgno INT AUTO_INCREMENT, PRIMARY KEY (cgno));
-ALTER TABLE cg ADD COLUMN IF NOT EXISTS cgcode VARCHAR(20) NULL;
-ALTER TABLE cg ADD COLUMN IF NOT EXISTS cgname VARCHAR(100) NULL;
--- Enrolment, completion and offline attendance (admin; issue 9): lect, lectinning, pay, payitem, pplog,
--- scdlect, document, cminning, cminningscd, cmpccm, and the cm, cg, users, assign columns these jobs read.
-CREATE TABLE IF NOT EXISTS cg (cgno INT AUTO_INCREMENT, PRIMARY KEY (cgno));
-ALTER TABLE cg ADD COLUMN IF NOT EXISTS cgcode VARCHAR(20) NULL;
-ALTER TABLE cg ADD COLUMN IF NOT EXISTS pcgno INT NULL;
-
-CREATE TABLE IF NOT EXISTS cm (cmno INT AUTO_INCREMENT, PRIMARY KEY (cmno));
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS cgno INT NULL;
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS cname VARCHAR(200) NULL;
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS cshape INT NOT NULL DEFAULT 0;
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS quota INT NOT NULL DEFAULT 0;
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS isuse INT NOT NULL DEFAULT 1;
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS ismaster INT NOT NULL DEFAULT 0;
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS pcmno INT NULL;
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS tmno INT NULL;
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS rstime DATETIME NULL;
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS retime DATETIME NULL;
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS isseq INT NOT NULL DEFAULT 0;
--- Admin: terms, categories, courses, books and NCS codes
--- (src/Sql/cm.xml cm.term*/cm.cg*/cm.cm*/cm.data*/cm.book*/cm.ncs*, lect.xml lect.cmforchange, sys.xml sys.ncs.*).
--- A term (기수): year and sequence.
-CREATE TABLE IF NOT EXISTS term (tmno INT AUTO_INCREMENT, PRIMARY KEY (tmno));
-ALTER TABLE term ADD COLUMN IF NOT EXISTS tyear INT NOT NULL DEFAULT 0;
-ALTER TABLE term ADD COLUMN IF NOT EXISTS tseq INT NOT NULL DEFAULT 0;
-ALTER TABLE term ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE term ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE term ADD COLUMN IF NOT EXISTS udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-ALTER TABLE term ADD COLUMN IF NOT EXISTS cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
--- A course category; pcgno is the parent category (0 for a top one), isdel a soft delete.
-CREATE TABLE IF NOT EXISTS cg (cgno INT AUTO_INCREMENT, PRIMARY KEY (cgno));
-ALTER TABLE cg ADD COLUMN IF NOT EXISTS pcgno INT NOT NULL DEFAULT 0;
-ALTER TABLE cg ADD COLUMN IF NOT EXISTS cgcode VARCHAR(20) NULL;
-ALTER TABLE cg ADD COLUMN IF NOT EXISTS cgname VARCHAR(100) NULL;
-ALTER TABLE cg ADD COLUMN IF NOT EXISTS isuse INT NOT NULL DEFAULT 1;
-ALTER TABLE cg ADD COLUMN IF NOT EXISTS isdel INT NOT NULL DEFAULT 0;
-ALTER TABLE cg ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE cg ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE cg ADD COLUMN IF NOT EXISTS udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-ALTER TABLE cg ADD COLUMN IF NOT EXISTS cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
--- A course; a package (ispc 1, CMPCSave) is a cm row too, its courses in cmpccm. ismaster: 0 a course,
--- 1 a common-course master, 2 a course made from a master. typeman..typejob: comma lists of comcodes.
-CREATE TABLE IF NOT EXISTS cm (cmno INT AUTO_INCREMENT, PRIMARY KEY (cmno));
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS cgno INT NULL;
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS tmno INT NULL;
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS tyear INT NOT NULL DEFAULT 0;
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS tseq INT NOT NULL DEFAULT 0;
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS cname VARCHAR(200) NOT NULL DEFAULT '';
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS cshape INT NOT NULL DEFAULT 0;
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS fee INT NOT NULL DEFAULT 0;
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS infee INT NOT NULL DEFAULT 0;
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS outfee INT NOT NULL DEFAULT 0;
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS quota INT NOT NULL DEFAULT 0;
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS isuse INT NOT NULL DEFAULT 1;
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS ismaster INT NOT NULL DEFAULT 0;
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS isrefund INT NOT NULL DEFAULT 0;
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS isjoin INT NOT NULL DEFAULT 0;
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS ispc INT NOT NULL DEFAULT 0;
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS isseq INT NOT NULL DEFAULT 0;
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS isdel INT NOT NULL DEFAULT 0;
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS typeman VARCHAR(200) NULL;
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS typeedu VARCHAR(200) NULL;
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS typegrade VARCHAR(200) NULL;
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS typejob VARCHAR(200) NULL;
-
-CREATE TABLE IF NOT EXISTS cmrelay (cmno INT NOT NULL, rcmno INT NOT NULL, PRIMARY KEY (cmno, rcmno));
-ALTER TABLE cmrelay ADD COLUMN IF NOT EXISTS ispre INT NOT NULL DEFAULT 0;
-
-CREATE TABLE IF NOT EXISTS cminning (cmino BIGINT AUTO_INCREMENT, PRIMARY KEY (cmino));
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS cmno INT NULL;
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS ctno INT NULL;
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS fee INT NOT NULL DEFAULT 0;
-
--- A package course (cm row pcno) and its member courses.
-CREATE TABLE IF NOT EXISTS cmpccm (pcno INT NOT NULL, cmno INT NOT NULL, PRIMARY KEY (pcno, cmno));
-ALTER TABLE cmpccm ADD COLUMN IF NOT EXISTS dseq INT NOT NULL DEFAULT 0;
-
-CREATE TABLE IF NOT EXISTS cminning (cmino BIGINT AUTO_INCREMENT, PRIMARY KEY (cmino));
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS cmno INT NULL;
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS iseq INT NOT NULL DEFAULT 0;
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS ititle VARCHAR(200) NULL;
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS isonline INT NOT NULL DEFAULT 1;
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS isscd INT NOT NULL DEFAULT 0;
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS fgno BIGINT NULL;
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS fgnooff BIGINT NULL;
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS uno BIGINT NOT NULL DEFAULT 0;
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-
-CREATE TABLE IF NOT EXISTS cminningscd (cmisno BIGINT AUTO_INCREMENT, PRIMARY KEY (cmisno));
-ALTER TABLE cminningscd ADD COLUMN IF NOT EXISTS cmino BIGINT NULL;
-ALTER TABLE cminningscd ADD COLUMN IF NOT EXISTS estart DATETIME NULL;
-ALTER TABLE cminningscd ADD COLUMN IF NOT EXISTS eend DATETIME NULL;
-ALTER TABLE cminningscd ADD COLUMN IF NOT EXISTS studyplace INT NULL;
-
-CREATE TABLE IF NOT EXISTS ct (ctno INT AUTO_INCREMENT, PRIMARY KEY (ctno));
-ALTER TABLE ct ADD COLUMN IF NOT EXISTS ctname VARCHAR(200) NULL;
-CREATE TABLE IF NOT EXISTS ctpage (cpno INT AUTO_INCREMENT, PRIMARY KEY (cpno));
-ALTER TABLE ctpage ADD COLUMN IF NOT EXISTS ctno INT NULL;
-ALTER TABLE ctpage ADD COLUMN IF NOT EXISTS pseq INT NOT NULL DEFAULT 0;
-ALTER TABLE ctpage ADD COLUMN IF NOT EXISTS cpname VARCHAR(200) NULL;
-ALTER TABLE ctpage ADD COLUMN IF NOT EXISTS srcp VARCHAR(500) NULL;
-ALTER TABLE ctpage ADD COLUMN IF NOT EXISTS srcm VARCHAR(500) NULL;
-
-CREATE TABLE IF NOT EXISTS pay (payno BIGINT AUTO_INCREMENT, PRIMARY KEY (payno));
-ALTER TABLE pay ADD COLUMN IF NOT EXISTS userno INT NULL;
-ALTER TABLE pay ADD COLUMN IF NOT EXISTS pplno BIGINT NULL;
-CREATE TABLE IF NOT EXISTS pplog (pplno BIGINT AUTO_INCREMENT, PRIMARY KEY (pplno));
-ALTER TABLE pplog ADD COLUMN IF NOT EXISTS typeman INT NULL;
-ALTER TABLE pplog ADD COLUMN IF NOT EXISTS typeedu INT NULL;
-ALTER TABLE pplog ADD COLUMN IF NOT EXISTS typegrade INT NULL;
-ALTER TABLE pplog ADD COLUMN IF NOT EXISTS typejob INT NULL;
-
-CREATE TABLE IF NOT EXISTS lect (lectno BIGINT AUTO_INCREMENT, PRIMARY KEY (lectno));
-ALTER TABLE lect ADD COLUMN IF NOT EXISTS userno INT NULL;
-ALTER TABLE lect ADD COLUMN IF NOT EXISTS cmno INT NULL;
-ALTER TABLE lect ADD COLUMN IF NOT EXISTS status INT NOT NULL DEFAULT 1;
-ALTER TABLE lect ADD COLUMN IF NOT EXISTS sdate DATETIME NULL;
-ALTER TABLE lect ADD COLUMN IF NOT EXISTS edate DATETIME NULL;
-ALTER TABLE lect ADD COLUMN IF NOT EXISTS payno BIGINT NULL;
-ALTER TABLE lect ADD COLUMN IF NOT EXISTS cmisno BIGINT NULL;
-ALTER TABLE lect ADD COLUMN IF NOT EXISTS iscomplete INT NOT NULL DEFAULT 0;
-ALTER TABLE lect ADD COLUMN IF NOT EXISTS isatt INT NOT NULL DEFAULT 0;
-ALTER TABLE lect ADD COLUMN IF NOT EXISTS lakey VARCHAR(10) NULL;
-ALTER TABLE lect ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE lect ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-
-CREATE TABLE IF NOT EXISTS lectinning (lectno BIGINT NOT NULL, cmino BIGINT NOT NULL, PRIMARY KEY (lectno, cmino));
-ALTER TABLE lectinning ADD COLUMN IF NOT EXISTS userno INT NULL;
-ALTER TABLE lectinning ADD COLUMN IF NOT EXISTS istatus INT NULL DEFAULT 0;
-ALTER TABLE lectinning ADD COLUMN IF NOT EXISTS progress INT NOT NULL DEFAULT 0;
-ALTER TABLE lectinning ADD COLUMN IF NOT EXISTS edate DATETIME NULL;
-ALTER TABLE lectinning ADD COLUMN IF NOT EXISTS isattcheck INT NOT NULL DEFAULT 0;
-ALTER TABLE lect ADD COLUMN IF NOT EXISTS pino BIGINT NULL;
-ALTER TABLE lect ADD COLUMN IF NOT EXISTS cmisno BIGINT NULL;
-ALTER TABLE lect ADD COLUMN IF NOT EXISTS iscomplete INT NOT NULL DEFAULT 0;
-ALTER TABLE lect ADD COLUMN IF NOT EXISTS completetime DATETIME NULL;
-ALTER TABLE lect ADD COLUMN IF NOT EXISTS studyplace INT NULL;
-ALTER TABLE lect ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE lect ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE lect ADD COLUMN IF NOT EXISTS udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-
--- A learner's row for one session of the course: istatus 1 entered, 2 done, 0 absent (NULL: not marked).
-CREATE TABLE IF NOT EXISTS lectinning (lectno BIGINT NOT NULL, cmino BIGINT NOT NULL, PRIMARY KEY (lectno, cmino));
-ALTER TABLE lectinning ADD UNIQUE INDEX IF NOT EXISTS ux_lectinning_lect_cmi (lectno, cmino);
-ALTER TABLE lectinning ADD COLUMN IF NOT EXISTS istatus INT NULL;
-ALTER TABLE lectinning ADD COLUMN IF NOT EXISTS attr INT NULL;
-ALTER TABLE lectinning ADD COLUMN IF NOT EXISTS attin DATETIME NULL;
-ALTER TABLE lectinning ADD COLUMN IF NOT EXISTS attout DATETIME NULL;
-ALTER TABLE lectinning ADD COLUMN IF NOT EXISTS statusreason VARCHAR(200) NULL;
-ALTER TABLE lectinning ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE lectinning ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE lectinning ADD COLUMN IF NOT EXISTS udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-
-CREATE TABLE IF NOT EXISTS lectinningpage (logno BIGINT AUTO_INCREMENT, PRIMARY KEY (logno));
-ALTER TABLE lectinningpage ADD COLUMN IF NOT EXISTS lectno BIGINT NULL;
-ALTER TABLE lectinningpage ADD COLUMN IF NOT EXISTS cmino BIGINT NULL;
-ALTER TABLE lectinningpage ADD COLUMN IF NOT EXISTS cpno INT NULL;
-ALTER TABLE lectinningpage ADD COLUMN IF NOT EXISTS userno INT NULL;
-ALTER TABLE lectinningpage ADD COLUMN IF NOT EXISTS ispc INT NOT NULL DEFAULT 0;
-ALTER TABLE lectinningpage ADD COLUMN IF NOT EXISTS webkitinfo VARCHAR(500) NULL;
-ALTER TABLE lectinningpage ADD COLUMN IF NOT EXISTS psec INT NOT NULL DEFAULT 0;
-ALTER TABLE lectinningpage ADD COLUMN IF NOT EXISTS studysec INT NOT NULL DEFAULT 0;
-ALTER TABLE lectinningpage ADD COLUMN IF NOT EXISTS isclose INT NOT NULL DEFAULT 0;
-ALTER TABLE lectinningpage ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE lectinningpage ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE lectinningpage ADD COLUMN IF NOT EXISTS cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-ALTER TABLE lectinningpage ADD COLUMN IF NOT EXISTS udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-
-CREATE TABLE IF NOT EXISTS smsauth (authno INT AUTO_INCREMENT, PRIMARY KEY (authno));
-ALTER TABLE smsauth ADD COLUMN IF NOT EXISTS lakey VARCHAR(10) NULL;
-ALTER TABLE smsauth ADD COLUMN IF NOT EXISTS lectno BIGINT NULL;
-ALTER TABLE smsauth ADD COLUMN IF NOT EXISTS cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-CREATE TABLE IF NOT EXISTS pay (payno BIGINT AUTO_INCREMENT, PRIMARY KEY (payno));
-ALTER TABLE pay ADD COLUMN IF NOT EXISTS userno INT NULL;
-ALTER TABLE pay ADD COLUMN IF NOT EXISTS username VARCHAR(50) NULL;
-ALTER TABLE pay ADD COLUMN IF NOT EXISTS ptype INT NOT NULL DEFAULT 0;
-ALTER TABLE pay ADD COLUMN IF NOT EXISTS pstatus INT NOT NULL DEFAULT 1;
-ALTER TABLE pay ADD COLUMN IF NOT EXISTS rstatus INT NOT NULL DEFAULT 0;
-ALTER TABLE pay ADD COLUMN IF NOT EXISTS refunding INT NOT NULL DEFAULT 0;
-ALTER TABLE pay ADD COLUMN IF NOT EXISTS orgamt INT NOT NULL DEFAULT 0;
-ALTER TABLE pay ADD COLUMN IF NOT EXISTS isinmoney INT NOT NULL DEFAULT 0;
-ALTER TABLE pay ADD COLUMN IF NOT EXISTS payamt INT NOT NULL DEFAULT 0;
-ALTER TABLE pay ADD COLUMN IF NOT EXISTS cmno INT NULL;
-ALTER TABLE pay ADD COLUMN IF NOT EXISTS cmnos VARCHAR(500) NULL;
-ALTER TABLE pay ADD COLUMN IF NOT EXISTS iscashrct INT NOT NULL DEFAULT 0;
-ALTER TABLE pay ADD COLUMN IF NOT EXISTS pplno BIGINT NULL;
-ALTER TABLE pay ADD COLUMN IF NOT EXISTS cmisno BIGINT NULL;
-ALTER TABLE pay ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE pay ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-
--- Payments, refunds and tax invoices (admin; issue 11: src/Sql/pay.xml pay.paydvr*/pay.unpay/pay.abspay/pay.unpaymoney/
--- pay.paycancel/pay.payrfdcancel.up/pay.untax/pay.tax*, src/Sql/cr.xml cr.pay*). The states are named in pay.xml.
-CREATE TABLE IF NOT EXISTS pay (payno BIGINT AUTO_INCREMENT, PRIMARY KEY (payno));
-ALTER TABLE pay ADD COLUMN IF NOT EXISTS userno INT NULL;
-ALTER TABLE pay ADD COLUMN IF NOT EXISTS ptype INT NOT NULL DEFAULT 0;
-ALTER TABLE pay ADD COLUMN IF NOT EXISTS pstatus INT NOT NULL DEFAULT 1;
-ALTER TABLE pay ADD COLUMN IF NOT EXISTS rstatus INT NOT NULL DEFAULT 0;
-ALTER TABLE pay ADD COLUMN IF NOT EXISTS isinmoney INT NOT NULL DEFAULT 0;
-ALTER TABLE pay ADD COLUMN IF NOT EXISTS payamt INT NOT NULL DEFAULT 0;
-ALTER TABLE pay ADD COLUMN IF NOT EXISTS payoktime DATETIME NULL;
-ALTER TABLE pay ADD COLUMN IF NOT EXISTS ispg INT NOT NULL DEFAULT 0;
-ALTER TABLE pay ADD COLUMN IF NOT EXISTS pgkey VARCHAR(100) NULL;
-ALTER TABLE pay ADD COLUMN IF NOT EXISTS deliamt INT NOT NULL DEFAULT 0;
-ALTER TABLE pay ADD COLUMN IF NOT EXISTS isrefunddvr INT NOT NULL DEFAULT 0;
-ALTER TABLE pay ADD COLUMN IF NOT EXISTS iscanceled INT NOT NULL DEFAULT 0;
-ALTER TABLE pay ADD COLUMN IF NOT EXISTS refundamt INT NOT NULL DEFAULT 0;
-ALTER TABLE pay ADD COLUMN IF NOT EXISTS refundtime DATETIME NULL;
-ALTER TABLE pay ADD COLUMN IF NOT EXISTS istax INT NOT NULL DEFAULT 1;
-ALTER TABLE pay ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE pay ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE pay ADD COLUMN IF NOT EXISTS udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-CREATE TABLE IF NOT EXISTS payitem (pino BIGINT AUTO_INCREMENT, PRIMARY KEY (pino));
-ALTER TABLE payitem ADD COLUMN IF NOT EXISTS payno BIGINT NULL;
-ALTER TABLE payitem ADD COLUMN IF NOT EXISTS ptype INT NOT NULL DEFAULT 0;
-ALTER TABLE payitem ADD COLUMN IF NOT EXISTS itemno INT NULL;
-ALTER TABLE payitem ADD COLUMN IF NOT EXISTS pcno INT NULL;
-ALTER TABLE payitem ADD COLUMN IF NOT EXISTS userno INT NULL;
-ALTER TABLE payitem ADD COLUMN IF NOT EXISTS status INT NOT NULL DEFAULT 1;
-ALTER TABLE payitem ADD COLUMN IF NOT EXISTS ispc INT NOT NULL DEFAULT 0;
-ALTER TABLE payitem ADD COLUMN IF NOT EXISTS pstatus INT NOT NULL DEFAULT 1;
-ALTER TABLE payitem ADD COLUMN IF NOT EXISTS rstatus INT NOT NULL DEFAULT 0;
-ALTER TABLE payitem ADD COLUMN IF NOT EXISTS pcnt INT NOT NULL DEFAULT 1;
-ALTER TABLE payitem ADD COLUMN IF NOT EXISTS orgamt INT NOT NULL DEFAULT 0;
-ALTER TABLE payitem ADD COLUMN IF NOT EXISTS payamt INT NOT NULL DEFAULT 0;
-ALTER TABLE payitem ADD COLUMN IF NOT EXISTS payamtcash INT NOT NULL DEFAULT 0;
-ALTER TABLE payitem ADD COLUMN IF NOT EXISTS payamtcard INT NOT NULL DEFAULT 0;
-ALTER TABLE payitem ADD COLUMN IF NOT EXISTS cmisno BIGINT NULL;
-ALTER TABLE payitem ADD COLUMN IF NOT EXISTS isrebate INT NOT NULL DEFAULT 0;
-ALTER TABLE payitem ADD COLUMN IF NOT EXISTS isjoin INT NOT NULL DEFAULT 0;
-ALTER TABLE payitem ADD COLUMN IF NOT EXISTS rbank VARCHAR(50) NULL;
-ALTER TABLE payitem ADD COLUMN IF NOT EXISTS rbankaccnum VARCHAR(50) NULL;
-ALTER TABLE payitem ADD COLUMN IF NOT EXISTS tbankuser VARCHAR(50) NULL;
-ALTER TABLE payitem ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE payitem ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-
--- The application log of an admin enrolment (LECTReg): the learner's and the company's details of the day.
-CREATE TABLE IF NOT EXISTS pplog (pplno BIGINT AUTO_INCREMENT, PRIMARY KEY (pplno));
-ALTER TABLE pplog ADD COLUMN IF NOT EXISTS cmno INT NULL;
-ALTER TABLE pplog ADD COLUMN IF NOT EXISTS userno INT NULL;
-ALTER TABLE pplog ADD COLUMN IF NOT EXISTS asno INT NULL;
-ALTER TABLE pplog ADD COLUMN IF NOT EXISTS cmisno BIGINT NULL;
-ALTER TABLE pplog ADD COLUMN IF NOT EXISTS isready INT NOT NULL DEFAULT 0;
-ALTER TABLE pplog ADD COLUMN IF NOT EXISTS isrebate INT NULL;
-ALTER TABLE pplog ADD COLUMN IF NOT EXISTS rbankname VARCHAR(50) NULL;
-ALTER TABLE pplog ADD COLUMN IF NOT EXISTS rbankacc VARCHAR(50) NULL;
-ALTER TABLE pplog ADD COLUMN IF NOT EXISTS rbankowner VARCHAR(50) NULL;
-ALTER TABLE pplog ADD COLUMN IF NOT EXISTS cgcode VARCHAR(20) NULL;
-ALTER TABLE pplog ADD COLUMN IF NOT EXISTS cgno INT NULL;
-ALTER TABLE pplog ADD COLUMN IF NOT EXISTS cshape INT NOT NULL DEFAULT 0;
-ALTER TABLE pplog ADD COLUMN IF NOT EXISTS userpno VARCHAR(20) NULL;
-ALTER TABLE pplog ADD COLUMN IF NOT EXISTS mobile VARCHAR(20) NULL;
-ALTER TABLE pplog ADD COLUMN IF NOT EXISTS email VARCHAR(100) NULL;
-ALTER TABLE pplog ADD COLUMN IF NOT EXISTS upost VARCHAR(10) NULL;
-ALTER TABLE pplog ADD COLUMN IF NOT EXISTS uaddress1 VARCHAR(200) NULL;
-ALTER TABLE pplog ADD COLUMN IF NOT EXISTS uaddress2 VARCHAR(200) NULL;
-ALTER TABLE pplog ADD COLUMN IF NOT EXISTS isassignuser INT NOT NULL DEFAULT 0;
-ALTER TABLE pplog ADD COLUMN IF NOT EXISTS uduty VARCHAR(50) NULL;
-ALTER TABLE pplog ADD COLUMN IF NOT EXISTS slevel INT NOT NULL DEFAULT 0;
-ALTER TABLE pplog ADD COLUMN IF NOT EXISTS asname VARCHAR(100) NULL;
-ALTER TABLE pplog ADD COLUMN IF NOT EXISTS brno VARCHAR(20) NULL;
-ALTER TABLE pplog ADD COLUMN IF NOT EXISTS ceoname VARCHAR(50) NULL;
-ALTER TABLE pplog ADD COLUMN IF NOT EXISTS post VARCHAR(10) NULL;
-ALTER TABLE pplog ADD COLUMN IF NOT EXISTS address1 VARCHAR(200) NULL;
-ALTER TABLE pplog ADD COLUMN IF NOT EXISTS address2 VARCHAR(200) NULL;
-ALTER TABLE pplog ADD COLUMN IF NOT EXISTS btype VARCHAR(100) NULL;
-ALTER TABLE pplog ADD COLUMN IF NOT EXISTS bkind VARCHAR(100) NULL;
-ALTER TABLE pplog ADD COLUMN IF NOT EXISTS fgnobno BIGINT NULL;
-ALTER TABLE pplog ADD COLUMN IF NOT EXISTS eino VARCHAR(50) NULL;
-ALTER TABLE pplog ADD COLUMN IF NOT EXISTS mname VARCHAR(50) NULL;
-ALTER TABLE pplog ADD COLUMN IF NOT EXISTS mphone VARCHAR(20) NULL;
-ALTER TABLE pplog ADD COLUMN IF NOT EXISTS taxemail VARCHAR(100) NULL;
-ALTER TABLE pplog ADD COLUMN IF NOT EXISTS typeman INT NULL;
-ALTER TABLE pplog ADD COLUMN IF NOT EXISTS typejob INT NULL;
-ALTER TABLE pplog ADD COLUMN IF NOT EXISTS typeedu INT NULL;
-ALTER TABLE pplog ADD COLUMN IF NOT EXISTS typegrade INT NULL;
-ALTER TABLE pplog ADD COLUMN IF NOT EXISTS typejobitem VARCHAR(50) NULL;
-ALTER TABLE pplog ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE pplog ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE pplog ADD COLUMN IF NOT EXISTS cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-
--- The enrolment notices' schedule (days before/after, hour, channels).
-CREATE TABLE IF NOT EXISTS scdlect (scdno INT AUTO_INCREMENT, PRIMARY KEY (scdno));
-ALTER TABLE scdlect ADD COLUMN IF NOT EXISTS dday INT NOT NULL DEFAULT 0;
-ALTER TABLE scdlect ADD COLUMN IF NOT EXISTS dtime INT NOT NULL DEFAULT 0;
-ALTER TABLE scdlect ADD COLUMN IF NOT EXISTS istalk INT NOT NULL DEFAULT 0;
-ALTER TABLE scdlect ADD COLUMN IF NOT EXISTS isemail INT NOT NULL DEFAULT 0;
-ALTER TABLE scdlect ADD COLUMN IF NOT EXISTS isuse INT NOT NULL DEFAULT 1;
-ALTER TABLE scdlect ADD COLUMN IF NOT EXISTS issms INT NOT NULL DEFAULT 0;
-ALTER TABLE scdlect ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE scdlect ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE scdlect ADD COLUMN IF NOT EXISTS udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-
--- Completion documents of past years (kept as they were issued; DocumnetsPast).
-CREATE TABLE IF NOT EXISTS document (no BIGINT AUTO_INCREMENT, PRIMARY KEY (no));
-ALTER TABLE document ADD COLUMN IF NOT EXISTS userpno VARCHAR(20) NULL;
-ALTER TABLE document ADD COLUMN IF NOT EXISTS username VARCHAR(50) NULL;
-ALTER TABLE document ADD COLUMN IF NOT EXISTS cg VARCHAR(20) NULL;
-ALTER TABLE document ADD COLUMN IF NOT EXISTS cgname VARCHAR(100) NULL;
-ALTER TABLE document ADD COLUMN IF NOT EXISTS kind VARCHAR(50) NULL;
-ALTER TABLE document ADD COLUMN IF NOT EXISTS ssdate DATETIME NULL;
-ALTER TABLE document ADD COLUMN IF NOT EXISTS sedate DATETIME NULL;
-ALTER TABLE document ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE document ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE document ADD COLUMN IF NOT EXISTS udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-
-CREATE TABLE IF NOT EXISTS users (userno INT AUTO_INCREMENT, PRIMARY KEY (userno));
-ALTER TABLE users ADD COLUMN IF NOT EXISTS userid VARCHAR(50) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS username VARCHAR(50) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS usertype INT NOT NULL DEFAULT 1;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS asno INT NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS status INT NOT NULL DEFAULT 1;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS email VARCHAR(100) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS mobile VARCHAR(20) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS userpno VARCHAR(20) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS birthday VARCHAR(10) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS post VARCHAR(10) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS address1 VARCHAR(200) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS address2 VARCHAR(200) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS isassignuser INT NOT NULL DEFAULT 0;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS uduty VARCHAR(50) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS slevel INT NOT NULL DEFAULT 0;
-
-CREATE TABLE IF NOT EXISTS assign (asno INT AUTO_INCREMENT, PRIMARY KEY (asno));
-ALTER TABLE assign ADD COLUMN IF NOT EXISTS asname VARCHAR(100) NULL;
-ALTER TABLE assign ADD COLUMN IF NOT EXISTS brno VARCHAR(20) NULL;
-ALTER TABLE assign ADD COLUMN IF NOT EXISTS ceoname VARCHAR(50) NULL;
-ALTER TABLE assign ADD COLUMN IF NOT EXISTS post VARCHAR(10) NULL;
-ALTER TABLE assign ADD COLUMN IF NOT EXISTS address1 VARCHAR(200) NULL;
-ALTER TABLE assign ADD COLUMN IF NOT EXISTS address2 VARCHAR(200) NULL;
-ALTER TABLE assign ADD COLUMN IF NOT EXISTS btype VARCHAR(100) NULL;
-ALTER TABLE assign ADD COLUMN IF NOT EXISTS bkind VARCHAR(100) NULL;
-ALTER TABLE assign ADD COLUMN IF NOT EXISTS fgnobno BIGINT NULL;
-ALTER TABLE assign ADD COLUMN IF NOT EXISTS eino VARCHAR(50) NULL;
-ALTER TABLE assign ADD COLUMN IF NOT EXISTS mname VARCHAR(50) NULL;
-ALTER TABLE assign ADD COLUMN IF NOT EXISTS mphone VARCHAR(20) NULL;
-ALTER TABLE assign ADD COLUMN IF NOT EXISTS taxemail VARCHAR(100) NULL;
-
-CREATE TABLE IF NOT EXISTS pagelog (plno BIGINT AUTO_INCREMENT, PRIMARY KEY (plno));
-ALTER TABLE pagelog ADD COLUMN IF NOT EXISTS uno BIGINT NOT NULL DEFAULT 0;
-ALTER TABLE pagelog ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE pagelog ADD COLUMN IF NOT EXISTS logsite INT NOT NULL DEFAULT 0;
-ALTER TABLE pagelog ADD COLUMN IF NOT EXISTS menuno INT NULL;
-ALTER TABLE pagelog ADD COLUMN IF NOT EXISTS loginfo TEXT NULL;
-ALTER TABLE pagelog ADD COLUMN IF NOT EXISTS cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
--- Admin: course sessions (cminning), their schedules (cminningscd), evaluation (cmev), tests (cmex,
--- cmexq, cmexlayer), assignments (cmsd), surveys (cmrs, rsc, rscq), classroom menu (cm) and the question
--- bank (question, questionitem); the learners' rows that lock them (lectex, lectsd, lectrs); lect's schedule.
-CREATE TABLE IF NOT EXISTS cm (cmno INT AUTO_INCREMENT, PRIMARY KEY (cmno));
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS cname VARCHAR(200) NOT NULL DEFAULT '';
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS menuplan INT NOT NULL DEFAULT 1;
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS menustudy INT NOT NULL DEFAULT 1;
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS menuexam INT NOT NULL DEFAULT 1;
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS menuresearch INT NOT NULL DEFAULT 1;
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS menugrade INT NOT NULL DEFAULT 1;
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS bmnos VARCHAR(200) NULL;
-
-CREATE TABLE IF NOT EXISTS cminning (cmino BIGINT AUTO_INCREMENT, PRIMARY KEY (cmino));
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS cmno INT NOT NULL DEFAULT 0;
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS ctno INT NOT NULL DEFAULT 0;
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS iseq INT NOT NULL DEFAULT 0;
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS ititle VARCHAR(200) NULL;
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS icontent MEDIUMTEXT NULL;
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS isonline INT NOT NULL DEFAULT 0;
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS isscd INT NOT NULL DEFAULT 0;
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS scdtype INT NOT NULL DEFAULT 0;
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS istaste INT NOT NULL DEFAULT 0;
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS atime INT NOT NULL DEFAULT 0;
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS week INT NOT NULL DEFAULT 0;
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS iday INT NOT NULL DEFAULT 0;
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS idate DATETIME NULL;
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS ist VARCHAR(20) NULL;
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS iet VARCHAR(20) NULL;
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS sttime INT NOT NULL DEFAULT 0;
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS mstime INT NOT NULL DEFAULT 0;
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS metime INT NOT NULL DEFAULT 0;
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS fgno BIGINT NULL;
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS fgnooff BIGINT NULL;
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS fgnotf BIGINT NULL;
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS uno BIGINT NOT NULL DEFAULT 0;
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-
-CREATE TABLE IF NOT EXISTS cminningscd (cmisno BIGINT AUTO_INCREMENT, PRIMARY KEY (cmisno));
-ALTER TABLE cminningscd ADD COLUMN IF NOT EXISTS cmino BIGINT NOT NULL DEFAULT 0;
-ALTER TABLE cminningscd ADD COLUMN IF NOT EXISTS estart DATETIME NULL;
-ALTER TABLE cminningscd ADD COLUMN IF NOT EXISTS eend DATETIME NULL;
-ALTER TABLE cminningscd ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE cminningscd ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE cminningscd ADD COLUMN IF NOT EXISTS udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-ALTER TABLE cminningscd ADD COLUMN IF NOT EXISTS cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-
-CREATE TABLE IF NOT EXISTS lect (lectno BIGINT AUTO_INCREMENT, PRIMARY KEY (lectno));
-ALTER TABLE lect ADD COLUMN IF NOT EXISTS cmisno BIGINT NULL;
-ALTER TABLE lect ADD COLUMN IF NOT EXISTS sdate DATETIME NULL;
-ALTER TABLE lect ADD COLUMN IF NOT EXISTS edate DATETIME NULL;
-
-CREATE TABLE IF NOT EXISTS cmev (cmno INT, PRIMARY KEY (cmno));
-ALTER TABLE cmev ADD COLUMN IF NOT EXISTS rprogress INT NOT NULL DEFAULT 0;
-ALTER TABLE cmev ADD COLUMN IF NOT EXISTS rexam INT NOT NULL DEFAULT 0;
-ALTER TABLE cmev ADD COLUMN IF NOT EXISTS rsd INT NOT NULL DEFAULT 0;
-ALTER TABLE cmev ADD COLUMN IF NOT EXISTS rattend INT NOT NULL DEFAULT 0;
-ALTER TABLE cmev ADD COLUMN IF NOT EXISTS passpoint INT NOT NULL DEFAULT 0;
-ALTER TABLE cmev ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE cmev ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE cmev ADD COLUMN IF NOT EXISTS udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-
-CREATE TABLE IF NOT EXISTS cmex (exno INT AUTO_INCREMENT, PRIMARY KEY (exno));
-ALTER TABLE cmex ADD COLUMN IF NOT EXISTS cmno INT NULL;
-ALTER TABLE cmex ADD COLUMN IF NOT EXISTS extype INT NOT NULL DEFAULT 0;
-ALTER TABLE cmex ADD COLUMN IF NOT EXISTS eqtype INT NOT NULL DEFAULT 0;
-ALTER TABLE cmex ADD COLUMN IF NOT EXISTS tpoint INT NOT NULL DEFAULT 0;
-ALTER TABLE cmex ADD COLUMN IF NOT EXISTS qcount INT NOT NULL DEFAULT 0;
-ALTER TABLE cmex ADD COLUMN IF NOT EXISTS testsdate DATETIME NULL;
-ALTER TABLE cmex ADD COLUMN IF NOT EXISTS testedate DATETIME NULL;
-ALTER TABLE cmex ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE cmex ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE cmex ADD COLUMN IF NOT EXISTS udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-CREATE TABLE IF NOT EXISTS cmexq (eqno INT AUTO_INCREMENT, PRIMARY KEY (eqno));
-ALTER TABLE cmexq ADD COLUMN IF NOT EXISTS exno INT NOT NULL DEFAULT 0;
-ALTER TABLE cmexq ADD COLUMN IF NOT EXISTS qno INT NOT NULL DEFAULT 0;
-CREATE TABLE IF NOT EXISTS cmexlayer (exlno INT AUTO_INCREMENT, PRIMARY KEY (exlno));
-ALTER TABLE cmexlayer ADD COLUMN IF NOT EXISTS exno INT NOT NULL DEFAULT 0;
-
-CREATE TABLE IF NOT EXISTS cmsd (sdno INT AUTO_INCREMENT, PRIMARY KEY (sdno));
-ALTER TABLE cmsd ADD COLUMN IF NOT EXISTS cmno INT NOT NULL DEFAULT 0;
-ALTER TABLE cmsd ADD COLUMN IF NOT EXISTS sdtype INT NOT NULL DEFAULT 0;
-ALTER TABLE cmsd ADD COLUMN IF NOT EXISTS sdtitle VARCHAR(200) NULL;
-CREATE TABLE IF NOT EXISTS lectsd (lsdno BIGINT AUTO_INCREMENT, PRIMARY KEY (lsdno));
-ALTER TABLE lectsd ADD COLUMN IF NOT EXISTS lectno BIGINT NOT NULL;
-ALTER TABLE lectsd ADD COLUMN IF NOT EXISTS sdno INT NOT NULL DEFAULT 0;
-ALTER TABLE lectsd ADD COLUMN IF NOT EXISTS fgno BIGINT NULL;
-ALTER TABLE lectsd ADD COLUMN IF NOT EXISTS sdtext MEDIUMTEXT NULL;
-ALTER TABLE lectsd ADD COLUMN IF NOT EXISTS sdstate INT NOT NULL DEFAULT 0;
-ALTER TABLE lectsd ADD COLUMN IF NOT EXISTS spoint INT NOT NULL DEFAULT 0;
-ALTER TABLE lectsd ADD COLUMN IF NOT EXISTS scomment MEDIUMTEXT NULL;
-ALTER TABLE lectsd ADD COLUMN IF NOT EXISTS ccount INT NOT NULL DEFAULT 0;
-ALTER TABLE lectsd ADD COLUMN IF NOT EXISTS spoint2 INT NULL;
-ALTER TABLE lectsd ADD COLUMN IF NOT EXISTS scomment2 MEDIUMTEXT NULL;
-ALTER TABLE lectsd ADD COLUMN IF NOT EXISTS fgnoadmin BIGINT NULL;
-ALTER TABLE lectsd ADD COLUMN IF NOT EXISTS isadminfile VARCHAR(1) NOT NULL DEFAULT '';
-ALTER TABLE lectsd ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE lectsd ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE lectsd ADD COLUMN IF NOT EXISTS udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-CREATE TABLE IF NOT EXISTS lectsdboard (sbno BIGINT AUTO_INCREMENT, PRIMARY KEY (sbno));
-ALTER TABLE lectsdboard ADD COLUMN IF NOT EXISTS sdno INT NOT NULL;
-ALTER TABLE lectsdboard ADD COLUMN IF NOT EXISTS lectno BIGINT NOT NULL;
-ALTER TABLE lectsdboard ADD COLUMN IF NOT EXISTS userno INT NOT NULL;
-ALTER TABLE lectsdboard ADD COLUMN IF NOT EXISTS bcontent MEDIUMTEXT NULL;
-ALTER TABLE lectsdboard ADD COLUMN IF NOT EXISTS isdel INT NOT NULL DEFAULT 0;
-ALTER TABLE lectsdboard ADD COLUMN IF NOT EXISTS cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-CREATE TABLE IF NOT EXISTS file (fileno BIGINT AUTO_INCREMENT, PRIMARY KEY (fileno));
-ALTER TABLE file ADD COLUMN IF NOT EXISTS fgno BIGINT NOT NULL;
-ALTER TABLE file ADD COLUMN IF NOT EXISTS fileurl VARCHAR(255) NOT NULL;
-ALTER TABLE file ADD COLUMN IF NOT EXISTS isdel INT NOT NULL DEFAULT 0;
-ALTER TABLE file ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE file ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-CREATE TABLE IF NOT EXISTS exam (exno INT AUTO_INCREMENT, PRIMARY KEY (exno));
-ALTER TABLE exam ADD COLUMN IF NOT EXISTS exname VARCHAR(200) NULL;
-ALTER TABLE exam ADD COLUMN IF NOT EXISTS retime DATETIME NULL;
-ALTER TABLE exam ADD COLUMN IF NOT EXISTS estime DATETIME NULL;
-ALTER TABLE exam ADD COLUMN IF NOT EXISTS eetime DATETIME NULL;
-ALTER TABLE exam ADD COLUMN IF NOT EXISTS certdate DATETIME NULL;
-ALTER TABLE exam ADD COLUMN IF NOT EXISTS certindate DATETIME NULL;
-ALTER TABLE exam ADD COLUMN IF NOT EXISTS fgno BIGINT NULL;
-ALTER TABLE exam ADD COLUMN IF NOT EXISTS isresultopen INT NOT NULL DEFAULT 0;
-ALTER TABLE exam ADD COLUMN IF NOT EXISTS isdel INT NOT NULL DEFAULT 0;
-ALTER TABLE exam ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE exam ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE exam ADD COLUMN IF NOT EXISTS udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
--- Admin: Excel uploads (issue 13: ACommon/UploadExcel): users, exam, examuser, lect, cm, cmpccm, cmpr, cminning,
--- cminningscd, ct, ncs, document and the cmex columns the upload jobs and their look-ups use. cmpr: a course's
--- instructors; ncs: the NCS code tree (depth 0 under pno = the NCS type, depths 1-3 under their parent's ncsno,
--- units (depth 4) under their depth-3 code; acode: the code with its parents' codes).
-CREATE TABLE IF NOT EXISTS users (userno INT AUTO_INCREMENT, PRIMARY KEY (userno));
-ALTER TABLE users ADD COLUMN IF NOT EXISTS userid VARCHAR(50) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS userpass VARCHAR(128) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS username VARCHAR(50) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS usertype INT NOT NULL DEFAULT 1;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS status INT NOT NULL DEFAULT 1;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS asno INT NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS email VARCHAR(100) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS mobile VARCHAR(20) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS telno VARCHAR(20) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS userpno VARCHAR(20) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS depart VARCHAR(100) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS uduty VARCHAR(100) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-
-CREATE TABLE IF NOT EXISTS exam (exno INT AUTO_INCREMENT, PRIMARY KEY (exno));
-ALTER TABLE exam ADD COLUMN IF NOT EXISTS exname VARCHAR(200) NULL;
-ALTER TABLE exam ADD COLUMN IF NOT EXISTS certdate DATETIME NULL;
-ALTER TABLE exam ADD COLUMN IF NOT EXISTS certindate DATETIME NULL;
-
-CREATE TABLE IF NOT EXISTS examuser (exno INT NOT NULL, userno INT NOT NULL, PRIMARY KEY (exno, userno));
-ALTER TABLE examuser ADD COLUMN IF NOT EXISTS status INT NOT NULL DEFAULT 1;
-ALTER TABLE examuser ADD COLUMN IF NOT EXISTS pstatus INT NOT NULL DEFAULT 4;
-ALTER TABLE examuser ADD COLUMN IF NOT EXISTS avrg FLOAT NOT NULL DEFAULT 0;
-ALTER TABLE examuser ADD COLUMN IF NOT EXISTS epoint1 FLOAT NULL;
-ALTER TABLE examuser ADD COLUMN IF NOT EXISTS epoint2 FLOAT NULL;
-ALTER TABLE examuser ADD COLUMN IF NOT EXISTS epoint3 FLOAT NULL;
-ALTER TABLE examuser ADD COLUMN IF NOT EXISTS ispass INT NOT NULL DEFAULT 0;
-ALTER TABLE examuser ADD COLUMN IF NOT EXISTS certdate DATETIME NULL;
-ALTER TABLE examuser ADD COLUMN IF NOT EXISTS certindate DATETIME NULL;
-ALTER TABLE examuser ADD COLUMN IF NOT EXISTS payno BIGINT NULL;
-ALTER TABLE examuser ADD COLUMN IF NOT EXISTS pino BIGINT NULL;
-ALTER TABLE examuser ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE examuser ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE examuser ADD COLUMN IF NOT EXISTS udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-CREATE TABLE IF NOT EXISTS examuserrenew (renewno BIGINT AUTO_INCREMENT, PRIMARY KEY (renewno));
-ALTER TABLE examuserrenew ADD COLUMN IF NOT EXISTS exno INT NOT NULL;
-ALTER TABLE examuserrenew ADD COLUMN IF NOT EXISTS userno INT NOT NULL;
-ALTER TABLE examuserrenew ADD COLUMN IF NOT EXISTS certdate DATETIME NULL;
-ALTER TABLE examuserrenew ADD COLUMN IF NOT EXISTS certindate DATETIME NULL;
-ALTER TABLE examuserrenew ADD COLUMN IF NOT EXISTS renewreason VARCHAR(500) NULL;
-ALTER TABLE examuserrenew ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE examuserrenew ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE examuserrenew ADD COLUMN IF NOT EXISTS cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-CREATE TABLE IF NOT EXISTS actlog (logno BIGINT AUTO_INCREMENT, PRIMARY KEY (logno));
-ALTER TABLE actlog ADD COLUMN IF NOT EXISTS logtype INT NOT NULL;
-ALTER TABLE actlog ADD COLUMN IF NOT EXISTS logtarget INT NOT NULL;
-ALTER TABLE actlog ADD COLUMN IF NOT EXISTS logdata TEXT NULL;
-ALTER TABLE actlog ADD COLUMN IF NOT EXISTS userno INT NULL;
-ALTER TABLE cmsd ADD COLUMN IF NOT EXISTS sdcontent MEDIUMTEXT NULL;
-ALTER TABLE cmsd ADD COLUMN IF NOT EXISTS tpoint INT NOT NULL DEFAULT 0;
-ALTER TABLE cmsd ADD COLUMN IF NOT EXISTS fgno BIGINT NULL;
-ALTER TABLE cmsd ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE cmsd ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE cmsd ADD COLUMN IF NOT EXISTS udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-ALTER TABLE cmsd ADD COLUMN IF NOT EXISTS cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-
-CREATE TABLE IF NOT EXISTS cmrs (rsno INT AUTO_INCREMENT, PRIMARY KEY (rsno));
-ALTER TABLE cmrs ADD COLUMN IF NOT EXISTS cmno INT NULL;
-ALTER TABLE cmrs ADD COLUMN IF NOT EXISTS rscno INT NULL;
-ALTER TABLE cmrs ADD COLUMN IF NOT EXISTS rstype INT NOT NULL DEFAULT 0;
-ALTER TABLE cmrs ADD COLUMN IF NOT EXISTS cmino BIGINT NOT NULL DEFAULT 0;
-ALTER TABLE cmrs ADD COLUMN IF NOT EXISTS rscondition INT NOT NULL DEFAULT 0;
-ALTER TABLE cmrs ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE cmrs ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE cmrs ADD COLUMN IF NOT EXISTS udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-ALTER TABLE cmrs ADD COLUMN IF NOT EXISTS cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-
-CREATE TABLE IF NOT EXISTS rsc (rscno INT AUTO_INCREMENT, PRIMARY KEY (rscno));
-ALTER TABLE rsc ADD COLUMN IF NOT EXISTS rscname VARCHAR(200) NULL;
-ALTER TABLE rsc ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE rsc ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE rsc ADD COLUMN IF NOT EXISTS udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-ALTER TABLE rsc ADD COLUMN IF NOT EXISTS cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-CREATE TABLE IF NOT EXISTS rscq (rscqno INT AUTO_INCREMENT, PRIMARY KEY (rscqno));
-ALTER TABLE rscq ADD COLUMN IF NOT EXISTS rscno INT NOT NULL DEFAULT 0;
-ALTER TABLE rscq ADD COLUMN IF NOT EXISTS dseq INT NOT NULL DEFAULT 0;
-ALTER TABLE rscq ADD COLUMN IF NOT EXISTS qno INT NOT NULL DEFAULT 0;
-
-CREATE TABLE IF NOT EXISTS lectex (lexno BIGINT AUTO_INCREMENT, PRIMARY KEY (lexno));
-ALTER TABLE lectex ADD COLUMN IF NOT EXISTS exno INT NOT NULL DEFAULT 0;
-CREATE TABLE IF NOT EXISTS lectsd (lsdno BIGINT AUTO_INCREMENT, PRIMARY KEY (lsdno));
-ALTER TABLE lectsd ADD COLUMN IF NOT EXISTS sdno INT NOT NULL DEFAULT 0;
-CREATE TABLE IF NOT EXISTS lectrs (lrsno BIGINT AUTO_INCREMENT, PRIMARY KEY (lrsno));
-ALTER TABLE lectrs ADD COLUMN IF NOT EXISTS rsno INT NOT NULL DEFAULT 0;
-
-CREATE TABLE IF NOT EXISTS question (qno INT AUTO_INCREMENT, PRIMARY KEY (qno));
-ALTER TABLE question ADD COLUMN IF NOT EXISTS isuse INT NOT NULL DEFAULT 1;
-CREATE TABLE IF NOT EXISTS questionitem (qino INT AUTO_INCREMENT, PRIMARY KEY (qino));
-ALTER TABLE questionitem ADD COLUMN IF NOT EXISTS qno INT NOT NULL DEFAULT 0;
-
-CREATE TABLE IF NOT EXISTS ct (ctno INT AUTO_INCREMENT, PRIMARY KEY (ctno));
-ALTER TABLE ct ADD COLUMN IF NOT EXISTS cmno INT NULL;
-ALTER TABLE ct ADD COLUMN IF NOT EXISTS ctype INT NOT NULL DEFAULT 0;
-ALTER TABLE ct ADD COLUMN IF NOT EXISTS ccode VARCHAR(50) NULL;
-ALTER TABLE ct ADD COLUMN IF NOT EXISTS ctname VARCHAR(200) NULL;
-ALTER TABLE ct ADD COLUMN IF NOT EXISTS tfurl VARCHAR(500) NULL;
-ALTER TABLE ct ADD COLUMN IF NOT EXISTS isuse INT NOT NULL DEFAULT 1;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS snsid VARCHAR(100) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS jointype INT NOT NULL DEFAULT 0;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS birthday VARCHAR(10) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS ci VARCHAR(100) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS di VARCHAR(100) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS vssn VARCHAR(20) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS post VARCHAR(10) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS address1 VARCHAR(200) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS address2 VARCHAR(200) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS telno VARCHAR(20) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS depart VARCHAR(100) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS uduty VARCHAR(100) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS userpno VARCHAR(20) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS fgnoprofile BIGINT NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS pwcallno INT NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS pwcalltime DATETIME NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
--- An SMS/talk code (the admin login's second step; a learner's attendance code): atime = issued or extended.
-CREATE TABLE IF NOT EXISTS smsauth (authno INT AUTO_INCREMENT, PRIMARY KEY (authno));
-ALTER TABLE smsauth ADD COLUMN IF NOT EXISTS lakey VARCHAR(10) NOT NULL;
-ALTER TABLE smsauth ADD COLUMN IF NOT EXISTS userno BIGINT NOT NULL DEFAULT 0;
-ALTER TABLE smsauth ADD COLUMN IF NOT EXISTS lectno BIGINT NOT NULL DEFAULT 0;
-ALTER TABLE smsauth ADD COLUMN IF NOT EXISTS atime DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
--- The identity check's result (OkCert3), written by that service's return page: rslt is its JSON text.
-CREATE TABLE IF NOT EXISTS okcert3 (no BIGINT NOT NULL, sn VARCHAR(50) NOT NULL, PRIMARY KEY (no, sn));
-ALTER TABLE okcert3 ADD COLUMN IF NOT EXISTS rslt MEDIUMTEXT NULL;
-ALTER TABLE okcert3 ADD COLUMN IF NOT EXISTS cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-CREATE TABLE IF NOT EXISTS board (bno INT AUTO_INCREMENT, PRIMARY KEY (bno));
-ALTER TABLE board ADD COLUMN IF NOT EXISTS bmno INT NOT NULL DEFAULT 0;
-ALTER TABLE board ADD COLUMN IF NOT EXISTS btitle VARCHAR(200) NULL;
-ALTER TABLE board ADD COLUMN IF NOT EXISTS bcontents MEDIUMTEXT NULL;
-ALTER TABLE board ADD COLUMN IF NOT EXISTS isdel INT NOT NULL DEFAULT 0;
-CREATE TABLE IF NOT EXISTS menupage (pno INT AUTO_INCREMENT, PRIMARY KEY (pno));
-ALTER TABLE menupage ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE menupage ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-CREATE TABLE IF NOT EXISTS lect (lectno BIGINT AUTO_INCREMENT, PRIMARY KEY (lectno));
-ALTER TABLE lect ADD COLUMN IF NOT EXISTS userno INT NOT NULL;
-ALTER TABLE lect ADD COLUMN IF NOT EXISTS cmno INT NOT NULL;
-CREATE TABLE IF NOT EXISTS lectsd (lsdno BIGINT AUTO_INCREMENT, PRIMARY KEY (lsdno));
-ALTER TABLE lectsd ADD COLUMN IF NOT EXISTS lectno BIGINT NOT NULL;
-ALTER TABLE lectsd ADD COLUMN IF NOT EXISTS sdno INT NOT NULL;
-ALTER TABLE lectsd ADD COLUMN IF NOT EXISTS fgno BIGINT NULL;
-CREATE TABLE IF NOT EXISTS filegroup (fgno BIGINT AUTO_INCREMENT, PRIMARY KEY (fgno));
-ALTER TABLE filegroup ADD COLUMN IF NOT EXISTS tablename VARCHAR(50) NULL;
-ALTER TABLE filegroup ADD COLUMN IF NOT EXISTS columnname VARCHAR(50) NULL;
-CREATE TABLE IF NOT EXISTS file (fileno BIGINT AUTO_INCREMENT, PRIMARY KEY (fileno));
-ALTER TABLE file ADD COLUMN IF NOT EXISTS fgno BIGINT NOT NULL;
-ALTER TABLE file ADD COLUMN IF NOT EXISTS cno BIGINT NULL;
-ALTER TABLE file ADD COLUMN IF NOT EXISTS orgname VARCHAR(255) NOT NULL;
-ALTER TABLE file ADD COLUMN IF NOT EXISTS fileurl VARCHAR(255) NOT NULL;
-ALTER TABLE file ADD COLUMN IF NOT EXISTS filesize INT NOT NULL DEFAULT 0;
-ALTER TABLE file ADD COLUMN IF NOT EXISTS extension VARCHAR(20) NULL;
-ALTER TABLE file ADD COLUMN IF NOT EXISTS isdel INT NOT NULL DEFAULT 0;
-ALTER TABLE file ADD COLUMN IF NOT EXISTS downcount INT NOT NULL DEFAULT 0;
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS rstime DATETIME NULL;
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS retime DATETIME NULL;
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS sstime DATETIME NULL;
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS setime DATETIME NULL;
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS gstime DATETIME NULL;
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS getime DATETIME NULL;
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS fgnocm BIGINT NULL;
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
--- The courses of a package (pcno = the package's cmno), with their order and fees.
-CREATE TABLE IF NOT EXISTS cmpccm (pcno INT NOT NULL, cmno INT NOT NULL, PRIMARY KEY (pcno, cmno));
-ALTER TABLE cmpccm ADD COLUMN IF NOT EXISTS dseq INT NOT NULL DEFAULT 0;
-ALTER TABLE cmpccm ADD COLUMN IF NOT EXISTS orginfee INT NOT NULL DEFAULT 0;
-ALTER TABLE cmpccm ADD COLUMN IF NOT EXISTS orgoutfee INT NOT NULL DEFAULT 0;
-ALTER TABLE cmpccm ADD COLUMN IF NOT EXISTS drate INT NOT NULL DEFAULT 0;
-ALTER TABLE cmpccm ADD COLUMN IF NOT EXISTS infee INT NOT NULL DEFAULT 0;
-ALTER TABLE cmpccm ADD COLUMN IF NOT EXISTS outfee INT NOT NULL DEFAULT 0;
-ALTER TABLE cmpccm ADD COLUMN IF NOT EXISTS cuno INT NOT NULL DEFAULT 0;
-ALTER TABLE cmpccm ADD COLUMN IF NOT EXISTS cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-ALTER TABLE cmpccm ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE cmpccm ADD COLUMN IF NOT EXISTS udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-ALTER TABLE cmpccm ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
--- A course's instructors (CMSave usernos) and each one's fee (CMPRPfee).
-CREATE TABLE IF NOT EXISTS cmpr (cmno INT NOT NULL, userno INT NOT NULL, PRIMARY KEY (cmno, userno));
-ALTER TABLE cmpr ADD COLUMN IF NOT EXISTS pfee INT NOT NULL DEFAULT 0;
-ALTER TABLE cmpr ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE cmpr ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE cmpr ADD COLUMN IF NOT EXISTS udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-ALTER TABLE cmpr ADD COLUMN IF NOT EXISTS cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
--- A course's books, prerequisite (ispre 1) and follow-up (ispre 0) courses, and NCS codes (depth 3).
-CREATE TABLE IF NOT EXISTS cmbook (cmno INT NOT NULL, bkno BIGINT NOT NULL, PRIMARY KEY (cmno, bkno));
-ALTER TABLE cmbook ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE cmbook ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE cmbook ADD COLUMN IF NOT EXISTS cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-CREATE TABLE IF NOT EXISTS cmrelay (cmno INT NOT NULL, rcmno INT NOT NULL, ispre INT NOT NULL, PRIMARY KEY (cmno, rcmno, ispre));
-ALTER TABLE cmrelay ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE cmrelay ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE cmrelay ADD COLUMN IF NOT EXISTS cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-CREATE TABLE IF NOT EXISTS cmncs (cmno INT NOT NULL, ndno INT NOT NULL, PRIMARY KEY (cmno, ndno));
-ALTER TABLE cmncs ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE cmncs ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE cmncs ADD COLUMN IF NOT EXISTS cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
--- The evaluation row and the classroom menu row a new course gets.
-CREATE TABLE IF NOT EXISTS cmev (cmno INT NOT NULL, PRIMARY KEY (cmno));
-ALTER TABLE cmev ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE cmev ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE cmev ADD COLUMN IF NOT EXISTS cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-CREATE TABLE IF NOT EXISTS cmmenu (cmno INT NOT NULL, PRIMARY KEY (cmno));
-ALTER TABLE cmmenu ADD COLUMN IF NOT EXISTS bmnos VARCHAR(200) NULL;
-ALTER TABLE cmmenu ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE cmmenu ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE cmmenu ADD COLUMN IF NOT EXISTS cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
--- A session's instructor (cm.cminning.profclear).
-CREATE TABLE IF NOT EXISTS cminning (cmino BIGINT AUTO_INCREMENT, PRIMARY KEY (cmino));
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS cmno INT NULL;
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS userno INT NULL;
--- A book (isuse 0: deleted).
-CREATE TABLE IF NOT EXISTS book (bkno BIGINT AUTO_INCREMENT, PRIMARY KEY (bkno));
-ALTER TABLE book ADD COLUMN IF NOT EXISTS bkname VARCHAR(200) NULL;
-ALTER TABLE book ADD COLUMN IF NOT EXISTS fgno BIGINT NULL;
-ALTER TABLE book ADD COLUMN IF NOT EXISTS fgnothumb BIGINT NULL;
-ALTER TABLE book ADD COLUMN IF NOT EXISTS isuse INT NOT NULL DEFAULT 1;
-ALTER TABLE book ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE book ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE book ADD COLUMN IF NOT EXISTS udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-ALTER TABLE book ADD COLUMN IF NOT EXISTS cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
--- NCS codes, all depths in one tree: 0 (t) under the type pno = ntype, 1 (m), 2 (b), 3 (d) under pno = the
--- parent's ncsno, 4 (u, the units) under their depth-3 code; acode is the code with its parents' codes
--- (a unit's own code). ndepth defaults to 4 for the units NCSBatch loads (name also kept in ncsname2).
-ALTER TABLE examuser ADD COLUMN IF NOT EXISTS certdate DATETIME NULL;
-ALTER TABLE examuser ADD COLUMN IF NOT EXISTS certindate DATETIME NULL;
-ALTER TABLE examuser ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE examuser ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-
-CREATE TABLE IF NOT EXISTS cm (cmno INT AUTO_INCREMENT, PRIMARY KEY (cmno));
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS cname VARCHAR(200) NULL;
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS cshape INT NOT NULL DEFAULT 0;
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS ismaster INT NOT NULL DEFAULT 0;
-
-CREATE TABLE IF NOT EXISTS cmpccm (pcno INT NOT NULL, cmno INT NOT NULL, PRIMARY KEY (pcno, cmno));
-ALTER TABLE cmpccm ADD COLUMN IF NOT EXISTS dseq INT NOT NULL DEFAULT 0;
-
-CREATE TABLE IF NOT EXISTS cmpr (cmno INT NOT NULL, userno INT NOT NULL, PRIMARY KEY (cmno, userno));
-
-CREATE TABLE IF NOT EXISTS cmex (exno INT AUTO_INCREMENT, PRIMARY KEY (exno));
-ALTER TABLE cmex ADD COLUMN IF NOT EXISTS cmno INT NULL;
-ALTER TABLE cmex ADD COLUMN IF NOT EXISTS extype INT NOT NULL DEFAULT 0;
-ALTER TABLE cmex ADD COLUMN IF NOT EXISTS tpoint INT NOT NULL DEFAULT 0;
-
-CREATE TABLE IF NOT EXISTS lect (lectno BIGINT AUTO_INCREMENT, PRIMARY KEY (lectno));
-ALTER TABLE lect ADD COLUMN IF NOT EXISTS userno INT NULL;
-ALTER TABLE lect ADD COLUMN IF NOT EXISTS cmno INT NULL;
-ALTER TABLE lect ADD COLUMN IF NOT EXISTS status INT NOT NULL DEFAULT 1;
-ALTER TABLE lect ADD COLUMN IF NOT EXISTS edate DATETIME NULL;
-ALTER TABLE lect ADD COLUMN IF NOT EXISTS iscomplete INT NOT NULL DEFAULT 0;
-
-CREATE TABLE IF NOT EXISTS cminning (cmino BIGINT AUTO_INCREMENT, PRIMARY KEY (cmino));
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS cmno INT NULL;
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS week INT NOT NULL DEFAULT 0;
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS iseq INT NOT NULL DEFAULT 0;
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS isonline INT NOT NULL DEFAULT 0;
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS ititle VARCHAR(200) NULL;
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS userno INT NOT NULL DEFAULT 0;
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS ctno INT NULL;
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS sttime INT NOT NULL DEFAULT 0;
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS atime INT NOT NULL DEFAULT 0;
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS mstime INT NOT NULL DEFAULT 0;
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS metime INT NOT NULL DEFAULT 0;
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS icontent MEDIUMTEXT NULL;
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS iday INT NOT NULL DEFAULT 0;
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS idate DATETIME NULL;
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS ist VARCHAR(20) NULL;
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS iet VARCHAR(20) NULL;
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS uno BIGINT NOT NULL DEFAULT 0;
-ALTER TABLE cminning ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-
-CREATE TABLE IF NOT EXISTS cminningscd (cmisno BIGINT AUTO_INCREMENT, PRIMARY KEY (cmisno));
-ALTER TABLE cminningscd ADD COLUMN IF NOT EXISTS cmino BIGINT NULL;
-
-CREATE TABLE IF NOT EXISTS ct (ctno INT AUTO_INCREMENT, PRIMARY KEY (ctno));
-ALTER TABLE ct ADD COLUMN IF NOT EXISTS ccode VARCHAR(50) NULL;
-ALTER TABLE ct ADD COLUMN IF NOT EXISTS ctname VARCHAR(200) NULL;
-ALTER TABLE ct ADD COLUMN IF NOT EXISTS isuse INT NOT NULL DEFAULT 1;
-
-CREATE TABLE IF NOT EXISTS ncs (ncsno INT AUTO_INCREMENT, PRIMARY KEY (ncsno));
-ALTER TABLE ncs ADD COLUMN IF NOT EXISTS ndepth INT NOT NULL DEFAULT 4;
-ALTER TABLE ncs ADD COLUMN IF NOT EXISTS pno INT NOT NULL DEFAULT 0;
-ALTER TABLE ncs ADD COLUMN IF NOT EXISTS ncscode VARCHAR(50) NULL;
-ALTER TABLE ncs ADD COLUMN IF NOT EXISTS acode VARCHAR(50) NULL;
-ALTER TABLE ncs ADD COLUMN IF NOT EXISTS ncsname VARCHAR(200) NULL;
-ALTER TABLE ncs ADD COLUMN IF NOT EXISTS ncsname2 VARCHAR(200) NULL;
-ALTER TABLE ncs ADD COLUMN IF NOT EXISTS cuno INT NOT NULL DEFAULT 0;
-ALTER TABLE ncs ADD COLUMN IF NOT EXISTS cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-ALTER TABLE ncs ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE ncs ADD COLUMN IF NOT EXISTS udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-ALTER TABLE ncs ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
--- Read here: the payments of a course or package, the enrolments counted, the instructors chosen.
-CREATE TABLE IF NOT EXISTS payitem (pino BIGINT AUTO_INCREMENT, PRIMARY KEY (pino));
-ALTER TABLE payitem ADD COLUMN IF NOT EXISTS ptype INT NOT NULL DEFAULT 0;
-ALTER TABLE payitem ADD COLUMN IF NOT EXISTS itemno INT NOT NULL DEFAULT 0;
-ALTER TABLE payitem ADD COLUMN IF NOT EXISTS pcno INT NULL;
-CREATE TABLE IF NOT EXISTS lect (lectno BIGINT AUTO_INCREMENT, PRIMARY KEY (lectno));
-ALTER TABLE lect ADD COLUMN IF NOT EXISTS cmno INT NOT NULL DEFAULT 0;
-CREATE TABLE IF NOT EXISTS users (userno INT AUTO_INCREMENT, PRIMARY KEY (userno));
-
--- admin: SMS, talk and mail to users (issue 12: ACommon SEM, GetSms, TalkTest, EmailSend,
--- EmailSendForEncourage, GetEmail, AuthKey, SetAuthKey). users.isacceptemail 0: the user declines
--- mass mail. memo/memouser: a note to users (SEM type 2). sms/smsuser: one talk or SMS send (SEM types
--- 0 and 3) and its recipients with their result (smstype A talk, S SMS; isok 1 sent, 0 refused, -1 no
--- mobile, -2 API not reached). emailsend: one mass mail (rcvs "name:email;...", sendeds the addresses
--- it went to, bans those skipped). emailban: addresses skipped by a send (sendno) or declined
--- (sendno 0); a listed address gets no mass mail. authkey: a random key per (authtype, user, job).
-CREATE TABLE IF NOT EXISTS users (userno INT AUTO_INCREMENT, PRIMARY KEY (userno));
-ALTER TABLE users ADD COLUMN IF NOT EXISTS username VARCHAR(50) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS email VARCHAR(100) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS mobile VARCHAR(20) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS isacceptemail INT NOT NULL DEFAULT 1;
-
-CREATE TABLE IF NOT EXISTS lect (lectno BIGINT AUTO_INCREMENT, PRIMARY KEY (lectno));
-ALTER TABLE lect ADD COLUMN IF NOT EXISTS userno INT NULL;
-ALTER TABLE lect ADD COLUMN IF NOT EXISTS cmno INT NULL;
-ALTER TABLE lect ADD COLUMN IF NOT EXISTS status INT NOT NULL DEFAULT 1;
-
-CREATE TABLE IF NOT EXISTS memo (mno BIGINT AUTO_INCREMENT, PRIMARY KEY (mno));
-ALTER TABLE memo ADD COLUMN IF NOT EXISTS mtitle VARCHAR(200) NULL;
-ALTER TABLE memo ADD COLUMN IF NOT EXISTS mcontents TEXT NULL;
-ALTER TABLE memo ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE memo ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE memo ADD COLUMN IF NOT EXISTS cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-CREATE TABLE IF NOT EXISTS memouser (mno BIGINT NOT NULL, userno INT NOT NULL, PRIMARY KEY (mno, userno));
-ALTER TABLE memouser ADD COLUMN IF NOT EXISTS isread INT NOT NULL DEFAULT 0;
-
-CREATE TABLE IF NOT EXISTS sms (mno BIGINT AUTO_INCREMENT, PRIMARY KEY (mno));
-ALTER TABLE sms ADD COLUMN IF NOT EXISTS mcontents TEXT NULL;
-ALTER TABLE sms ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE sms ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE sms ADD COLUMN IF NOT EXISTS cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-CREATE TABLE IF NOT EXISTS smsuser (mno BIGINT NOT NULL, userno INT NOT NULL, PRIMARY KEY (mno, userno));
-ALTER TABLE smsuser ADD COLUMN IF NOT EXISTS smstype VARCHAR(5) NULL;
-ALTER TABLE smsuser ADD COLUMN IF NOT EXISTS isok INT NOT NULL DEFAULT 0;
-ALTER TABLE smsuser ADD COLUMN IF NOT EXISTS mobile VARCHAR(20) NULL;
-ALTER TABLE smsuser ADD COLUMN IF NOT EXISTS msgid VARCHAR(100) NULL;
-ALTER TABLE smsuser ADD COLUMN IF NOT EXISTS message VARCHAR(500) NULL;
-
-CREATE TABLE IF NOT EXISTS emailsend (sendno BIGINT AUTO_INCREMENT, PRIMARY KEY (sendno));
-ALTER TABLE emailsend ADD COLUMN IF NOT EXISTS cmno INT NULL;
-ALTER TABLE emailsend ADD COLUMN IF NOT EXISTS etitle VARCHAR(300) NULL;
-ALTER TABLE emailsend ADD COLUMN IF NOT EXISTS ehtml MEDIUMTEXT NULL;
-ALTER TABLE emailsend ADD COLUMN IF NOT EXISTS fgno BIGINT NULL;
-ALTER TABLE emailsend ADD COLUMN IF NOT EXISTS rcvcount INT NOT NULL DEFAULT 0;
-ALTER TABLE emailsend ADD COLUMN IF NOT EXISTS rcvs MEDIUMTEXT NULL;
-ALTER TABLE emailsend ADD COLUMN IF NOT EXISTS readcount INT NOT NULL DEFAULT 0;
-ALTER TABLE emailsend ADD COLUMN IF NOT EXISTS reademails MEDIUMTEXT NULL;
-ALTER TABLE emailsend ADD COLUMN IF NOT EXISTS sendeds MEDIUMTEXT NULL;
-ALTER TABLE emailsend ADD COLUMN IF NOT EXISTS bans MEDIUMTEXT NULL;
-ALTER TABLE emailsend ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE emailsend ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE emailsend ADD COLUMN IF NOT EXISTS cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-
-CREATE TABLE IF NOT EXISTS emailban (ebno BIGINT AUTO_INCREMENT, PRIMARY KEY (ebno));
-ALTER TABLE emailban ADD COLUMN IF NOT EXISTS sendno BIGINT NOT NULL DEFAULT 0;
-ALTER TABLE emailban ADD COLUMN IF NOT EXISTS semail VARCHAR(100) NULL;
-ALTER TABLE emailban ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE emailban ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE emailban ADD COLUMN IF NOT EXISTS cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-
-CREATE TABLE IF NOT EXISTS authkey (authtype INT NOT NULL, userno INT NOT NULL, jobkey VARCHAR(100) NOT NULL, PRIMARY KEY (authtype, userno, jobkey));
-ALTER TABLE authkey ADD COLUMN IF NOT EXISTS randkey INT NOT NULL DEFAULT 0;
-ALTER TABLE authkey ADD COLUMN IF NOT EXISTS cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-ALTER TABLE payitem ADD COLUMN IF NOT EXISTS pstatus INT NOT NULL DEFAULT 1;
-ALTER TABLE payitem ADD COLUMN IF NOT EXISTS rstatus INT NOT NULL DEFAULT 0;
-ALTER TABLE payitem ADD COLUMN IF NOT EXISTS pcnt INT NOT NULL DEFAULT 1;
-ALTER TABLE payitem ADD COLUMN IF NOT EXISTS payamt INT NOT NULL DEFAULT 0;
-ALTER TABLE payitem ADD COLUMN IF NOT EXISTS refundamt INT NOT NULL DEFAULT 0;
-ALTER TABLE payitem ADD COLUMN IF NOT EXISTS refundtime DATETIME NULL;
-ALTER TABLE payitem ADD COLUMN IF NOT EXISTS refundinfo VARCHAR(500) NULL;
-ALTER TABLE payitem ADD COLUMN IF NOT EXISTS refundstatus INT NOT NULL DEFAULT 0;
-ALTER TABLE payitem ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE payitem ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE payitem ADD COLUMN IF NOT EXISTS udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-CREATE TABLE IF NOT EXISTS lect (lectno BIGINT AUTO_INCREMENT, PRIMARY KEY (lectno));
-ALTER TABLE lect ADD COLUMN IF NOT EXISTS payno BIGINT NULL;
-ALTER TABLE lect ADD COLUMN IF NOT EXISTS pino BIGINT NULL;
-ALTER TABLE lect ADD COLUMN IF NOT EXISTS status INT NOT NULL DEFAULT 1;
-ALTER TABLE lect ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE lect ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE lect ADD COLUMN IF NOT EXISTS udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-CREATE TABLE IF NOT EXISTS examuser (exno INT NOT NULL, userno INT NOT NULL, PRIMARY KEY (exno, userno));
-ALTER TABLE examuser ADD COLUMN IF NOT EXISTS pino BIGINT NULL;
-ALTER TABLE examuser ADD COLUMN IF NOT EXISTS pstatus INT NOT NULL DEFAULT 4;
-ALTER TABLE examuser ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE examuser ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-CREATE TABLE IF NOT EXISTS users (userno INT AUTO_INCREMENT, PRIMARY KEY (userno));
-ALTER TABLE users ADD COLUMN IF NOT EXISTS username VARCHAR(50) NULL;
-ALTER TABLE users ADD COLUMN IF NOT EXISTS mobile VARCHAR(20) NULL;
-CREATE TABLE IF NOT EXISTS cm (cmno INT AUTO_INCREMENT, PRIMARY KEY (cmno));
-ALTER TABLE cm ADD COLUMN IF NOT EXISTS cname VARCHAR(200) NULL;
-CREATE TABLE IF NOT EXISTS book (bkno BIGINT AUTO_INCREMENT, PRIMARY KEY (bkno));
-ALTER TABLE book ADD COLUMN IF NOT EXISTS bkname VARCHAR(200) NULL;
--- The delivery of a payment's books.
-CREATE TABLE IF NOT EXISTS paydvr (payno BIGINT NOT NULL, PRIMARY KEY (payno));
-ALTER TABLE paydvr ADD COLUMN IF NOT EXISTS rname VARCHAR(50) NULL;
-ALTER TABLE paydvr ADD COLUMN IF NOT EXISTS mobile VARCHAR(20) NULL;
-ALTER TABLE paydvr ADD COLUMN IF NOT EXISTS post VARCHAR(10) NULL;
-ALTER TABLE paydvr ADD COLUMN IF NOT EXISTS address1 VARCHAR(200) NULL;
-ALTER TABLE paydvr ADD COLUMN IF NOT EXISTS address2 VARCHAR(200) NULL;
-ALTER TABLE paydvr ADD COLUMN IF NOT EXISTS dvrcode VARCHAR(50) NULL;
-ALTER TABLE paydvr ADD COLUMN IF NOT EXISTS dvrtime DATETIME NULL;
-ALTER TABLE paydvr ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE paydvr ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE paydvr ADD COLUMN IF NOT EXISTS udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-ALTER TABLE paydvr ADD COLUMN IF NOT EXISTS cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
--- The refund request of a payment.
-CREATE TABLE IF NOT EXISTS payrfd (payno BIGINT NOT NULL, PRIMARY KEY (payno));
-ALTER TABLE payrfd ADD COLUMN IF NOT EXISTS rstatus INT NOT NULL DEFAULT 1;
-ALTER TABLE payrfd ADD COLUMN IF NOT EXISTS rfdamt INT NOT NULL DEFAULT 0;
-ALTER TABLE payrfd ADD COLUMN IF NOT EXISTS rfdreason VARCHAR(500) NULL;
-ALTER TABLE payrfd ADD COLUMN IF NOT EXISTS rbank VARCHAR(50) NULL;
-ALTER TABLE payrfd ADD COLUMN IF NOT EXISTS rbankaccnum VARCHAR(50) NULL;
-ALTER TABLE payrfd ADD COLUMN IF NOT EXISTS tbankuser VARCHAR(50) NULL;
-ALTER TABLE payrfd ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE payrfd ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE payrfd ADD COLUMN IF NOT EXISTS udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-ALTER TABLE payrfd ADD COLUMN IF NOT EXISTS cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
--- A tax invoice of a payment to a company (cno); mgtkey: its Popbill management key, statecode: Popbill's state.
-CREATE TABLE IF NOT EXISTS paytax (taxno INT AUTO_INCREMENT, PRIMARY KEY (taxno));
-ALTER TABLE paytax ADD COLUMN IF NOT EXISTS payno BIGINT NOT NULL DEFAULT 0;
-ALTER TABLE paytax ADD COLUMN IF NOT EXISTS cno BIGINT NOT NULL DEFAULT 0;
-ALTER TABLE paytax ADD COLUMN IF NOT EXISTS taxdate DATETIME NULL;
-ALTER TABLE paytax ADD COLUMN IF NOT EXISTS mgtkey VARCHAR(24) NULL;
-ALTER TABLE paytax ADD COLUMN IF NOT EXISTS statecode INT NOT NULL DEFAULT 0;
-ALTER TABLE paytax ADD COLUMN IF NOT EXISTS iscancel INT NOT NULL DEFAULT 0;
-ALTER TABLE paytax ADD COLUMN IF NOT EXISTS ischeck INT NOT NULL DEFAULT 0;
-ALTER TABLE paytax ADD COLUMN IF NOT EXISTS state INT NOT NULL DEFAULT 0;
-ALTER TABLE paytax ADD COLUMN IF NOT EXISTS uno BIGINT NOT NULL DEFAULT 0;
-ALTER TABLE paytax ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
-ALTER TABLE paytax ADD COLUMN IF NOT EXISTS udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-ALTER TABLE paytax ADD COLUMN IF NOT EXISTS cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
-
-CREATE TABLE IF NOT EXISTS document (no BIGINT AUTO_INCREMENT, PRIMARY KEY (no));
-ALTER TABLE document ADD COLUMN IF NOT EXISTS userpno VARCHAR(20) NULL;
-ALTER TABLE document ADD COLUMN IF NOT EXISTS cg VARCHAR(20) NULL;
-ALTER TABLE document ADD COLUMN IF NOT EXISTS cgname VARCHAR(100) NULL;
-ALTER TABLE document ADD COLUMN IF NOT EXISTS kind VARCHAR(50) NULL;
-ALTER TABLE document ADD COLUMN IF NOT EXISTS ssdate DATETIME NULL;
-ALTER TABLE document ADD COLUMN IF NOT EXISTS sedate DATETIME NULL;
-ALTER TABLE document ADD COLUMN IF NOT EXISTS uno INT NOT NULL DEFAULT 0;
-ALTER TABLE document ADD COLUMN IF NOT EXISTS uip VARCHAR(50) NULL;
+CREATE TABLE scdlect (
+  scdno INT NOT NULL AUTO_INCREMENT,
+  dday INT NOT NULL DEFAULT 0,
+  dtime INT NOT NULL DEFAULT 0,
+  istalk INT NOT NULL DEFAULT 0,
+  isemail INT NOT NULL DEFAULT 0,
+  isuse INT NOT NULL DEFAULT 1,
+  issms INT NOT NULL DEFAULT 0,
+  uno INT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
+  udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (scdno)
+);
+
+CREATE TABLE sms (
+  mno BIGINT NOT NULL AUTO_INCREMENT,
+  mcontents TEXT,
+  uno INT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (mno)
+);
+
+CREATE TABLE smsauth (
+  authno INT NOT NULL AUTO_INCREMENT,
+  lakey VARCHAR(10),
+  lectno BIGINT,
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  userno BIGINT NOT NULL DEFAULT 0,
+  atime DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (authno)
+);
+
+CREATE TABLE smsuser (
+  mno BIGINT NOT NULL,
+  userno INT NOT NULL,
+  smstype VARCHAR(5),
+  isok INT NOT NULL DEFAULT 0,
+  mobile VARCHAR(20),
+  msgid VARCHAR(100),
+  message VARCHAR(500),
+  PRIMARY KEY (mno,userno)
+);
+
+CREATE TABLE syserror (
+  errno BIGINT NOT NULL AUTO_INCREMENT,
+  err MEDIUMTEXT,
+  userno INT,
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (errno)
+);
+
+CREATE TABLE term (
+  tmno INT NOT NULL AUTO_INCREMENT,
+  tyear INT NOT NULL DEFAULT 0,
+  tseq INT NOT NULL DEFAULT 0,
+  uno INT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
+  udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (tmno)
+);
+
+CREATE TABLE userdormant (
+  userno INT NOT NULL,
+  uno INT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (userno)
+);
+
+CREATE TABLE userleave (
+  userno INT NOT NULL,
+  status INT NOT NULL DEFAULT 0,
+  uno INT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
+  udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (userno)
+);
+
+CREATE TABLE users (
+  userno INT NOT NULL AUTO_INCREMENT,
+  userid VARCHAR(50) NOT NULL,
+  userpass VARCHAR(128) NOT NULL,
+  username VARCHAR(50) NOT NULL,
+  usertype INT NOT NULL DEFAULT 1,
+  asno INT,
+  status INT NOT NULL DEFAULT 1,
+  email VARCHAR(100),
+  mobile VARCHAR(20),
+  snsid VARCHAR(100),
+  jointype INT NOT NULL DEFAULT 0,
+  loginkey INT NOT NULL DEFAULT 0,
+  logintime DATETIME,
+  loginip VARCHAR(50),
+  udt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  telno VARCHAR(20),
+  birthday VARCHAR(10),
+  userpno VARCHAR(20),
+  post VARCHAR(10),
+  address1 VARCHAR(200),
+  address2 VARCHAR(200),
+  depart VARCHAR(100),
+  uduty VARCHAR(100),
+  slevel INT NOT NULL DEFAULT 0,
+  isassignuser INT NOT NULL DEFAULT 0,
+  fgnoprofile BIGINT,
+  uno INT NOT NULL DEFAULT 0,
+  uip VARCHAR(50),
+  ci VARCHAR(100),
+  di VARCHAR(100),
+  vssn VARCHAR(20),
+  pwcallno INT,
+  pwcalltime DATETIME,
+  isacceptemail INT NOT NULL DEFAULT 1,
+  PRIMARY KEY (userno),
+  UNIQUE KEY userid (userid)
+);
