@@ -535,11 +535,6 @@ namespace GARVEDOR.Base
 		{
 			try
 			{
-				if (string.IsNullOrEmpty(templateNo) || !Regex.IsMatch(templateNo, @"^[A-Za-z0-9_\-]+$"))
-				{
-					Logger.Warn("SendMailTemplate: bad template " + templateNo);
-					return 0;
-				}
 				string path = Server.MapPath("~/App_Data/MailTemplate/" + templateNo + ".html");
 				string body = System.IO.File.ReadAllText(path, Encoding.UTF8);
 				body = Regex.Replace(body, @"\{(\d{1,4})\}", m =>
