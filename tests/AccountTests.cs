@@ -13,30 +13,23 @@ namespace Tests;
 // Learner accounts, pages and the admin login's second step.
 public class AccountTests
 {
-    static readonly string Slot = Environment.GetEnvironmentVariable("SLOT") ?? "0";
-    static readonly string Root = Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory + "/../../../..");
+    static readonly string Slot = Site.Slot.ToString(), Root = Site.Root;
     static int seq;
     const string P = "Join!2345";
     static string U() => (DateTime.Now.Ticks / 10 % 80000000 + 10000000 + ++seq).ToString();
-    static Dictionary<string, string> F(params string[] kv) => Enumerable.Range(0, kv.Length / 2).ToDictionary(i => kv[2 * i], i => kv[2 * i + 1]);
+    static Dictionary<string, string> F(params string[] kv) => Site.Form(kv);
     static object Q(string sql, params object[] a) => Site.Scalar(sql, a);
-    static long L(string sql, params object[] a) => Convert.ToInt64(Q(sql, a));
+    static long L(string sql, params object[] a) => Site.Long(sql, a);
     static string User(string col, int no) => Q($"SELECT {col} FROM users WHERE userno = @0", no) + "";
     static JToken O(Site s, string path, params string[] kv) => s.Json((path[0] == '/' ? "" : "/FOCommon/") + path, F(kv))["obj"];
     static void Eq(object expected, object actual) => Assert.Equal(expected + "", actual + "");
     static string Dash(string m) => m.Insert(7, "-").Insert(3, "-");
     static Site Front(string id = null) { var s = new Site(Site.Front); if (id != null) s.Login(id, P); return s; }
-    static Site Admin() { var s = new Site(Site.Admin); s.Login("admin", "Admin!2345"); return s; }
-    static string[] Talked() => new HttpClient().GetStringAsync("http://127.0.0.1:" + (8600 + int.Parse(Slot)) + "/").Result.Split('\n');
+    static Site Admin() => Site.AdminSession();
+    static string[] Talked() => Site.Talked().Split('\n');
 
-    static string Raw(Site s, string path, HttpContent body = null, string h = "X-A", string v = "")
-    {
-        var req = new HttpRequestMessage(HttpMethod.Post, s.Url + path) { Content = body ?? new FormUrlEncodedContent(F()) };
-        req.Headers.Add("X-Requested-With", "XMLHttpRequest");
-        req.Headers.Add(h, v);
-        var c = new HttpClient(new HttpClientHandler { CookieContainer = s.Cookies, AllowAutoRedirect = false, ServerCertificateCustomValidationCallback = (m, x, ch, e) => true });
-        return c.SendAsync(req).Result.Content.ReadAsStringAsync().Result;
-    }
+    static string Raw(Site s, string path, HttpContent body = null, string h = null, string v = null) =>
+        s.Send(path, body ?? new FormUrlEncodedContent(F()), true, h, v).Content.ReadAsStringAsync().Result;
 
     static (int no, string id, string mobile) Join()
     {
@@ -47,9 +40,8 @@ public class AccountTests
     // A user made by the admin's UserSave (with a profile file)
     static int UserSave(string id, int usertype, string mobile, string file = null)
     {
-        var body = new MultipartFormDataContent();
-        foreach (var kv in F("userid", id, "username", id, "userpass", "Staff!2345", "usertype", usertype + "", "status", "1", "email", id + "@t.kr", "mobile", mobile ?? ""))
-            body.Add(new StringContent(kv.Value), "User." + kv.Key);
+        var body = Site.Multipart(F("User.userid", id, "User.username", id, "User.userpass", "Staff!2345", "User.usertype", usertype + "", "User.status", "1",
+            "User.email", id + "@t.kr", "User.mobile", mobile ?? ""));
         if (file != null) body.Add(new ByteArrayContent(Encoding.UTF8.GetBytes(file)), "file", "profile.txt");
         return (int)JObject.Parse(Raw(Admin(), "/ACommon/UserSave", body))["obj"];
     }
@@ -106,7 +98,7 @@ public class AccountTests
         var front = Front();
         Eq(1, O(front, "FindMe", "email", " " + id + "@t.kr"));
         var pwcallno = User("pwcallno", no);
-        var mail = Directory.GetFiles(Root + "/run" + (Slot == "0" ? "" : Slot) + "/mail/front").Select(File.ReadAllText).Single(t => t.Contains("To: " + id + "@"));
+        var mail = Directory.GetFiles(Site.Run + "/mail/front").Select(File.ReadAllText).Single(t => t.Contains("To: " + id + "@"));
         Assert.Contains($"/Account/FindMe?pwcallno={pwcallno}&userno={no}", Encoding.UTF8.GetString(Convert.FromBase64String(mail.Split(new[] { "\r\n\r\n" }, 2, 0)[1])));
 
         var form = F("userno", no + "", "pwcallno", pwcallno, "User.userid", id, "User.userpass", "Reset!2345");

@@ -11,43 +11,24 @@ namespace Tests
     /// <summary>Admin: boards, posts, comments and the learner site's content.</summary>
     public class BoardTests
     {
-        static Site Admin() { var s = new Site(Site.Admin); s.Login("admin", "Admin!2345"); return s; }
+        static Site Admin() { return Site.AdminSession(); }
 
         static string Uniq(string p) { return p + DateTime.Now.Ticks % 10000000000; }
 
-        static Dictionary<string, string> F(params object[] kv)
-        {
-            var d = new Dictionary<string, string>();
-            for (int i = 0; i < kv.Length; i += 2) d[(string)kv[i]] = Convert.ToString(kv[i + 1]);
-            return d;
-        }
+        static Dictionary<string, string> F(params object[] kv) { return Site.Form(kv); }
 
         static object Q(string sql, params object[] a) { return Site.Scalar(sql, a); }
-        static long N(string sql, params object[] a) { return Convert.ToInt64(Q(sql, a)); }
-
-        static HttpClient Browser(Site s)
-        {
-            return new HttpClient(new HttpClientHandler { CookieContainer = s.Cookies, AllowAutoRedirect = false, ServerCertificateCustomValidationCallback = (m, c, ch, e) => true });
-        }
+        static long N(string sql, params object[] a) { return Site.Long(sql, a); }
 
         // files: (input, file name, content) triples
         static JObject Upload(Site s, string path, Dictionary<string, string> form, params string[] files)
         {
-            using (var client = Browser(s))
-            {
-                var content = new MultipartFormDataContent();
-                foreach (var f in form) content.Add(new StringContent(f.Value), f.Key);
-                for (int i = 0; i < files.Length; i += 3) content.Add(new ByteArrayContent(Encoding.UTF8.GetBytes(files[i + 2])), files[i], files[i + 1]);
-                var req = new HttpRequestMessage(HttpMethod.Post, s.Url + path) { Content = content };
-                req.Headers.Add("X-Requested-With", "XMLHttpRequest");
-                return JObject.Parse(client.SendAsync(req).Result.Content.ReadAsStringAsync().Result);
-            }
+            var content = Site.Multipart(form);
+            for (int i = 0; i < files.Length; i += 3) content.Add(new ByteArrayContent(Encoding.UTF8.GetBytes(files[i + 2])), files[i], files[i + 1]);
+            return s.Json(path, content);
         }
 
-        static string Get(Site s, string path)
-        {
-            using (var client = Browser(s)) return client.GetStringAsync(s.Url + path).Result;
-        }
+        static string Get(Site s, string path) { return s.Get(path); }
 
         static int NewBoard(Site s, string code, int position, string openings = "", int isdefault = 0, string asno = "")
         {

@@ -25,10 +25,7 @@ namespace Tests
                 if (k[0] == '@') body.Add(new ByteArrayContent(new byte[2]), k.Substring(1), "a.txt");
                 else body.Add(new StringContent(Convert.ToString(kv[i + 1])), k[0] == '.' ? action.Replace("Save", "") + k : k);
             }
-            var req = new HttpRequestMessage(HttpMethod.Post, Site.Admin + "/ACommon/" + action) { Content = body };
-            req.Headers.Add("X-Requested-With", "XMLHttpRequest");
-            var h = new HttpClientHandler { CookieContainer = admin.Cookies, ServerCertificateCustomValidationCallback = (m, c, ch, e) => true };
-            return JObject.Parse(new HttpClient(h).SendAsync(req).Result.Content.ReadAsStringAsync().Result);
+            return admin.Json("/ACommon/" + action, body);
         }
 
         static long N(string sql, params object[] a) { var v = Site.Scalar(sql, a); return v is DBNull ? 0 : Convert.ToInt64(v); }

@@ -24,7 +24,7 @@ namespace Tests
 
         static string Raw(Site s, string path, string form) { return s.Send(P(path), F(form)).Content.ReadAsStringAsync().Result; }
 
-        static long Db(string sql, params object[] args) { return Convert.ToInt64(Site.Scalar(sql, args)); }
+        static long Db(string sql, params object[] args) { return Site.Long(sql, args); }
 
         static Site Learner(string uid = "learner")
         {
@@ -231,7 +231,7 @@ namespace Tests
             var authno = (long)J(s, "SendLakey", "lectno=4006&mobile=010-4001-0001")["obj"];
             var key = (string)Site.Scalar("SELECT lakey FROM smsauth WHERE authno = @0 AND lectno = 4006", authno);
             Assert.Matches("^[0-9]{6}$", key);
-            Assert.Contains("[" + key + "]", new System.Net.Http.HttpClient().GetStringAsync("http://127.0.0.1:" + (8600 + int.Parse(Environment.GetEnvironmentVariable("SLOT") ?? "0")) + "/").Result);
+            Assert.Contains("[" + key + "]", Site.Talked());
 
             Func<string, string, int> chk = (action, f) => (int)J(s, action, "authno=" + authno + "&lakey=" + key + f)["code"];
             Assert.Equal(9995, (int)J(s, "ChkLakey", "lakey=x&authno=" + authno)["code"]);

@@ -24,12 +24,7 @@ namespace Tests
             a.Login("admin", "Admin!2345");
         }
 
-        static Dictionary<string, string> Form(object[] kv)
-        {
-            var d = new Dictionary<string, string>();
-            for (int i = 0; i < kv.Length; i += 2) d[kv[i] + ""] = kv[i + 1] + "";
-            return d;
-        }
+        static Dictionary<string, string> Form(object[] kv) => Site.Form(kv);
 
         JObject P(string path, params object[] kv) => a.Json("/ACommon/" + path, Form(kv));
         int O(string path, params object[] kv) => (int)P(path, kv)["obj"];
@@ -41,11 +36,7 @@ namespace Tests
             var c = new MultipartFormDataContent();
             foreach (var f in Form(kv)) c.Add(new StringContent(f.Value), "\"" + f.Key + "\"");
             foreach (var f in files) c.Add(new ByteArrayContent(Encoding.UTF8.GetBytes(f)), "\"" + f + "\"", "\"" + f + ".txt\"");
-            using (var h = new HttpClient(new HttpClientHandler { CookieContainer = a.Cookies, ServerCertificateCustomValidationCallback = (m, x, ch, e) => true }))
-            {
-                h.DefaultRequestHeaders.Add("X-Requested-With", "XMLHttpRequest");
-                return JObject.Parse(h.PostAsync(a.Url + "/ACommon/" + path, c).Result.Content.ReadAsStringAsync().Result);
-            }
+            return a.Json("/ACommon/" + path, c);
         }
 
         int Term(string y, string s)

@@ -93,8 +93,7 @@ namespace Tests
             string a = Enrol(NewLearner()), b = Enrol(NewLearner());
             Assert.Equal(2, (int)O("LectStatus2", "lectnos", a + ", " + b, "status", 4, "cname", "안전교육", "emailinfos", "가나:" + email + ",다라:"));
             Assert.Equal(2L, Q("SELECT COUNT(*) FROM lect WHERE lectno IN (@0, @1) AND status = 4", a, b));
-            var slot = Environment.GetEnvironmentVariable("SLOT") ?? "0";
-            var dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../run" + (slot == "0" ? "" : slot), "mail/admin");
+            var dir = Path.Combine(Site.Run, "mail/admin");
             Assert.Contains("X-Log-Key: T:2", Directory.GetFiles(dir, "*.eml").Select(File.ReadAllText).Single(t => t.Contains("To: " + email)));
         }
 
@@ -205,10 +204,7 @@ namespace Tests
             var form = new MultipartFormDataContent { { new StringContent("9012"), "cmino" }, { new StringContent(a + ":2;" + b + ":"), "lis" } };
             form.Add(new ByteArrayContent(new byte[] { 65, 66 }), "file", name);
             form.Add(new ByteArrayContent(new byte[] { 67 }), "file2", "off.pdf");
-            var req = new HttpRequestMessage(HttpMethod.Post, admin.Url + "/ACommon/OffAttSave") { Content = form };
-            req.Headers.Add("X-Requested-With", "XMLHttpRequest");
-            var client = new HttpClient(new HttpClientHandler { CookieContainer = admin.Cookies, ServerCertificateCustomValidationCallback = (m, c, ch, e) => true });
-            Assert.Equal(1000, (int)JObject.Parse(client.SendAsync(req).Result.Content.ReadAsStringAsync().Result)["code"]);
+            Assert.Equal(1000, (int)admin.Json("/ACommon/OffAttSave", form)["code"]);
             Assert.Equal(name, Q("SELECT f.orgname FROM cminning c JOIN file f ON f.fgno = c.fgno WHERE c.cmino = 9012"));
             Assert.Equal("off.pdf", Q("SELECT f.orgname FROM cminning c JOIN file f ON f.fgno = c.fgnooff WHERE c.cmino = 9012"));
             Func<string, object> mark = l => Q("SELECT IFNULL(istatus, 'n') FROM lectinning WHERE cmino = 9012 AND lectno = @0", l);

@@ -44,10 +44,7 @@ namespace Tests
         {
             var content = new MultipartFormDataContent { { new StringContent(job), "uploadjob" }, { new StringContent(intval + ""), "intval" }, { new StringContent(intval2 + ""), "intval2" } };
             if (rows != null) content.Add(new ByteArrayContent(Xlsx(rows)), "uploadfile", "upload.xlsx");
-            var req = new HttpRequestMessage(HttpMethod.Post, Site.Admin + "/ACommon/UploadExcel") { Content = content };
-            req.Headers.Add("X-Requested-With", "XMLHttpRequest");
-            using (var client = new HttpClient(new HttpClientHandler { CookieContainer = admin.Cookies, ServerCertificateCustomValidationCallback = (m, c, ch, e) => true }))
-                return JObject.Parse(client.SendAsync(req).Result.Content.ReadAsStringAsync().Result);
+            return admin.Json("/ACommon/UploadExcel", content);
         }
 
         JObject Up(string job, params string[] rows) => Up(job, -1, -1, rows);

@@ -26,7 +26,7 @@ namespace Tests
 
         JObject P(string action, params object[] kv) { return s.Json("/ACommon/" + action, Form(kv)); }
 
-        static long N(string sql, params object[] a) { return Convert.ToInt64(Site.Scalar(sql, a)); }
+        static long N(string sql, params object[] a) { return Site.Long(sql, a); }
 
         // a column of lectno's submission to assignment 10001, of exam exno or of its taker userno
         static string Sd(long lectno, string col) { return Convert.ToString(Site.Scalar("SELECT " + col + " FROM lectsd WHERE sdno = 10001 AND lectno = @0", lectno)); }
@@ -34,17 +34,12 @@ namespace Tests
 
         static int Code(JObject r) { return (int)r["code"]; }
 
-        HttpClient Browser() { return new HttpClient(new HttpClientHandler { CookieContainer = s.Cookies, ServerCertificateCustomValidationCallback = (m, c, ch, e) => true }); }
-
         // the form with a file in "fgno"
         JObject Upload(string action, string file, string text, params object[] kv)
         {
-            var c = new MultipartFormDataContent();
-            foreach (var f in Form(kv)) c.Add(new StringContent(f.Value), f.Key);
+            var c = Site.Multipart(Form(kv));
             c.Add(new StringContent(text), "fgno", file);
-            var req = new HttpRequestMessage(HttpMethod.Post, s.Url + "/ACommon/" + action) { Content = c };
-            req.Headers.Add("X-Requested-With", "XMLHttpRequest");
-            return JObject.Parse(Browser().SendAsync(req).Result.Content.ReadAsStringAsync().Result);
+            return s.Json("/ACommon/" + action, c);
         }
 
         int NewExam()
@@ -147,10 +142,10 @@ namespace Tests
         public void LectSDZipSendsTheFiles()
         {
             Upload("LectSDSave", "a.txt", "zip me", "lectno", 10001, "spoint", 80);
-            var url = s.Url + "/ACommon/LectSDZip?cmno=10001&classno=1&Files=/Files&Subjects=/Files&sdno=";
-            using (var zip = new ZipFile(new MemoryStream(Browser().GetByteArrayAsync(url + 10001).Result)))
+            var url = "/ACommon/LectSDZip?cmno=10001&classno=1&Files=/Files&Subjects=/Files&sdno=";
+            using (var zip = new ZipFile(new MemoryStream(s.GetBytes(url + 10001))))
                 Assert.Equal("zip me", new StreamReader(zip.GetInputStream(zip.GetEntry("grade1_채점일.txt"))).ReadToEnd());
-            Assert.Equal(9995, Code(JObject.Parse(Browser().GetStringAsync(url + 10002).Result)));   // no files
+            Assert.Equal(9995, Code(JObject.Parse(s.Get(url + 10002))));   // no files
         }
 
         [Fact]

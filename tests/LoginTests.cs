@@ -64,14 +64,14 @@ namespace Tests
             var old = new Site(Site.Admin);
             old.Login("admin", "Admin!2345");
             old.SetCookie("NPTECHSUIT", new GARVEDOR.Base.BaseController().EncString(DateTime.Now.AddHours(-9).ToString("yyyy-MM-dd HH:mm:ss")));
-            var res = old.Send("/FOCommon/IsAuth", null, false);
+            var res = old.Send("/FOCommon/IsAuth", ajax: false);
             Assert.Equal(HttpStatusCode.Redirect, res.StatusCode);
             Assert.EndsWith("k=1", res.Headers.Location.ToString());
 
             var first = new Site(Site.Admin);
             first.Login("admin", "Admin!2345");
             new Site(Site.Admin).Login("admin", "Admin!2345");
-            res = first.Send("/FOCommon/IsAuth", null, false);
+            res = first.Send("/FOCommon/IsAuth", ajax: false);
             Assert.Equal(HttpStatusCode.Redirect, res.StatusCode);
             Assert.EndsWith("k=2", res.Headers.Location.ToString());
         }

@@ -13,33 +13,18 @@ namespace Tests
     /// <summary>Admin: talk, SMS, mail and notes to users, mass mail, auth keys. Seeded users 12001-12004 (db/seed.sql).</summary>
     public class MessageTests
     {
-        static readonly string Slot = Environment.GetEnvironmentVariable("SLOT") ?? "0";
-        static readonly string Run = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../run" + (Slot == "0" ? "" : Slot)));
+        static readonly string Run = Site.Run;
         static readonly Random Rnd = new Random();
 
-        static Site Admin() { var s = new Site(Site.Admin); s.Login("admin", "Admin!2345"); return s; }
+        static Site Admin() { return Site.AdminSession(); }
 
         static string Uniq(string p) { return p + DateTime.Now.Ticks % 10000000000; }
 
-        static Dictionary<string, string> F(params object[] kv)
-        {
-            var d = new Dictionary<string, string>();
-            for (int i = 0; i < kv.Length; i += 2) d[(string)kv[i]] = Convert.ToString(kv[i + 1]);
-            return d;
-        }
+        static Dictionary<string, string> F(params object[] kv) { return Site.Form(kv); }
 
-        static long N(string sql, params object[] a) { return Convert.ToInt64(Site.Scalar(sql, a)); }
+        static long N(string sql, params object[] a) { return Site.Long(sql, a); }
 
-        static long Mts(string sql, params object[] a)
-        {
-            using (var con = new MySqlConnection(Site.Db.Replace("Database=garvedor", "Database=mtsdb")))
-            {
-                con.Open();
-                var cmd = new MySqlCommand(sql, con);
-                for (int i = 0; i < a.Length; i++) cmd.Parameters.AddWithValue("@" + i, a[i]);
-                return Convert.ToInt64(cmd.ExecuteScalar());
-            }
-        }
+        static long Mts(string sql, params object[] a) { return Convert.ToInt64(Site.ScalarOn(Site.Db.Replace("Database=garvedor", "Database=mtsdb"), sql, a)); }
 
         static List<string> TalkLog(string phone)
         {
@@ -58,15 +43,9 @@ namespace Tests
 
         static JObject Upload(Site s, string path, Dictionary<string, string> form, string file = null, string content = null)
         {
-            using (var client = new HttpClient(new HttpClientHandler { CookieContainer = s.Cookies, AllowAutoRedirect = false, ServerCertificateCustomValidationCallback = (m, c, ch, e) => true }))
-            {
-                var body = new MultipartFormDataContent();
-                foreach (var f in form) body.Add(new StringContent(f.Value), f.Key);
-                if (file != null) body.Add(new ByteArrayContent(Encoding.UTF8.GetBytes(content)), "file2", file);
-                var req = new HttpRequestMessage(HttpMethod.Post, s.Url + path) { Content = body };
-                req.Headers.Add("X-Requested-With", "XMLHttpRequest");
-                return JObject.Parse(client.SendAsync(req).Result.Content.ReadAsStringAsync().Result);
-            }
+            var body = Site.Multipart(form);
+            if (file != null) body.Add(new ByteArrayContent(Encoding.UTF8.GetBytes(content)), "file2", file);
+            return s.Json(path, body);
         }
 
         [Fact]

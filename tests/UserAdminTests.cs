@@ -16,11 +16,11 @@ public class UserAdminTests
     // 9 digits: no number of a run is part of another's
     static readonly long Run = 1000000 + DateTime.Now.Ticks / 10000 % 9000000;
 
-    static Site Admin() { var s = new Site(Site.Admin); s.Login("admin", "Admin!2345"); return s; }
+    static Site Admin() => Site.AdminSession();
     static long U() => Run * 100 + ++seq;
 
-    static Dictionary<string, string> F(params object[] kv) => Enumerable.Range(0, kv.Length / 2).ToDictionary(i => (string)kv[2 * i], i => Convert.ToString(kv[2 * i + 1]));
-    static long N(string sql, params object[] a) => Convert.ToInt64(Site.Scalar(sql, a));
+    static Dictionary<string, string> F(params object[] kv) => Site.Form(kv);
+    static long N(string sql, params object[] a) => Site.Long(sql, a);
     static void Rows(long n, string from, params object[] a) { Equal(n, N("SELECT COUNT(*) FROM " + from, a)); }
     static int C(Site s, string a, params object[] kv) => (int)s.Json("/ACommon/" + a, F(kv))["code"];
     static JToken O(Site s, string a, params object[] kv) => s.Json("/ACommon/" + a, F(kv))["obj"];
@@ -30,15 +30,9 @@ public class UserAdminTests
 
     static JToken Upload(Site s, string path, Dictionary<string, string> form, string file)
     {
-        using (var h = new HttpClient(new HttpClientHandler { CookieContainer = s.Cookies, ServerCertificateCustomValidationCallback = (m, x, ch, e) => true }))
-        {
-            var c = new MultipartFormDataContent();
-            foreach (var f in form) c.Add(new StringContent(f.Value), f.Key);
-            c.Add(new ByteArrayContent(new byte[] { 1, 2 }), file, "a.png");
-            var r = new HttpRequestMessage(HttpMethod.Post, s.Url + "/ACommon/" + path) { Content = c };
-            r.Headers.Add("X-Requested-With", "XMLHttpRequest");
-            return JObject.Parse(h.SendAsync(r).Result.Content.ReadAsStringAsync().Result)["obj"];
-        }
+        var c = Site.Multipart(form);
+        c.Add(new ByteArrayContent(new byte[] { 1, 2 }), file, "a.png");
+        return s.Json("/ACommon/" + path, c)["obj"];
     }
 
     // by UserSave: id "ua<u>", password "Pw!<u>", name "m<u>"
