@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
-using System.Transactions;
 using GARVEDOR.Base;
 using GARVEDOR.Model;
 
@@ -29,20 +28,14 @@ namespace GARVEDOR.Dao
         }
 
         /// <summary>
-        /// Runs work in one DB transaction: every statement run inside it (each Get/Save/Insert opens
-        /// its own connection, one after the other) enlists in the same MariaDB transaction. It is
-        /// committed only when work returns true; a false return or an exception rolls it all back.
+        /// Runs work in one DB transaction (the TransactionScope the controllers use too): every statement
+        /// run inside it (each Get/Save/Insert opens its own connection, one after the other) enlists in the
+        /// same MariaDB transaction. It is committed only when work returns true; a false return or an
+        /// exception rolls it all back.
         /// </summary>
         static bool InTransaction(Func<bool> work)
         {
-            // ReadCommitted: the System.Transactions default (Serializable) would take shared locks
-            // on every row read inside the scope.
-            var options = new TransactionOptions
-            {
-                IsolationLevel = IsolationLevel.ReadCommitted,
-                Timeout = TransactionManager.DefaultTimeout
-            };
-            using (var scope = new TransactionScope(TransactionScopeOption.Required, options))
+            using (var scope = new IBatisNet.Common.Transaction.TransactionScope())
             {
                 if (!work())
                 {
