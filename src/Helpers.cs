@@ -59,6 +59,7 @@ public static class Helpers
 
     public static MvcHtmlString DateTimeBox(this HtmlHelper helper, DateTimeBox d)
     {
+        d.Value = d.Value ?? "";
         StringBuilder sb = new StringBuilder();
 
         sb.Append(@"<input type=""hidden"" id=""" + d.Name.Replace(".","_") + @""" name=""" + d.Name + "\" value=\"" + d.Value + @""" class=""datetime"" />"

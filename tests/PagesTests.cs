@@ -105,30 +105,49 @@ namespace Tests
             Assert.Equal(110, vb["CMenuNo"]);
             Assert.Equal(100, vb["pmenuno"]);
             Assert.Equal("100,110", vb["pmenunos"]);
-            Assert.Equal(1, PageLogs(ip, "110"));
-            Assert.Equal(2L, Convert.ToInt64(Site.Scalar("SELECT uno FROM pagelog WHERE uip = @0", ip)));
 
-            // /home… is open to any logged-in user: titled Home, logged without a menu.
+            // /home… is open to any logged-in user: titled Home, logged without a menu. Opened at once,
+            // each page log keeps its own user and page.
             r = Open("Index", "/Home/Index", 3, 1, ip);
             Assert.Null(r.Item2);
             Assert.Equal("Home", r.Item1.ViewData["Title"]);
+            Assert.Equal(1, PageLogs(ip, "110"));
             Assert.Equal(1, PageLogs(ip, null));
+            Assert.Equal("2 회원관리,3 Home", Site.Scalar("SELECT GROUP_CONCAT(uno, ' ', loginfo ORDER BY uno) FROM pagelog WHERE uip = @0", ip));
         }
 
         [Fact]
         public void AFilterRedirectsWhenTheUserTypeHasNoSuchMenu()
         {
-            var r = Open("Index", "/User/Index", 3, 1);
-            Assert.Equal("/Account/Index?returnUrl=/User/Index", Assert.IsType<RedirectResult>(r.Item2).Url);
+            var r = Open("Index", "/User/Index?s=1&t=2", 3, 1);
+            Assert.Equal("/User/Index?s=1&t=2", ReturnUrl(Assert.IsType<RedirectResult>(r.Item2).Url));
             r = Open("Index", "/", 0, 0);
-            Assert.Equal("/Account/Index?returnUrl=/", Assert.IsType<RedirectResult>(r.Item2).Url);
+            Assert.Equal("/", ReturnUrl(Assert.IsType<RedirectResult>(r.Item2).Url));
+        }
+
+        /// <summary>The returnUrl parameter of a redirect to /Account/Index, as the login page reads it.</summary>
+        static string ReturnUrl(string location)
+        {
+            var u = new Uri("https://127.0.0.1" + location);
+            Assert.Equal("/Account/Index", u.AbsolutePath);
+            var q = HttpUtility.ParseQueryString(u.Query);
+            Assert.Single(q.AllKeys);
+            return q["returnUrl"];
+        }
+
+        [Fact]
+        public void CFilterSendsAPageRequestWithoutASessionToTheLoginWithItsUrl()
+        {
+            var res = new Site(Site.Admin).Send("/ACommon/BoardMasterGet?bmposition=1&asno=2", ajax: false);
+            Assert.Equal(System.Net.HttpStatusCode.Redirect, res.StatusCode);
+            Assert.Equal("/ACommon/BoardMasterGet?bmposition=1&asno=2", ReturnUrl(res.Headers.Location.OriginalString));
         }
 
         [Fact]
         public void AFilterIsFrontOnlyAsksForALogin()
         {
             Assert.Null(Open("Mine", "/My/Page", 3, 1).Item2);
-            Assert.Equal("/Account/Index?returnUrl=/My/Page", Assert.IsType<RedirectResult>(Open("Mine", "/My/Page", 0, 0).Item2).Url);
+            Assert.Equal("/My/Page?a=b", ReturnUrl(Assert.IsType<RedirectResult>(Open("Mine", "/My/Page?a=b", 0, 0).Item2).Url));
         }
 
         static readonly HtmlHelper Html = new HtmlHelper(new ViewContext(), new Views());
@@ -145,6 +164,15 @@ namespace Tests
             var radio = Html.Radio(new InputRadio { Name = "gb", Special = Special.Custom, ListData = "A:가;B:나", Selected = "B" });
             Assert.Equal("<span><input type=\"radio\" id=\"gbA\"  name=\"gb\" value=\"A\" onchange=\"javascript:radioed(this);\" data-rname=\"\"  />&nbsp;<label for=\"gbA\">가&nbsp;&nbsp;</label></span>"
                 + "<span><input type=\"radio\" id=\"gbB\"  name=\"gb\" value=\"B\" onchange=\"javascript:radioed(this);\" data-rname=\"\" checked />&nbsp;<label for=\"gbB\">나&nbsp;&nbsp;</label></span>", radio.ToString());
+        }
+
+        [Fact]
+        public void DateTimeBoxWithoutAValueWritesEmptyInputs()
+        {
+            var box = Html.DateTimeBox(new DateTimeBox { Id = "s", Name = "m.sdate" }).ToString();
+            Assert.StartsWith("<input type=\"hidden\" id=\"m_sdate\" name=\"m.sdate\" value=\"\" class=\"datetime\" />"
+                + "<input type=\"text\" class=\"datepicker datetime datetimedate\" value=\"\" data-groupname=\"m.sdate\" id=\"sDate\" />", box);
+            Assert.DoesNotContain("selected>", box);
         }
 
         [Fact]

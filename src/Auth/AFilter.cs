@@ -13,8 +13,6 @@ namespace GARVEDOR.Base.Auth
 {
     public class AFilter : ActionFilterAttribute
     {
-        private BaseController _base;    
-
         public EMRole[] Roles { get; set; }
 
         public bool IsFront { get; set; }
@@ -25,7 +23,7 @@ namespace GARVEDOR.Base.Auth
         {
             Controller conized = context.Controller as Controller;
 
-            _base = conized as BaseController;
+            BaseController _base = conized as BaseController;
 
             if (!IsFront)
             {
@@ -60,7 +58,7 @@ namespace GARVEDOR.Base.Auth
                 }
                 else
                 {                
-                   context.Result = new RedirectResult("/Account/Index?returnUrl=" + context.HttpContext.Request.Path.ToString() + context.HttpContext.Request.QueryString?.ToString());
+                   context.Result = new RedirectResult("/Account/Index?returnUrl=" + HttpUtility.UrlEncode(context.HttpContext.Request.Url.PathAndQuery));
                 }
             }
             else
@@ -71,7 +69,7 @@ namespace GARVEDOR.Base.Auth
                 }
                 else
                 {
-                    context.Result = new RedirectResult("/Account/Index?returnUrl=" + context.HttpContext.Request.Path.ToString() + context.HttpContext.Request.QueryString?.ToString());
+                    context.Result = new RedirectResult("/Account/Index?returnUrl=" + HttpUtility.UrlEncode(context.HttpContext.Request.Url.PathAndQuery));
                 }
 
             }           

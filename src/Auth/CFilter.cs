@@ -14,7 +14,7 @@ namespace GARVEDOR.Base.Auth
             {
                 context.Result = context.HttpContext.Request.IsAjaxRequest()
                     ? (ActionResult)b.JsonBack(new JsonRtn { code = (long)JSONCode.NoLogin, msg = "인증없음" })
-                    : new RedirectResult("/Account/Index?returnUrl=" + context.HttpContext.Request.Url.PathAndQuery);
+                    : new RedirectResult("/Account/Index?returnUrl=" + System.Web.HttpUtility.UrlEncode(context.HttpContext.Request.Url.PathAndQuery));
             }
             base.OnActionExecuting(context);
         }
