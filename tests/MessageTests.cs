@@ -65,10 +65,11 @@ namespace Tests
             Assert.Equal("NoSendAvailable", (string)rows[3]["message"]);
             Assert.Equal(msg, (string)rows[0]["mcontents"]);
 
-            // a quote breaks the JSON the code writes by hand: the API answers 400, nobody is reached
-            msg = Uniq("say \"hi\" ");
-            Assert.Equal(0, (int)s.Json("/ACommon/SEM", F("type", 0, "usernos", "12001,12002", "msg", msg))["obj"]);
-            Assert.Equal(2, N("SELECT COUNT(*) FROM smsuser su JOIN sms m ON m.mno = su.mno WHERE m.mcontents = @0 AND su.isok = -2", msg));
+            // a line break and a quote reach the API as they are, and the recipients are marked sent
+            msg = Uniq("say \"hi\"\nline2 ");
+            Assert.Equal(2, (int)s.Json("/ACommon/SEM", F("type", 0, "usernos", "12001,12002", "msg", msg))["obj"]);
+            Assert.Contains(TalkLog("01012000001"), l => (string)JObject.Parse(l)["msg"] == msg);
+            Assert.Equal(2, N("SELECT COUNT(*) FROM smsuser su JOIN sms m ON m.mno = su.mno WHERE m.mcontents = @0 AND su.isok = 1", msg));
         }
 
         [Fact]

@@ -117,7 +117,7 @@ public class UserAdminTests
         using (var con = new MySqlConnection(Site.Db.Replace("Database=garvedor", "Database=mtsdb")))
         {
             con.Open();
-            Contains("임시비밀번호", (string)new MySqlCommand("SELECT tran_msg FROM mts_sms_msg WHERE tran_phone = '" + mno + "'", con).ExecuteScalar());
+            Contains("임시비밀번호를 알려드립니다(확인 후 삭제 요망) [ " + pw[0] + " ]", (string)new MySqlCommand("SELECT tran_msg FROM mts_sms_msg WHERE tran_phone = '" + mno + "'", con).ExecuteScalar());
         }
         Equal(9995, C(s, "SendPW", "uno", 0, "mno", mno));
     }

@@ -167,7 +167,7 @@ namespace GARVEDOR.Base.Controllers
                             sbSms = new StringBuilder();
                             sbSms.Append("[");
                         }
-                        sbSms.Append("{\"message_type\": \"AT\", \"phn\": \"" + userss[i].mobile.Replace("-", "") + "\", \"profile\": \"" + sendPhn + "\", \"reserveDt\": \"00000000000000\", \"msg\": \"" + n.mcontents + "\", \"tmplId\": \"alimtalktest_001\",\"smsKind\": \"N\"},");
+                        sbSms.Append("{\"message_type\": \"AT\", \"phn\": \"" + userss[i].mobile.Replace("-", "") + "\", \"profile\": \"" + sendPhn + "\", \"reserveDt\": \"00000000000000\", \"msg\": \"" + HttpUtility.JavaScriptStringEncode(n.mcontents) + "\", \"tmplId\": \"alimtalktest_001\",\"smsKind\": \"N\"},");
                         if ((i + 1) % 100 == 0 || i == userss.Count() - 1)
                         {
                             String result = "";

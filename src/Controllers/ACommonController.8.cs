@@ -432,7 +432,7 @@ namespace GARVEDOR.Base.Controllers
             {
                 var tmp_pass = cur_date;
 
-                SendSms(null, mno, null, "[EXAMPLECO] 임시비밀번호를 알려드립니다(확인 후 삭제 요망) [ up ]");
+                SendSms(null, mno, null, "[EXAMPLECO] 임시비밀번호를 알려드립니다(확인 후 삭제 요망) [ " + tmp_pass + " ]");
                 return JsonOK(tmp_pass + ":" + hashed_pw);
             }
             else
