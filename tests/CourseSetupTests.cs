@@ -184,6 +184,9 @@ namespace Tests
             var r2 = N("SELECT rscqno FROM rscq WHERE rscno = @0 AND qno = @1", rsc, q2);
             Assert.True(Ok("RSCSave", ".rscno", rsc, ".rscname", "G" + tag, "savedata2", r2 + ":1:" + q2 + ";0:2:" + q3) > 0);
             Has("G" + tag + " " + q2 + "," + q3, form, "rsc WHERE rscno", rsc);
+            var bare = Ok("RSCSave", ".rscname", "E" + tag, "savedata2", "");   // a form without questions, renamed
+            Assert.True(Ok("RSCSave", ".rscno", bare, ".rscname", "E2" + tag, "savedata2", "") > 0);
+            Has("E2" + tag, form, "rsc WHERE rscno", bare);
 
             var course = N("SELECT MIN(rsno) FROM cmrs WHERE cmno = @0 AND rstype = 2", Cm);
             if (course == 0) course = Ok("CMRSSave", ".cmno", Cm, ".rstype", 2, ".rscno", rsc, ".rscondition", 80);

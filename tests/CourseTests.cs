@@ -183,6 +183,7 @@ namespace Tests
             var m = Course("CM.cgno", cg, "CM.ismaster", 1, "CM.fee", 70);
             var made = Nos(P("CMCreateByCMMaster", "cgno", cg)).Single();
             Assert.Equal(1, Q("SELECT COUNT(*) FROM cm WHERE cmno = @0 AND cmno > @1 AND ismaster = 2 AND fee = 70 AND cgno = @2", made, m, cg));
+            Assert.Equal(made, (int)new Site(Site.Front).Json("/FOCommon/GetSubCm", Form(new object[] { "cmno", m }))["obj"].Single()["cmno"]);
             Assert.Empty(Nos(P("CMCreateByCMMaster", "cgno", Cg())));
         }
 

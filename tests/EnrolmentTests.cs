@@ -181,6 +181,7 @@ namespace Tests
             var l = Enrol(NewLearner());
             const string row = "SELECT CONCAT_WS('|', istatus, attin IS NULL, attout IS NULL, statusreason) FROM lectinning WHERE lectno = @0 AND cmino = @1";
             Assert.Equal(-2, (int)O("AttOff", "cmino", 9011, "isEnter", false, "lectno", l));
+            Assert.Null(Q(row, l, 9011));   // the refused leave writes no row
             Assert.Equal(1000, C("AttOff", "cmino", 9011, "isEnter", true, "lectno", l));
             Assert.Equal("1|0|1", Q(row, l, 9011));
             Assert.Equal(1000, C("AttOff", "cmino", 9011, "isEnter", false, "lectno", l));

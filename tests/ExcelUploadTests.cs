@@ -80,6 +80,9 @@ namespace Tests
             Assert.Equal("1000:2", Ok(Up("userbatch", UserHead, "가|" + a + e + "01012345678|02-123-4567|1|영업", "라마|" + b + "|" + b + "@example.com|0101234567||1|")));
             Assert.Equal("가|010-1234-5678|02-123-4567|1|1|1|영업", Q("SELECT CONCAT_WS('|', username, mobile, telno, asno, usertype, status, depart) FROM users WHERE userid = @0", a));
             Assert.Equal(1000, (int)new Site(Site.Front).Login(a, "01012345678")["code"]);
+            var c = U("i13u");   // a sheet without the telno column
+            Assert.Equal("1000:1", Ok(Up("userbatch", "username|userid|email|mobile|asno2|depart", "다|" + c + "|" + c + "@example.com|01012345679|1|")));
+            Assert.Equal("", Q("SELECT telno FROM users WHERE userid = @0", c));
 
             Assert.Equal("1:이미 등록된 아이디가 있습니다.<br />" + a, Usr("가|" + a + "|x@example.com|01012345678||1|"));
             Assert.Equal("1:이미 등록된 이메일주소가 있습니다.<br />" + a + "@example.com", Usr("가|x" + a + e + "01012345678||1|"));
@@ -143,6 +146,8 @@ namespace Tests
         {
             Assert.StartsWith("1000:", Inn(13006, 0, On, "2|오프라인|집합|i13prof|실습|1|9|0|18|0||||||2024-06-01"));
             Assert.Equal("1:13001:13001:30:25,2:13001:0:0:0:0900:1800:2024-06-01", Q("SELECT GROUP_CONCAT(CONCAT_WS(':', iseq, userno, ctno, sttime, atime, ist, iet, DATE(idate)) ORDER BY iseq) FROM cminning WHERE cmno = 13006"));
+            Assert.StartsWith("1:", Inn(13006, 0));   // title rows only: the failed insert keeps the sessions
+            Assert.Equal(2L, Q("SELECT COUNT(*) FROM cminning WHERE cmno = 13006"));
 
             Assert.StartsWith("1:수강신청인원이 있을 경우 사용이 불가능합니다.", Inn(13008, 0, On));
             Assert.Equal("1:교육일정이 등록되어 있어 회차 일괄등록이 불가합니다.", Inn(13009, 1, On));

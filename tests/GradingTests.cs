@@ -142,7 +142,7 @@ namespace Tests
         public void LectSDZipSendsTheFiles()
         {
             Upload("LectSDSave", "a.txt", "zip me", "lectno", 10001, "spoint", 80);
-            var url = "/ACommon/LectSDZip?cmno=10001&classno=1&Files=/Files&Subjects=/Files&sdno=";
+            var url = "/ACommon/LectSDZip?cmno=10001&classno=1&sdno=";
             using (var zip = new ZipFile(new MemoryStream(s.GetBytes(url + 10001))))
                 Assert.Equal("zip me", new StreamReader(zip.GetInputStream(zip.GetEntry("grade1_채점일.txt"))).ReadToEnd());
             Assert.Equal(9995, Code(JObject.Parse(s.Get(url + 10002))));   // no files

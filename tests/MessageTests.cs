@@ -146,7 +146,7 @@ namespace Tests
             var title = Uniq("course mail ");
             var text = Uniq("attached ");
             JObject res = null;
-            var mails = Mails(() => res = Upload(s, "/ACommon/EmailSend", F("EmailSend.cmno", 12001, "EmailSend.etitle", title, "EmailSend.ehtml", "<p>hello <img src=\"../img/mail/a.png\"></p>", "Files", "/Files"), "a.txt", text));
+            var mails = Mails(() => res = Upload(s, "/ACommon/EmailSend", F("EmailSend.cmno", 12001, "EmailSend.etitle", title, "EmailSend.ehtml", "<p>hello <img src=\"../img/mail/a.png\"></p>"), "a.txt", text));
             Assert.Equal(1, (int)res["obj"]);
             var row = Site.Scalar("SELECT CONCAT_WS('|', rcvcount, readcount, sendeds, bans, fgno IS NOT NULL) FROM emailsend WHERE etitle = @0 AND cmno = 12001", title);
             Assert.Equal("4|1|msg1@example.com|;msg2@example.com;declined@example.com;not-an-address|1", row);

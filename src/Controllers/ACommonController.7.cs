@@ -320,9 +320,9 @@ namespace GARVEDOR.Base.Controllers
         {
             vm.RSC.uno = SUserInfo.UserNo;
             vm.RSC.uip = GetUserIP();
+            vm.RSC.Ds = new List<RSCQ>();
             if (!string.IsNullOrEmpty(vm.savedata2))
             {
-                vm.RSC.Ds = new List<RSCQ>();
                 foreach (var item in vm.savedata2.Split(';'))
                 {
                     var arr = item.Split(':');

@@ -98,12 +98,17 @@ namespace GARVEDOR.Frame
             return Get<TR>(statementId, param);
         }
 
+        /// <summary>Runs the statement's commands as one transaction (or in the ambient TransactionScope): all or nothing.</summary>
         public int Save<T>(string statementId, T param)
         {
             using (var con = Open())
+            using (var tx = System.Transactions.Transaction.Current == null ? con.BeginTransaction() : null)
             using (var cmd = Build(con, statementId, param))
             {
-                return cmd.ExecuteNonQuery();
+                cmd.Transaction = tx;
+                var n = cmd.ExecuteNonQuery();
+                tx?.Commit();
+                return n;
             }
         }
 

@@ -27,7 +27,7 @@ namespace GARVEDOR.Base.Lib
 	/// skipped).</item>
 	/// </list>
 	/// <para>A cell is converted to the property type: strings get the cell text (numbers without
-	/// ".0", dates as yyyy-MM-dd or yyyy-MM-dd HH:mm:ss, a blank or missing cell as ""); numbers,
+	/// ".0", dates as yyyy-MM-dd or yyyy-MM-dd HH:mm:ss, a blank or missing cell or column as ""); numbers,
 	/// bools and dates are parsed, and a cell that does not convert leaves the type's default (null
 	/// for nullables). Rows whose read cells are all blank are skipped.</para>
 	/// </summary>
@@ -99,6 +99,10 @@ namespace GARVEDOR.Base.Lib
 						continue;
 					}
 					T t = new T();
+					foreach (PropertyInfo p in props.Where(w => w.PropertyType == typeof(string) && !map.ContainsValue(w)))
+					{
+						p.SetValue(t, "", null);
+					}
 					foreach (KeyValuePair<int, PropertyInfo> m in map)
 					{
 						m.Value.SetValue(t, ConvertCell(m.Key < cells.Length ? cells[m.Key] : null, m.Value.PropertyType), null);

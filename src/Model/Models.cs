@@ -1207,7 +1207,7 @@ namespace GARVEDOR.Model
         public BoardMaster BM { get; set; }
         public Board Board { get; set; }
         public EmailSend EmailSend { get; set; }
-        public string Files { get; set; }
+        public string Files { get; set; } = Base.Files;
         public string savedata { get; set; }
         public string savedata2 { get; set; }
     }
@@ -1238,9 +1238,9 @@ namespace GARVEDOR.Model
     public class VMLect
     {
         public EmailSend EmailSend { get; set; }
-        public string Files { get; set; }
+        public string Files { get; set; } = Base.Files;
         public string stringval15 { get; set; }
-        public string Subjects { get; set; }
+        public string Subjects { get; set; } = Base.Files;
     }
     public class VMUser
     {
