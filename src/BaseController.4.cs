@@ -262,9 +262,8 @@ namespace GARVEDOR.Base
 
 		/// <summary>
 		/// 파일 묶기 : writes the files into the zip at zipFilePath (a site path, mapped with Server.MapPath),
-		/// each under its orgname. A file is read from Server.MapPath(fullurl), else from fileurl when it is
-		/// already a path on disk, else from Server.MapPath(Model.Base.Files + fileurl). Missing files are
-		/// skipped; false when none could be added.
+		/// each under its orgname, read from fileurl (a path on disk). Missing files are skipped; false
+		/// when none could be added.
 		/// </summary>
 		protected bool ZipFiles(IList<GARVEDOR.Model.File> files, string zipFilePath)
 		{
@@ -289,18 +288,10 @@ namespace GARVEDOR.Base
 					zip.SetLevel(6);
 					foreach (var f in files)
 					{
-						string src = null;
-						try
+						string src = f?.fileurl;
+						if (string.IsNullOrEmpty(src) || !System.IO.File.Exists(src))
 						{
-							src = FilePhysicalPath(f);
-						}
-						catch (Exception e)
-						{
-							Logger.Warn("ZipFiles: bad path " + (f?.fullurl ?? f?.fileurl) + ":" + e.Message);
-						}
-						if (src == null || !System.IO.File.Exists(src))
-						{
-							Logger.Warn("ZipFiles: no file " + (f?.fullurl ?? f?.fileurl));
+							Logger.Warn("ZipFiles: no file " + src);
 							continue;
 						}
 						string name = (string.IsNullOrEmpty(f.orgname) ? System.IO.Path.GetFileName(src) : f.orgname).Replace("\\", "/").Split('/').Last();
@@ -346,26 +337,6 @@ namespace GARVEDOR.Base
 				catch (Exception) { }
 				return false;
 			}
-		}
-		private string FilePhysicalPath(GARVEDOR.Model.File f)
-		{
-			if (f == null)
-			{
-				return null;
-			}
-			if (!string.IsNullOrEmpty(f.fullurl))
-			{
-				return Server.MapPath(f.fullurl);
-			}
-			if (string.IsNullOrEmpty(f.fileurl))
-			{
-				return null;
-			}
-			if (System.IO.Path.IsPathRooted(f.fileurl) && System.IO.File.Exists(f.fileurl))
-			{
-				return f.fileurl;
-			}
-			return Server.MapPath(Model.Base.Files + "/" + f.fileurl.Replace("\\", "/").TrimStart('/'));
 		}
 		#endregion
 
