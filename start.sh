@@ -2,7 +2,7 @@
 # (Re)starts the local stack: MariaDB with fresh databases `garvedor` and `mtsdb`, nginx serving
 # the admin site on https://127.0.0.1:8443 and the learner site on https://127.0.0.1:8444 (self-signed
 # certificate) through two fastcgi-mono-server4 processes, the talk stand-in on http://127.0.0.1:8600 and the
-# SmartBill stand-in on http://127.0.0.1:8700. Build first (cd src && dotnet build).
+# SmartBill stand-in on http://127.0.0.1:8700. Installs what is missing (Debian packages, NuGet restore) and builds first.
 # `./start.sh stop` stops nginx, the two fastcgi servers and the stand-ins (MariaDB keeps running).
 set -e
 ROOT=$(cd "$(dirname "$0")" && pwd)
@@ -40,9 +40,11 @@ stop() {
 
 if [ "$1" = stop ]; then stop; echo "stopped"; exit 0; fi
 
-for s in admin front; do
-  [ -d "$ROOT/site/$s/bin" ] || { echo "site/$s/bin missing: build first (cd src && dotnet build)" >&2; exit 1; }
-done
+PKGS="mono-devel mono-fastcgi-server4 nginx-light libmono-microsoft-web-infrastructure1.0-cil mariadb-server openssl curl"
+if ! dpkg -s $PKGS >/dev/null 2>&1; then
+  apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $PKGS >/dev/null
+fi
+dotnet build "$ROOT/tests/Tests.csproj" -nologo -v q
 stop
 mkdir -p "$RUN/tmp" "$RUN/logs/admin" "$RUN/logs/front" "$RUN/mail/admin" "$RUN/mail/front" "$RUN/files"
 rm -f "$RUN"/mail/*/*.eml
@@ -50,7 +52,6 @@ rm -rf "$RUN/popbill"   # the Popbill stand-in's invoices (Popbill.Store) belong
 
 # --- the SmartBill stand-in: answers SmartTaxView's status requests from stubs/SmartBill/data.json ---
 SMARTBILLEXE=$ROOT/stubs/SmartBill/bin/Debug/net48/SmartBill.exe
-[ -f "$SMARTBILLEXE" ] || { echo "$SMARTBILLEXE missing: build first" >&2; exit 1; }
 setsid mono "$SMARTBILLEXE" $SMARTBILL "$ROOT/stubs/SmartBill/data.json" > "$RUN/smartbill.log" 2>&1 < /dev/null &
 echo $! > "$RUN/smartbill.pid"
 

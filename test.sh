@@ -1,13 +1,11 @@
 #!/bin/bash
-# Installs what is missing, builds the sites and the tests, starts both sites and runs the tests.
+# Starts both sites (./start.sh installs what is missing and builds the sites and the tests), loads the tests' rows
+# and runs the tests.
 set -e
 cd "$(dirname "$0")"
-PKGS="mono-devel mono-fastcgi-server4 nginx-light libmono-microsoft-web-infrastructure1.0-cil mariadb-server openssl curl"
-if ! dpkg -s $PKGS >/dev/null 2>&1; then
-  apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $PKGS >/dev/null
-fi
-dotnet build tests/Tests.csproj -nologo -v q
 ./start.sh
+# the rows only the tests use, into the slot's database
+mysql -uroot --default-character-set=utf8mb4 garvedor$([ "${SLOT:-0}" = 0 ] || echo "$SLOT") < tests/fixtures.sql
 mkdir -p run
 RUNNER=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 set +e

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Admin: talk, SMS, mail and notes to users, mass mail, auth keys. Seeded users 12001-12004 (db/seed.sql).</summary>
+    /// <summary>Admin: talk, SMS, mail and notes to users, mass mail, auth keys. Seeded users 12001-12004 (tests/fixtures.sql).</summary>
     public class MessageTests
     {
         static readonly string Run = Site.Run;
