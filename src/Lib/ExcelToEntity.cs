@@ -67,6 +67,7 @@ namespace GARVEDOR.Base.Lib
 				List<PropertyInfo> props = SimpleProperties(typeof(T));
 				object[] header = null;
 				Dictionary<int, PropertyInfo> map = null;
+				List<PropertyInfo> unread = null;
 				int row = 0;
 
 				while (reader.Read())
@@ -83,6 +84,7 @@ namespace GARVEDOR.Base.Lib
 					if (map == null)
 					{
 						map = MapColumns(props, header, startCol);
+						unread = props.Where(w => w.PropertyType == typeof(string) && !map.ContainsValue(w)).ToList();
 					}
 					object[] cells = Cells(reader);
 					bool blank = true;
@@ -99,7 +101,7 @@ namespace GARVEDOR.Base.Lib
 						continue;
 					}
 					T t = new T();
-					foreach (PropertyInfo p in props.Where(w => w.PropertyType == typeof(string) && !map.ContainsValue(w)))
+					foreach (PropertyInfo p in unread)
 					{
 						p.SetValue(t, "", null);
 					}
