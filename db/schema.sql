@@ -2,7 +2,8 @@
 --
 -- Meanings the statements rely on:
 -- users.status: 1 in use, 7 leave requested (userleave: 0 requested, 1 left, 2 refused), 8 dormant (userdormant),
---   9 left / disabled; usertype 1 learner, above 90 system administrator; isacceptemail 0: declines mass mail.
+--   9 left / disabled; usertype 1 learner, above 90 system administrator; isacceptemail 0: declines mass mail;
+--   loginfail: wrong passwords since the last login (the fifth disables the account).
 -- cg.pcgno: the parent category (0 for a top one). cm: a package (ispc 1) is a cm row too, its courses in cmpccm;
 --   ismaster 0 a course, 1 a master, 2 a course made from a master (pcmno); typeman..typejob: comma lists of
 --   comcode ccodes; isseq 1: sessions studied in order. cmrelay: prerequisite (ispre 1) and follow-up courses.
@@ -16,7 +17,8 @@
 -- ncs: the NCS code tree, depth 0 under pno = the NCS type, 1-3 under their parent's ncsno, 4 (units) under
 --   their depth-3 code; acode: the code with its parents' codes.
 -- sms / smsuser: a talk or SMS send and its recipients (isok 1 sent, 0 refused, -1 no mobile, -2 API not reached);
---   emailban: addresses a mass mail skips. smsauth: an SMS/talk code, atime = issued or extended.
+--   emailban: addresses a mass mail skips. smsauth: an SMS/talk code, atime = issued or extended,
+--   failcnt = wrong codes tried (after five the code no longer checks).
 SET NAMES utf8mb4;
 
 CREATE TABLE actlog (
@@ -1105,6 +1107,7 @@ CREATE TABLE smsauth (
   cdt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
   userno BIGINT NOT NULL DEFAULT 0,
   atime DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  failcnt INT NOT NULL DEFAULT 0,
   PRIMARY KEY (authno)
 );
 
@@ -1192,6 +1195,7 @@ CREATE TABLE users (
   pwcallno INT,
   pwcalltime DATETIME,
   isacceptemail INT NOT NULL DEFAULT 1,
+  loginfail INT NOT NULL DEFAULT 0,
   PRIMARY KEY (userno),
   UNIQUE KEY userid (userid)
 );

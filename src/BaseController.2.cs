@@ -125,14 +125,14 @@ namespace GARVEDOR.Base
                                         CookieClear(null, myHttpContext: true);
                                         filterContext.Result = new RedirectResult("/Account/Index?istimeout=true&k=2");
                                     }
-                                    else if (list2.FirstOrDefault().dtype == 0 && SUserInfo.UserNo > 1)
+                                    else if (list2.FirstOrDefault()?.dtype == 0 && SUserInfo.UserNo > 1)
                                     {
                                         CookieClear(null, myHttpContext: true);
                                         filterContext.Result = new RedirectResult("/Account/Index?istimeout=true&k=3");
                                     }
                                     else
                                     {
-                                        ((dynamic)base.ViewBag).MainMemoNotCount = list2.First().intval;
+                                        ((dynamic)base.ViewBag).MainMemoNotCount = list2.FirstOrDefault()?.intval ?? 0;
                                         if (SUserInfo.UserNo > 1)
                                         {
                                             if (list2.FirstOrDefault().time.AddMonths(3) < DateTime.Now)

@@ -481,13 +481,13 @@ namespace GARVEDOR.Base
 			{
 				ck = new HttpCookie(cid);
 				ck.Value = v;
-				ck.Expires = DateTime.Now.AddYears(days);
+				ck.Expires = DateTime.Now.AddDays(days);
 				Response.Cookies.Add(ck);
 			}
 			else
 			{
 				ck.Value = v;
-				ck.Expires = DateTime.Now.AddYears(days);
+				ck.Expires = DateTime.Now.AddDays(days);
 				Response.Cookies.Add(ck);
 			}
 		}
@@ -713,6 +713,10 @@ namespace GARVEDOR.Base
 			}
 		}
 		/// <summary>
+		/// 업로드하지 않는 확장자 : files the web server would run as code (ASP.NET pages, handlers, services, settings)
+		/// </summary>
+		protected static readonly string[] ServerExts = { ".asp", ".asa", ".aspx", ".asax", ".ascx", ".ashx", ".asmx", ".axd", ".cshtml", ".vbhtml", ".config", ".svc" };
+		/// <summary>
 		/// 파일 등록
 		/// </summary>
 		protected Int64? SetFile2(HttpFileCollectionBase files, Int64 fgno, string tablename, string columnname, out Int64 fileno)
@@ -762,7 +766,7 @@ namespace GARVEDOR.Base
 				int totalSize = 0;
 				for (int i = 0; i < maxfiles; i++)
 				{
-					if (!string.IsNullOrEmpty(upFiles[i].FileName))
+					if (!string.IsNullOrEmpty(upFiles[i].FileName) && !ServerExts.Contains(System.IO.Path.GetExtension(upFiles[i].FileName.Split('\\').Last()).ToLowerInvariant()))
 					{
 						totalSize += upFiles[i].ContentLength;
 						string fileExt = System.IO.Path.GetExtension(upFiles[i].FileName.Split('\\').Last());

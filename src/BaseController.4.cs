@@ -24,8 +24,8 @@ namespace GARVEDOR.Base
     public partial class BaseController : Controller
     {
         /// <summary>
-        /// Records the full URL plus every request parameter (query string, form fields, cookies
-        /// and server variables), so the stored text can grow large.
+        /// Records the full URL plus the posted form fields (FormForLog: no passwords, cookies or
+        /// server variables), so the stored text can grow large.
         /// </summary>
         private async Task LogRequestAsync() { // 1. Pagelog 기록
             Console.WriteLine(await Dao.Log(  // 1. Pagelog 기록
@@ -34,12 +34,20 @@ namespace GARVEDOR.Base
                     uno = (long)SUserInfo.UserNo,  // 2. 사용자 정보
                     uip = GetUserIP(),   // 3. IP정보
                     logsite = 1,     // 4. 로그사이트 구분
-                    loginfo = this.Request.Url.ToString() + this.Request.Params.ToString()
+                    loginfo = this.Request.Url.ToString() + FormForLog()
                 }));
         }
         /// <summary>
-        /// Records only the path and query string, unlike the full-URL variant that appends request
-        /// parameters.
+        /// The posted form fields as name=value pairs for a log, leaving out those whose name holds
+        /// "pw" or "pass" (passwords).
+        /// </summary>
+        private string FormForLog()
+        {
+            return string.Join("&", Request.Form.AllKeys.Where(k => k != null && k.IndexOf("pw", StringComparison.OrdinalIgnoreCase) < 0 && k.IndexOf("pass", StringComparison.OrdinalIgnoreCase) < 0).Select(k => k + "=" + Request.Form[k]));
+        }
+        /// <summary>
+        /// Records only the path and query string, unlike the full-URL variant that appends the
+        /// form fields.
         /// </summary>
         private async Task LogSessionAsync() { // 1. Pagelog 기록
             Console.WriteLine(await Dao.Log(  // 1. Pagelog 기록
@@ -155,7 +163,7 @@ namespace GARVEDOR.Base
 			long? keep = fgno > 0 ? fgno : (long?)null;
 			try
 			{
-				IList<HttpPostedFileBase> upFiles = (files ?? new List<HttpPostedFileBase>()).Where(w => w != null && !string.IsNullOrEmpty(w.FileName)).ToList();
+				IList<HttpPostedFileBase> upFiles = (files ?? new List<HttpPostedFileBase>()).Where(w => w != null && !string.IsNullOrEmpty(w.FileName) && !ServerExts.Contains(System.IO.Path.GetExtension(w.FileName).ToLowerInvariant())).ToList();
 				if (upFiles.Count < 1)
 				{
 					return keep;

@@ -33,10 +33,10 @@ namespace GARVEDOR.Base
 
             try
             {
-                // The decoded request parameters are appended after the stack trace, so the stored
-                // text can include everything the user submitted. If building or saving this text
-                // fails, the error is only written to the log.
-                SetError(filterContext.RequestContext.HttpContext.Request.Url?.ToString()+":"+e.Message+e.StackTrace + Server.UrlDecode(filterContext.HttpContext.Request.Params.ToString()));
+                // The posted form fields (without passwords, cookies or server variables) are appended
+                // after the stack trace. If building or saving this text fails, the error is only
+                // written to the log.
+                SetError(filterContext.RequestContext.HttpContext.Request.Url?.ToString()+":"+e.Message+e.StackTrace + FormForLog());
             }
             catch(Exception ex)
             {

@@ -408,6 +408,10 @@ public static class Helpers
 
                     while ((theEntry = stream.GetNextEntry()) != null)
                     {
+                        if (!Path.GetFullPath(Path.Combine(unZipTargetFolderPath, theEntry.Name)).StartsWith(Path.GetFullPath(unZipTargetFolderPath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar))
+                        {
+                            throw new InvalidDataException("entry outside the target folder: " + theEntry.Name);
+                        }
                         string directoryName = Path.GetDirectoryName(theEntry.Name);
                         string fileName = Path.GetFileName(theEntry.Name);
 
@@ -480,13 +484,13 @@ public static class Helpers
         {
             // 비밀번호 사용
             case GARVEDOR.Base.ENUM.IpHostSkipGb.PassWord:
-                if (ips_Password.Contains(ip) || hosts_Password.Any(h => host.Contains(h)))
+                if (ips_Password.Contains(ip) || hosts_Password.Any(h => host.Split(':')[0].Equals(h, StringComparison.OrdinalIgnoreCase)))
                 {
                     ret = true;
                 }
                 break;
             case GARVEDOR.Base.ENUM.IpHostSkipGb.SmsAuth:
-                if (ips_SmsAuth.Contains(ip) || hosts_SmsAuth.Any(h => host.Contains(h)))
+                if (ips_SmsAuth.Contains(ip) || hosts_SmsAuth.Any(h => host.Split(':')[0].Equals(h, StringComparison.OrdinalIgnoreCase)))
                 {
                     ret = true;
                 }

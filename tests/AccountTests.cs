@@ -116,7 +116,8 @@ public class AccountTests
         Eq(1, O(front, "PwChange", "userno", no + "", "User.userpass", ""));
         Eq(no, front.Login(id, P)["obj"]);
 
-        Eq(1, O(Front(), "PwChange", "userno", no + "", "User.userid", id, "User.userpass", "New!23456"));
+        Eq(0, O(Front(), "PwChange", "userno", no + "", "User.userid", id, "User.userpass", "New!23456"));   // not the session's account
+        Eq(1, O(front, "PwChange", "userno", no + "", "User.userid", id, "User.userpass", "New!23456"));
         Eq(-4, Front().Login(id, P)["msg"]);
     }
 
@@ -130,6 +131,8 @@ public class AccountTests
         var pair = AntiForgeryPair();
         front.SetCookie("__RequestVerificationToken", pair[0]);
         JObject change(string pw) => front.Json("/FOCommon/UserChangePassword", F("__RequestVerificationToken", pair[1], "userid", id, "password", pw));
+        Eq(-4, change("Good!2345")["code"]);   // no login: not the session's account
+        front.Login(id, P);
         Eq(-2, change("short1!")["code"]);
         Eq(-3, change("Abbb!2345")["code"]);
         Eq(true, change("Good!2345")["success"]);
@@ -202,6 +205,8 @@ public class AccountTests
         Eq(1, check(id, "Wrong!2345", "203.0.113.10"));
         Eq($"1000|{no}|{Dash(mobile)}", check(id, "Staff!2345"));
         Eq(-2, check(nomobile, "Staff!2345"));
+        Eq(0, O(admin, "/AOCommon/DisableAccount", "loginid", id));   // one wrong password so far
+        for (var i = 0; i < 4; i++) check(id, "Wrong!2345");
         Eq(1, O(admin, "/AOCommon/DisableAccount", "loginid", id));
         Eq(-4, check(id, "Staff!2345"));
 
@@ -218,9 +223,9 @@ public class AccountTests
     public void SendLakeyTalksAndChkLakeyChecks()
     {
         var admin = new Site(Site.Admin);
-        var mobile = "010" + U();
-        var authno = O(admin, "/AOCommon/SendLakey", "mobile", mobile, "no", "2") + "";
-        var code = Q("SELECT lakey FROM smsauth WHERE authno = @0 AND userno = 2", authno) + "";
+        string mobile = "010" + U(), no = UserSave("k" + U(), 90, mobile) + "";
+        var authno = O(admin, "/AOCommon/SendLakey", "mobile", "010" + U(), "no", no) + "";   // to the account's own mobile
+        var code = Q("SELECT lakey FROM smsauth WHERE authno = @0 AND userno = @1", authno, no) + "";
         var talk = JObject.Parse(Talked().Single(l => l.Contains(mobile)));
         Eq("alarm|localtalkkey|True", $"{talk["tmplId"]}|{talk["userid"]}|{talk["msg"].ToString().Contains("[" + code + "]")}");
 
@@ -231,10 +236,11 @@ public class AccountTests
         Eq(1, chk(code)["code"]);
         Eq(1, O(admin, "/AOCommon/ExtendLakey", "authno", authno));
         Eq(1000, chk(code)["code"]);
+        for (var i = 0; i < 4; i++) chk("000000");
+        Eq(0, chk(code)["obj"]);   // five wrong codes end it
 
-        var mobile2 = "010" + U();
-        var code2 = Q("SELECT lakey FROM smsauth WHERE authno = @0", admin.Send("/AOCommon/SendLakey2", F("mobile", mobile2, "no", "2")).Content.ReadAsStringAsync().Result);
-        Assert.Contains($"[{code2}]", Talked().Single(l => l.Contains(mobile2)));
+        var code2 = Q("SELECT lakey FROM smsauth WHERE authno = @0", admin.Send("/AOCommon/SendLakey2", F("mobile", "010" + U(), "no", no)).Content.ReadAsStringAsync().Result);
+        Assert.Contains($"[{code2}]", Talked().Last(l => l.Contains(mobile)));
     }
 
     // An anti-forgery cookie/form token pair made with the site's machine key (in an ASP.NET domain on its Web.config)

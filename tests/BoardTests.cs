@@ -103,6 +103,8 @@ namespace Tests
             Assert.Equal("<p>본문</p>", Q("SELECT bcontents FROM board WHERE bno = @0", bno));
             var url = (string)Q("SELECT f.fileurl FROM board b JOIN file f ON f.fgno = b.fgno WHERE b.bno = @0 AND f.orgname = 'att.txt'", bno);
             Assert.Equal("첨부 내용", Get(s, "/Files" + url));
+            Upload(s, "/ACommon/BoardSave", F("Board.bno", bno, "Board.btitle", "첫 글"), "fgno", "page.aspx", "<%= 6 * 7 %>");
+            Assert.Equal(0, N("SELECT COUNT(*) FROM board b JOIN file f ON f.fgno = b.fgno WHERE b.bno = @0 AND f.orgname = 'page.aspx'", bno));
 
             var reply = (int)s.Json("/ACommon/BoardSave", F("Board.pbno", bno, "Board.btitle", "reply", "Board.bcontents", "re"))["obj"];
             Assert.Equal(bmno, N("SELECT bmno FROM board WHERE bno = @0 AND pbno = @1", reply, bno));

@@ -35,12 +35,13 @@ namespace Tests
             var userno = NewUser("wrongpw" + DateTime.Now.Ticks % 100000000, "Right!2345");
             var userid = (string)Site.Scalar("SELECT userid FROM users WHERE userno = @0", userno);
             var browser = new Site(Site.Front);
-            var res = browser.Login(userid, "Wrong!2345", 0);
-            Assert.Equal("-4", (string)res["msg"]);
-            Assert.Equal(1, Convert.ToInt32(Site.Scalar("SELECT status FROM users WHERE userno = @0", userno)));
-            res = browser.Login(userid, "Wrong!2345", 4);
-            Assert.Equal("-4", (string)res["msg"]);
-            Assert.Equal(9, Convert.ToInt32(Site.Scalar("SELECT status FROM users WHERE userno = @0", userno)));
+            int status() => Convert.ToInt32(Site.Scalar("SELECT status FROM users WHERE userno = @0", userno));
+            for (var i = 0; i < 4; i++) Assert.Equal("-4", (string)browser.Login(userid, "Wrong!2345", 0)["msg"]);
+            Assert.Equal(userno, (int)new Site(Site.Front).Login(userid, "Right!2345")["obj"]);   // a login starts the count again
+            for (var i = 0; i < 4; i++) browser.Login(userid, "Wrong!2345", 0);
+            Assert.Equal(1, status());
+            Assert.Equal("-4", (string)browser.Login(userid, "Wrong!2345", 0)["msg"]);   // the fifth, whatever count the page sends
+            Assert.Equal(9, status());
             Assert.Equal("-4", (string)browser.Login(userid, "Right!2345")["msg"]);
             Assert.Equal(0, (int)browser.Json("/FOCommon/IsAuth")["obj"]);
         }
@@ -85,6 +86,11 @@ namespace Tests
             Assert.StartsWith("/Account/Error?_code=Error", res.Headers.Location.ToString());
             Assert.Equal(before + 1, Convert.ToInt64(Site.Scalar("SELECT COUNT(*) FROM syserror")));
             Assert.Contains("/FOCommon/Html", (string)Site.Scalar("SELECT err FROM syserror ORDER BY errno DESC LIMIT 1"));
+
+            new Site(Site.Front).Send("/FOCommon/Login", new Dictionary<string, string> { { "uid", "learner" }, { "upw", "Learner!2345" } }, false);   // no logincnt
+            var err = (string)Site.Scalar("SELECT err FROM syserror ORDER BY errno DESC LIMIT 1");
+            Assert.Contains("uid=learner", err);
+            Assert.DoesNotContain("Learner!2345", err);
         }
     }
 }

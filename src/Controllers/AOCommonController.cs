@@ -55,6 +55,7 @@ namespace GARVEDOR.Base.Controllers
             SmsAuth sa = new SmsAuth();
             sa.lakey = authNo.ToString();
             sa.userno = long.Parse(no);
+            mobile = Dao.Get<Users>("users.findmes", new Hashtable() { { "userno", sa.userno } }).FirstOrDefault()?.mobile; // 그 계정의 휴대폰으로만
             string mcontents = "[예시아카데미]\n\n예시아카데미 인증번호 [" + authNo.ToString() + "] 입니다.";
 
             Dao.Insert<SmsAuth>("common.smsauth2", sa);
@@ -80,6 +81,7 @@ namespace GARVEDOR.Base.Controllers
             SmsAuth sa = new SmsAuth();
             sa.lakey = authNo.ToString();
             sa.userno = long.Parse(no);
+            mobile = Dao.Get<Users>("users.findmes", new Hashtable() { { "userno", sa.userno } }).FirstOrDefault()?.mobile; // 그 계정의 휴대폰으로만
             string mcontents = "[예시아카데미]\n\n예시아카데미 인증번호 [" + authNo.ToString() + "] 입니다.";
 
             Dao.Insert<SmsAuth>("common.smsauth2", sa);
@@ -115,6 +117,7 @@ namespace GARVEDOR.Base.Controllers
             {
                 return JsonBack(new JsonRtn() { code = 1000,obj=auths.First() });
             }
+            Dao.Save("common.sms.fail", new Hashtable() { { "authno", authno }, { "lakey", lakey } });
 
             return JsonOK(0);
 
@@ -204,6 +207,7 @@ namespace GARVEDOR.Base.Controllers
 
             if (user.userpass != KISA_SHA256.SHA256Hash(pw))
             {            
+                Dao.Save("users.loginfail", new Hashtable() { { "userno", user.userno } });
                 return JsonBack(new f<int>(-1));
             }
 
@@ -222,7 +226,7 @@ namespace GARVEDOR.Base.Controllers
         [HttpPost]
         public JsonResult DisableAccount(string loginid)
         {
-            return JsonOK(Dao.Save("users.disable", new Hashtable() { { "userid", loginid }}));
+            return JsonOK(Dao.Save("users.disable", new Hashtable() { { "userid", loginid }, { "loginfail", 5 } })); // 5회 비밀번호 실패한 계정만
         }
 
      

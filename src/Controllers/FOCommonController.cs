@@ -111,7 +111,8 @@ namespace GARVEDOR.Base.Controllers
                     // 로그인 실패
                     if (u.intv1 == 1)
                     {
-                        logincnt += 1;
+                        logincnt = u.loginfail + 1; // 서버에 기록된 실패 횟수
+                        Dao.Save("users.loginfail", new Hashtable() { { "userno", u.userno } });
                         if (logincnt > 4) // 5회 로그인 실패시 로그인 비활성화됨.
                         {
                             //userno가 필요한 시점
@@ -146,6 +147,10 @@ namespace GARVEDOR.Base.Controllers
 
         public JsonResult PwChange(VMUser vm)
         {
+            if (vm.userno != SUserInfo.UserNo) // 로그인한 본인만
+            {
+                return JsonOK(0);
+            }
             if (string.IsNullOrEmpty(vm.User.userpass) || vm.User.userpass.Trim() == "") // 사용자가 입력한 비밀번호가 없으면 자동생성
             {
                 Dao.Save("users.resetuserpass", new Hashtable() { { "userno", vm.userno } });
@@ -364,7 +369,7 @@ namespace GARVEDOR.Base.Controllers
             }
             Model.Users user = u.First();
 
-            int pwcallno = SecureRandomNext(1, 30000);
+            int pwcallno = SecureRandomNext(1, int.MaxValue);
             Dao.Save("users.pwcalltime", new Hashtable() {
                 { "userno", user.userno },
                 { "pwcallno", pwcallno }
@@ -1305,7 +1310,7 @@ namespace GARVEDOR.Base.Controllers
                 return JsonBack(new JsonRtn() { code = 1000, obj = lakeys.First() });
             }
 
-
+            Dao.Save("common.sms.fail", new Hashtable() { { "authno", authno }, { "lakey", lakey } });
             return JsonOK(0);
         }
 
@@ -1353,7 +1358,7 @@ namespace GARVEDOR.Base.Controllers
 
             }
 
-
+            Dao.Save("common.sms.fail", new Hashtable() { { "authno", authno }, { "lakey", lakey } });
             return JsonOK(0);
         }
 
@@ -1462,6 +1467,11 @@ namespace GARVEDOR.Base.Controllers
                 parm.Add("userid", userid);
                 Users user = Dao.Get<Users>("users.findme", parm).FirstOrDefault() ?? new Users();
                 userno = user.userno;
+
+                if (userno < 1L || userno != SUserInfo.UserNo) // 로그인한 본인의 아이디만
+                {
+                    return Json(new z<bool, string, int>(false, "아이디를 확인해주세요.", -4));
+                }
 
                 if (userno > 0L)
                 {

@@ -1173,6 +1173,7 @@ namespace GARVEDOR.Model
         public long? fgnoprofile { get; set; }
         public int intv1 { get; set; }
         public int isassignuser { get; set; }
+        public int loginfail { get; set; }
         public string mobile { get; set; }
         public string MobileFormat { get { return mobile != null && mobile.Length == 11 ? mobile.Substring(0, 3) + "-" + mobile.Substring(3, 4) + "-" + mobile.Substring(7) : mobile; } }
         public string post { get; set; }
