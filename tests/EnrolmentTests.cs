@@ -169,6 +169,7 @@ namespace Tests
         public void DocumnetsPastIsReadAndUpdated()
         {
             var kind = "수료증" + DateTime.Now.Ticks % 1000;
+            Assert.Equal(1000, C("DocumnetsPastUpdate", "no", 901, "kind", kind));   // no personal number
             Assert.Equal(1000, C("DocumnetsPastUpdate", "no", 901, "userpno", "800101-1234567", "cg", "S02", "cgname", "심화", "kind", kind,
                 "ssdate", "2015-04-01", "sedate", "2015-04-30"));
             var d = O("DocumnetsPast", "no", 901);

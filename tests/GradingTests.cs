@@ -236,6 +236,8 @@ namespace Tests
             Assert.Equal(2, O(P("ExamUserBatch", "intval", exno, "datas", ":10001:80:70:91:1;:10002:::50:0")));
             Assert.Equal("80.3 1", Ex(exno, "CONCAT(avrg, ' ', ispass)", 10001));
             Assert.Equal("0 16.7 0", Ex(exno, "CONCAT(epoint1, ' ', avrg, ' ', ispass)", 10002));
+            Assert.ThrowsAny<Exception>(() => s.Get("/ACommon/ExamUserBatch?intval=" + exno + "&datas=:10001:0:0:0:0"));   // a GET changes nothing
+            Assert.Equal("80.3 1", Ex(exno, "CONCAT(avrg, ' ', ispass)", 10001));
         }
 
         [Fact]

@@ -194,6 +194,9 @@ namespace Tests
             var t = Tax();
             Ok(Call("PayTaxTempSave", TaxForm(t)), "1");
             Assert.Matches("^20240308-" + t.taxno + "(-[0-9]+)?\\|100\\|0\\|0$", TaxRow(t.taxno));
+            t = Tax();   // no date: the key takes today's, as the invoice does
+            Ok(Call("PayTaxTempSave", "taxno", t.taxno, "payno", "1102", "cno", t.cno), "1");
+            Assert.StartsWith(DateTime.Today.ToString("yyyyMMdd-") + t.taxno, Key(t.taxno));
         }
 
         [Fact]
@@ -215,6 +218,8 @@ namespace Tests
             var key = Key(t.taxno);
             Assert.Equal(key + "|300|0|1", TaxRow(t.taxno));
             Code(-1, Call("PayTaxRegistIssue", "taxno", "0", "payno", "1102", "cno", t.cno, "taxdate", "2024-03-09"));
+            var t0 = Tax();
+            Ok(Call("PayTaxRegistIssue", "taxno", t0.taxno, "payno", "1102", "cno", t0.cno), "1");   // no date
 
             // A key Popbill already holds is kept.
             var t2 = Tax();

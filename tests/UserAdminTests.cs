@@ -127,6 +127,10 @@ public class UserAdminTests
     {
         var s = Admin();
         int a = NewUser(s, 1), b = NewUser(s, 1);
+        // a GET (a link from another site) changes no one
+        ThrowsAny<Exception>(() => s.Get("/ACommon/UsersDormant?usernos=" + a));
+        ThrowsAny<Exception>(() => s.Get("/ACommon/UsersDel?usernos=" + b));
+        Equal(1, Status(a)); Equal(1, Status(b));
         Ok(s, "UsersDormant", "usernos", a + "," + b);
         Equal(8, Status(a));
         Rows(2, "userdormant WHERE userno IN (@0, @1)", a, b);

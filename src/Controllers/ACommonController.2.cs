@@ -37,7 +37,7 @@ namespace GARVEDOR.Base.Controllers
                     smstype = "A",
                     isok = string.IsNullOrEmpty(p.mobile) ? -1 : 1,
                     mobile = (p.mobile ?? "").Replace("-", ""),
-                    mcontents = string.Format("샘플아카데미입니다.\n\n{0}님, [{1}] 교재가 배송시작되었습니다.\n\n☞배송확인: https://www.ilogen.com/web/personal/trace/{2}\n☞사이트: https://www.academy.example", p.username, p.dvrcount > 1 ? string.Format("{0} 외 {1}건", p.bkname, p.dvrcount) : p.bkname, p.dvrcode)
+                    mcontents = string.Format("샘플아카데미입니다.\n\n{0}님, [{1}] 교재가 배송시작되었습니다.\n\n☞배송확인: https://www.ilogen.com/web/personal/trace/{2}\n☞사이트: https://www.academy.example", p.username, p.dvrcount > 1 ? string.Format("{0} 외 {1}건", p.bkname, p.dvrcount - 1) : p.bkname, p.dvrcode)
                 });
             }
             // Only recipients with a mobile number (isok 1) are sent a message. After a send the
@@ -486,7 +486,7 @@ namespace GARVEDOR.Base.Controllers
                         .Where(w =>
                         (w.qitext ?? "").Replace(qi.ispassspace == 1 ? " " : "가나다라마바사", "")
                         ==
-                        (qi.atext.Replace("$$$PHDPHD$$$", ";").Replace("$$$PHD$$$", ":") ?? "").Replace(qi.ispassspace == 1 ? " " : "가나다라마바사", "")
+                        (qi.atext?.Replace("$$$PHDPHD$$$", ";").Replace("$$$PHD$$$", ":") ?? "").Replace(qi.ispassspace == 1 ? " " : "가나다라마바사", "")
                         ).Count() > 0 ? 1 : 0;
                 }
                 else
@@ -495,7 +495,7 @@ namespace GARVEDOR.Base.Controllers
                         .Where(w =>
                         (w.qitext ?? "").Replace(qi.ispassspace == 1 ? " " : "가나다라마바사", "").ToLower()
                         ==
-                        (qi.atext.Replace("$$$PHDPHD$$$", ";").Replace("$$$PHD$$$", ":") ?? "").Replace(qi.ispassspace == 1 ? " " : "가나다라마바사", "").ToLower()
+                        (qi.atext?.Replace("$$$PHDPHD$$$", ";").Replace("$$$PHD$$$", ":") ?? "").Replace(qi.ispassspace == 1 ? " " : "가나다라마바사", "").ToLower()
                         ).Count() > 0 ? 1 : 0;
                 }
             }
@@ -511,6 +511,7 @@ namespace GARVEDOR.Base.Controllers
                 {"uip",GetUserIP() }
             }), false);
         }
+        [HttpPost]
         public JsonResult ExamUserBatch(int intval,string datas)
         {
             ExamUser m = new ExamUser

@@ -178,7 +178,7 @@ namespace GARVEDOR.Base.Controllers
                     Response.AddHeader("Content-Disposition", "attachment; filename=" + HttpUtility.UrlEncode(bFileName, System.Text.Encoding.UTF8) + ";");
                     Response.TransmitFile(Server.MapPath(zipFilePath));
                     Response.Flush();
-                    Response.End();
+                    HttpContext.ApplicationInstance.CompleteRequest();
 
                     System.IO.File.Delete(Server.MapPath(zipFilePath));
                 }
@@ -217,7 +217,7 @@ namespace GARVEDOR.Base.Controllers
         #endregion
 
         [HttpPost]
-        public JsonResult ExamUserChange(int exno, int userno, DateTime certdate, DateTime certindate, string renewreason)
+        public JsonResult ExamUserChange(int exno, int userno, DateTime? certdate, DateTime? certindate, string renewreason)
         {
             if (string.IsNullOrEmpty(certdate.ToString()) || string.IsNullOrEmpty(certindate.ToString()))
             {
@@ -552,7 +552,7 @@ namespace GARVEDOR.Base.Controllers
             // 문서번호 중복여부 확인 
             if (string.IsNullOrEmpty(payTax.mgtkey))
             {
-                payTax.mgtkey = PopbillService.MakeMgtKey(Dao, payTax.taxno, payTax.taxdate.Value);
+                payTax.mgtkey = PopbillService.MakeMgtKey(Dao, payTax.taxno, payTax.taxdate ?? DateTime.Today);
             }
 
             if (Dao.Save("cr.paytax.save", payTax) > 0)

@@ -71,7 +71,7 @@ namespace GARVEDOR.Base.Controllers
                 {
                     // A management key is made only when none is stored, so a retry after a failed
                     // issue whose key Popbill still holds sends the same key again.
-                    payTax.mgtkey = PopbillService.MakeMgtKey(Dao, payTax.taxno, payTax.taxdate.Value);
+                    payTax.mgtkey = PopbillService.MakeMgtKey(Dao, payTax.taxno, payTax.taxdate ?? DateTime.Today);
                 }
                 
                 // The row is saved before calling Popbill so the management key is stored even if

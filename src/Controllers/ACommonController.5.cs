@@ -47,7 +47,7 @@ namespace GARVEDOR.Base.Controllers
         [HttpPost]
         public JsonResult DocumnetsPastUpdate(Document document)
         {
-            document.userpno = document.userpno.Replace("-", "");
+            document.userpno = document.userpno?.Replace("-", "");
             document.uno = SUserInfo.UserNo;
             document.uip = GetUserIP();
 
@@ -93,7 +93,7 @@ namespace GARVEDOR.Base.Controllers
                         break;
 
                     default:
-
+                        completion.birthday = "18";
                         break;
 
 
@@ -334,6 +334,7 @@ namespace GARVEDOR.Base.Controllers
         /// <summary>
         /// 삭제는 탈퇴회원 전환
         /// </summary>
+        [HttpPost]
         public JsonResult UsersDel(string usernos)
         {
 
@@ -359,6 +360,7 @@ namespace GARVEDOR.Base.Controllers
         /// <summary>
         /// 비활성으로 전환
         /// </summary>
+        [HttpPost]
         public JsonResult UsersDormant(string usernos)
         {
             return JsonOK(Dao.Save("users.dormant", new Hashtable() { { "usernos", usernos }, { "uno", SUserInfo.UserNo }, { "uip", GetUserIP() } }), false);

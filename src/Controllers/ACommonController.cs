@@ -233,7 +233,7 @@ namespace GARVEDOR.Base.Controllers
                     // An entry without ':' throws here; an empty address part is skipped.
                     if (!string.IsNullOrEmpty(info.Split(':')[1]))
                     {
-                        string[] paramArray = new string[3] { info.Split(':')[0], cname, DateTime.Now.ToString("yyyy-MM-dd hh:mm") };
+                        string[] paramArray = new string[3] { info.Split(':')[0], cname, DateTime.Now.ToString("yyyy-MM-dd HH:mm") };
                         SendMailTemplate("2", sendEmail, "한결아카데미", info.Split(':')[1], "[한결아카데미]대기중인 강좌의 수강승인 처리안내", paramArray);
                     }
                 }
@@ -420,8 +420,8 @@ namespace GARVEDOR.Base.Controllers
                 }
             }
 
-            // An empty datas leaves inquery empty, and Substring(1) then throws.
-            return JsonOK(Dao.SavePayBatch(inquery.Substring(1), SUserInfo.UserNo, GetUserIP()));
+            // An empty datas, or entries that expand to no course, leave inquery empty: nothing is saved.
+            return JsonOK(Dao.SavePayBatch(inquery.TrimStart(';'), SUserInfo.UserNo, GetUserIP()));
         }
         #endregion
 
