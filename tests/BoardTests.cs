@@ -207,6 +207,9 @@ namespace Tests
             Assert.Equal(1, (int)s.Json("/ACommon/SaveCCode", F("cc", 9601, "cn", name, "co", 7, "iu", 1))["obj"]);
             Assert.Equal(7, N("SELECT corder FROM comcode WHERE ccode = 9601 AND cname = @0 AND isuse = 1", name));
             Assert.Contains("schIpt('4', '9601', '" + name + "')", Get(s, "/Content/homeDepth2.htm"));
+            var quoted = Uniq("Children's ");   // a quote stays inside the script string and the page text
+            Assert.Equal(1, (int)s.Json("/ACommon/SaveCCode", F("cc", 9601, "cn", quoted, "iu", 1))["obj"]);
+            Assert.Contains("schIpt('4', '9601', '" + quoted.Replace("'", "\\u0027") + "'); \">" + quoted.Replace("'", "&#39;") + "</a>", Get(s, "/Content/homeDepth2.htm"));
 
             // Without co the order stays; an unused code leaves the menu.
             Assert.Equal(1, (int)s.Json("/ACommon/SaveCCode", F("cc", 9601, "cn", name, "iu", 0))["obj"]);

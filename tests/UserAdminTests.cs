@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
-using MySql.Data.MySqlClient;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static Xunit.Assert;
@@ -111,14 +110,10 @@ public class UserAdminTests
         var s = Admin();
         var no = NewUser(s, 11);
         var mno = "017" + (U() % 100000000).ToString("D8");
-        var pw = ((string)O(s, "SendPW", "uno", no, "mno", mno)).Split(':');
-        Equal(pw[1], Site.Scalar("SELECT userpass FROM users WHERE userno = @0", no));
-        Equal("OK", Login(Id(no), pw[0]));
-        using (var con = new MySqlConnection(Site.Db.Replace("Database=garvedor", "Database=mtsdb")))
-        {
-            con.Open();
-            Contains("임시비밀번호를 알려드립니다(확인 후 삭제 요망) [ " + pw[0] + " ]", (string)new MySqlCommand("SELECT tran_msg FROM mts_sms_msg WHERE tran_phone = '" + mno + "'", con).ExecuteScalar());
-        }
+        Equal(1, I(s, "SendPW", "uno", no, "mno", mno));   // the password goes by SMS alone, not in the reply
+        var sms = (string)Site.ScalarOn(Site.Db.Replace("Database=garvedor", "Database=mtsdb"), "SELECT tran_msg FROM mts_sms_msg WHERE tran_phone = @0", mno);
+        Contains("임시비밀번호를 알려드립니다(확인 후 삭제 요망) [ ad", sms);
+        Equal("OK", Login(Id(no), sms.Split('[', ']')[3].Trim()));
         Equal(9995, C(s, "SendPW", "uno", 0, "mno", mno));
     }
 

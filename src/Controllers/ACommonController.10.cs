@@ -182,7 +182,7 @@ namespace GARVEDOR.Base.Controllers
 
                             if (result.StartsWith("nptecherr:"))
                             {
-                                foreach (var u in userss)
+                                foreach (var u in userss.Skip(i / 100 * 100).Take(100))
                                     u.isok = -2;
                             }
                             else
@@ -193,7 +193,7 @@ namespace GARVEDOR.Base.Controllers
                                 {
                                     if (d.data == null)
                                     {
-                                        foreach (var u in userss)
+                                        foreach (var u in userss.Skip(i / 100 * 100).Take(100))
                                             u.isok = 0;
                                     }
                                     else
@@ -221,7 +221,7 @@ namespace GARVEDOR.Base.Controllers
                 {
                     code = 1000,
                     obj = userss.Where(w => w.isok == 1).Count(),
-                    msg = string.Format("<br />전체대상: {0}<br />발송성공: {1}<br />휴대폰번호오류: {2}", users.Count(), userss.Where(w => w.isok == 1).Count(), userss.Where(w => w.isok != 1).Count())
+                    msg = string.Format("<br />전체대상: {0}<br />발송성공: {1}<br />휴대폰번호오류: {2}", users.Count(), userss.Where(w => w.isok == 1).Count(), users.Count() - userss.Where(w => w.isok == 1).Count())
                 });
             }
             else if (type == 3)

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using System.Web;
 using System.Web.Mvc;
 using System.Web.Script.Serialization;
 using System.Collections;
@@ -118,11 +119,11 @@ namespace GARVEDOR.Base.Controllers
                     {
                         if (sss != "")
                         {
-                            outLeft = outLeft + "\t\t\t\t\t\t<li id=\"" + c.cgroup.Replace("type", "li") + c.refcode + "\" name=\"typejob\" data=\""+ c.cname +"\"><a href=\"javascript: schIpt('" + (mmg + 1).ToString() + "', '" + c.ccode.ToString() + "', '" + c.cname + "'); \" >" + c.cname + "</a></li>\n";
+                            outLeft = outLeft + "\t\t\t\t\t\t<li id=\"" + c.cgroup.Replace("type", "li") + c.refcode + "\" name=\"typejob\" data=\""+ HttpUtility.HtmlEncode(c.cname) +"\"><a href=\"javascript: schIpt('" + (mmg + 1).ToString() + "', '" + c.ccode.ToString() + "', '" + HttpUtility.HtmlEncode(HttpUtility.JavaScriptStringEncode(c.cname)) + "'); \" >" + HttpUtility.HtmlEncode(c.cname) + "</a></li>\n";
                         }
                         else
                         {
-                            outLeft = outLeft + "\t\t\t\t\t\t<li id=\"" + c.cgroup.Replace("type", "li") + c.refcode + "\"><a href=\"javascript: schIpt('" + (mmg + 1).ToString() + "', '" + c.ccode.ToString() + "', '" + c.cname + "'); \">" + c.cname + "</a></li>\n";
+                            outLeft = outLeft + "\t\t\t\t\t\t<li id=\"" + c.cgroup.Replace("type", "li") + c.refcode + "\"><a href=\"javascript: schIpt('" + (mmg + 1).ToString() + "', '" + c.ccode.ToString() + "', '" + HttpUtility.HtmlEncode(HttpUtility.JavaScriptStringEncode(c.cname)) + "'); \">" + HttpUtility.HtmlEncode(c.cname) + "</a></li>\n";
                         }
                     }
                 }
@@ -278,7 +279,7 @@ namespace GARVEDOR.Base.Controllers
             vm.EmailSend.sendeds = "";
             vm.EmailSend.bans = "";
             var banCount = 0;
-            vm.EmailSend.ehtml = vm.EmailSend.ehtml.Replace("^fronturl^", GetConfig("fronturl")).Replace("../img/mail", GetConfig("fronturl") + "/img/mail");
+            vm.EmailSend.ehtml = (vm.EmailSend.ehtml ?? "").Replace("^fronturl^", GetConfig("fronturl")).Replace("../img/mail", GetConfig("fronturl") + "/img/mail");
             var myInfo = Dao.Get<Users>("users.me", SUserInfo.UserNo).First();
             var fileinline = new String[] { vm.EmailSend.ehtml ?? "" };
             var masteremail = GetConfig("masteremail");
@@ -313,6 +314,7 @@ namespace GARVEDOR.Base.Controllers
                 {
                     vm.EmailSend.Ds.Add(new EmailSend() { sendno = vm.EmailSend.sendno, bans = b, uno = SUserInfo.UserNo, uip = GetUserIP() });
                 }
+                Dao.Save("common.emailban", vm.EmailSend);
             }
 
             return JsonBack(new JsonRtn() { code = 1000, obj = sendSuccess, msg = string.Format("<br />전체대상: {0}<br />발송성공: {1}<br />수신거부/이메일주소오류: {2}", list.Count(), sendSuccess, banCount) });
@@ -353,7 +355,7 @@ namespace GARVEDOR.Base.Controllers
             vm.EmailSend.sendeds = "";
             vm.EmailSend.bans = "";
             var banCount = 0;
-            vm.EmailSend.ehtml = vm.EmailSend.ehtml.Replace("^fronturl^", GetConfig("fronturl")).Replace("../img/mail", GetConfig("fronturl") + "/img/mail");
+            vm.EmailSend.ehtml = (vm.EmailSend.ehtml ?? "").Replace("^fronturl^", GetConfig("fronturl")).Replace("../img/mail", GetConfig("fronturl") + "/img/mail");
             var myInfo = Dao.Get<Users>("users.me", SUserInfo.UserNo).First();
             var fileinline = new String[] { vm.EmailSend.ehtml ?? "" };
             var masteremail = GetConfig("masteremail");
@@ -433,7 +435,7 @@ namespace GARVEDOR.Base.Controllers
                 var tmp_pass = cur_date;
 
                 SendSms(null, mno, null, "[EXAMPLECO] 임시비밀번호를 알려드립니다(확인 후 삭제 요망) [ " + tmp_pass + " ]");
-                return JsonOK(tmp_pass + ":" + hashed_pw);
+                return JsonOK(1);
             }
             else
             {

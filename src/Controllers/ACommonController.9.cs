@@ -192,10 +192,15 @@ namespace GARVEDOR.Base.Controllers
                                     continue;
                                 }
                                 // Requires the name to match too. A matching id with a different
-                                // name leaves userno 0 while value stays 정상.
+                                // name leaves userno 0 and is marked as a bad name/id.
                                 item.userno = listAppendExam.Where(w => w.userid == item.userid)
                                     .ToList().Where(w => w.username == item.username)
                                     .Select(s => s.userno).FirstOrDefault();
+                                if (item.userno == 0)
+                                {
+                                    item.value = "이름/ID 불량";
+                                    continue;
+                                }
                                 item.ispass = item.ispass2 == "합격" ? 1 : 0;
                                 item.epoint1 = (float?)GetDouble(item.epoint21 ?? "");
                                 item.epoint2 = (float?)GetDouble(item.epoint22 ?? "");
@@ -958,9 +963,7 @@ namespace GARVEDOR.Base.Controllers
                             var strClass5 = "";
                             foreach (var qd in diffs)
                             {
-                                // Names are trimmed here but matched untrimmed when codes are
-                                // assigned below. A padded name therefore passes validation yet
-                                // maps to the default ComCode ccode.
+                                // Names are trimmed here and when codes are assigned below.
                                 if (comCodes.Where(w => w.cgroup == "ccdiff" && w.cname == qd.Trim()).Count() < 1)
                                 {
                                     strDiff += ", " + qd;
@@ -1032,13 +1035,12 @@ namespace GARVEDOR.Base.Controllers
                             {
                                 item.cmno = String.IsNullOrEmpty(item.cmno2) ? (int?)null : GetInt(item.cmno2);
 
-                                // "\r\n" is never seen here because "\n" is replaced first, so its
-                                // "\r" stays before the "<br />". The escaped literal forms "\\n"
-                                // and "\\r\\n" are written as backslash text in the cell.
-                                item.qtext = item.qtext.Replace("\n", "<br />")
-                                                        .Replace("\\n", "<br />")
-                                                        .Replace("\r\n", "<br />")
-                                                        .Replace("\\r\\n", "<br />");
+                                // "\r\n" is replaced before "\n". The escaped literal forms "\\r\\n"
+                                // and "\\n" are written as backslash text in the cell.
+                                item.qtext = item.qtext.Replace("\r\n", "<br />")
+                                                        .Replace("\n", "<br />")
+                                                        .Replace("\\r\\n", "<br />")
+                                                        .Replace("\\n", "<br />");
                                 item.qtextstring = BaseController.StripHtml(item.qtext.Replace("\n", "<br />")
                                                        .Replace("\\n", "<br />")
                                                        .Replace("\r\n", "<br />")
@@ -1047,12 +1049,12 @@ namespace GARVEDOR.Base.Controllers
 
                                 // An unmatched or blank name falls back to a new ComCode, so the
                                 // code gets that object's default ccode rather than throwing.
-                                item.qdiff = (comCodes.FirstOrDefault(w => w.cgroup == "ccdiff" && w.cname == item.qdiffname) ?? new ComCode()).ccode;
-                                item.cc1 = (comCodes.FirstOrDefault(w => w.cgroup == "cc1" && w.cname == item.ccname1) ?? new ComCode()).ccode;
-                                item.cc2 = (comCodes.FirstOrDefault(w => w.cgroup == "cc2" && w.cname == item.ccname2) ?? new ComCode()).ccode;
-                                item.cc3 = (comCodes.FirstOrDefault(w => w.cgroup == "cc3" && w.cname == item.ccname3) ?? new ComCode()).ccode;
-                                item.cc4 = (comCodes.FirstOrDefault(w => w.cgroup == "cc4" && w.cname == item.ccname4) ?? new ComCode()).ccode;
-                                item.cc5 = (comCodes.FirstOrDefault(w => w.cgroup == "cc5" && w.cname == item.ccname5) ?? new ComCode()).ccode;
+                                item.qdiff = (comCodes.FirstOrDefault(w => w.cgroup == "ccdiff" && w.cname == item.qdiffname.Trim()) ?? new ComCode()).ccode;
+                                item.cc1 = (comCodes.FirstOrDefault(w => w.cgroup == "cc1" && w.cname == item.ccname1.Trim()) ?? new ComCode()).ccode;
+                                item.cc2 = (comCodes.FirstOrDefault(w => w.cgroup == "cc2" && w.cname == item.ccname2.Trim()) ?? new ComCode()).ccode;
+                                item.cc3 = (comCodes.FirstOrDefault(w => w.cgroup == "cc3" && w.cname == item.ccname3.Trim()) ?? new ComCode()).ccode;
+                                item.cc4 = (comCodes.FirstOrDefault(w => w.cgroup == "cc4" && w.cname == item.ccname4.Trim()) ?? new ComCode()).ccode;
+                                item.cc5 = (comCodes.FirstOrDefault(w => w.cgroup == "cc5" && w.cname == item.ccname5.Trim()) ?? new ComCode()).ccode;
 
 
                                 item.ispassspace = 1;
