@@ -73,10 +73,9 @@ namespace Tests
         {
             Ok(Call("PayDVRSave2", "payno", "1101", "rname", "홍길동", "mobile", "010-1234-5678", "dvrcode", "LG1101"));
             var errors = Q("SELECT COUNT(*) FROM syserror");
-            // The list is cleared after the send: the count answered is 0.
+            // The count answered is that of the recipients sent to (those with a mobile number).
             var r = Call("PayDVRTalk", "paynos", "1101,1102");
-            NoApply(r);
-            Assert.Equal(0, (int)r["obj"]);
+            Assert.Equal(1, (int)r["obj"]);
             Assert.Equal(errors, Q("SELECT COUNT(*) FROM syserror"));
         }
 

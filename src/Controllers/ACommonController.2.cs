@@ -40,16 +40,15 @@ namespace GARVEDOR.Base.Controllers
                     mcontents = string.Format("샘플아카데미입니다.\n\n{0}님, [{1}] 교재가 배송시작되었습니다.\n\n☞배송확인: https://www.ilogen.com/web/personal/trace/{2}\n☞사이트: https://www.academy.example", p.username, p.dvrcount > 1 ? string.Format("{0} 외 {1}건", p.bkname, p.dvrcount - 1) : p.bkname, p.dvrcode)
                 });
             }
-            // Only recipients with a mobile number (isok 1) are sent a message. After a send the
-            // list is cleared, so the count returned below is always 0.
+            // Only recipients with a mobile number (isok 1) are sent a message; their count is
+            // returned (0 when nobody had a mobile number).
+            int sent = m.Users.Where(w=>w.isok==1).Count();
             if(m.Users.Where(w=>w.isok==1).Count() > 0)
             {
                 Talk(m.Users.Where(w=>w.isok==1).ToList(), "delivery1");
                 m.Users.Clear();
             }
-            // If nobody had a mobile number, nothing is sent and the list is not cleared, so this
-            // count is also 0.
-            var rtn = JsonOK(m.Users.Where(w=>w.isok==1).Count());
+            var rtn = JsonOK(sent);
             return rtn;
         }
         [HttpPost]
