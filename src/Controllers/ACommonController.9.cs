@@ -362,7 +362,7 @@ namespace GARVEDOR.Base.Controllers
                                 {
                                     item.pcname = cm.pcname;
                                     // A package row without a course code is checked for enrolment
-                                    // in any course of the package. A null cmno2 throws on Trim.
+                                    // in any course of the package (a blank cell reads as "").
                                     if (string.IsNullOrEmpty(item.cmno2.Trim()))
                                     {
 
@@ -641,8 +641,7 @@ namespace GARVEDOR.Base.Controllers
                                     return o;
                                 }
 
-                                // A null telno throws on Trim, and the exception becomes the reply
-                                // message.
+                                // A blank telno reads as "" (ExcelToEntity) and is not checked.
                                 if (!String.IsNullOrEmpty(item.telno.Trim()) && !Int32.TryParse((telno.Trim() ?? "").Replace("-", ""), out num))
                                 {
                                     o = JsonBack(new JsonRtn { code = 1, msg = "연락처는 - 를 제외한 숫자만 입력하여야 합니다. 확인 후 다시 업로드해주세요. ", obj = "" });
@@ -929,8 +928,7 @@ namespace GARVEDOR.Base.Controllers
                                 }
 
                                 // Multiple choice (atype 0) needs option 1, option 2 and an
-                                // answer, ignoring spaces. A null option text throws here and is
-                                // reported through the catch.
+                                // answer, ignoring spaces (a blank cell reads as "").
                                 if (v1.atype == 0 && (String.IsNullOrEmpty(v1.qitext1.Replace(" ", "")) || String.IsNullOrEmpty(v1.qitext2.Replace(" ", "")) || String.IsNullOrEmpty(v1.isrights.Replace(" ", ""))))
                                 {
                                     o = JsonBack(new JsonRtn { code = 1, msg = "객관식은 최소한 보기 2개와 답을 입력해야합니다. " + rno + "번째 문제를 확인해주세요" });
