@@ -716,6 +716,10 @@ namespace GARVEDOR.Base
 		/// 업로드하지 않는 확장자 : files the web server would run as code (ASP.NET pages, handlers, services, settings)
 		/// </summary>
 		protected static readonly string[] ServerExts = { ".asp", ".asa", ".aspx", ".asax", ".ascx", ".ashx", ".asmx", ".axd", ".cshtml", ".vbhtml", ".config", ".svc" };
+		protected static bool IsServerExt(string fileName)
+		{
+			return ServerExts.Contains(System.IO.Path.GetExtension(fileName).ToLowerInvariant());
+		}
 		/// <summary>
 		/// 파일 등록
 		/// </summary>
@@ -766,7 +770,7 @@ namespace GARVEDOR.Base
 				int totalSize = 0;
 				for (int i = 0; i < maxfiles; i++)
 				{
-					if (!string.IsNullOrEmpty(upFiles[i].FileName) && !ServerExts.Contains(System.IO.Path.GetExtension(upFiles[i].FileName.Split('\\').Last()).ToLowerInvariant()))
+					if (!string.IsNullOrEmpty(upFiles[i].FileName) && !IsServerExt(upFiles[i].FileName.Split('\\').Last()))
 					{
 						totalSize += upFiles[i].ContentLength;
 						string fileExt = System.IO.Path.GetExtension(upFiles[i].FileName.Split('\\').Last());

@@ -163,7 +163,7 @@ namespace GARVEDOR.Base
 			long? keep = fgno > 0 ? fgno : (long?)null;
 			try
 			{
-				IList<HttpPostedFileBase> upFiles = (files ?? new List<HttpPostedFileBase>()).Where(w => w != null && !string.IsNullOrEmpty(w.FileName) && !ServerExts.Contains(System.IO.Path.GetExtension(w.FileName).ToLowerInvariant())).ToList();
+				IList<HttpPostedFileBase> upFiles = (files ?? new List<HttpPostedFileBase>()).Where(w => w != null && !string.IsNullOrEmpty(w.FileName) && !IsServerExt(w.FileName)).ToList();
 				if (upFiles.Count < 1)
 				{
 					return keep;

@@ -399,6 +399,7 @@ public static class Helpers
         {
             try
             {
+                string targetFolder = Path.GetFullPath(unZipTargetFolderPath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 using (var stream = new ZipInputStream(System.IO.File.OpenRead(zipFilePath)))
                 {
                     if (!string.IsNullOrEmpty(password))
@@ -408,7 +409,7 @@ public static class Helpers
 
                     while ((theEntry = stream.GetNextEntry()) != null)
                     {
-                        if (!Path.GetFullPath(Path.Combine(unZipTargetFolderPath, theEntry.Name)).StartsWith(Path.GetFullPath(unZipTargetFolderPath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar))
+                        if (!Path.GetFullPath(Path.Combine(unZipTargetFolderPath, theEntry.Name)).StartsWith(targetFolder))
                         {
                             throw new InvalidDataException("entry outside the target folder: " + theEntry.Name);
                         }
