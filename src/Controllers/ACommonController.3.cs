@@ -444,7 +444,7 @@ namespace GARVEDOR.Base.Controllers
                                 }
                                 else
                                 {
-                                    Response.Write("취소요청이 실패하였습니다.  <br>");
+                                    SetError("취소요청이 실패하였습니다. " + xpay.m_szResCode);
                                     return JsonOK(0);
                                 }
                             }

@@ -226,7 +226,7 @@ namespace GARVEDOR.Base.Controllers
             req.ServiceCode = "DTI";
             req.ConversationId = new string[] {csid};
 
-            HttpClient client = new HttpClient();
+            using HttpClient client = new HttpClient();
 
             client.BaseAddress = new Uri("http://demoapi.smartbill.co.kr/");
             client.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));

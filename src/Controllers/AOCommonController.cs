@@ -95,7 +95,8 @@ namespace GARVEDOR.Base.Controllers
             }
             catch (Exception ex)
             {
-                returnMsg = ex.Message;
+                SetError("SendLakey2: " + ex.Message);
+                returnMsg = "0";
             }
 
             return returnMsg;

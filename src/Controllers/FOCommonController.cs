@@ -64,9 +64,9 @@ namespace GARVEDOR.Base.Controllers
         /// <param name="loginfo"></param>
         public void DownFile(long fno, int getdel = 0, string loginfo = "", int issubject = 0)
         {
-            Dao.Save("sys.file.down", fno);
             var file = Dao.Get<Model.File>("sys.file.get" + (getdel > 0 ? "all" : ""), fno).FirstOrDefault();
-            if (Request.UrlReferrer == null || (!SUserInfo.IsAdmin && file.tablename == "lectsd" && file.columnname == "fgno" && SUserInfo.UserNo != file.cno))
+            if (file != null) Dao.Save("sys.file.down", fno);
+            if (file == null || Request.UrlReferrer == null || (!SUserInfo.IsAdmin && file.tablename == "lectsd" && file.columnname == "fgno" && SUserInfo.UserNo != file.cno))
             {
                 Response.Clear();
                 Response.ClearHeaders();
@@ -464,7 +464,7 @@ namespace GARVEDOR.Base.Controllers
                     { "userno",SUserInfo.UserNo }
                 }).First());
             }
-            catch (Exception ex) { Console.WriteLine(ex.Message); }
+            catch (Exception ex) { Logger.Error("PRGRS: " + ex.Message); }
 
             return Json(-1);
         }
@@ -768,7 +768,7 @@ namespace GARVEDOR.Base.Controllers
             h.Clear();
             h.Add("cmno", cmno);
             var cm = Dao.Get<CM>("cm.cms", h).FirstOrDefault();
-            DateTime now = cm.rstime.Value;
+            DateTime? now = cm?.rstime;
             foreach (var item in cmins)
             {
                 if (cm.cshape == 1)
