@@ -27,14 +27,14 @@ namespace GARVEDOR.Base
         /// Records the full URL plus the posted form fields (FormForLog: no passwords, cookies or
         /// server variables), so the stored text can grow large.
         /// </summary>
-        private async Task LogRequestAsync() { // 1. Pagelog 기록
+        private async Task LogPageFullUrlAsync() { // 1. Pagelog 기록
             Console.WriteLine(await Dao.Log(  // 1. Pagelog 기록
                 new PageLog
                 {
-                    uno = (long)SUserInfo.UserNo,  // 2. 사용자 정보
+                    uno = SUserInfo.UserNo,  // 2. 사용자 정보
                     uip = GetUserIP(),   // 3. IP정보
                     logsite = 1,     // 4. 로그사이트 구분
-                    loginfo = this.Request.Url.ToString() + FormForLog()
+                    loginfo = Request.Url.ToString() + FormForLog()
                 }));
         }
         /// <summary>
@@ -49,14 +49,14 @@ namespace GARVEDOR.Base
         /// Records only the path and query string, unlike the full-URL variant that appends the
         /// form fields.
         /// </summary>
-        private async Task LogSessionAsync() { // 1. Pagelog 기록
+        private async Task LogPagePathAsync() { // 1. Pagelog 기록
             Console.WriteLine(await Dao.Log(  // 1. Pagelog 기록
                 new PageLog
                 {
-                    uno = (long)SUserInfo.UserNo,  // 2. 사용자 정보
+                    uno = SUserInfo.UserNo,  // 2. 사용자 정보
                     uip = GetUserIP(),   // 3. IP정보
                     logsite = 1,     // 4. 로그사이트 구분
-                    loginfo = this.Request.Url.PathAndQuery
+                    loginfo = Request.Url.PathAndQuery
                 }));
         }
 
@@ -89,8 +89,7 @@ namespace GARVEDOR.Base
 			else
 			{
 				long t = 0;
-				bool blnbool = long.TryParse(o.ToString(), out t);
-				if (!blnbool)
+				if (!long.TryParse(o.ToString(), out t))
 				{
 					return 0;
 				}
@@ -110,8 +109,7 @@ namespace GARVEDOR.Base
 					return (double)o;
 				}
 				double t = 0;
-				bool blnbool = double.TryParse(o.ToString().Trim(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out t);
-				if (!blnbool || double.IsNaN(t) || double.IsInfinity(t))
+				if (!double.TryParse(o.ToString().Trim(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out t) || double.IsNaN(t) || double.IsInfinity(t))
 				{
 					return 0;
 				}
@@ -181,8 +179,8 @@ namespace GARVEDOR.Base
 					Files = new List<File>()
 				};
 
-				string maxday = DateTime.Now.ToString("yyyyMM");
-				string folder = string.Format("/{0}/{1}", maxday, tbl);
+				string month = DateTime.Now.ToString("yyyyMM");
+				string folder = string.Format("/{0}/{1}", month, tbl);
 				if (isSubject && cmno.GetValueOrDefault() > 0)
 				{
 					folder += "/" + cmno.Value;
@@ -730,10 +728,10 @@ namespace GARVEDOR.Base
 				}
 				try
 				{
-					var rr = js.Deserialize<TalkRtn[]>(result.TrimStart().StartsWith("[") ? result : "[" + result + "]") ?? new TalkRtn[0];
+					var replies = js.Deserialize<TalkRtn[]>(result.TrimStart().StartsWith("[") ? result : "[" + result + "]") ?? new TalkRtn[0];
 					var answered = new HashSet<MemoUser>();
 					TalkRtn noData = null;
-					foreach (TalkRtn d in rr)
+					foreach (TalkRtn d in replies)
 					{
 						if (d == null || d.data == null)
 						{
@@ -741,13 +739,13 @@ namespace GARVEDOR.Base
 							noData = d ?? new TalkRtn() { code = "fail" };
 							continue;
 						}
-						var ee = batch.Where(w => !answered.Contains(w) && PhoneDigits(w.mobile) == PhoneDigits(d.data.phn)).FirstOrDefault();
-						if (ee != null)
+						var user = batch.Where(w => !answered.Contains(w) && PhoneDigits(w.mobile) == PhoneDigits(d.data.phn)).FirstOrDefault();
+						if (user != null)
 						{
-							answered.Add(ee);
-							ee.msgid = d.data.msgid;
-							ee.message = d.message;
-							ee.isok = "fail".Equals((d.code ?? "").ToLower()) ? 0 : 1;
+							answered.Add(user);
+							user.msgid = d.data.msgid;
+							user.message = d.message;
+							user.isok = "fail".Equals((d.code ?? "").ToLower()) ? 0 : 1;
 						}
 					}
 					if (noData != null)
