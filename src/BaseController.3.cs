@@ -18,7 +18,7 @@ namespace GARVEDOR.Base
 		#region nplib
 		public CommonDao Dao { get; set; }		
 		public SessionUser SUserInfo { get; set; } = new SessionUser();
-		private bool? securev;
+		private bool? secure;
 		private const string EncKey = "ENCRYPTION_KEY_PLACEHOLDER";
 		public BaseController()
 		{
@@ -128,9 +128,9 @@ namespace GARVEDOR.Base
 			{
 				return JsonNoData();
 			}
-			var aa = Json(new JsonRtn { code = (long)JSONCode.OK, msg = "OK", obj = t }, JsonRequestBehavior.AllowGet);
-			aa.MaxJsonLength = int.MaxValue;
-			return aa;
+			var result = Json(new JsonRtn { code = (long)JSONCode.OK, msg = "OK", obj = t }, JsonRequestBehavior.AllowGet);
+			result.MaxJsonLength = int.MaxValue;
+			return result;
 		}
 		public JsonResult JsonBack<T>(List<T> t)
 		{
@@ -146,9 +146,9 @@ namespace GARVEDOR.Base
 		}
 		public JsonResult JsonBackList<T>(IList<T> ts)
 		{
-			var jt = Json(new JsonRtn { code = (long)JSONCode.OK, msg = "OK", obj = ts }, JsonRequestBehavior.AllowGet);
-			jt.MaxJsonLength = int.MaxValue;
-			return jt;
+			var result = Json(new JsonRtn { code = (long)JSONCode.OK, msg = "OK", obj = ts }, JsonRequestBehavior.AllowGet);
+			result.MaxJsonLength = int.MaxValue;
+			return result;
 		}
 
 		public JsonResult JsonBackList<T>(T ts)
@@ -217,8 +217,7 @@ namespace GARVEDOR.Base
 			else
 			{
 				int t = 0;
-				bool blnbool = int.TryParse(b.ToString(), out t);
-				if (!blnbool)
+				if (!int.TryParse(b.ToString(), out t))
 				{
 					return 0;
 				}
@@ -280,14 +279,14 @@ namespace GARVEDOR.Base
 		public IList<ComCode> GetComCodes(string cgroups, bool isall)
 		{
 			cgroups = cgroups.Replace("'", "").Replace("\\", "");
-			string horn = "";
+			string quoted = "";
 			foreach (var item in cgroups.Split(','))
 			{
-				horn += ",'" + item + "'";
+				quoted += ",'" + item + "'";
 			}
 
-			horn = horn.StartsWith(",") ? horn.Substring(1) : horn;
-			return Dao.Get<ComCode>("sys.comcode.list", new Hashtable() { { "cgroups", horn }, { "all"+((isall)?"":"x"), 1 } });
+			quoted = quoted.StartsWith(",") ? quoted.Substring(1) : quoted;
+			return Dao.Get<ComCode>("sys.comcode.list", new Hashtable() { { "cgroups", quoted }, { "all"+((isall)?"":"x"), 1 } });
 		}
 		public ComCode GetComCode(int ccode)
 		{
@@ -319,8 +318,8 @@ namespace GARVEDOR.Base
 		#region erp
 		private Boolean IsSecure {
 			get {
-				securev = (securev == null) ? GetConfig("usessl") == "Y" : securev;
-				return (bool)securev;
+				secure = (secure == null) ? GetConfig("usessl") == "Y" : secure;
+				return (bool)secure;
 			}
 		}
 		public void SSClear()
@@ -422,9 +421,9 @@ namespace GARVEDOR.Base
             string plainText = System.Text.Encoding.Unicode.GetString(cipherTextBytesWithSaltAndIv, 0, decryptedByteCount);
             return plainText;
         }
-        public string Enc(String TABLEUPPER)
+        public string Enc(String text)
         {
-            return EncString(TABLEUPPER, "ENCRYPTION_KEY_PLACEHOLDER");
+            return EncString(text, "ENCRYPTION_KEY_PLACEHOLDER");
         }
 
 		/// <summary>
@@ -443,7 +442,7 @@ namespace GARVEDOR.Base
 
 		protected long? SetNullFile(long? fgno)
 		{
-			return ((long?)(fgno??0) < 1) ? null : fgno;
+			return ((fgno??0) < 1) ? null : fgno;
 		}
 		protected string ExamSaveValid(int exno)
 		{
@@ -636,7 +635,7 @@ namespace GARVEDOR.Base
 					resp = req.GetResponse();
 					reqStream = resp.GetResponseStream();
 					rdr = new System.IO.StreamReader(reqStream);
-					string str2 = rdr.ReadToEnd();
+					rdr.ReadToEnd();
 
 					rdr.Close();
 					reqStream.Close();
@@ -685,7 +684,7 @@ namespace GARVEDOR.Base
 						resp = req.GetResponse();
 						reqStream = resp.GetResponseStream();
 						rdr = new System.IO.StreamReader(reqStream);
-						string str2 = rdr.ReadToEnd();
+						rdr.ReadToEnd();
 
 						rdr.Close();
 						reqStream.Close();
@@ -739,9 +738,9 @@ namespace GARVEDOR.Base
 		{
 			try
 			{
-				int maxfiles = upFiles.Count;
+				int fileCount = upFiles.Count;
 
-				if (maxfiles < 1)
+				if (fileCount < 1)
 				{
 					fileno = 0;
 					return null;
@@ -760,21 +759,21 @@ namespace GARVEDOR.Base
 
 				file.Files = new List<File>();
 
-				string maxday = DateTime.Now.ToString("yyyyMM");
+				string month = DateTime.Now.ToString("yyyyMM");
 
 
-				if (!System.IO.Directory.Exists(Server.MapPath(string.Format("{0}\\{1}\\{2}", Model.Base.Files, maxday, tablename))))
+				if (!System.IO.Directory.Exists(Server.MapPath(string.Format("{0}\\{1}\\{2}", Model.Base.Files, month, tablename))))
 				{
-					System.IO.Directory.CreateDirectory(Server.MapPath(string.Format("{0}\\{1}\\{2}", Model.Base.Files, maxday, tablename)));
+					System.IO.Directory.CreateDirectory(Server.MapPath(string.Format("{0}\\{1}\\{2}", Model.Base.Files, month, tablename)));
 				}
 				int totalSize = 0;
-				for (int i = 0; i < maxfiles; i++)
+				for (int i = 0; i < fileCount; i++)
 				{
 					if (!string.IsNullOrEmpty(upFiles[i].FileName) && !IsServerExt(upFiles[i].FileName.Split('\\').Last()))
 					{
 						totalSize += upFiles[i].ContentLength;
 						string fileExt = System.IO.Path.GetExtension(upFiles[i].FileName.Split('\\').Last());
-						string fileUrl = string.Format(@"\{0}\{1}\{2}_{3}{4}", maxday, tablename, DateTime.Now.ToString("yyyyMMddHHmmssfff") + "_" + SUserInfo.UserNo, i, fileExt);
+						string fileUrl = string.Format(@"\{0}\{1}\{2}_{3}{4}", month, tablename, DateTime.Now.ToString("yyyyMMddHHmmssfff") + "_" + SUserInfo.UserNo, i, fileExt);
 
 						upFiles[i].SaveAs(Server.MapPath(Model.Base.Files + fileUrl));
 
