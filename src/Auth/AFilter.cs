@@ -21,36 +21,34 @@ namespace GARVEDOR.Base.Auth
 
         public override void OnActionExecuting(ActionExecutingContext context)
         {
-            Controller conized = context.Controller as Controller;
-
-            BaseController _base = conized as BaseController;
+            BaseController controller = context.Controller as BaseController;
 
             if (!IsFront)
             {
-                Menu cm = _base.GetMENUS.Where(w => w.usertype == _base.SUserInfo.UserType && w.menuurl.Equals(context.HttpContext.Request.Url.AbsolutePath)).OrderByDescending(od=>od.menulevel).FirstOrDefault();
+                Menu cm = controller.GetMENUS.Where(w => w.usertype == controller.SUserInfo.UserType && w.menuurl.Equals(context.HttpContext.Request.Url.AbsolutePath)).OrderByDescending(od=>od.menulevel).FirstOrDefault();
                 
-                string url1 = context.HttpContext.Request.Url.AbsolutePath.ToLower();
+                string path = context.HttpContext.Request.Url.AbsolutePath.ToLower();
 
-                if(cm!=null || _base.SUserInfo.UserNo>0 && (url1=="/" || url1.StartsWith("/home"))) 
+                if(cm!=null || controller.SUserInfo.UserNo>0 && (path=="/" || path.StartsWith("/home"))) 
                 {
-                    _base.ViewBag.Title = (cm == null ? new Menu() : cm).menuname??"Home";
+                    controller.ViewBag.Title = (cm == null ? new Menu() : cm).menuname??"Home";
 
-                    _base.ViewBag.CMenu = cm;
+                    controller.ViewBag.CMenu = cm;
 
-                    _base.ViewBag.CMenuNo = (cm == null ? new Menu() : cm).menuno;
+                    controller.ViewBag.CMenuNo = (cm == null ? new Menu() : cm).menuno;
 
-                    _base.ViewBag.CHidden = (cm == null ? new Menu() : cm).ishid ;
+                    controller.ViewBag.CHidden = (cm == null ? new Menu() : cm).ishid ;
 
-                    var refMenu = _base.GetMENUS.Where(w => w.menuno == (cm == null ? new Menu() : cm).pmenuno).FirstOrDefault() ?? new Menu();
+                    var refMenu = controller.GetMENUS.Where(w => w.menuno == (cm == null ? new Menu() : cm).pmenuno).FirstOrDefault() ?? new Menu();
 
-                    _base.ViewBag.pmenuno = refMenu.ishid == 1? refMenu.pmenuno : refMenu.menuno;
+                    controller.ViewBag.pmenuno = refMenu.ishid == 1? refMenu.pmenuno : refMenu.menuno;
 
-                    _base.ViewBag.pmenunos = (cm == null ? new Menu() : cm).menurout;
+                    controller.ViewBag.pmenunos = (cm == null ? new Menu() : cm).menurout;
 
 
-                    Task<int> rtn = Task.Run(async () =>
+                    Task.Run(async () =>
                     {
-                        return await _base.Dao.Log(new PageLog() { uno = _base.SUserInfo.UserNo, uip = _base.GetUserIP(), logsite = 0, menuno = _base.ViewBag.CMenuNo < 1 ? (int?)null : _base.ViewBag.CMenuNo, loginfo = _base.ViewBag.Title });
+                        return await controller.Dao.Log(new PageLog() { uno = controller.SUserInfo.UserNo, uip = controller.GetUserIP(), logsite = 0, menuno = controller.ViewBag.CMenuNo < 1 ? (int?)null : controller.ViewBag.CMenuNo, loginfo = controller.ViewBag.Title });
                     }
                     );
                     base.OnActionExecuting(context);  
@@ -63,7 +61,7 @@ namespace GARVEDOR.Base.Auth
             }
             else
             {
-                if (_base.SUserInfo.UserNo>0)
+                if (controller.SUserInfo.UserNo>0)
                 {
                     base.OnActionExecuting(context);
                 }
@@ -81,9 +79,9 @@ namespace GARVEDOR.Base.Auth
         {
             switch (userType)
             {
-                case 99:
+                case (int)EMRole.Admin:
                     return EMRole.Admin;
-               case 1:
+               case (int)EMRole.Student:
                     return EMRole.Student;
                 default:
                     return EMRole.Anonymous;
