@@ -256,20 +256,20 @@ public static class Helpers
 
     public static MvcHtmlString Pager(this HtmlHelper helper, int currentPage, int pagesToShowSize, int pageSize, int totalRecords, string methodname = "gopage")
     {
-        StringBuilder stringbBilder = new StringBuilder("<footer class='panel-footer'>"
+        StringBuilder sb = new StringBuilder("<footer class='panel-footer'>"
             + "<input type='hidden' id='pagenum' name='pagenum' value='" + currentPage.ToString() + "' />"
                 +"<div class='row'>");
-        stringbBilder.Append("<div class='col-sm-6 text-left'>"
+        sb.Append("<div class='col-sm-6 text-left'>"
             + "<small class='text-muted inline m-t-sm m-b-sm'>" + totalRecords.ToString("#,0") + " 개의 데이터 " + "</small>"
                        + "</div>" );
 
         if (totalRecords <= pageSize)
         {
-            return MvcHtmlString.Create(stringbBilder + "</div></footer>");
+            return MvcHtmlString.Create(sb + "</div></footer>");
         }
 
-        stringbBilder.Append(new StringBuilder("<div class='col-sm-6 text-right text-center-xs'>"
-            +"<ul class='pagination pagination-sm m-t-none m-b-none'>"));
+        sb.Append("<div class='col-sm-6 text-right text-center-xs'>"
+            +"<ul class='pagination pagination-sm m-t-none m-b-none'>");
 
         //if no records were returned, we don't need to show any pagination links!
         if (totalRecords > 0)
@@ -289,35 +289,35 @@ public static class Helpers
             int firstPagePreviousRange = Math.Max(startPageIndex - pagesToShowSize, 1);
             int firstPageNextRange = Math.Min(lastPageInRange + 1, totalPages);
 
-            stringbBilder.Append(new StringBuilder("<li><a href='#' onclick='javascript:" + methodname + "(1, this);'><i class='fa fa-chevron-left'></i><i class='fa fa-chevron-left'></i></a></li>"));
-            stringbBilder.Append(new StringBuilder("<li><a href='#' onclick='javascript:" + methodname + "(" + firstPagePreviousRange.ToString() + ", this);'><i class='fa fa-chevron-left'></i></a>"));
+            sb.Append("<li><a href='#' onclick='javascript:" + methodname + "(1, this);'><i class='fa fa-chevron-left'></i><i class='fa fa-chevron-left'></i></a></li>");
+            sb.Append("<li><a href='#' onclick='javascript:" + methodname + "(" + firstPagePreviousRange.ToString() + ", this);'><i class='fa fa-chevron-left'></i></a>");
             for (var i = startPageIndex; i <= lastPageInRange; i++)
             {
                 if (i == currentPage)
                 {
-                    stringbBilder.AppendFormat("<li class='active'><a href='#' style='cursor: default;' /><strong>{0}</strong></a></li>", i);
+                    sb.AppendFormat("<li class='active'><a href='#' style='cursor: default;' /><strong>{0}</strong></a></li>", i);
                 }
                 else
                 {
-                    stringbBilder.Append(new StringBuilder("<li><a href='#' onclick='javascript:" + methodname + "(" + i.ToString() + ", this);'>" + i.ToString() + "</a></li>"));
+                    sb.Append("<li><a href='#' onclick='javascript:" + methodname + "(" + i.ToString() + ", this);'>" + i.ToString() + "</a></li>");
                 }
             }
-            stringbBilder.Append(new StringBuilder("<li><a href='#' onclick='javascript:" + methodname + "(" + firstPageNextRange.ToString() + ", this);'><i class='fa fa-chevron-right'></i></a></li>"));
-            stringbBilder.Append(new StringBuilder("<li><a href='#' onclick='javascript:" + methodname + "(" + totalPages.ToString() + ", this);'><i class='fa fa-chevron-right'></i><i class='fa fa-chevron-right'></i></a></li>"));
+            sb.Append("<li><a href='#' onclick='javascript:" + methodname + "(" + firstPageNextRange.ToString() + ", this);'><i class='fa fa-chevron-right'></i></a></li>");
+            sb.Append("<li><a href='#' onclick='javascript:" + methodname + "(" + totalPages.ToString() + ", this);'><i class='fa fa-chevron-right'></i><i class='fa fa-chevron-right'></i></a></li>");
         }
-        stringbBilder.Append("</ul></div></div></footer>");
-        return MvcHtmlString.Create(stringbBilder.ToString());
+        sb.Append("</ul></div></div></footer>");
+        return MvcHtmlString.Create(sb.ToString());
     }
 
     public static MvcHtmlString Pager2(this HtmlHelper helper, int currentPage, int pagesToShowSize, int pageSize, int totalRecords, string methodname = "gopage", string fid = "mform", string pid = "pagenum")
     {
         //used to store the cached return html value
-        StringBuilder stringbBilder = new StringBuilder("<div class='paging'>"
+        StringBuilder sb = new StringBuilder("<div class='paging'>"
             + "<input type='hidden' id='pagenum' name='pagenum' value='" + currentPage.ToString() + "' />");
 
         if (totalRecords <= pageSize)
         {
-            return MvcHtmlString.Create(stringbBilder + "</div>");
+            return MvcHtmlString.Create(sb + "</div>");
         }
 
         //if no records were returned, we don't need to show any pagination links!
@@ -338,24 +338,24 @@ public static class Helpers
             int firstPagePreviousRange = Math.Max(startPageIndex - pagesToShowSize, 1);
             int firstPageNextRange = Math.Min(lastPageInRange + 1, totalPages);
 
-            stringbBilder.Append(new StringBuilder("<a href=\"#\" class=\"first\" onclick=\"javascript:" + methodname + "('" + fid + "','" + pid + "',1, this);\">맨앞</a> "));
-            stringbBilder.Append(new StringBuilder("<a href=\"#\" class=\"prev\"onclick=\"javascript:" + methodname + "('" + fid + "','"+ pid + "'," + firstPagePreviousRange.ToString() + ", this);\" > 이전</a><ul>"));
+            sb.Append("<a href=\"#\" class=\"first\" onclick=\"javascript:" + methodname + "('" + fid + "','" + pid + "',1, this);\">맨앞</a> ");
+            sb.Append("<a href=\"#\" class=\"prev\"onclick=\"javascript:" + methodname + "('" + fid + "','"+ pid + "'," + firstPagePreviousRange.ToString() + ", this);\" > 이전</a><ul>");
             for (var i = startPageIndex; i <= lastPageInRange; i++)
             {
                 if (i == currentPage)
                 {
-                    stringbBilder.AppendFormat("<li class=\"on\"><a href=\"#\">" + i.ToString() + "</a></li> ");
+                    sb.AppendFormat("<li class=\"on\"><a href=\"#\">" + i.ToString() + "</a></li> ");
                 }
                 else
                 {
-                    stringbBilder.Append(new StringBuilder("<li><a href=\"#\" onclick=\"javascript:" + methodname + "('" + fid + "','" + pid + "'," + i.ToString() + ", this);\">" + i.ToString() + "</a></li> "));
+                    sb.Append("<li><a href=\"#\" onclick=\"javascript:" + methodname + "('" + fid + "','" + pid + "'," + i.ToString() + ", this);\">" + i.ToString() + "</a></li> ");
                 }
             }
-            stringbBilder.Append(new StringBuilder("</ul><a href=\"#\" class=\"next\" onclick=\"javascript:" + methodname + "('" + fid + "','" + pid + "'," + firstPageNextRange.ToString() + ", this);\">다음</a> "));
-            stringbBilder.Append(new StringBuilder("<a href=\"#\" class=\"last\" onclick=\"javascript:" + methodname + "('" + fid + "','" + pid + "'," + totalPages.ToString() + ", this);\">맨뒤</a>"));
+            sb.Append("</ul><a href=\"#\" class=\"next\" onclick=\"javascript:" + methodname + "('" + fid + "','" + pid + "'," + firstPageNextRange.ToString() + ", this);\">다음</a> ");
+            sb.Append("<a href=\"#\" class=\"last\" onclick=\"javascript:" + methodname + "('" + fid + "','" + pid + "'," + totalPages.ToString() + ", this);\">맨뒤</a>");
         }
-        stringbBilder.Append("</div>");
-        return MvcHtmlString.Create(stringbBilder.ToString());
+        sb.Append("</div>");
+        return MvcHtmlString.Create(sb.ToString());
     }
 
 
