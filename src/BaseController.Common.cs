@@ -56,7 +56,7 @@ namespace GARVEDOR.Base
 				u.intv1 = 1;
 				return u;
 			}
-			if (u.intv1 != 0 || u.status == 8)
+			if (u.intv1 != 0 || u.status == (int)Users_Status.Dormant)
 			{
 				return u;
 			}
@@ -590,7 +590,7 @@ namespace GARVEDOR.Base
 		{
 			try
 			{
-				if (log.logtype == 1)
+				if (log.logtype == (int)AuthType.Auth)
 				{
 					return Dao.Save<AuthLog>("cm.authlog.set2", log);
 				}

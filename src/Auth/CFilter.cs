@@ -9,11 +9,11 @@ namespace GARVEDOR.Base.Auth
     {
         public override void OnActionExecuting(ActionExecutingContext context)
         {
-            var b = context.Controller as BaseController;
-            if (context.Result == null && (b == null || b.SUserInfo.UserNo < 1 || b.SUserInfo.UserType <= 1))
+            var controller = context.Controller as BaseController;
+            if (context.Result == null && (controller == null || controller.SUserInfo.UserNo < 1 || controller.SUserInfo.UserType <= 1))
             {
                 context.Result = context.HttpContext.Request.IsAjaxRequest()
-                    ? (ActionResult)b.JsonBack(new JsonRtn { code = (long)JSONCode.NoLogin, msg = "인증없음" })
+                    ? (ActionResult)controller.JsonBack(new JsonRtn { code = (long)JSONCode.NoLogin, msg = "인증없음" })
                     : new RedirectResult("/Account/Index?returnUrl=" + System.Web.HttpUtility.UrlEncode(context.HttpContext.Request.Url.PathAndQuery));
             }
             base.OnActionExecuting(context);
