@@ -49,7 +49,6 @@ namespace GARVEDOR.Base.Controllers
 
         public JsonResult SendLakey(string mobile,string no)
         {            
-            long temp = 0 ;
             int authNo = NewAuthNo();
 
             SmsAuth sa = new SmsAuth();
@@ -59,14 +58,13 @@ namespace GARVEDOR.Base.Controllers
             string mcontents = "[예시아카데미]\n\n예시아카데미 인증번호 [" + authNo.ToString() + "] 입니다.";
 
             Dao.Insert<SmsAuth>("common.smsauth2", sa);
-            temp = sa.authno;
 
             IList<MemoUser> msgs = new List<MemoUser>();
             msgs.Add(new MemoUser() { userno = SUserInfo.UserNo, mobile = mobile, title = "인증번호", mcontents = mcontents, smstype = "A", isok = 1 });
 
             SaveTalk(msgs,"alarm");
             
-            return JsonOK(temp);
+            return JsonOK(sa.authno);
         }
 
         public string SendLakey2(string mobile, string no)
@@ -140,9 +138,7 @@ namespace GARVEDOR.Base.Controllers
         {
             Hashtable result = new Hashtable();
                                   
-            LectSD user = Dao.Get<LectSD>("lect.lectdiscuss", new Hashtable() { { "lectno", lectno },{ "sdno", sdno } }).FirstOrDefault();  
-
-            result.Add("sd", user);
+            result.Add("sd", Dao.Get<LectSD>("lect.lectdiscuss", new Hashtable() { { "lectno", lectno },{ "sdno", sdno } }).FirstOrDefault());
 
             return JsonBack(result);
         }
@@ -175,14 +171,13 @@ namespace GARVEDOR.Base.Controllers
 
 
            
-            IList<Users> CheckUsers = Dao.Get<Users>("users.adminlogin", ht);
-            Users user = new Users();
-            if (CheckUsers.Count()<1)
+            IList<Users> users = Dao.Get<Users>("users.adminlogin", ht);
+            if (users.Count()<1)
             {           
                 return JsonBack(new f<int>(-3));
             }
 
-            user = CheckUsers.FirstOrDefault();
+            Users user = users.FirstOrDefault();
 
             List<String> cepik = new List<String>() { "partner1", "partner2", "partner3" };
             if (cepik.Contains(loginid))
@@ -190,13 +185,7 @@ namespace GARVEDOR.Base.Controllers
                 return JsonBack(new f<int>(2));
             }
 
-            bool isSkip = false;
-
-         
-
-            isSkip= Helpers.IsSkipIPorHost(ENUM.IpHostSkipGb.SmsAuth, userip, Request.ServerVariables["HTTP_HOST"]);
-
-            if (isSkip)
+            if (Helpers.IsSkipIPorHost(ENUM.IpHostSkipGb.SmsAuth, userip, Request.ServerVariables["HTTP_HOST"]))
             {
                 return JsonBack(new f<int>(1));
             }
