@@ -114,7 +114,7 @@ namespace GARVEDOR.Base.Controllers
             }
             else if ( auths.Where(w => w.strval.Replace(" ", "").Equals(lakey.Replace(" ", "")) && w.time.AddMinutes(3) >= DateTime.Now).Count() > 0 )
             {
-                return JsonBack(new JsonRtn() { code = 1000,obj=auths.First() });
+                return JsonBack(new JsonRtn() { code = (long)ENUM.JSONCode.OK,obj=auths.First() });
             }
             Dao.Save("common.sms.fail", new Hashtable() { { "authno", authno }, { "lakey", lakey } });
 
