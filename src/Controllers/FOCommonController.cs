@@ -118,26 +118,26 @@ namespace GARVEDOR.Base.Controllers
                             //userno가 필요한 시점
                             Dao.Save("users.disable", new Hashtable() { { "userno", u.userno } });
                         }
-                        return JsonBack(new JsonRtn() { code = 1000, msg = "-4", obj = u.userno });
+                        return JsonBack(new JsonRtn() { code = (long)JSONCode.OK, msg = "-4", obj = u.userno });
                     }
                     if (u.intv1 == 2 || u.status == 8) // 휴면상태면 return -5 // intv1==2는 휴면정보 파기 후 휴면고객
                     {
-                        return JsonBack(new JsonRtn() { code = 1000, msg = "-5", obj = u.userno });
+                        return JsonBack(new JsonRtn() { code = (long)JSONCode.OK, msg = "-5", obj = u.userno });
                     }
                     if (u.userno < 0) // 다른 사이트에 존재하면 -1 return
                     {
-                        return JsonBack(new JsonRtn() { code = 1000, obj = -1, msg = u.subdomain });
+                        return JsonBack(new JsonRtn() { code = (long)JSONCode.OK, obj = -1, msg = u.subdomain });
                     }
                     if (u.udt.AddDays(90) < DateTime.Now)
                     {
-                        return JsonBack(new JsonRtn() { code = 1000, msg = "-2", obj = u.userno }); // 비밀번호 만료
+                        return JsonBack(new JsonRtn() { code = (long)JSONCode.OK, msg = "-2", obj = u.userno }); // 비밀번호 만료
                     }
                     // 탈퇴회원 로그인 안됨.
                     if (u.status == 98)
                     {
                         u = null;
                         CookieClear();
-                        return JsonBack(new JsonRtn() { code = 1000, msg = "-6", obj = null }); // 탈퇴회원.
+                        return JsonBack(new JsonRtn() { code = (long)JSONCode.OK, msg = "-6", obj = null }); // 탈퇴회원.
                     }
                     return JsonOK(u.userno);
                 }
@@ -523,7 +523,7 @@ namespace GARVEDOR.Base.Controllers
                     }
                     return JsonBack(new JsonRtn()
                     {
-                        code = 1000,
+                        code = (long)JSONCode.OK,
                         msg = Dao.Get<string>("cr.ctpage.iframe", new Hashtable() {
                         { "cpno",nextcpno },
                         { "src", ispc > 1 ? "srcp" : "srcm" }
@@ -602,11 +602,11 @@ namespace GARVEDOR.Base.Controllers
 
                 if (li == null)
                 {
-                    return JsonBack(new JsonRtn() { code = 1000, obj = -1 }); // 다음차수가 없습니다.
+                    return JsonBack(new JsonRtn() { code = (long)JSONCode.OK, obj = -1 }); // 다음차수가 없습니다.
                 }
                 if (li.iseq > 1 && li.precmino > 0 && li.isseq == 1 && li.preistatus != 2) // 차수 순서가 두번째 이상이며 이전 교육의 진도가 완료되지 않은 경우
                 {
-                    return JsonBack(new JsonRtn() { code = 1000, obj = -2 });  // 이전차수 교육과정 이수 미완료냐
+                    return JsonBack(new JsonRtn() { code = (long)JSONCode.OK, obj = -2 });  // 이전차수 교육과정 이수 미완료냐
                 }
 
                 int result = Dao.Get<LectInning>("cr.lectinnings", new Hashtable() {
@@ -617,7 +617,7 @@ namespace GARVEDOR.Base.Controllers
                 // 1차 2차 장난 방지
                 if (result > Convert.ToInt32(GetConfig("inninglimit") ?? "10") && li.istatus < 2) //10개 초과 수강하는 사람 1차 2차 장난 방지
                 {
-                    return JsonBack(new JsonRtn() { code = 1000, obj = -3 });
+                    return JsonBack(new JsonRtn() { code = (long)JSONCode.OK, obj = -3 });
                 }
 
                 return JsonOK(li.cmino);
@@ -628,7 +628,7 @@ namespace GARVEDOR.Base.Controllers
         [HttpPost]
         public JsonResult idchk(string id)
         {
-            var u = Dao.Get<Users>("users.usersbyuserids", new Hashtable() { { "userids", "'" + (id ?? "").Replace("\\", "\\\\").Replace("'", "''") + "'" }, {"usertype", 1} });
+            var u = Dao.Get<Users>("users.usersbyuserids", new Hashtable() { { "userids", "'" + (id ?? "").Replace("\\", "\\\\").Replace("'", "''") + "'" }, {"usertype", (int)EMRole.Student} });
             if (u.Count() > 0)
             {
                 return JsonOK(-1);
@@ -1128,7 +1128,7 @@ namespace GARVEDOR.Base.Controllers
             }
 
             if (a == 0) return JsonBack(new JsonRtn() { code = 0, msg = "해당 일정은 모집 인원이 마감되었습니다." });
-            else if (a > 0) return JsonBack(new JsonRtn() { code = 1000, msg = "" });
+            else if (a > 0) return JsonBack(new JsonRtn() { code = (long)JSONCode.OK, msg = "" });
 
             return JsonBack(new JsonRtn() { code = -1, msg = "개발자에게 문의하세요." });
         }
@@ -1191,7 +1191,7 @@ namespace GARVEDOR.Base.Controllers
                 {
                     if (u.userno < 0)
                     {
-                        return JsonBack(new JsonRtn() { code = 1000, obj = -1, msg = u.subdomain });
+                        return JsonBack(new JsonRtn() { code = (long)JSONCode.OK, obj = -1, msg = u.subdomain });
                     }
                     return JsonOK(u.userno);
                 }
@@ -1307,7 +1307,7 @@ namespace GARVEDOR.Base.Controllers
                     { "lakey", lakeys.FirstOrDefault().strval }
                 });
 
-                return JsonBack(new JsonRtn() { code = 1000, obj = lakeys.First() });
+                return JsonBack(new JsonRtn() { code = (long)JSONCode.OK, obj = lakeys.First() });
             }
 
             Dao.Save("common.sms.fail", new Hashtable() { { "authno", authno }, { "lakey", lakey } });
@@ -1352,7 +1352,7 @@ namespace GARVEDOR.Base.Controllers
                     };
                     Dao.Save("lect.lectinning.isatt.in", h);
 
-                    return JsonBack(new JsonRtn() { code = 1000, obj = lakeys.First()} );
+                    return JsonBack(new JsonRtn() { code = (long)JSONCode.OK, obj = lakeys.First()} );
                 }
                 
 
