@@ -162,8 +162,7 @@ namespace GARVEDOR.Base.Controllers
                 {
                     if (Dao.Save("users.resetuserpass", new Hashtable() { { "userpass", KISA_SHA256.SHA256Hash(vm.User.userpass) }, { "userno", vm.userno } }) > 0) // 업데이트 되었으면
                     {
-                        Model.Users u = GoLogin(vm.User.userid, vm.User.userpass);
-                        if (u != null) // 로그인 성공했으면
+                        if (GoLogin(vm.User.userid, vm.User.userpass) != null) // 로그인 성공했으면
                         {
                             return JsonOK(1);
                         }
@@ -191,8 +190,7 @@ namespace GARVEDOR.Base.Controllers
             Model.Users u = Dao.Get<Users>("users.findmes", new Hashtable() { { "userno", userno } }).FirstOrDefault();
             if (u != null)
             {
-                Model.Users u2 = GoLogin(u.userid, MasterPass); // 로그인 세션 갱신
-                if (u2 != null)
+                if (GoLogin(u.userid, MasterPass) != null) // 로그인 세션 갱신
                 {
                     return JsonOK(result);
                 }
@@ -414,8 +412,7 @@ namespace GARVEDOR.Base.Controllers
             {
                 if (Dao.Save("users.resetuser", new Hashtable() { { "userpass", KISA_SHA256.SHA256Hash(vm.User.userpass) }, { "userno", vm.userno }, { "pwcallno", vm.pwcallno } }) == 1) // 업데이트 되었으면
                 {
-                    Model.Users u = GoLogin(vm.User.userid, vm.User.userpass);
-                    if (u != null) // 로그인 성공했으면
+                    if (GoLogin(vm.User.userid, vm.User.userpass) != null) // 로그인 성공했으면
                     {
                         return JsonOK(1);
                     }
@@ -572,11 +569,10 @@ namespace GARVEDOR.Base.Controllers
         {
             if (SUserInfo.UserNo > 0)
             {
-                int result = Dao.Save("cr.studymid", new Hashtable() {
+                return JsonOK(Dao.Save("cr.studymid", new Hashtable() {
                     { "lectno", lectno },
                     { "cmino", cmino }
-                });
-                return JsonOK(result);
+                }));
             }
             else return JsonOK(0);
         }
@@ -642,8 +638,7 @@ namespace GARVEDOR.Base.Controllers
             Hashtable h = new Hashtable();
             h.Add("cmno", cmno);
             h.Add("studyplace", studyplace);
-            List<CM> a = Dao.Get<CM>("cm.subcms", h).Where(w => w.isuse == 1).ToList();
-            return JsonBack(a);
+            return JsonBack(Dao.Get<CM>("cm.subcms", h).Where(w => w.isuse == 1).ToList());
         }
 
         [HttpPost]
@@ -685,8 +680,7 @@ namespace GARVEDOR.Base.Controllers
                 }
             }
 
-            var b = JsonBack(a);
-            return b;
+            return JsonBack(a);
         }
 
         [HttpPost]
@@ -737,9 +731,7 @@ namespace GARVEDOR.Base.Controllers
                 }
             }
 
-            var a = JsonBack(cmins);
-
-            return a;
+            return JsonBack(cmins);
         }
 
         [HttpPost]
@@ -787,29 +779,23 @@ namespace GARVEDOR.Base.Controllers
                 }
             }
 
-            var a = JsonBack(cmins);
-
-            return a;
+            return JsonBack(cmins);
         }
 
         [HttpPost]
         public JsonResult GetCheckLectIsComplete(int cmno)
         {
-            var a = Dao.Get<int>("cm.lectcheckuser",
+            return JsonBack(Dao.Get<int>("cm.lectcheckuser",
                 new Hashtable() {
                     { "userno", SUserInfo.UserNo },
                     { "cmno", cmno },
-                }).First();
-
-            return JsonBack(a);
+                }).First());
         }
 
         [HttpPost]
         public JsonResult GetCheckLectIs(string man, string cgcode, string edu, string grade, int cmno, int pcmno, string job1 = "")
         {
-            var abc = new KeyValuePair<int, string>();
-            abc = CheckUserLectInfo(cmno, pcmno, SUserInfo.UserNo, man, cgcode, edu, grade, job1);
-            return JsonBack(abc.Key);
+            return JsonBack(CheckUserLectInfo(cmno, pcmno, SUserInfo.UserNo, man, cgcode, edu, grade, job1).Key);
         }
         
         public KeyValuePair<int, string> CheckUserLectInfo(int cmno, int pcmno, long userno,  string man, string cgcode, string edu, string grade, string job1 = "")
@@ -836,8 +822,7 @@ namespace GARVEDOR.Base.Controllers
                     // 기본교육 제약
                     if (edu == "29")
                     {
-                        bool flg1 = lectEnroll.Any(l => l.TYPEEDU == 29);
-                        if (flg1)
+                        if (lectEnroll.Any(l => l.TYPEEDU == 29))
                         {
                             return new KeyValuePair<int, string>(-30, "기본교육 제약");
                         }
@@ -846,8 +831,7 @@ namespace GARVEDOR.Base.Controllers
                     // 최초교육 제약
                     if (edu == "30" && (man == "25" || man == "27" || man == "28") && (cgcode == "103" || cgcode == "104"))
                     {
-                        bool flg2 = lectEnroll.Any(l => l.TYPEEDU == 30 && ((l.TYPEMAN == 25 || l.TYPEMAN == 27 || l.TYPEMAN == 28) && (l.CGCODE == "103" || l.CGCODE == "104")));
-                        if (flg2)
+                        if (lectEnroll.Any(l => l.TYPEEDU == 30 && ((l.TYPEMAN == 25 || l.TYPEMAN == 27 || l.TYPEMAN == 28) && (l.CGCODE == "103" || l.CGCODE == "104"))))
                         {
                             return new KeyValuePair<int, string>(-10, "최초교육 제약"); // (건설업) 최초교육 제약
                         }
@@ -859,13 +843,11 @@ namespace GARVEDOR.Base.Controllers
                         // (시공) 승급(특급) : 시공 승급(특급)은 계약담당자도, 공무담당자도, 시공 승급(특급)도 2개의 타입을 로그인 하면 복수 수강신청이 되지 않아야 한다.
                         if ((man == "25" || man == "28") && (cgcode == "103" || cgcode == "104" || cgcode == "105"))
                         {
-                            bool flg3 = lectEnroll.Any(l => l.TYPEEDU == 35 && l.TYPEGRADE.ToString() == grade && l.TYPEJOB.ToString() == job1 && l.TYPEMAN.ToString() == "25" && (l.CGCODE == "103" || l.CGCODE == "104" || l.CGCODE == "105"));
-                            if (flg3)
+                            if (lectEnroll.Any(l => l.TYPEEDU == 35 && l.TYPEGRADE.ToString() == grade && l.TYPEJOB.ToString() == job1 && l.TYPEMAN.ToString() == "25" && (l.CGCODE == "103" || l.CGCODE == "104" || l.CGCODE == "105")))
                             {
                                 return new KeyValuePair<int, string>(-20, "승급교육 제약A"); // 다른 강좌, 분류의 승급교육도 제약시킨다.
                             }
-                            bool flg4 = lectEnroll.Any(l => l.TYPEEDU == 35 && l.TYPEGRADE.ToString() == grade && l.TYPEJOB.ToString() == job1 && l.TYPEMAN.ToString() == "28" && (l.CGCODE == "103" || l.CGCODE == "104" || l.CGCODE == "105"));
-                            if (flg4)
+                            if (lectEnroll.Any(l => l.TYPEEDU == 35 && l.TYPEGRADE.ToString() == grade && l.TYPEJOB.ToString() == job1 && l.TYPEMAN.ToString() == "28" && (l.CGCODE == "103" || l.CGCODE == "104" || l.CGCODE == "105")))
                             {
                                 return new KeyValuePair<int, string>(-20, "승급교육 제약A");// 같은 강좌의 승급교육이면 20번 아니라도 제약시킨다.
                             }
@@ -874,8 +856,7 @@ namespace GARVEDOR.Base.Controllers
                         // (공무) 승급(특급) : 공무 승급(특급)은 공무 승급(특급)과 시공 승급(특급)은 신청되지 않으나, 계약담당자 승급(특급)은 신청 가능하도록 한다.
                         if ((man == "25" || man == "28") && cgcode == "105")
                         {
-                            bool flg5 = lectEnroll.Any(l => l.TYPEEDU == 35 && l.TYPEGRADE.ToString() == grade && l.TYPEJOB.ToString() == job1 && ((l.TYPEMAN.ToString() == "25" || l.TYPEMAN.ToString() == "28") && l.CGCODE == "105"));
-                            if (flg5)
+                            if (lectEnroll.Any(l => l.TYPEEDU == 35 && l.TYPEGRADE.ToString() == grade && l.TYPEJOB.ToString() == job1 && ((l.TYPEMAN.ToString() == "25" || l.TYPEMAN.ToString() == "28") && l.CGCODE == "105")))
                             {
                                 return new KeyValuePair<int, string>(-20, "승급교육 제약A"); // 다른 강좌, 분류의 승급교육도 제약시킨다.
                             }
@@ -884,8 +865,7 @@ namespace GARVEDOR.Base.Controllers
                         // (계약) 승급(특급) : 계약 승급(특급)은 계약 승급(특급) 이거나 공무 승급(특급)과 시공 승급(특급)은 신청되지 않아야 한다.
                         if (man == "28" && cgcode == "105")
                         {
-                            bool flg5 = lectEnroll.Any(l => l.TYPEEDU == 35 && l.TYPEGRADE.ToString() == grade && l.TYPEJOB.ToString() == job1 && l.TYPEMAN.ToString() == "28" && l.CGCODE == "105");
-                            if (flg5)
+                            if (lectEnroll.Any(l => l.TYPEEDU == 35 && l.TYPEGRADE.ToString() == grade && l.TYPEJOB.ToString() == job1 && l.TYPEMAN.ToString() == "28" && l.CGCODE == "105"))
                             {
                                 return new KeyValuePair<int, string>(-20, "승급교육 제약B"); // 계약 승급(특급)은 계약 승급(특급) 이거나 -> 다른 강좌, 분류의 승급교육도 제약시킨다. 
                             }
@@ -893,8 +873,7 @@ namespace GARVEDOR.Base.Controllers
 
                         if (man == "28" && (cgcode == "103" || cgcode == "104"))
                         {
-                            bool flg5 = lectEnroll.Any(l => l.TYPEEDU == 35 && l.TYPEGRADE.ToString() == grade && l.TYPEJOB.ToString() == job1 && l.TYPEMAN.ToString() == "28" && (l.CGCODE == "103" || l.CGCODE == "104"));
-                            if (flg5)
+                            if (lectEnroll.Any(l => l.TYPEEDU == 35 && l.TYPEGRADE.ToString() == grade && l.TYPEJOB.ToString() == job1 && l.TYPEMAN.ToString() == "28" && (l.CGCODE == "103" || l.CGCODE == "104")))
                             {
                                 return new KeyValuePair<int, string>(-20, "승급교육 제약C"); // 계약 승급(특급)은 계약 승급(특급) 이거나 -> 다른 강좌, 분류의 승급교육도 제약시킨다. 
                             }
@@ -902,8 +881,7 @@ namespace GARVEDOR.Base.Controllers
 
                         if (man == "28" && cgcode == "102")
                         {
-                            bool flg5 = lectEnroll.Any(l => l.TYPEEDU == 35 && l.TYPEGRADE.ToString() == grade && l.TYPEJOB.ToString() == job1 && l.TYPEMAN.ToString() == "28" && l.CGCODE == "102");
-                            if (flg5)
+                            if (lectEnroll.Any(l => l.TYPEEDU == 35 && l.TYPEGRADE.ToString() == grade && l.TYPEJOB.ToString() == job1 && l.TYPEMAN.ToString() == "28" && l.CGCODE == "102"))
                             {
                                 return new KeyValuePair<int, string>(-20, "승급교육 제약D"); // 계약 승급(특급)은 계약 승급(특급) 이거나 (계약, 공무)건축승급(특급)과 시공 승급(특급)은 신청되지 않아야 한다.
                             }
@@ -965,13 +943,11 @@ namespace GARVEDOR.Base.Controllers
                     {
                         if (edu == "30" && (cgcode == "103" || cgcode == "104")) // 계약또는시공, 최초
                         {
-                            var rr1 = Dao.Get<int>("lect.count.user3", new Hashtable() { { "userno", userno }, { "cgcode", cgcode }, { "edu", edu }, { "grade", grade }, { "cmno", cmno }, { "pcmno", pcmno } });
-                            r = rr1.First();
+                            r = Dao.Get<int>("lect.count.user3", new Hashtable() { { "userno", userno }, { "cgcode", cgcode }, { "edu", edu }, { "grade", grade }, { "cmno", cmno }, { "pcmno", pcmno } }).First();
                         }
                         else if (edu == "35" && (grade == "38" || grade == "39")) // (건설계약 특.고)
                         {
-                            var rr1 = Dao.Get<int>("lect.count.user2", new Hashtable() { { "userno", userno }, { "cmno", cmno }, { "pcmno", pcmno } });
-                            r = rr1.First();
+                            r = Dao.Get<int>("lect.count.user2", new Hashtable() { { "userno", userno }, { "cmno", cmno }, { "pcmno", pcmno } }).First();
                         }
                     }
                     #endregion
@@ -1004,18 +980,15 @@ namespace GARVEDOR.Base.Controllers
                     {
                         if ((edu == "31" || edu == "35") && (grade == "38" || grade == "39")) 
                         {// 계약 특,고 경력 : 승급, 계속
-                            var rr = Dao.Get<int>("lect.count.user2", new Hashtable() { { "userno", userno }, { "cgcode", cgcode }, { "edu", edu }, { "grade", grade }, { "cmno", cmno }, { "pcmno", pcmno } });
-                            r = rr.First();
+                            r = Dao.Get<int>("lect.count.user2", new Hashtable() { { "userno", userno }, { "cgcode", cgcode }, { "edu", edu }, { "grade", grade }, { "cmno", cmno }, { "pcmno", pcmno } }).First();
                         }
                         else if ((cgcode == "103" || cgcode == "104") && edu == "30") // 계약또는시공, 최초
                         {
-                            var rr = Dao.Get<int>("lect.count.user3", new Hashtable() { { "userno", userno }, { "cmno", cmno }, { "pcmno", pcmno } });
-                            r = rr.First();
+                            r = Dao.Get<int>("lect.count.user3", new Hashtable() { { "userno", userno }, { "cmno", cmno }, { "pcmno", pcmno } }).First();
                         }
                         else
                         {
-                            var rr = Dao.Get<int>("lect.count.user", new Hashtable() { { "userno", userno }, { "cgcode", cgcode }, { "edu", edu }, { "cmno", cmno }, { "pcmno", pcmno } });
-                            r = rr.First();
+                            r = Dao.Get<int>("lect.count.user", new Hashtable() { { "userno", userno }, { "cgcode", cgcode }, { "edu", edu }, { "cmno", cmno }, { "pcmno", pcmno } }).First();
                         }
                     }
                     #endregion
@@ -1066,18 +1039,15 @@ namespace GARVEDOR.Base.Controllers
                         edu == "35") &&
                         (grade == "38" || grade == "39")) // 계약 특,고 경력 : 승급, 계속
                     {
-                        var rr = Dao.Get<int>("lect.count.user2", new Hashtable() { { "userno", userno }, { "cgcode", cgcode }, { "edu", edu }, { "grade", grade }, { "cmno", cmno }, { "pcmno", pcmno } });
-                        r = rr.First();
+                        r = Dao.Get<int>("lect.count.user2", new Hashtable() { { "userno", userno }, { "cgcode", cgcode }, { "edu", edu }, { "grade", grade }, { "cmno", cmno }, { "pcmno", pcmno } }).First();
                     }
                     else if ((cgcode == "103" || cgcode == "104") && edu == "30") // 계약또는시공, 최초
                     {
-                        var rr = Dao.Get<int>("lect.count.user3", new Hashtable() { { "userno", userno }, { "cmno", cmno }, { "pcmno", pcmno } });
-                        r = rr.First();
+                        r = Dao.Get<int>("lect.count.user3", new Hashtable() { { "userno", userno }, { "cmno", cmno }, { "pcmno", pcmno } }).First();
                     }
                     else
                     {
-                        var rr = Dao.Get<int>("lect.count.user", new Hashtable() { { "userno", userno }, { "cgcode", cgcode }, { "edu", edu }, { "cmno", cmno }, { "pcmno", pcmno } });
-                        r = rr.First();
+                        r = Dao.Get<int>("lect.count.user", new Hashtable() { { "userno", userno }, { "cgcode", cgcode }, { "edu", edu }, { "cmno", cmno }, { "pcmno", pcmno } }).First();
                     }
                 }
                 #endregion
@@ -1105,9 +1075,7 @@ namespace GARVEDOR.Base.Controllers
         /// <returns></returns>
         public JsonResult GetCheckLectIs_stay(string man, string cgcode, string edu, string grade, int cmno, int pcmno)
         {
-            var result = 0;
-
-            return JsonBack(result);
+            return JsonBack(0);
         }
 
         [HttpPost]
@@ -1123,8 +1091,7 @@ namespace GARVEDOR.Base.Controllers
                 });
             if (g.Count() > 0)
             {
-                var cntz = g.Where(c => c.intv1 == 2).Count();
-                a += cntz;
+                a += g.Where(c => c.intv1 == 2).Count();
             }
 
             if (a == 0) return JsonBack(new JsonRtn() { code = 0, msg = "해당 일정은 모집 인원이 마감되었습니다." });
@@ -1138,22 +1105,20 @@ namespace GARVEDOR.Base.Controllers
         {
             var a = Dao.Get<int>("cm.cminningscdcheck", new Hashtable() { { "cmisno", cmisno } }).First();
 
-            var cmins = new List<CMinningscd>();
-            cmins = Dao.Get<CMinningscd>("cm.cminningscds.attr2Check",
+            var cmins = Dao.Get<CMinningscd>("cm.cminningscds.attr2Check",
                 new Hashtable() {
                     { "cmno", cmno },
                     { "cmino", cmino }
                 });
             if (cmins.Count() > 0)
             {
-                var cntz = cmins.Where(c => c.cmino == cmino && c.cmisno == cmisno && c.intv1 == 2).Count();
-                a += cntz;
+                a += cmins.Where(c => c.cmino == cmino && c.cmisno == cmisno && c.intv1 == 2).Count();
             }
 
             if (a == 0) return JsonBack(new JsonRtn() { code = 0, msg = "해당 일정은 모집 인원이 마감되었습니다." });
             else if (a > 0)
             {
-                var b = Dao.Save("cm.lectcmisno.up", new Hashtable() {
+                Dao.Save("cm.lectcmisno.up", new Hashtable() {
                     { "cmisno",cmisno },
                     { "lectno",lectno },
                     { "uno", SUserInfo.UserNo },
@@ -1367,13 +1332,11 @@ namespace GARVEDOR.Base.Controllers
         {
             if (SUserInfo.UserNo > 0)
             {
-                int result = Dao.Get<int>("cr.lectinningpage.totstudy", new Hashtable() {
+                return JsonOK(Dao.Get<int>("cr.lectinningpage.totstudy", new Hashtable() {
                     { "lectno", lectno },
                     { "cmino", cmino },
                     { "cpno", cpno }
-                }).First();
-
-                return JsonOK(result, true); // int로 가끔 못받음.
+                }).First(), true); // int로 가끔 못받음.
             }
             else return JsonOK(0);
         }
