@@ -605,13 +605,13 @@ namespace GARVEDOR.Base.Controllers
                     return JsonBack(new JsonRtn() { code = (long)JSONCode.OK, obj = -2 });  // 이전차수 교육과정 이수 미완료냐
                 }
 
-                int result = Dao.Get<LectInning>("cr.lectinnings", new Hashtable() {
+                int finishedToday = Dao.Get<LectInning>("cr.lectinnings", new Hashtable() {
                     { "userno",SUserInfo.UserNo },
                     { "isfinishtoday",1 } // 오늘 종료된 차수 반환
                 }).Count();
 
                 // 1차 2차 장난 방지
-                if (result > Convert.ToInt32(GetConfig("inninglimit") ?? "10") && li.istatus < 2) //10개 초과 수강하는 사람 1차 2차 장난 방지
+                if (finishedToday > Convert.ToInt32(GetConfig("inninglimit") ?? "10") && li.istatus < 2) //10개 초과 수강하는 사람 1차 2차 장난 방지
                 {
                     return JsonBack(new JsonRtn() { code = (long)JSONCode.OK, obj = -3 });
                 }
@@ -644,43 +644,43 @@ namespace GARVEDOR.Base.Controllers
         [HttpPost]
         public JsonResult GetCmUser(int cmno)
         {
-            var m = GetComCodes("typeman,typeedu,typegrade,typejob");
-            var a = Dao.Get<CM>("cm.cmuser",
+            var codes = GetComCodes("typeman,typeedu,typegrade,typejob");
+            var cms = Dao.Get<CM>("cm.cmuser",
                 new Hashtable() {
                     { "cmno", cmno },
                 });
-            foreach (var item in a)
+            foreach (var item in cms)
             {
                 var typemanArr = item.typeman.Split(new char[] { ',' });
                 for (int i = 0; i < typemanArr.Length; i++)
                 {
-                    item.typemans += m.Where(x => x.cgroup == "typeman" && x.ccode == Convert.ToInt32(typemanArr[i])).FirstOrDefault().cname;
+                    item.typemans += codes.Where(x => x.cgroup == "typeman" && x.ccode == Convert.ToInt32(typemanArr[i])).FirstOrDefault().cname;
                     if (i < typemanArr.Length - 1) item.typemans += ",";
                 }
 
                 var typeeduArr = item.typeedu.Split(new char[] { ',' });
                 for (int i = 0; i < typeeduArr.Length; i++)
                 {
-                    item.typeedus += m.Where(x => x.cgroup == "typeedu" && x.ccode == Convert.ToInt32(typeeduArr[i])).FirstOrDefault().cname;
+                    item.typeedus += codes.Where(x => x.cgroup == "typeedu" && x.ccode == Convert.ToInt32(typeeduArr[i])).FirstOrDefault().cname;
                     if (i < typeeduArr.Length - 1) item.typeedus += ",";
                 }
 
                 var typegradeArr = item.typegrade.Split(new char[] { ',' });
                 for (int i = 0; i < typegradeArr.Length; i++)
                 {
-                    item.typegrades += m.Where(x => x.cgroup == "typegrade" && x.ccode == Convert.ToInt32(typegradeArr[i])).FirstOrDefault().cname;
+                    item.typegrades += codes.Where(x => x.cgroup == "typegrade" && x.ccode == Convert.ToInt32(typegradeArr[i])).FirstOrDefault().cname;
                     if (i < typegradeArr.Length - 1) item.typegrades += ",";
                 }
 
                 var typejobArr = item.typejob.Split(new char[] { ',' });
                 for (int i = 0; i < typejobArr.Length; i++)
                 {
-                    item.typejobs += m.Where(x => x.cgroup == "typejob" && x.ccode == Convert.ToInt32(typejobArr[i])).FirstOrDefault().cname;
+                    item.typejobs += codes.Where(x => x.cgroup == "typejob" && x.ccode == Convert.ToInt32(typejobArr[i])).FirstOrDefault().cname;
                     if (i < typejobArr.Length - 1) item.typejobs += ",";
                 }
             }
 
-            return JsonBack(a);
+            return JsonBack(cms);
         }
 
         [HttpPost]
@@ -1081,21 +1081,21 @@ namespace GARVEDOR.Base.Controllers
         [HttpPost]
         public JsonResult CheckQtyScd(int cmno, int cmino, int cmisno)
         {
-            var a = Dao.Get<int>("cm.cminningscdcheck", new Hashtable() { { "cmisno", cmisno } }).First();
+            var remain = Dao.Get<int>("cm.cminningscdcheck", new Hashtable() { { "cmisno", cmisno } }).First();
 
-            var g = Dao.Get<CMinningscd>("cm.cminningscds.attr2Check",
+            var cmins = Dao.Get<CMinningscd>("cm.cminningscds.attr2Check",
                 new Hashtable() {
                     { "cmno", cmno },
                     { "cmino", cmino },
                     { "cmisno", cmisno }
                 });
-            if (g.Count() > 0)
+            if (cmins.Count() > 0)
             {
-                a += g.Where(c => c.intv1 == 2).Count();
+                remain += cmins.Where(c => c.intv1 == 2).Count();
             }
 
-            if (a == 0) return JsonBack(new JsonRtn() { code = 0, msg = "해당 일정은 모집 인원이 마감되었습니다." });
-            else if (a > 0) return JsonBack(new JsonRtn() { code = (long)JSONCode.OK, msg = "" });
+            if (remain == 0) return JsonBack(new JsonRtn() { code = 0, msg = "해당 일정은 모집 인원이 마감되었습니다." });
+            else if (remain > 0) return JsonBack(new JsonRtn() { code = (long)JSONCode.OK, msg = "" });
 
             return JsonBack(new JsonRtn() { code = -1, msg = "개발자에게 문의하세요." });
         }
@@ -1103,7 +1103,7 @@ namespace GARVEDOR.Base.Controllers
         [HttpPost]
         public JsonResult UpdateScd(int cmno, int cmino, int cmisno, int lectno)
         {
-            var a = Dao.Get<int>("cm.cminningscdcheck", new Hashtable() { { "cmisno", cmisno } }).First();
+            var remain = Dao.Get<int>("cm.cminningscdcheck", new Hashtable() { { "cmisno", cmisno } }).First();
 
             var cmins = Dao.Get<CMinningscd>("cm.cminningscds.attr2Check",
                 new Hashtable() {
@@ -1112,11 +1112,11 @@ namespace GARVEDOR.Base.Controllers
                 });
             if (cmins.Count() > 0)
             {
-                a += cmins.Where(c => c.cmino == cmino && c.cmisno == cmisno && c.intv1 == 2).Count();
+                remain += cmins.Where(c => c.cmino == cmino && c.cmisno == cmisno && c.intv1 == 2).Count();
             }
 
-            if (a == 0) return JsonBack(new JsonRtn() { code = 0, msg = "해당 일정은 모집 인원이 마감되었습니다." });
-            else if (a > 0)
+            if (remain == 0) return JsonBack(new JsonRtn() { code = 0, msg = "해당 일정은 모집 인원이 마감되었습니다." });
+            else if (remain > 0)
             {
                 Dao.Save("cm.lectcmisno.up", new Hashtable() {
                     { "cmisno",cmisno },
@@ -1207,10 +1207,10 @@ namespace GARVEDOR.Base.Controllers
         [HttpPost]
         public JsonResult SendLakey(long lectno, string mobile)
         {
-            int num = SecureRandomNext(100000, 999999);
-            SmsAuth sa = new SmsAuth() { lakey = num.ToString(), lectno = lectno };
+            int authNo = SecureRandomNext(100000, 999999);
+            SmsAuth sa = new SmsAuth() { lakey = authNo.ToString(), lectno = lectno };
 
-            string sms = $"[dalvelia]\n\ndalvelia 인증번호 [{num.ToString()}] 입니다.";
+            string sms = $"[dalvelia]\n\ndalvelia 인증번호 [{authNo.ToString()}] 입니다.";
 
             var u = Dao.Get<Users>("users.findme", new Hashtable() { { "mobile", mobile } }).ToList();
             if (u.Count() == 0)
@@ -1299,12 +1299,12 @@ namespace GARVEDOR.Base.Controllers
             {
                 int lectno = lakeys.FirstOrDefault().intval2;
 
-                var cm = Dao.Get<LectInning>("cr.cminnings", new Hashtable() {
+                var innings = Dao.Get<LectInning>("cr.cminnings", new Hashtable() {
                     { "lectno",lectno},
                     { "userno", SUserInfo.UserNo }
                 });
 
-                if (cm.Where(w=>w.cmino == cmino).Count() > 0)
+                if (innings.Where(w=>w.cmino == cmino).Count() > 0)
                 {
                     Hashtable h = new Hashtable()
                     {
