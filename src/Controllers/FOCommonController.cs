@@ -760,7 +760,6 @@ namespace GARVEDOR.Base.Controllers
             h.Clear();
             h.Add("cmno", cmno);
             var cm = Dao.Get<CM>("cm.cms", h).FirstOrDefault();
-            DateTime? now = cm?.rstime;
             foreach (var item in cmins)
             {
                 if (cm.cshape == 1)
