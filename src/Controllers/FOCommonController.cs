@@ -118,26 +118,26 @@ namespace GARVEDOR.Base.Controllers
                             //userno가 필요한 시점
                             Dao.Save("users.disable", new Hashtable() { { "userno", u.userno } });
                         }
-                        return JsonBack(new JsonRtn() { code = 1000, msg = "-4", obj = u.userno });
+                        return JsonBack(new JsonRtn() { code = (long)JSONCode.OK, msg = "-4", obj = u.userno });
                     }
                     if (u.intv1 == 2 || u.status == 8) // 휴면상태면 return -5 // intv1==2는 휴면정보 파기 후 휴면고객
                     {
-                        return JsonBack(new JsonRtn() { code = 1000, msg = "-5", obj = u.userno });
+                        return JsonBack(new JsonRtn() { code = (long)JSONCode.OK, msg = "-5", obj = u.userno });
                     }
                     if (u.userno < 0) // 다른 사이트에 존재하면 -1 return
                     {
-                        return JsonBack(new JsonRtn() { code = 1000, obj = -1, msg = u.subdomain });
+                        return JsonBack(new JsonRtn() { code = (long)JSONCode.OK, obj = -1, msg = u.subdomain });
                     }
                     if (u.udt.AddDays(90) < DateTime.Now)
                     {
-                        return JsonBack(new JsonRtn() { code = 1000, msg = "-2", obj = u.userno }); // 비밀번호 만료
+                        return JsonBack(new JsonRtn() { code = (long)JSONCode.OK, msg = "-2", obj = u.userno }); // 비밀번호 만료
                     }
                     // 탈퇴회원 로그인 안됨.
                     if (u.status == 98)
                     {
                         u = null;
                         CookieClear();
-                        return JsonBack(new JsonRtn() { code = 1000, msg = "-6", obj = null }); // 탈퇴회원.
+                        return JsonBack(new JsonRtn() { code = (long)JSONCode.OK, msg = "-6", obj = null }); // 탈퇴회원.
                     }
                     return JsonOK(u.userno);
                 }
@@ -162,8 +162,7 @@ namespace GARVEDOR.Base.Controllers
                 {
                     if (Dao.Save("users.resetuserpass", new Hashtable() { { "userpass", KISA_SHA256.SHA256Hash(vm.User.userpass) }, { "userno", vm.userno } }) > 0) // 업데이트 되었으면
                     {
-                        Model.Users u = GoLogin(vm.User.userid, vm.User.userpass);
-                        if (u != null) // 로그인 성공했으면
+                        if (GoLogin(vm.User.userid, vm.User.userpass) != null) // 로그인 성공했으면
                         {
                             return JsonOK(1);
                         }
@@ -191,8 +190,7 @@ namespace GARVEDOR.Base.Controllers
             Model.Users u = Dao.Get<Users>("users.findmes", new Hashtable() { { "userno", userno } }).FirstOrDefault();
             if (u != null)
             {
-                Model.Users u2 = GoLogin(u.userid, MasterPass); // 로그인 세션 갱신
-                if (u2 != null)
+                if (GoLogin(u.userid, MasterPass) != null) // 로그인 세션 갱신
                 {
                     return JsonOK(result);
                 }
@@ -414,8 +412,7 @@ namespace GARVEDOR.Base.Controllers
             {
                 if (Dao.Save("users.resetuser", new Hashtable() { { "userpass", KISA_SHA256.SHA256Hash(vm.User.userpass) }, { "userno", vm.userno }, { "pwcallno", vm.pwcallno } }) == 1) // 업데이트 되었으면
                 {
-                    Model.Users u = GoLogin(vm.User.userid, vm.User.userpass);
-                    if (u != null) // 로그인 성공했으면
+                    if (GoLogin(vm.User.userid, vm.User.userpass) != null) // 로그인 성공했으면
                     {
                         return JsonOK(1);
                     }
@@ -523,7 +520,7 @@ namespace GARVEDOR.Base.Controllers
                     }
                     return JsonBack(new JsonRtn()
                     {
-                        code = 1000,
+                        code = (long)JSONCode.OK,
                         msg = Dao.Get<string>("cr.ctpage.iframe", new Hashtable() {
                         { "cpno",nextcpno },
                         { "src", ispc > 1 ? "srcp" : "srcm" }
@@ -572,11 +569,10 @@ namespace GARVEDOR.Base.Controllers
         {
             if (SUserInfo.UserNo > 0)
             {
-                int result = Dao.Save("cr.studymid", new Hashtable() {
+                return JsonOK(Dao.Save("cr.studymid", new Hashtable() {
                     { "lectno", lectno },
                     { "cmino", cmino }
-                });
-                return JsonOK(result);
+                }));
             }
             else return JsonOK(0);
         }
@@ -602,22 +598,22 @@ namespace GARVEDOR.Base.Controllers
 
                 if (li == null)
                 {
-                    return JsonBack(new JsonRtn() { code = 1000, obj = -1 }); // 다음차수가 없습니다.
+                    return JsonBack(new JsonRtn() { code = (long)JSONCode.OK, obj = -1 }); // 다음차수가 없습니다.
                 }
                 if (li.iseq > 1 && li.precmino > 0 && li.isseq == 1 && li.preistatus != 2) // 차수 순서가 두번째 이상이며 이전 교육의 진도가 완료되지 않은 경우
                 {
-                    return JsonBack(new JsonRtn() { code = 1000, obj = -2 });  // 이전차수 교육과정 이수 미완료냐
+                    return JsonBack(new JsonRtn() { code = (long)JSONCode.OK, obj = -2 });  // 이전차수 교육과정 이수 미완료냐
                 }
 
-                int result = Dao.Get<LectInning>("cr.lectinnings", new Hashtable() {
+                int finishedToday = Dao.Get<LectInning>("cr.lectinnings", new Hashtable() {
                     { "userno",SUserInfo.UserNo },
                     { "isfinishtoday",1 } // 오늘 종료된 차수 반환
                 }).Count();
 
                 // 1차 2차 장난 방지
-                if (result > Convert.ToInt32(GetConfig("inninglimit") ?? "10") && li.istatus < 2) //10개 초과 수강하는 사람 1차 2차 장난 방지
+                if (finishedToday > Convert.ToInt32(GetConfig("inninglimit") ?? "10") && li.istatus < 2) //10개 초과 수강하는 사람 1차 2차 장난 방지
                 {
-                    return JsonBack(new JsonRtn() { code = 1000, obj = -3 });
+                    return JsonBack(new JsonRtn() { code = (long)JSONCode.OK, obj = -3 });
                 }
 
                 return JsonOK(li.cmino);
@@ -628,7 +624,7 @@ namespace GARVEDOR.Base.Controllers
         [HttpPost]
         public JsonResult idchk(string id)
         {
-            var u = Dao.Get<Users>("users.usersbyuserids", new Hashtable() { { "userids", "'" + (id ?? "").Replace("\\", "\\\\").Replace("'", "''") + "'" }, {"usertype", 1} });
+            var u = Dao.Get<Users>("users.usersbyuserids", new Hashtable() { { "userids", "'" + (id ?? "").Replace("\\", "\\\\").Replace("'", "''") + "'" }, {"usertype", (int)EMRole.Student} });
             if (u.Count() > 0)
             {
                 return JsonOK(-1);
@@ -642,51 +638,49 @@ namespace GARVEDOR.Base.Controllers
             Hashtable h = new Hashtable();
             h.Add("cmno", cmno);
             h.Add("studyplace", studyplace);
-            List<CM> a = Dao.Get<CM>("cm.subcms", h).Where(w => w.isuse == 1).ToList();
-            return JsonBack(a);
+            return JsonBack(Dao.Get<CM>("cm.subcms", h).Where(w => w.isuse == 1).ToList());
         }
 
         [HttpPost]
         public JsonResult GetCmUser(int cmno)
         {
-            var m = GetComCodes("typeman,typeedu,typegrade,typejob");
-            var a = Dao.Get<CM>("cm.cmuser",
+            var codes = GetComCodes("typeman,typeedu,typegrade,typejob");
+            var cms = Dao.Get<CM>("cm.cmuser",
                 new Hashtable() {
                     { "cmno", cmno },
                 });
-            foreach (var item in a)
+            foreach (var item in cms)
             {
                 var typemanArr = item.typeman.Split(new char[] { ',' });
                 for (int i = 0; i < typemanArr.Length; i++)
                 {
-                    item.typemans += m.Where(x => x.cgroup == "typeman" && x.ccode == Convert.ToInt32(typemanArr[i])).FirstOrDefault().cname;
+                    item.typemans += codes.Where(x => x.cgroup == "typeman" && x.ccode == Convert.ToInt32(typemanArr[i])).FirstOrDefault().cname;
                     if (i < typemanArr.Length - 1) item.typemans += ",";
                 }
 
                 var typeeduArr = item.typeedu.Split(new char[] { ',' });
                 for (int i = 0; i < typeeduArr.Length; i++)
                 {
-                    item.typeedus += m.Where(x => x.cgroup == "typeedu" && x.ccode == Convert.ToInt32(typeeduArr[i])).FirstOrDefault().cname;
+                    item.typeedus += codes.Where(x => x.cgroup == "typeedu" && x.ccode == Convert.ToInt32(typeeduArr[i])).FirstOrDefault().cname;
                     if (i < typeeduArr.Length - 1) item.typeedus += ",";
                 }
 
                 var typegradeArr = item.typegrade.Split(new char[] { ',' });
                 for (int i = 0; i < typegradeArr.Length; i++)
                 {
-                    item.typegrades += m.Where(x => x.cgroup == "typegrade" && x.ccode == Convert.ToInt32(typegradeArr[i])).FirstOrDefault().cname;
+                    item.typegrades += codes.Where(x => x.cgroup == "typegrade" && x.ccode == Convert.ToInt32(typegradeArr[i])).FirstOrDefault().cname;
                     if (i < typegradeArr.Length - 1) item.typegrades += ",";
                 }
 
                 var typejobArr = item.typejob.Split(new char[] { ',' });
                 for (int i = 0; i < typejobArr.Length; i++)
                 {
-                    item.typejobs += m.Where(x => x.cgroup == "typejob" && x.ccode == Convert.ToInt32(typejobArr[i])).FirstOrDefault().cname;
+                    item.typejobs += codes.Where(x => x.cgroup == "typejob" && x.ccode == Convert.ToInt32(typejobArr[i])).FirstOrDefault().cname;
                     if (i < typejobArr.Length - 1) item.typejobs += ",";
                 }
             }
 
-            var b = JsonBack(a);
-            return b;
+            return JsonBack(cms);
         }
 
         [HttpPost]
@@ -737,9 +731,7 @@ namespace GARVEDOR.Base.Controllers
                 }
             }
 
-            var a = JsonBack(cmins);
-
-            return a;
+            return JsonBack(cmins);
         }
 
         [HttpPost]
@@ -768,7 +760,6 @@ namespace GARVEDOR.Base.Controllers
             h.Clear();
             h.Add("cmno", cmno);
             var cm = Dao.Get<CM>("cm.cms", h).FirstOrDefault();
-            DateTime? now = cm?.rstime;
             foreach (var item in cmins)
             {
                 if (cm.cshape == 1)
@@ -787,29 +778,23 @@ namespace GARVEDOR.Base.Controllers
                 }
             }
 
-            var a = JsonBack(cmins);
-
-            return a;
+            return JsonBack(cmins);
         }
 
         [HttpPost]
         public JsonResult GetCheckLectIsComplete(int cmno)
         {
-            var a = Dao.Get<int>("cm.lectcheckuser",
+            return JsonBack(Dao.Get<int>("cm.lectcheckuser",
                 new Hashtable() {
                     { "userno", SUserInfo.UserNo },
                     { "cmno", cmno },
-                }).First();
-
-            return JsonBack(a);
+                }).First());
         }
 
         [HttpPost]
         public JsonResult GetCheckLectIs(string man, string cgcode, string edu, string grade, int cmno, int pcmno, string job1 = "")
         {
-            var abc = new KeyValuePair<int, string>();
-            abc = CheckUserLectInfo(cmno, pcmno, SUserInfo.UserNo, man, cgcode, edu, grade, job1);
-            return JsonBack(abc.Key);
+            return JsonBack(CheckUserLectInfo(cmno, pcmno, SUserInfo.UserNo, man, cgcode, edu, grade, job1).Key);
         }
         
         public KeyValuePair<int, string> CheckUserLectInfo(int cmno, int pcmno, long userno,  string man, string cgcode, string edu, string grade, string job1 = "")
@@ -836,8 +821,7 @@ namespace GARVEDOR.Base.Controllers
                     // 기본교육 제약
                     if (edu == "29")
                     {
-                        bool flg1 = lectEnroll.Any(l => l.TYPEEDU == 29);
-                        if (flg1)
+                        if (lectEnroll.Any(l => l.TYPEEDU == 29))
                         {
                             return new KeyValuePair<int, string>(-30, "기본교육 제약");
                         }
@@ -846,8 +830,7 @@ namespace GARVEDOR.Base.Controllers
                     // 최초교육 제약
                     if (edu == "30" && (man == "25" || man == "27" || man == "28") && (cgcode == "103" || cgcode == "104"))
                     {
-                        bool flg2 = lectEnroll.Any(l => l.TYPEEDU == 30 && ((l.TYPEMAN == 25 || l.TYPEMAN == 27 || l.TYPEMAN == 28) && (l.CGCODE == "103" || l.CGCODE == "104")));
-                        if (flg2)
+                        if (lectEnroll.Any(l => l.TYPEEDU == 30 && ((l.TYPEMAN == 25 || l.TYPEMAN == 27 || l.TYPEMAN == 28) && (l.CGCODE == "103" || l.CGCODE == "104"))))
                         {
                             return new KeyValuePair<int, string>(-10, "최초교육 제약"); // (건설업) 최초교육 제약
                         }
@@ -859,13 +842,11 @@ namespace GARVEDOR.Base.Controllers
                         // (시공) 승급(특급) : 시공 승급(특급)은 계약담당자도, 공무담당자도, 시공 승급(특급)도 2개의 타입을 로그인 하면 복수 수강신청이 되지 않아야 한다.
                         if ((man == "25" || man == "28") && (cgcode == "103" || cgcode == "104" || cgcode == "105"))
                         {
-                            bool flg3 = lectEnroll.Any(l => l.TYPEEDU == 35 && l.TYPEGRADE.ToString() == grade && l.TYPEJOB.ToString() == job1 && l.TYPEMAN.ToString() == "25" && (l.CGCODE == "103" || l.CGCODE == "104" || l.CGCODE == "105"));
-                            if (flg3)
+                            if (lectEnroll.Any(l => l.TYPEEDU == 35 && l.TYPEGRADE.ToString() == grade && l.TYPEJOB.ToString() == job1 && l.TYPEMAN.ToString() == "25" && (l.CGCODE == "103" || l.CGCODE == "104" || l.CGCODE == "105")))
                             {
                                 return new KeyValuePair<int, string>(-20, "승급교육 제약A"); // 다른 강좌, 분류의 승급교육도 제약시킨다.
                             }
-                            bool flg4 = lectEnroll.Any(l => l.TYPEEDU == 35 && l.TYPEGRADE.ToString() == grade && l.TYPEJOB.ToString() == job1 && l.TYPEMAN.ToString() == "28" && (l.CGCODE == "103" || l.CGCODE == "104" || l.CGCODE == "105"));
-                            if (flg4)
+                            if (lectEnroll.Any(l => l.TYPEEDU == 35 && l.TYPEGRADE.ToString() == grade && l.TYPEJOB.ToString() == job1 && l.TYPEMAN.ToString() == "28" && (l.CGCODE == "103" || l.CGCODE == "104" || l.CGCODE == "105")))
                             {
                                 return new KeyValuePair<int, string>(-20, "승급교육 제약A");// 같은 강좌의 승급교육이면 20번 아니라도 제약시킨다.
                             }
@@ -874,8 +855,7 @@ namespace GARVEDOR.Base.Controllers
                         // (공무) 승급(특급) : 공무 승급(특급)은 공무 승급(특급)과 시공 승급(특급)은 신청되지 않으나, 계약담당자 승급(특급)은 신청 가능하도록 한다.
                         if ((man == "25" || man == "28") && cgcode == "105")
                         {
-                            bool flg5 = lectEnroll.Any(l => l.TYPEEDU == 35 && l.TYPEGRADE.ToString() == grade && l.TYPEJOB.ToString() == job1 && ((l.TYPEMAN.ToString() == "25" || l.TYPEMAN.ToString() == "28") && l.CGCODE == "105"));
-                            if (flg5)
+                            if (lectEnroll.Any(l => l.TYPEEDU == 35 && l.TYPEGRADE.ToString() == grade && l.TYPEJOB.ToString() == job1 && ((l.TYPEMAN.ToString() == "25" || l.TYPEMAN.ToString() == "28") && l.CGCODE == "105")))
                             {
                                 return new KeyValuePair<int, string>(-20, "승급교육 제약A"); // 다른 강좌, 분류의 승급교육도 제약시킨다.
                             }
@@ -884,8 +864,7 @@ namespace GARVEDOR.Base.Controllers
                         // (계약) 승급(특급) : 계약 승급(특급)은 계약 승급(특급) 이거나 공무 승급(특급)과 시공 승급(특급)은 신청되지 않아야 한다.
                         if (man == "28" && cgcode == "105")
                         {
-                            bool flg5 = lectEnroll.Any(l => l.TYPEEDU == 35 && l.TYPEGRADE.ToString() == grade && l.TYPEJOB.ToString() == job1 && l.TYPEMAN.ToString() == "28" && l.CGCODE == "105");
-                            if (flg5)
+                            if (lectEnroll.Any(l => l.TYPEEDU == 35 && l.TYPEGRADE.ToString() == grade && l.TYPEJOB.ToString() == job1 && l.TYPEMAN.ToString() == "28" && l.CGCODE == "105"))
                             {
                                 return new KeyValuePair<int, string>(-20, "승급교육 제약B"); // 계약 승급(특급)은 계약 승급(특급) 이거나 -> 다른 강좌, 분류의 승급교육도 제약시킨다. 
                             }
@@ -893,8 +872,7 @@ namespace GARVEDOR.Base.Controllers
 
                         if (man == "28" && (cgcode == "103" || cgcode == "104"))
                         {
-                            bool flg5 = lectEnroll.Any(l => l.TYPEEDU == 35 && l.TYPEGRADE.ToString() == grade && l.TYPEJOB.ToString() == job1 && l.TYPEMAN.ToString() == "28" && (l.CGCODE == "103" || l.CGCODE == "104"));
-                            if (flg5)
+                            if (lectEnroll.Any(l => l.TYPEEDU == 35 && l.TYPEGRADE.ToString() == grade && l.TYPEJOB.ToString() == job1 && l.TYPEMAN.ToString() == "28" && (l.CGCODE == "103" || l.CGCODE == "104")))
                             {
                                 return new KeyValuePair<int, string>(-20, "승급교육 제약C"); // 계약 승급(특급)은 계약 승급(특급) 이거나 -> 다른 강좌, 분류의 승급교육도 제약시킨다. 
                             }
@@ -902,8 +880,7 @@ namespace GARVEDOR.Base.Controllers
 
                         if (man == "28" && cgcode == "102")
                         {
-                            bool flg5 = lectEnroll.Any(l => l.TYPEEDU == 35 && l.TYPEGRADE.ToString() == grade && l.TYPEJOB.ToString() == job1 && l.TYPEMAN.ToString() == "28" && l.CGCODE == "102");
-                            if (flg5)
+                            if (lectEnroll.Any(l => l.TYPEEDU == 35 && l.TYPEGRADE.ToString() == grade && l.TYPEJOB.ToString() == job1 && l.TYPEMAN.ToString() == "28" && l.CGCODE == "102"))
                             {
                                 return new KeyValuePair<int, string>(-20, "승급교육 제약D"); // 계약 승급(특급)은 계약 승급(특급) 이거나 (계약, 공무)건축승급(특급)과 시공 승급(특급)은 신청되지 않아야 한다.
                             }
@@ -965,13 +942,11 @@ namespace GARVEDOR.Base.Controllers
                     {
                         if (edu == "30" && (cgcode == "103" || cgcode == "104")) // 계약또는시공, 최초
                         {
-                            var rr1 = Dao.Get<int>("lect.count.user3", new Hashtable() { { "userno", userno }, { "cgcode", cgcode }, { "edu", edu }, { "grade", grade }, { "cmno", cmno }, { "pcmno", pcmno } });
-                            r = rr1.First();
+                            r = Dao.Get<int>("lect.count.user3", new Hashtable() { { "userno", userno }, { "cgcode", cgcode }, { "edu", edu }, { "grade", grade }, { "cmno", cmno }, { "pcmno", pcmno } }).First();
                         }
                         else if (edu == "35" && (grade == "38" || grade == "39")) // (건설계약 특.고)
                         {
-                            var rr1 = Dao.Get<int>("lect.count.user2", new Hashtable() { { "userno", userno }, { "cmno", cmno }, { "pcmno", pcmno } });
-                            r = rr1.First();
+                            r = Dao.Get<int>("lect.count.user2", new Hashtable() { { "userno", userno }, { "cmno", cmno }, { "pcmno", pcmno } }).First();
                         }
                     }
                     #endregion
@@ -1004,18 +979,15 @@ namespace GARVEDOR.Base.Controllers
                     {
                         if ((edu == "31" || edu == "35") && (grade == "38" || grade == "39")) 
                         {// 계약 특,고 경력 : 승급, 계속
-                            var rr = Dao.Get<int>("lect.count.user2", new Hashtable() { { "userno", userno }, { "cgcode", cgcode }, { "edu", edu }, { "grade", grade }, { "cmno", cmno }, { "pcmno", pcmno } });
-                            r = rr.First();
+                            r = Dao.Get<int>("lect.count.user2", new Hashtable() { { "userno", userno }, { "cgcode", cgcode }, { "edu", edu }, { "grade", grade }, { "cmno", cmno }, { "pcmno", pcmno } }).First();
                         }
                         else if ((cgcode == "103" || cgcode == "104") && edu == "30") // 계약또는시공, 최초
                         {
-                            var rr = Dao.Get<int>("lect.count.user3", new Hashtable() { { "userno", userno }, { "cmno", cmno }, { "pcmno", pcmno } });
-                            r = rr.First();
+                            r = Dao.Get<int>("lect.count.user3", new Hashtable() { { "userno", userno }, { "cmno", cmno }, { "pcmno", pcmno } }).First();
                         }
                         else
                         {
-                            var rr = Dao.Get<int>("lect.count.user", new Hashtable() { { "userno", userno }, { "cgcode", cgcode }, { "edu", edu }, { "cmno", cmno }, { "pcmno", pcmno } });
-                            r = rr.First();
+                            r = Dao.Get<int>("lect.count.user", new Hashtable() { { "userno", userno }, { "cgcode", cgcode }, { "edu", edu }, { "cmno", cmno }, { "pcmno", pcmno } }).First();
                         }
                     }
                     #endregion
@@ -1066,18 +1038,15 @@ namespace GARVEDOR.Base.Controllers
                         edu == "35") &&
                         (grade == "38" || grade == "39")) // 계약 특,고 경력 : 승급, 계속
                     {
-                        var rr = Dao.Get<int>("lect.count.user2", new Hashtable() { { "userno", userno }, { "cgcode", cgcode }, { "edu", edu }, { "grade", grade }, { "cmno", cmno }, { "pcmno", pcmno } });
-                        r = rr.First();
+                        r = Dao.Get<int>("lect.count.user2", new Hashtable() { { "userno", userno }, { "cgcode", cgcode }, { "edu", edu }, { "grade", grade }, { "cmno", cmno }, { "pcmno", pcmno } }).First();
                     }
                     else if ((cgcode == "103" || cgcode == "104") && edu == "30") // 계약또는시공, 최초
                     {
-                        var rr = Dao.Get<int>("lect.count.user3", new Hashtable() { { "userno", userno }, { "cmno", cmno }, { "pcmno", pcmno } });
-                        r = rr.First();
+                        r = Dao.Get<int>("lect.count.user3", new Hashtable() { { "userno", userno }, { "cmno", cmno }, { "pcmno", pcmno } }).First();
                     }
                     else
                     {
-                        var rr = Dao.Get<int>("lect.count.user", new Hashtable() { { "userno", userno }, { "cgcode", cgcode }, { "edu", edu }, { "cmno", cmno }, { "pcmno", pcmno } });
-                        r = rr.First();
+                        r = Dao.Get<int>("lect.count.user", new Hashtable() { { "userno", userno }, { "cgcode", cgcode }, { "edu", edu }, { "cmno", cmno }, { "pcmno", pcmno } }).First();
                     }
                 }
                 #endregion
@@ -1105,30 +1074,27 @@ namespace GARVEDOR.Base.Controllers
         /// <returns></returns>
         public JsonResult GetCheckLectIs_stay(string man, string cgcode, string edu, string grade, int cmno, int pcmno)
         {
-            var result = 0;
-
-            return JsonBack(result);
+            return JsonBack(0);
         }
 
         [HttpPost]
         public JsonResult CheckQtyScd(int cmno, int cmino, int cmisno)
         {
-            var a = Dao.Get<int>("cm.cminningscdcheck", new Hashtable() { { "cmisno", cmisno } }).First();
+            var remain = Dao.Get<int>("cm.cminningscdcheck", new Hashtable() { { "cmisno", cmisno } }).First();
 
-            var g = Dao.Get<CMinningscd>("cm.cminningscds.attr2Check",
+            var cmins = Dao.Get<CMinningscd>("cm.cminningscds.attr2Check",
                 new Hashtable() {
                     { "cmno", cmno },
                     { "cmino", cmino },
                     { "cmisno", cmisno }
                 });
-            if (g.Count() > 0)
+            if (cmins.Count() > 0)
             {
-                var cntz = g.Where(c => c.intv1 == 2).Count();
-                a += cntz;
+                remain += cmins.Where(c => c.intv1 == 2).Count();
             }
 
-            if (a == 0) return JsonBack(new JsonRtn() { code = 0, msg = "해당 일정은 모집 인원이 마감되었습니다." });
-            else if (a > 0) return JsonBack(new JsonRtn() { code = 1000, msg = "" });
+            if (remain == 0) return JsonBack(new JsonRtn() { code = 0, msg = "해당 일정은 모집 인원이 마감되었습니다." });
+            else if (remain > 0) return JsonBack(new JsonRtn() { code = (long)JSONCode.OK, msg = "" });
 
             return JsonBack(new JsonRtn() { code = -1, msg = "개발자에게 문의하세요." });
         }
@@ -1136,24 +1102,22 @@ namespace GARVEDOR.Base.Controllers
         [HttpPost]
         public JsonResult UpdateScd(int cmno, int cmino, int cmisno, int lectno)
         {
-            var a = Dao.Get<int>("cm.cminningscdcheck", new Hashtable() { { "cmisno", cmisno } }).First();
+            var remain = Dao.Get<int>("cm.cminningscdcheck", new Hashtable() { { "cmisno", cmisno } }).First();
 
-            var cmins = new List<CMinningscd>();
-            cmins = Dao.Get<CMinningscd>("cm.cminningscds.attr2Check",
+            var cmins = Dao.Get<CMinningscd>("cm.cminningscds.attr2Check",
                 new Hashtable() {
                     { "cmno", cmno },
                     { "cmino", cmino }
                 });
             if (cmins.Count() > 0)
             {
-                var cntz = cmins.Where(c => c.cmino == cmino && c.cmisno == cmisno && c.intv1 == 2).Count();
-                a += cntz;
+                remain += cmins.Where(c => c.cmino == cmino && c.cmisno == cmisno && c.intv1 == 2).Count();
             }
 
-            if (a == 0) return JsonBack(new JsonRtn() { code = 0, msg = "해당 일정은 모집 인원이 마감되었습니다." });
-            else if (a > 0)
+            if (remain == 0) return JsonBack(new JsonRtn() { code = 0, msg = "해당 일정은 모집 인원이 마감되었습니다." });
+            else if (remain > 0)
             {
-                var b = Dao.Save("cm.lectcmisno.up", new Hashtable() {
+                Dao.Save("cm.lectcmisno.up", new Hashtable() {
                     { "cmisno",cmisno },
                     { "lectno",lectno },
                     { "uno", SUserInfo.UserNo },
@@ -1191,7 +1155,7 @@ namespace GARVEDOR.Base.Controllers
                 {
                     if (u.userno < 0)
                     {
-                        return JsonBack(new JsonRtn() { code = 1000, obj = -1, msg = u.subdomain });
+                        return JsonBack(new JsonRtn() { code = (long)JSONCode.OK, obj = -1, msg = u.subdomain });
                     }
                     return JsonOK(u.userno);
                 }
@@ -1242,10 +1206,10 @@ namespace GARVEDOR.Base.Controllers
         [HttpPost]
         public JsonResult SendLakey(long lectno, string mobile)
         {
-            int num = SecureRandomNext(100000, 999999);
-            SmsAuth sa = new SmsAuth() { lakey = num.ToString(), lectno = lectno };
+            int authNo = SecureRandomNext(100000, 999999);
+            SmsAuth sa = new SmsAuth() { lakey = authNo.ToString(), lectno = lectno };
 
-            string sms = $"[dalvelia]\n\ndalvelia 인증번호 [{num.ToString()}] 입니다.";
+            string sms = $"[dalvelia]\n\ndalvelia 인증번호 [{authNo.ToString()}] 입니다.";
 
             var u = Dao.Get<Users>("users.findme", new Hashtable() { { "mobile", mobile } }).ToList();
             if (u.Count() == 0)
@@ -1307,7 +1271,7 @@ namespace GARVEDOR.Base.Controllers
                     { "lakey", lakeys.FirstOrDefault().strval }
                 });
 
-                return JsonBack(new JsonRtn() { code = 1000, obj = lakeys.First() });
+                return JsonBack(new JsonRtn() { code = (long)JSONCode.OK, obj = lakeys.First() });
             }
 
             Dao.Save("common.sms.fail", new Hashtable() { { "authno", authno }, { "lakey", lakey } });
@@ -1334,12 +1298,12 @@ namespace GARVEDOR.Base.Controllers
             {
                 int lectno = lakeys.FirstOrDefault().intval2;
 
-                var cm = Dao.Get<LectInning>("cr.cminnings", new Hashtable() {
+                var innings = Dao.Get<LectInning>("cr.cminnings", new Hashtable() {
                     { "lectno",lectno},
                     { "userno", SUserInfo.UserNo }
                 });
 
-                if (cm.Where(w=>w.cmino == cmino).Count() > 0)
+                if (innings.Where(w=>w.cmino == cmino).Count() > 0)
                 {
                     Hashtable h = new Hashtable()
                     {
@@ -1352,7 +1316,7 @@ namespace GARVEDOR.Base.Controllers
                     };
                     Dao.Save("lect.lectinning.isatt.in", h);
 
-                    return JsonBack(new JsonRtn() { code = 1000, obj = lakeys.First()} );
+                    return JsonBack(new JsonRtn() { code = (long)JSONCode.OK, obj = lakeys.First()} );
                 }
                 
 
@@ -1367,13 +1331,11 @@ namespace GARVEDOR.Base.Controllers
         {
             if (SUserInfo.UserNo > 0)
             {
-                int result = Dao.Get<int>("cr.lectinningpage.totstudy", new Hashtable() {
+                return JsonOK(Dao.Get<int>("cr.lectinningpage.totstudy", new Hashtable() {
                     { "lectno", lectno },
                     { "cmino", cmino },
                     { "cpno", cpno }
-                }).First();
-
-                return JsonOK(result, true); // int로 가끔 못받음.
+                }).First(), true); // int로 가끔 못받음.
             }
             else return JsonOK(0);
         }
