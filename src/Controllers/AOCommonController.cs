@@ -174,7 +174,7 @@ namespace GARVEDOR.Base.Controllers
             IList<Users> users = Dao.Get<Users>("users.adminlogin", ht);
             if (users.Count()<1)
             {           
-                return JsonBack(new f<int>(-3));
+                return JsonBack(new { result = -3 });
             }
 
             Users user = users.FirstOrDefault();
@@ -182,32 +182,32 @@ namespace GARVEDOR.Base.Controllers
             List<String> cepik = new List<String>() { "partner1", "partner2", "partner3" };
             if (cepik.Contains(loginid))
             {
-                return JsonBack(new f<int>(2));
+                return JsonBack(new { result = 2 });
             }
 
             if (Helpers.IsSkipIPorHost(ENUM.IpHostSkipGb.SmsAuth, userip, Request.ServerVariables["HTTP_HOST"]))
             {
-                return JsonBack(new f<int>(1));
+                return JsonBack(new { result = 1 });
             }
 
             if (user.status == 9)
             {
-                return JsonBack(new f<int>(-4));
+                return JsonBack(new { result = -4 });
             }
 
             if (user.userpass != KISA_SHA256.SHA256Hash(pw))
             {            
                 Dao.Save("users.loginfail", new Hashtable() { { "userno", user.userno } });
-                return JsonBack(new f<int>(-1));
+                return JsonBack(new { result = -1 });
             }
 
             if (user != null && !string.IsNullOrEmpty(user.mobile))
             {
-                return JsonBack(new j<int, string, string, int>(1000, userip,user.mobile,user.userno));
+                return JsonBack(new { code = (int)ENUM.JSONCode.OK, ip = userip, mobile = user.mobile, userno = user.userno });
             }
             else
             {
-                return JsonBack(new f<int>(-2));
+                return JsonBack(new { result = -2 });
             }
             
 

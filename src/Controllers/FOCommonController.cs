@@ -560,8 +560,8 @@ namespace GARVEDOR.Base.Controllers
             Model.Lect lect = Dao.Get<Lect>("cr.checklectdate", new Hashtable() {
                     { "lectno", lectno }
             }).First();
-            if (DateTime.Now <= lect.edate) return Json(new y<int>(1));
-            else return Json(new y<int>(-1));
+            if (DateTime.Now <= lect.edate) return Json(new { result = 1 });
+            else return Json(new { result = -1 });
         }
 
         [HttpPost]
@@ -1401,25 +1401,25 @@ namespace GARVEDOR.Base.Controllers
             {
                 if (string.IsNullOrEmpty(userid) || string.IsNullOrEmpty(password))
                 {
-                    return Json(new z<bool, string, int>(false, "아이디 또는 비밀번호를 입력해주세요.", -1));
+                    return Json(new { success = false, message = "아이디 또는 비밀번호를 입력해주세요.", code = -1 });
                 }
 
                 System.Text.RegularExpressions.Regex regex = new System.Text.RegularExpressions.Regex(@"^(?=.*[a-zA-Z])(?=.*\d)(?=.*[\W_]).{8,}$");
                 if (!regex.IsMatch(password))
                 {
                     return Json(
-                        new z<bool, string, int>(
-                            false,
-                             "비밀번호는 8자 이상이며, 영문, 숫자, 특수문자를 포함해야 합니다.", -2));
+                        new {
+                            success = false,
+                             message = "비밀번호는 8자 이상이며, 영문, 숫자, 특수문자를 포함해야 합니다.", code = -2 });
                 }
 
                 System.Text.RegularExpressions.Regex continousChars = new System.Text.RegularExpressions.Regex(@"(.)\1\1");
                 if (continousChars.IsMatch(password))
                 {
                     return Json(
-                        new z<bool, string, int>(
-                            false,
-                            "연속으로 3번 이상 반복되는 문자를 사용할 수 없습니다.", -3));
+                        new {
+                            success = false,
+                            message = "연속으로 3번 이상 반복되는 문자를 사용할 수 없습니다.", code = -3 });
                 }
 
                 Hashtable parm = new Hashtable();
@@ -1432,7 +1432,7 @@ namespace GARVEDOR.Base.Controllers
 
                 if (userno < 1L || userno != SUserInfo.UserNo) // 로그인한 본인의 아이디만
                 {
-                    return Json(new z<bool, string, int>(false, "아이디를 확인해주세요.", -4));
+                    return Json(new { success = false, message = "아이디를 확인해주세요.", code = -4 });
                 }
 
                 if (userno > 0L)
@@ -1447,19 +1447,19 @@ namespace GARVEDOR.Base.Controllers
                 }
 
                 return Json(
-                    new z<bool, string, int>(
-                        true,
-                        "비밀번호가 성공적으로 변경되었습니다.",
-                        0));
+                    new {
+                        success = true,
+                        message = "비밀번호가 성공적으로 변경되었습니다.",
+                        code = 0 });
             }
             catch (Exception ex)
             {
                 SetError("UserChangePassword: " + ex.Message);
                 return Json(
-                    new z<bool, string, int>(
-                        false,
-                        "처리 중 오류가 발생했습니다. 다시 시도해주세요.",
-                        -10));
+                    new {
+                        success = false,
+                        message = "처리 중 오류가 발생했습니다. 다시 시도해주세요.",
+                        code = -10 });
             }
         }
 
