@@ -438,20 +438,20 @@ namespace GARVEDOR.Base.Controllers
         public JsonResult LectEX(long lectno,int exno)
         {
             var ht = new Hashtable();
-            var ht2 = new Hashtable {
+            var args = new Hashtable {
                 {"lectno", lectno },
                 {"exno", exno },
                 {"uno", SUserInfo.UserNo },
                 {"uip", GetUserIP() }
             };
             // First() throws when no exam record matches the lecture and exam.
-            ht.Add("lectex",Dao.Get<LectEX>("lect.lectex",ht2).First());
-            var lectexqs = Dao.Get<LectEXQ>("lect.lectexq", ht2);
+            ht.Add("lectex",Dao.Get<LectEX>("lect.lectex",args).First());
+            var lectexqs = Dao.Get<LectEXQ>("lect.lectexq", args);
             ht.Add("lectexq",lectexqs);
-            // eqnos is built from the question rows and added to ht2 before the answer query runs.
+            // eqnos is built from the question rows and added to args before the answer query runs.
             // That query therefore receives the list of questions for this exam.
-            ht2.Add("eqnos",string.Join(",",lectexqs.Select(s=>s.eqno)));
-            ht.Add("lectexqs",Dao.Get<QuestionItem>("lect.lectexqs", ht2));
+            args.Add("eqnos",string.Join(",",lectexqs.Select(s=>s.eqno)));
+            ht.Add("lectexqs",Dao.Get<QuestionItem>("lect.lectexqs", args));
             ht.Add("qis",Dao.Get<QuestionItem>("cm.questionitems", new Hashtable
             {
                 {"qnos",string.Join(",",lectexqs.Select(s=>s.qno)) }

@@ -141,9 +141,9 @@ namespace GARVEDOR.Base.Controllers
         [HttpGet]
         public JsonResult LectSDZip(VMLect vm, int cmno, int classno, int sdno)
         {
-            IList<LectSD> list = Dao.Get<LectSD>("lect.lectsdfiles", sdno);
+            IList<LectSD> sdFiles = Dao.Get<LectSD>("lect.lectsdfiles", sdno);
 
-            if (list.Count() < 1)
+            if (sdFiles.Count() < 1)
             {
                 return JsonOK(0);
             }
@@ -153,8 +153,8 @@ namespace GARVEDOR.Base.Controllers
                 Directory.CreateDirectory(Server.MapPath(vm.Files + "/SubjectZip"));
             }
 
-            string bFileName = "SubjectFile_" + cmno.ToString() + "_" + classno.ToString() + "_" + sdno.ToString() + ".zip";
-            string zipFilePath = vm.Files + "/SubjectZip/" + bFileName;
+            string zipFileName = "SubjectFile_" + cmno.ToString() + "_" + classno.ToString() + "_" + sdno.ToString() + ".zip";
+            string zipFilePath = vm.Files + "/SubjectZip/" + zipFileName;
 
             if (System.IO.File.Exists(Server.MapPath(zipFilePath)))
             {
@@ -163,7 +163,7 @@ namespace GARVEDOR.Base.Controllers
 
             List<Model.File> files = new List<Model.File>();
 
-            foreach (LectSD d in list)
+            foreach (LectSD d in sdFiles)
             {
                 files.Add(new Model.File() { orgname = string.Format("{0}_{1}.{2}", d.userid, d.username, d.fileurl.Split('.').Last()), fileurl = Server.MapPath(vm.Subjects + d.fileurl) });
             }
@@ -175,7 +175,7 @@ namespace GARVEDOR.Base.Controllers
                     Response.ClearContent();
                     Response.Clear();
                     Response.ContentType = "text/plain";
-                    Response.AddHeader("Content-Disposition", "attachment; filename=" + HttpUtility.UrlEncode(bFileName, System.Text.Encoding.UTF8) + ";");
+                    Response.AddHeader("Content-Disposition", "attachment; filename=" + HttpUtility.UrlEncode(zipFileName, System.Text.Encoding.UTF8) + ";");
                     Response.TransmitFile(Server.MapPath(zipFilePath));
                     Response.Flush();
                     HttpContext.ApplicationInstance.CompleteRequest();
@@ -354,13 +354,13 @@ namespace GARVEDOR.Base.Controllers
 
             if (m.pstatus == 1 && m.rstatus < 2 && !string.IsNullOrEmpty(sd))
             {
-                var its = new List<PayItem>();
+                var items = new List<PayItem>();
 
                 foreach (string s in sd.Split(';'))
                 {
                     string[] ss = s.Split(':');
 
-                    its.Add(new PayItem()
+                    items.Add(new PayItem()
                     {
                         payno = payno,
                         pino = GetLong(ss[0]),
@@ -384,25 +384,25 @@ namespace GARVEDOR.Base.Controllers
                     }
                 }
 
-                m.newrefundamt = its.Sum(s => s.refundamt) + (m.isrefunddvr == 1 ? m.deliamt : 0);
+                m.newrefundamt = items.Sum(s => s.refundamt) + (m.isrefunddvr == 1 ? m.deliamt : 0);
 
                 IList<PayItem> pis0 = new List<PayItem>();
                 IList<PayItem> pis1 = new List<PayItem>();
 
-                if (its.Where(w => w.rstatus == 0).Count() > 0)
+                if (items.Where(w => w.rstatus == 0).Count() > 0)
                 {
-                    pis0 = Dao.Get<PayItem>("cr.payitems.forcheck", string.Join(",", its.Where(w => w.rstatus == 0).Select(s => s.pino))).ToList();
+                    pis0 = Dao.Get<PayItem>("cr.payitems.forcheck", string.Join(",", items.Where(w => w.rstatus == 0).Select(s => s.pino))).ToList();
                 }
 
-                if (its.Where(w => w.rstatus > 0).Count() > 0)
+                if (items.Where(w => w.rstatus > 0).Count() > 0)
                 {
-                    pis1 = Dao.Get<PayItem>("cr.payitems.forcheck2", string.Join(",", its.Where(w => w.rstatus != 0).Select(s => s.pino))).ToList();
+                    pis1 = Dao.Get<PayItem>("cr.payitems.forcheck2", string.Join(",", items.Where(w => w.rstatus != 0).Select(s => s.pino))).ToList();
                 }
 
-                if (pis0.Count() == its.Where(w => w.rstatus == 0).Count() && pis1.Count() == its.Where(w => w.rstatus > 0).Count())
+                if (pis0.Count() == items.Where(w => w.rstatus == 0).Count() && pis1.Count() == items.Where(w => w.rstatus > 0).Count())
                 {
                     // PG 결제건 취소
-                    if (m.ispg == 1 && m.ptype != 3 && m.ptype != 6 && !iscancel && its.Where(w => w.rstatus == 0 && w.refundamt > 0).Count() > 0)
+                    if (m.ispg == 1 && m.ptype != 3 && m.ptype != 6 && !iscancel && items.Where(w => w.rstatus == 0 && w.refundamt > 0).Count() > 0)
                     {
                         try
                         {
@@ -460,29 +460,29 @@ namespace GARVEDOR.Base.Controllers
                         }
                     }
 
-                    m.PIs = its;
+                    m.PIs = items;
 
-                    foreach (var pgroup in its.Where(w => w.rstatus == 0 && w.refundstatus == 1))
+                    foreach (var item in items.Where(w => w.rstatus == 0 && w.refundstatus == 1))
                     {
-                        if (pis0.First(w => w.pino == pgroup.pino).ptype == 3)
+                        if (pis0.First(w => w.pino == item.pino).ptype == 3)
                         {
-                            m.pinosexamuser = m.pinosexamuser == null ? "," + pgroup.pino : m.pinosexamuser + "," + pgroup.pino;
+                            m.pinosexamuser = m.pinosexamuser == null ? "," + item.pino : m.pinosexamuser + "," + item.pino;
                         }
                         else
                         {
-                            m.pinoslect = m.pinoslect == null ? "," + pgroup.pino : m.pinoslect + "," + pgroup.pino;
+                            m.pinoslect = m.pinoslect == null ? "," + item.pino : m.pinoslect + "," + item.pino;
                         }
                     }
 
-                    foreach (var pgroup in its.Where(w => w.rstatus != 0))
+                    foreach (var item in items.Where(w => w.rstatus != 0))
                     {
-                        if (pis1.First(w => w.pino == pgroup.pino).ptype == 3)
+                        if (pis1.First(w => w.pino == item.pino).ptype == 3)
                         {
-                            m.pinosexamuser2 = m.pinosexamuser2 == null ? "," + pgroup.pino : m.pinosexamuser2 + "," + pgroup.pino;
+                            m.pinosexamuser2 = m.pinosexamuser2 == null ? "," + item.pino : m.pinosexamuser2 + "," + item.pino;
                         }
                         else
                         {
-                            m.pinoslect2 = m.pinoslect2 == null ? "," + pgroup.pino : m.pinoslect2 + "," + pgroup.pino;
+                            m.pinoslect2 = m.pinoslect2 == null ? "," + item.pino : m.pinoslect2 + "," + item.pino;
                         }
                     }
 

@@ -243,11 +243,11 @@ namespace GARVEDOR.Base.Controllers
                 // code returns its ResultMessage with an empty list.
                 if ("30000".Equals(result.ResultCode))
                 {
-                    int row = result.ResultDataSet.Tables[0].Rows.Count;
+                    int rowCount = result.ResultDataSet.Tables[0].Rows.Count;
 
-                    if (0 < row)
+                    if (0 < rowCount)
                     {
-                        for (int i = 0; i < row; i++)
+                        for (int i = 0; i < rowCount; i++)
                         {
                             datalist.Add(new Data
                             {
@@ -368,9 +368,9 @@ namespace GARVEDOR.Base.Controllers
                     var replymail = wirterEmail;
                     var sendname = "[푸른솔아카데미]";
                     var title = "[푸른솔아카데미] 진행평가 참여 알림";
-                    var Contents = string.Format("푸른솔아카데미입니다.<br><br>[{0}]님이 수강중인 [{1}] 강좌의 교육 종료일이 {2}일 남았습니다. 종료되기전에 서둘러 {3} 진행해주세요.<br><br>☞사이트 : https://academy.example/", "test", "테스트", 1, scdno < 3 ? "학습을 진행" : scdno == 3 ? "진행평가에" : scdno == 4 ? "최종평가에" : scdno == 5 ? "과제을 제출" : scdno == 6 ? "토론에 참여" : scdno == 7 ? "강의평가에 참여" : "-");
+                    var contents = string.Format("푸른솔아카데미입니다.<br><br>[{0}]님이 수강중인 [{1}] 강좌의 교육 종료일이 {2}일 남았습니다. 종료되기전에 서둘러 {3} 진행해주세요.<br><br>☞사이트 : https://academy.example/", "test", "테스트", 1, scdno < 3 ? "학습을 진행" : scdno == 3 ? "진행평가에" : scdno == 4 ? "최종평가에" : scdno == 5 ? "과제을 제출" : scdno == 6 ? "토론에 참여" : scdno == 7 ? "강의평가에 참여" : "-");
 
-                    SendEmail(account, port, sendmail, sendmailpw, rowid, receiveEmail, replymail, sendname, title, Contents, null);
+                    SendEmail(account, port, sendmail, sendmailpw, rowid, receiveEmail, replymail, sendname, title, contents, null);
                 }
             }
             else if (scdno == 8)

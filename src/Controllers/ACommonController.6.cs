@@ -246,7 +246,7 @@ namespace GARVEDOR.Base.Controllers
             {
                 int result = 0;
 
-                using (IBatisNet.Common.Transaction.TransactionScope tcope = new IBatisNet.Common.Transaction.TransactionScope())
+                using (IBatisNet.Common.Transaction.TransactionScope scope = new IBatisNet.Common.Transaction.TransactionScope())
                 {
                     if (leaveStatus == 1)
                     {
@@ -291,7 +291,7 @@ namespace GARVEDOR.Base.Controllers
                     
                     if (result > 0)
                     {
-                        tcope.Complete();
+                        scope.Complete();
                     }
                 }
                 return JsonOK(result);

@@ -25,7 +25,7 @@ namespace GARVEDOR.Base.Controllers
                 return JsonBack(new JsonRtn() { code = 1, obj = -1 });
             // True when the board did not exist before the insert below; it must be read before
             // the insert can set bmno.
-            bool old = vm.BM.bmno < 1;
+            bool isNew = vm.BM.bmno < 1;
 
             vm.BM.uno = SUserInfo.UserNo;
             vm.BM.uip = GetUserIP();
@@ -67,7 +67,7 @@ namespace GARVEDOR.Base.Controllers
                     }
                 }
                 // A freshly inserted board has no old openings, so the delete is skipped.
-                if (!old)
+                if (!isNew)
                 {
                     // With no existing rows kept, opnosnot is null, which passes no exclusion list
                     // to the delete.
@@ -217,10 +217,10 @@ namespace GARVEDOR.Base.Controllers
         [HttpPost]
         public JsonResult LectStatus2(string lectnos, int status, string cname,string emailinfos)
         {
-            int stt = Dao.Save("lect.status2", new Hashtable() { { "lectnos", ToIdList(lectnos) }, { "status", status }, { "uno", SUserInfo.UserNo }, { "uip", GetUserIP() } });
+            int changed = Dao.Save("lect.status2", new Hashtable() { { "lectnos", ToIdList(lectnos) }, { "status", status }, { "uno", SUserInfo.UserNo }, { "uip", GetUserIP() } });
             // Mail goes out only for status 4 after at least one row changed; emailinfos is
             // "name:email" pairs joined by ','.
-            if (stt > 0 && status == 4 && !string.IsNullOrEmpty(emailinfos))
+            if (changed > 0 && status == 4 && !string.IsNullOrEmpty(emailinfos))
             {
                 string[] emailinfo = emailinfos.Split(',');
                 foreach (string info in emailinfo)
@@ -238,7 +238,7 @@ namespace GARVEDOR.Base.Controllers
                     }
                 }
             }
-            return JsonOK(stt);
+            return JsonOK(changed);
         }
 
         [HttpPost]
@@ -368,18 +368,18 @@ namespace GARVEDOR.Base.Controllers
             if (pay.ptype == 0)
             {//standby/transfer
                 Dao.Insert("pay.standbypay.admin", pay);
-                int under = 0;
-                // Items get the new payno only when the insert returned one; under then counts
+                int itemCount = 0;
+                // Items get the new payno only when the insert returned one; itemCount then counts
                 // them, otherwise it stays 0.
                 if (pay.payno > 0)
                 {
                     foreach (PayItem PI in pay.PIs)
                     {
-                        under++;
+                        itemCount++;
                         PI.payno = pay.payno;
                     }
                 }
-                if (Dao.Save("pay.standbypayitem.admin", pay) == under + 1)
+                if (Dao.Save("pay.standbypayitem.admin", pay) == itemCount + 1)
                 {
                     return JsonOK(pay.payno);
                 }
