@@ -48,8 +48,7 @@ namespace GARVEDOR.Base.Controllers
                 Talk(m.Users.Where(w=>w.isok==1).ToList(), "delivery1");
                 m.Users.Clear();
             }
-            var rtn = JsonOK(sent);
-            return rtn;
+            return JsonOK(sent);
         }
         [HttpPost]
         public JsonResult AttOff(long cmino, bool isEnter, long lectno)
@@ -209,8 +208,7 @@ namespace GARVEDOR.Base.Controllers
                         {"uip", GetUserIP() }
                     });
             }
-            var rtn = JsonBack(new JsonRtn { code = 1000, msg = "OK", obj = new { cancel = completecount } });
-            return rtn;
+            return JsonBack(new JsonRtn { code = 1000, msg = "OK", obj = new { cancel = completecount } });
         }
         [HttpPost]
         public JsonResult CMInningGetForOff(long? cmino, long? cmisno, long? lectno)

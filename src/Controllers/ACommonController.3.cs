@@ -14,7 +14,6 @@ using GARVEDOR.Base.Auth;
 using GARVEDOR.Base.ENUM;
 using GARVEDOR.Base.Popbill;
 using GARVEDOR.Model;
-using Popbill.Taxinvoice;
 
 namespace GARVEDOR.Base.Controllers
 {
@@ -46,7 +45,7 @@ namespace GARVEDOR.Base.Controllers
             pagenum = pagenum < 1 ? 1 : pagenum;
             pagerowcount = pagerowcount < 1 ? this.PageRowCount : pagerowcount;
 
-            var model = Dao.Get<LectSD>("lect.lectsds.all", new Hashtable
+            return JsonBack(Dao.Get<LectSD>("lect.lectsds.all", new Hashtable
             {                             
                 { "estate", sdstate} ,
                 { "pagenum", pagenum },
@@ -64,9 +63,7 @@ namespace GARVEDOR.Base.Controllers
                 { "sdtype", sdtype },
                 { "asname", asname },
                 { "isproduct" + (GetConfig("isstaging") == "1" ? "x" : ""), 1 }
-            });
-
-            return JsonBack(model);
+            }));
         }
 
         /// <summary>
@@ -124,13 +121,7 @@ namespace GARVEDOR.Base.Controllers
                 model.zstring0 = "";
             }
 
-            string q1 = model.ccount == 1 ? "2" : "";
-            string q2 = string.IsNullOrEmpty(model.lectnos) ? "" : "batch";
-            string sql = "lect.lectsd" + q1 + ".save2" + q2;
-
-            int it = Dao.Save(sql, model);
-
-            return JsonOK(it);
+            return JsonOK(Dao.Save("lect.lectsd" + (model.ccount == 1 ? "2" : "") + ".save2" + (string.IsNullOrEmpty(model.lectnos) ? "" : "batch"), model));
         }
 
         /// <summary>
@@ -562,8 +553,7 @@ namespace GARVEDOR.Base.Controllers
                 Result<global::Popbill.Response> tempSave = PopbillService.TempSave(Dao, payTax, pis);
                 if (tempSave.IsSuccess)
                 {
-                    Result<TaxinvoiceInfo> taxInfo = PopbillService.GetTaxinvoiceInfo(payTax);
-                    payTax.statecode = taxInfo.Data.stateCode;
+                    payTax.statecode = PopbillService.GetTaxinvoiceInfo(payTax).Data.stateCode;
                     Dao.Save("cr.paytax.save", payTax);
 
                     return JsonOK(tempSave.Code);

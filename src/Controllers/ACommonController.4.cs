@@ -20,7 +20,7 @@ namespace GARVEDOR.Base.Controllers
         [HttpPost]
         public JsonResult PayTaxIssue(PayTax payTax)
         {
-            payTax.uno = (long)SUserInfo.UserNo;
+            payTax.uno = SUserInfo.UserNo;
             payTax.uip = GetUserIP();
 
             // An issue is refused with code -1 when the same payment and cno already have another
@@ -40,8 +40,7 @@ namespace GARVEDOR.Base.Controllers
                     // The state code is read back from Popbill after a successful issue and saved
                     // in a second save, so the stored state matches the service rather than an
                     // assumed value.
-                    var k = PopbillService.GetTaxinvoiceInfo(payTax);
-                    payTax.statecode = k.Data.stateCode;
+                    payTax.statecode = PopbillService.GetTaxinvoiceInfo(payTax).Data.stateCode;
 
                     Dao.Save("cr.paytax.save", payTax);
 
@@ -58,7 +57,7 @@ namespace GARVEDOR.Base.Controllers
         [HttpPost]
         public JsonResult PayTaxRegistIssue(PayTax payTax)
         {
-            payTax.uno = (long)SUserInfo.UserNo;
+            payTax.uno = SUserInfo.UserNo;
             payTax.uip = GetUserIP();
 
             if (payTax.iscancel != 1 && payTax.taxdate != null && Dao.Get<PayTax>("cr.paytaxes", new Hashtable { { "payno", payTax.payno }, { "cno", payTax.cno }, { "iscancel", 0 }, { "nottaxno", payTax.taxno } }).Count() > 0)
@@ -89,8 +88,7 @@ namespace GARVEDOR.Base.Controllers
 
                     if (rtn.IsSuccess)
                     {
-                        var k = PopbillService.GetTaxinvoiceInfo(payTax);
-                        payTax.statecode = k.Data.stateCode;
+                        payTax.statecode = PopbillService.GetTaxinvoiceInfo(payTax).Data.stateCode;
 
                         Dao.Save("cr.paytax.save", payTax);
 
@@ -129,7 +127,7 @@ namespace GARVEDOR.Base.Controllers
         [HttpPost]
         public JsonResult PayTaxCancelIssue(PayTax payTax)
         {
-            payTax.uno = (long)SUserInfo.UserNo;
+            payTax.uno = SUserInfo.UserNo;
             payTax.uip = GetUserIP();
 
             payTax.iscancel = 1;
@@ -156,17 +154,15 @@ namespace GARVEDOR.Base.Controllers
 
                     if (rtn.IsSuccess)
                     {
-                        var k = PopbillService.GetTaxinvoiceInfo(payTax);
-                        payTax.statecode = k.Data.stateCode;
+                        payTax.statecode = PopbillService.GetTaxinvoiceInfo(payTax).Data.stateCode;
                         return JsonOK(Dao.Save("cr.paytax.save", payTax));
                     }
                     else
                     {
-                        var k = PopbillService.GetTaxinvoiceInfo(payTax);
                         // Cancel failed at Popbill, but if the invoice already reports state 600
                         // the local row is still marked cancelled, so a repeat cancel leaves the
                         // stored record consistent with Popbill.
-                        if (k.Data.stateCode == 600)
+                        if (PopbillService.GetTaxinvoiceInfo(payTax).Data.stateCode == 600)
                         {
                             return JsonOK(Dao.Save("cr.paytax.save", payTax));
                         }

@@ -115,8 +115,7 @@ namespace GARVEDOR.Base.Controllers
             }
 
 
-            int t1 = (int)Dao.Get<int>("users.checkuser", new Hashtable() { { "usernonot", completion.userno }, { "mobile", completion.mobile } }).First();
-            if (t1 == 3)
+            if (Dao.Get<int>("users.checkuser", new Hashtable() { { "usernonot", completion.userno }, { "mobile", completion.mobile } }).First() == 3)
                 return JsonError(GARVEDOR.Base.ENUM.JSONCode.Error, "이미 해당 휴대폰번호로 등록된 회원이 존재합니다.", false);
             return JsonOK(Dao.Save("cr.completion.up", completion), false);
         }
@@ -137,8 +136,7 @@ namespace GARVEDOR.Base.Controllers
             {
                 return JsonBack(new JsonRtn() { code = 1000, obj = -1 });
             }
-            int _i = Dao.Get<int>("cr.paytax.byischeck", new Hashtable() { { "taxnos", taxnos }, { "taxno", taxno }, { "ischeck", ischeck } }).FirstOrDefault();
-            if (_i > 0)
+            if (Dao.Get<int>("cr.paytax.byischeck", new Hashtable() { { "taxnos", taxnos }, { "taxno", taxno }, { "ischeck", ischeck } }).FirstOrDefault() > 0)
             {
                 return JsonBack(new JsonRtn() { code = 1000, obj = -2 });
             }
@@ -153,8 +151,7 @@ namespace GARVEDOR.Base.Controllers
             {
                 return JsonBack(new JsonRtn() { code = 1000, obj = -1 });
             }
-            int _i = Dao.Get<int>("cr.paytax.byisstate", new Hashtable() { { "taxnos", taxnos }, { "taxno", taxno }, { "state", (int)CTAX.State.ready } }).FirstOrDefault();
-            if (_i > 0)
+            if (Dao.Get<int>("cr.paytax.byisstate", new Hashtable() { { "taxnos", taxnos }, { "taxno", taxno }, { "state", (int)CTAX.State.ready } }).FirstOrDefault() > 0)
             {
                 return JsonBack(new JsonRtn() { code = 1000, obj = -2 });
             }
@@ -246,10 +243,10 @@ namespace GARVEDOR.Base.Controllers
             // 기존의 아이디 || 이메일 || 핸드폰 있는거
 
 
-            int iRC = (int)Dao.Get<int>("users.checkuser", new Hashtable() { { "usernonot", vm.User.userno <= 0 ? (int?)null : vm.User.userno }, { "userid", vm.User.userno <= 0 ? vm.User.userid : null }, { "email", vm.User.email }, { "mobile", vm.User.mobile } }).First();
+            int iRC = Dao.Get<int>("users.checkuser", new Hashtable() { { "usernonot", vm.User.userno <= 0 ? (int?)null : vm.User.userno }, { "userid", vm.User.userno <= 0 ? vm.User.userid : null }, { "email", vm.User.email }, { "mobile", vm.User.mobile } }).First();
             if (iRC < 9)
             {
-                return JsonOK((long)(iRC * -1), false);
+                return JsonOK(iRC * -1, false);
             }
 
             if (Request.Files.GetMultiple("file").Where(w => !string.IsNullOrEmpty(w.FileName)).Count() > 0)
