@@ -9,6 +9,7 @@ using System.Web;
 using System.Web.Mvc;
 using System.Web.Security;
 using GARVEDOR.Base.Auth;
+using GARVEDOR.Base.ENUM;
 using GARVEDOR.Frame;
 using GARVEDOR.Model;
 using ICSharpCode.SharpZipLib.Zip;
@@ -63,7 +64,7 @@ namespace GARVEDOR.Base.Controllers
                     {"lectno", lectno},
                     {"uno", SUserInfo.UserNo},
                     {"uip", GetUserIP()}
-                })==2) return JsonBack(new JsonRtn { code = 1000, obj = DateTime.Now.ToString("yyyy-MM-dd HH:mm") });
+                })==2) return JsonBack(new JsonRtn { code = (long)JSONCode.OK, obj = DateTime.Now.ToString("yyyy-MM-dd HH:mm") });
                 else return JsonOK(-1);
             }
             else
@@ -74,7 +75,7 @@ namespace GARVEDOR.Base.Controllers
                     {"lectno", lectno},
                     {"uno", SUserInfo.UserNo},
                     {"uip", GetUserIP()}
-                })==2) return JsonBack(new JsonRtn { code = 1000, obj = DateTime.Now.ToString("yyyy-MM-dd HH:mm") });
+                })==2) return JsonBack(new JsonRtn { code = (long)JSONCode.OK, obj = DateTime.Now.ToString("yyyy-MM-dd HH:mm") });
                 else return JsonOK(-2);
             }
         }
@@ -187,7 +188,7 @@ namespace GARVEDOR.Base.Controllers
                         continue;
                     }
                 }
-                return JsonBack(new JsonRtn { code=1000, msg="OK", obj = new { complete = completecount, cancel=completecancelcount} });
+                return JsonBack(new JsonRtn { code=(long)JSONCode.OK, msg="OK", obj = new { complete = completecount, cancel=completecancelcount} });
             }
             
         }
@@ -208,7 +209,7 @@ namespace GARVEDOR.Base.Controllers
                         {"uip", GetUserIP() }
                     });
             }
-            return JsonBack(new JsonRtn { code = 1000, msg = "OK", obj = new { cancel = completecount } });
+            return JsonBack(new JsonRtn { code = (long)JSONCode.OK, msg = "OK", obj = new { cancel = completecount } });
         }
         [HttpPost]
         public JsonResult CMInningGetForOff(long? cmino, long? cmisno, long? lectno)

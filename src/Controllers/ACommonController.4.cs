@@ -261,7 +261,7 @@ namespace GARVEDOR.Base.Controllers
 
                         return JsonBack(new JsonRtn
                         {
-                            code = 1000,
+                            code = (long)JSONCode.OK,
                             obj = datalist,
                             msg = ""
                         });
@@ -270,7 +270,7 @@ namespace GARVEDOR.Base.Controllers
                     {
                         return JsonBack(new JsonRtn
                         {
-                            code = 1000,
+                            code = (long)JSONCode.OK,
                             obj = datalist,
                             msg = "데이터가 존재하지 않습니다."
                         });
@@ -280,7 +280,7 @@ namespace GARVEDOR.Base.Controllers
                 {
                     return JsonBack(new JsonRtn
                     {
-                        code = 1000,
+                        code = (long)JSONCode.OK,
                         obj = datalist,
                         msg = result.ResultMessage
                     });
@@ -290,7 +290,7 @@ namespace GARVEDOR.Base.Controllers
             {
                 return JsonBack(new JsonRtn
                 {
-                    code = 1000,
+                    code = (long)JSONCode.OK,
                     obj = datalist,
                     msg = "관리자에게 문의해주세요."
                 });

@@ -134,11 +134,11 @@ namespace GARVEDOR.Base.Controllers
         {
             if (string.IsNullOrEmpty(taxnos) && taxno == null)
             {
-                return JsonBack(new JsonRtn() { code = 1000, obj = -1 });
+                return JsonBack(new JsonRtn() { code = (long)JSONCode.OK, obj = -1 });
             }
             if (Dao.Get<int>("cr.paytax.byischeck", new Hashtable() { { "taxnos", taxnos }, { "taxno", taxno }, { "ischeck", ischeck } }).FirstOrDefault() > 0)
             {
-                return JsonBack(new JsonRtn() { code = 1000, obj = -2 });
+                return JsonBack(new JsonRtn() { code = (long)JSONCode.OK, obj = -2 });
             }
 
             return JsonOK(Dao.Save("pay.taxcheck", new Hashtable() { { "taxnos", taxnos }, { "taxno", taxno }, { "ischeck", ischeck }, { "uno", SUserInfo.UserNo }, { "uip", GetUserIP() } }), false);
@@ -149,11 +149,11 @@ namespace GARVEDOR.Base.Controllers
         {
             if (string.IsNullOrEmpty(taxnos) && taxno == null)
             {
-                return JsonBack(new JsonRtn() { code = 1000, obj = -1 });
+                return JsonBack(new JsonRtn() { code = (long)JSONCode.OK, obj = -1 });
             }
             if (Dao.Get<int>("cr.paytax.byisstate", new Hashtable() { { "taxnos", taxnos }, { "taxno", taxno }, { "state", (int)CTAX.State.ready } }).FirstOrDefault() > 0)
             {
-                return JsonBack(new JsonRtn() { code = 1000, obj = -2 });
+                return JsonBack(new JsonRtn() { code = (long)JSONCode.OK, obj = -2 });
             }
 
 
@@ -264,7 +264,7 @@ namespace GARVEDOR.Base.Controllers
                 Dao.Insert("users.in", vm.User);
 
                 // 비활성으로 변경 -------------------------------------------
-                if(vm.User.usertype == 1 && vm.User.status == (int)Users_Status.Dormant)
+                if(vm.User.usertype == (int)EMRole.Student && vm.User.status == (int)Users_Status.Dormant)
                 {
                     Dao.Save("users.dormant", new Hashtable() { { "usernos", vm.User.userno }, { "uno", SUserInfo.UserNo }, { "uip", GetUserIP() } });
                 }
@@ -315,7 +315,7 @@ namespace GARVEDOR.Base.Controllers
             int _iRtn = Dao.Save("users.up", vm.User);
 
             // 비활성으로 변경 -------------------------------------------
-            if (vm.User.usertype == 1 && vm.User.status == (int)Users_Status.Dormant)
+            if (vm.User.usertype == (int)EMRole.Student && vm.User.status == (int)Users_Status.Dormant)
             {
                 Dao.Save("users.dormant", new Hashtable() { { "usernos", vm.User.userno }, { "uno", SUserInfo.UserNo }, { "uip", GetUserIP() } });
             }
@@ -379,7 +379,7 @@ namespace GARVEDOR.Base.Controllers
             if (_users != null && _users.eastereggkey != null)
             {
                 // 사용자
-                if (_users.usertype == 1)
+                if (_users.usertype == (int)EMRole.Student)
                 {
                     LogSet(new ActLog()
                     {

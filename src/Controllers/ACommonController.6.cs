@@ -8,6 +8,7 @@ using GARVEDOR.Frame;
 using GARVEDOR.Model;
 using GARVEDOR.Base.Lib;
 using GARVEDOR.Base.Auth;
+using GARVEDOR.Base.ENUM;
 
 namespace GARVEDOR.Base.Controllers
 {
@@ -190,7 +191,7 @@ namespace GARVEDOR.Base.Controllers
 
             if (r < 9)
             {
-                if (vm.User.usertype == 1 || r != 3) //강사회원인 경우
+                if (vm.User.usertype == (int)EMRole.Student || r != 3) //강사회원인 경우
                 {
                     return JsonOK(r * -1);
                 }
@@ -203,15 +204,15 @@ namespace GARVEDOR.Base.Controllers
                 vm.User.fgnoprofile = SetFile(Request.Files.GetMultiple("file").Where(w => !string.IsNullOrEmpty(w.FileName)).ToList(), vm.User.fgnoprofile ?? 0, "users", "fgnoprofile");
             }
 
-            if (vm.User.usertype > 90)
+            if (vm.User.usertype > (int)Users_UserType.PROF)
             {
                 vm.User.asno = 1;
             }
 
             LogSet(new ActLog()
             {
-                logtype = 30
-                , logtarget = 21
+                logtype = (int)ActLog_type.User
+                , logtarget = (int)ActLog_logtarget.User_
                 , logdata = vm.User.username + "(" + vm.User.userid + ")"
                 , userno = vm.User.userno
                 , uno = SUserInfo.UserNo
@@ -224,7 +225,7 @@ namespace GARVEDOR.Base.Controllers
                 {
                     uno = SUserInfo.UserNo,
                     uip = GetUserIP(),
-                    logtype = 1,
+                    logtype = (int)AuthType.Auth,
                     usertypenew = vm.User.usertype,
                     userno = vm.User.userno
                 }); 

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Data;
 using GARVEDOR.Model;
 using GARVEDOR.Dao;
+using GARVEDOR.Base.ENUM;
 using ICSharpCode.SharpZipLib.Zip;
 using System.Linq;
 using Popbill;
@@ -162,7 +163,7 @@ namespace GARVEDOR.Base.Controllers
                 Dao.Insert("board.boardcmt.in", bc);
                 // Code 1000 signals the insert produced a key; the formatted time is sent back for
                 // display.
-                return JsonBack(new JsonRtn() { code = bc.bcno > 0 ? 1000 : 1, msg = DateTime.Now.ToString("yyyy.MM.dd HH:mm"), obj = bc.bcno });
+                return JsonBack(new JsonRtn() { code = bc.bcno > 0 ? (long)JSONCode.OK : 1, msg = DateTime.Now.ToString("yyyy.MM.dd HH:mm"), obj = bc.bcno });
             }
         }
         #endregion 
