@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Data;
 using GARVEDOR.Model;
 using GARVEDOR.Dao;
+using GARVEDOR.Base.ENUM;
 using ICSharpCode.SharpZipLib.Zip;
 using System.Linq;
 using Popbill;
@@ -25,7 +26,7 @@ namespace GARVEDOR.Base.Controllers
                 return JsonBack(new JsonRtn() { code = 1, obj = -1 });
             // True when the board did not exist before the insert below; it must be read before
             // the insert can set bmno.
-            bool old = vm.BM.bmno < 1;
+            bool isNew = vm.BM.bmno < 1;
 
             vm.BM.uno = SUserInfo.UserNo;
             vm.BM.uip = GetUserIP();
@@ -67,7 +68,7 @@ namespace GARVEDOR.Base.Controllers
                     }
                 }
                 // A freshly inserted board has no old openings, so the delete is skipped.
-                if (!old)
+                if (!isNew)
                 {
                     // With no existing rows kept, opnosnot is null, which passes no exclusion list
                     // to the delete.
@@ -162,7 +163,7 @@ namespace GARVEDOR.Base.Controllers
                 Dao.Insert("board.boardcmt.in", bc);
                 // Code 1000 signals the insert produced a key; the formatted time is sent back for
                 // display.
-                return JsonBack(new JsonRtn() { code = bc.bcno > 0 ? 1000 : 1, msg = DateTime.Now.ToString("yyyy.MM.dd HH:mm"), obj = bc.bcno });
+                return JsonBack(new JsonRtn() { code = bc.bcno > 0 ? (long)JSONCode.OK : 1, msg = DateTime.Now.ToString("yyyy.MM.dd HH:mm"), obj = bc.bcno });
             }
         }
         #endregion 
@@ -217,10 +218,10 @@ namespace GARVEDOR.Base.Controllers
         [HttpPost]
         public JsonResult LectStatus2(string lectnos, int status, string cname,string emailinfos)
         {
-            int stt = Dao.Save("lect.status2", new Hashtable() { { "lectnos", ToIdList(lectnos) }, { "status", status }, { "uno", SUserInfo.UserNo }, { "uip", GetUserIP() } });
+            int changed = Dao.Save("lect.status2", new Hashtable() { { "lectnos", ToIdList(lectnos) }, { "status", status }, { "uno", SUserInfo.UserNo }, { "uip", GetUserIP() } });
             // Mail goes out only for status 4 after at least one row changed; emailinfos is
             // "name:email" pairs joined by ','.
-            if (stt > 0 && status == 4 && !string.IsNullOrEmpty(emailinfos))
+            if (changed > 0 && status == 4 && !string.IsNullOrEmpty(emailinfos))
             {
                 string[] emailinfo = emailinfos.Split(',');
                 foreach (string info in emailinfo)
@@ -238,7 +239,7 @@ namespace GARVEDOR.Base.Controllers
                     }
                 }
             }
-            return JsonOK(stt);
+            return JsonOK(changed);
         }
 
         [HttpPost]
@@ -368,18 +369,18 @@ namespace GARVEDOR.Base.Controllers
             if (pay.ptype == 0)
             {//standby/transfer
                 Dao.Insert("pay.standbypay.admin", pay);
-                int under = 0;
-                // Items get the new payno only when the insert returned one; under then counts
+                int itemCount = 0;
+                // Items get the new payno only when the insert returned one; itemCount then counts
                 // them, otherwise it stays 0.
                 if (pay.payno > 0)
                 {
                     foreach (PayItem PI in pay.PIs)
                     {
-                        under++;
+                        itemCount++;
                         PI.payno = pay.payno;
                     }
                 }
-                if (Dao.Save("pay.standbypayitem.admin", pay) == under + 1)
+                if (Dao.Save("pay.standbypayitem.admin", pay) == itemCount + 1)
                 {
                     return JsonOK(pay.payno);
                 }

@@ -14,7 +14,6 @@ using GARVEDOR.Base.Auth;
 using GARVEDOR.Base.ENUM;
 using GARVEDOR.Base.Popbill;
 using GARVEDOR.Model;
-using Popbill.Taxinvoice;
 
 namespace GARVEDOR.Base.Controllers
 {
@@ -46,7 +45,7 @@ namespace GARVEDOR.Base.Controllers
             pagenum = pagenum < 1 ? 1 : pagenum;
             pagerowcount = pagerowcount < 1 ? this.PageRowCount : pagerowcount;
 
-            var model = Dao.Get<LectSD>("lect.lectsds.all", new Hashtable
+            return JsonBack(Dao.Get<LectSD>("lect.lectsds.all", new Hashtable
             {                             
                 { "estate", sdstate} ,
                 { "pagenum", pagenum },
@@ -64,9 +63,7 @@ namespace GARVEDOR.Base.Controllers
                 { "sdtype", sdtype },
                 { "asname", asname },
                 { "isproduct" + (GetConfig("isstaging") == "1" ? "x" : ""), 1 }
-            });
-
-            return JsonBack(model);
+            }));
         }
 
         /// <summary>
@@ -124,13 +121,7 @@ namespace GARVEDOR.Base.Controllers
                 model.zstring0 = "";
             }
 
-            string q1 = model.ccount == 1 ? "2" : "";
-            string q2 = string.IsNullOrEmpty(model.lectnos) ? "" : "batch";
-            string sql = "lect.lectsd" + q1 + ".save2" + q2;
-
-            int it = Dao.Save(sql, model);
-
-            return JsonOK(it);
+            return JsonOK(Dao.Save("lect.lectsd" + (model.ccount == 1 ? "2" : "") + ".save2" + (string.IsNullOrEmpty(model.lectnos) ? "" : "batch"), model));
         }
 
         /// <summary>
@@ -141,9 +132,9 @@ namespace GARVEDOR.Base.Controllers
         [HttpGet]
         public JsonResult LectSDZip(VMLect vm, int cmno, int classno, int sdno)
         {
-            IList<LectSD> list = Dao.Get<LectSD>("lect.lectsdfiles", sdno);
+            IList<LectSD> sdFiles = Dao.Get<LectSD>("lect.lectsdfiles", sdno);
 
-            if (list.Count() < 1)
+            if (sdFiles.Count() < 1)
             {
                 return JsonOK(0);
             }
@@ -153,8 +144,8 @@ namespace GARVEDOR.Base.Controllers
                 Directory.CreateDirectory(Server.MapPath(vm.Files + "/SubjectZip"));
             }
 
-            string bFileName = "SubjectFile_" + cmno.ToString() + "_" + classno.ToString() + "_" + sdno.ToString() + ".zip";
-            string zipFilePath = vm.Files + "/SubjectZip/" + bFileName;
+            string zipFileName = "SubjectFile_" + cmno.ToString() + "_" + classno.ToString() + "_" + sdno.ToString() + ".zip";
+            string zipFilePath = vm.Files + "/SubjectZip/" + zipFileName;
 
             if (System.IO.File.Exists(Server.MapPath(zipFilePath)))
             {
@@ -163,7 +154,7 @@ namespace GARVEDOR.Base.Controllers
 
             List<Model.File> files = new List<Model.File>();
 
-            foreach (LectSD d in list)
+            foreach (LectSD d in sdFiles)
             {
                 files.Add(new Model.File() { orgname = string.Format("{0}_{1}.{2}", d.userid, d.username, d.fileurl.Split('.').Last()), fileurl = Server.MapPath(vm.Subjects + d.fileurl) });
             }
@@ -175,7 +166,7 @@ namespace GARVEDOR.Base.Controllers
                     Response.ClearContent();
                     Response.Clear();
                     Response.ContentType = "text/plain";
-                    Response.AddHeader("Content-Disposition", "attachment; filename=" + HttpUtility.UrlEncode(bFileName, System.Text.Encoding.UTF8) + ";");
+                    Response.AddHeader("Content-Disposition", "attachment; filename=" + HttpUtility.UrlEncode(zipFileName, System.Text.Encoding.UTF8) + ";");
                     Response.TransmitFile(Server.MapPath(zipFilePath));
                     Response.Flush();
                     HttpContext.ApplicationInstance.CompleteRequest();
@@ -354,13 +345,13 @@ namespace GARVEDOR.Base.Controllers
 
             if (m.pstatus == 1 && m.rstatus < 2 && !string.IsNullOrEmpty(sd))
             {
-                var its = new List<PayItem>();
+                var items = new List<PayItem>();
 
                 foreach (string s in sd.Split(';'))
                 {
                     string[] ss = s.Split(':');
 
-                    its.Add(new PayItem()
+                    items.Add(new PayItem()
                     {
                         payno = payno,
                         pino = GetLong(ss[0]),
@@ -384,25 +375,25 @@ namespace GARVEDOR.Base.Controllers
                     }
                 }
 
-                m.newrefundamt = its.Sum(s => s.refundamt) + (m.isrefunddvr == 1 ? m.deliamt : 0);
+                m.newrefundamt = items.Sum(s => s.refundamt) + (m.isrefunddvr == 1 ? m.deliamt : 0);
 
                 IList<PayItem> pis0 = new List<PayItem>();
                 IList<PayItem> pis1 = new List<PayItem>();
 
-                if (its.Where(w => w.rstatus == 0).Count() > 0)
+                if (items.Where(w => w.rstatus == 0).Count() > 0)
                 {
-                    pis0 = Dao.Get<PayItem>("cr.payitems.forcheck", string.Join(",", its.Where(w => w.rstatus == 0).Select(s => s.pino))).ToList();
+                    pis0 = Dao.Get<PayItem>("cr.payitems.forcheck", string.Join(",", items.Where(w => w.rstatus == 0).Select(s => s.pino))).ToList();
                 }
 
-                if (its.Where(w => w.rstatus > 0).Count() > 0)
+                if (items.Where(w => w.rstatus > 0).Count() > 0)
                 {
-                    pis1 = Dao.Get<PayItem>("cr.payitems.forcheck2", string.Join(",", its.Where(w => w.rstatus != 0).Select(s => s.pino))).ToList();
+                    pis1 = Dao.Get<PayItem>("cr.payitems.forcheck2", string.Join(",", items.Where(w => w.rstatus != 0).Select(s => s.pino))).ToList();
                 }
 
-                if (pis0.Count() == its.Where(w => w.rstatus == 0).Count() && pis1.Count() == its.Where(w => w.rstatus > 0).Count())
+                if (pis0.Count() == items.Where(w => w.rstatus == 0).Count() && pis1.Count() == items.Where(w => w.rstatus > 0).Count())
                 {
                     // PG 결제건 취소
-                    if (m.ispg == 1 && m.ptype != 3 && m.ptype != 6 && !iscancel && its.Where(w => w.rstatus == 0 && w.refundamt > 0).Count() > 0)
+                    if (m.ispg == 1 && m.ptype != 3 && m.ptype != 6 && !iscancel && items.Where(w => w.rstatus == 0 && w.refundamt > 0).Count() > 0)
                     {
                         try
                         {
@@ -460,29 +451,29 @@ namespace GARVEDOR.Base.Controllers
                         }
                     }
 
-                    m.PIs = its;
+                    m.PIs = items;
 
-                    foreach (var pgroup in its.Where(w => w.rstatus == 0 && w.refundstatus == 1))
+                    foreach (var item in items.Where(w => w.rstatus == 0 && w.refundstatus == 1))
                     {
-                        if (pis0.First(w => w.pino == pgroup.pino).ptype == 3)
+                        if (pis0.First(w => w.pino == item.pino).ptype == 3)
                         {
-                            m.pinosexamuser = m.pinosexamuser == null ? "," + pgroup.pino : m.pinosexamuser + "," + pgroup.pino;
+                            m.pinosexamuser = m.pinosexamuser == null ? "," + item.pino : m.pinosexamuser + "," + item.pino;
                         }
                         else
                         {
-                            m.pinoslect = m.pinoslect == null ? "," + pgroup.pino : m.pinoslect + "," + pgroup.pino;
+                            m.pinoslect = m.pinoslect == null ? "," + item.pino : m.pinoslect + "," + item.pino;
                         }
                     }
 
-                    foreach (var pgroup in its.Where(w => w.rstatus != 0))
+                    foreach (var item in items.Where(w => w.rstatus != 0))
                     {
-                        if (pis1.First(w => w.pino == pgroup.pino).ptype == 3)
+                        if (pis1.First(w => w.pino == item.pino).ptype == 3)
                         {
-                            m.pinosexamuser2 = m.pinosexamuser2 == null ? "," + pgroup.pino : m.pinosexamuser2 + "," + pgroup.pino;
+                            m.pinosexamuser2 = m.pinosexamuser2 == null ? "," + item.pino : m.pinosexamuser2 + "," + item.pino;
                         }
                         else
                         {
-                            m.pinoslect2 = m.pinoslect2 == null ? "," + pgroup.pino : m.pinoslect2 + "," + pgroup.pino;
+                            m.pinoslect2 = m.pinoslect2 == null ? "," + item.pino : m.pinoslect2 + "," + item.pino;
                         }
                     }
 
@@ -562,8 +553,7 @@ namespace GARVEDOR.Base.Controllers
                 Result<global::Popbill.Response> tempSave = PopbillService.TempSave(Dao, payTax, pis);
                 if (tempSave.IsSuccess)
                 {
-                    Result<TaxinvoiceInfo> taxInfo = PopbillService.GetTaxinvoiceInfo(payTax);
-                    payTax.statecode = taxInfo.Data.stateCode;
+                    payTax.statecode = PopbillService.GetTaxinvoiceInfo(payTax).Data.stateCode;
                     Dao.Save("cr.paytax.save", payTax);
 
                     return JsonOK(tempSave.Code);

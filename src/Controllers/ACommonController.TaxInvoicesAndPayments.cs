@@ -20,7 +20,7 @@ namespace GARVEDOR.Base.Controllers
         [HttpPost]
         public JsonResult PayTaxIssue(PayTax payTax)
         {
-            payTax.uno = (long)SUserInfo.UserNo;
+            payTax.uno = SUserInfo.UserNo;
             payTax.uip = GetUserIP();
 
             // An issue is refused with code -1 when the same payment and cno already have another
@@ -40,8 +40,7 @@ namespace GARVEDOR.Base.Controllers
                     // The state code is read back from Popbill after a successful issue and saved
                     // in a second save, so the stored state matches the service rather than an
                     // assumed value.
-                    var k = PopbillService.GetTaxinvoiceInfo(payTax);
-                    payTax.statecode = k.Data.stateCode;
+                    payTax.statecode = PopbillService.GetTaxinvoiceInfo(payTax).Data.stateCode;
 
                     Dao.Save("cr.paytax.save", payTax);
 
@@ -58,7 +57,7 @@ namespace GARVEDOR.Base.Controllers
         [HttpPost]
         public JsonResult PayTaxRegistIssue(PayTax payTax)
         {
-            payTax.uno = (long)SUserInfo.UserNo;
+            payTax.uno = SUserInfo.UserNo;
             payTax.uip = GetUserIP();
 
             if (payTax.iscancel != 1 && payTax.taxdate != null && Dao.Get<PayTax>("cr.paytaxes", new Hashtable { { "payno", payTax.payno }, { "cno", payTax.cno }, { "iscancel", 0 }, { "nottaxno", payTax.taxno } }).Count() > 0)
@@ -89,8 +88,7 @@ namespace GARVEDOR.Base.Controllers
 
                     if (rtn.IsSuccess)
                     {
-                        var k = PopbillService.GetTaxinvoiceInfo(payTax);
-                        payTax.statecode = k.Data.stateCode;
+                        payTax.statecode = PopbillService.GetTaxinvoiceInfo(payTax).Data.stateCode;
 
                         Dao.Save("cr.paytax.save", payTax);
 
@@ -129,7 +127,7 @@ namespace GARVEDOR.Base.Controllers
         [HttpPost]
         public JsonResult PayTaxCancelIssue(PayTax payTax)
         {
-            payTax.uno = (long)SUserInfo.UserNo;
+            payTax.uno = SUserInfo.UserNo;
             payTax.uip = GetUserIP();
 
             payTax.iscancel = 1;
@@ -156,17 +154,15 @@ namespace GARVEDOR.Base.Controllers
 
                     if (rtn.IsSuccess)
                     {
-                        var k = PopbillService.GetTaxinvoiceInfo(payTax);
-                        payTax.statecode = k.Data.stateCode;
+                        payTax.statecode = PopbillService.GetTaxinvoiceInfo(payTax).Data.stateCode;
                         return JsonOK(Dao.Save("cr.paytax.save", payTax));
                     }
                     else
                     {
-                        var k = PopbillService.GetTaxinvoiceInfo(payTax);
                         // Cancel failed at Popbill, but if the invoice already reports state 600
                         // the local row is still marked cancelled, so a repeat cancel leaves the
                         // stored record consistent with Popbill.
-                        if (k.Data.stateCode == 600)
+                        if (PopbillService.GetTaxinvoiceInfo(payTax).Data.stateCode == 600)
                         {
                             return JsonOK(Dao.Save("cr.paytax.save", payTax));
                         }
@@ -243,11 +239,11 @@ namespace GARVEDOR.Base.Controllers
                 // code returns its ResultMessage with an empty list.
                 if ("30000".Equals(result.ResultCode))
                 {
-                    int row = result.ResultDataSet.Tables[0].Rows.Count;
+                    int rowCount = result.ResultDataSet.Tables[0].Rows.Count;
 
-                    if (0 < row)
+                    if (0 < rowCount)
                     {
-                        for (int i = 0; i < row; i++)
+                        for (int i = 0; i < rowCount; i++)
                         {
                             datalist.Add(new Data
                             {
@@ -265,7 +261,7 @@ namespace GARVEDOR.Base.Controllers
 
                         return JsonBack(new JsonRtn
                         {
-                            code = 1000,
+                            code = (long)JSONCode.OK,
                             obj = datalist,
                             msg = ""
                         });
@@ -274,7 +270,7 @@ namespace GARVEDOR.Base.Controllers
                     {
                         return JsonBack(new JsonRtn
                         {
-                            code = 1000,
+                            code = (long)JSONCode.OK,
                             obj = datalist,
                             msg = "데이터가 존재하지 않습니다."
                         });
@@ -284,7 +280,7 @@ namespace GARVEDOR.Base.Controllers
                 {
                     return JsonBack(new JsonRtn
                     {
-                        code = 1000,
+                        code = (long)JSONCode.OK,
                         obj = datalist,
                         msg = result.ResultMessage
                     });
@@ -294,7 +290,7 @@ namespace GARVEDOR.Base.Controllers
             {
                 return JsonBack(new JsonRtn
                 {
-                    code = 1000,
+                    code = (long)JSONCode.OK,
                     obj = datalist,
                     msg = "관리자에게 문의해주세요."
                 });
@@ -368,9 +364,9 @@ namespace GARVEDOR.Base.Controllers
                     var replymail = wirterEmail;
                     var sendname = "[푸른솔아카데미]";
                     var title = "[푸른솔아카데미] 진행평가 참여 알림";
-                    var Contents = string.Format("푸른솔아카데미입니다.<br><br>[{0}]님이 수강중인 [{1}] 강좌의 교육 종료일이 {2}일 남았습니다. 종료되기전에 서둘러 {3} 진행해주세요.<br><br>☞사이트 : https://academy.example/", "test", "테스트", 1, scdno < 3 ? "학습을 진행" : scdno == 3 ? "진행평가에" : scdno == 4 ? "최종평가에" : scdno == 5 ? "과제을 제출" : scdno == 6 ? "토론에 참여" : scdno == 7 ? "강의평가에 참여" : "-");
+                    var contents = string.Format("푸른솔아카데미입니다.<br><br>[{0}]님이 수강중인 [{1}] 강좌의 교육 종료일이 {2}일 남았습니다. 종료되기전에 서둘러 {3} 진행해주세요.<br><br>☞사이트 : https://academy.example/", "test", "테스트", 1, scdno < 3 ? "학습을 진행" : scdno == 3 ? "진행평가에" : scdno == 4 ? "최종평가에" : scdno == 5 ? "과제을 제출" : scdno == 6 ? "토론에 참여" : scdno == 7 ? "강의평가에 참여" : "-");
 
-                    SendEmail(account, port, sendmail, sendmailpw, rowid, receiveEmail, replymail, sendname, title, Contents, null);
+                    SendEmail(account, port, sendmail, sendmailpw, rowid, receiveEmail, replymail, sendname, title, contents, null);
                 }
             }
             else if (scdno == 8)

@@ -9,6 +9,7 @@ using System.Web;
 using System.Web.Mvc;
 using System.Web.Security;
 using GARVEDOR.Base.Auth;
+using GARVEDOR.Base.ENUM;
 using GARVEDOR.Frame;
 using GARVEDOR.Model;
 using ICSharpCode.SharpZipLib.Zip;
@@ -48,8 +49,7 @@ namespace GARVEDOR.Base.Controllers
                 Talk(m.Users.Where(w=>w.isok==1).ToList(), "delivery1");
                 m.Users.Clear();
             }
-            var rtn = JsonOK(sent);
-            return rtn;
+            return JsonOK(sent);
         }
         [HttpPost]
         public JsonResult AttOff(long cmino, bool isEnter, long lectno)
@@ -64,7 +64,7 @@ namespace GARVEDOR.Base.Controllers
                     {"lectno", lectno},
                     {"uno", SUserInfo.UserNo},
                     {"uip", GetUserIP()}
-                })==2) return JsonBack(new JsonRtn { code = 1000, obj = DateTime.Now.ToString("yyyy-MM-dd HH:mm") });
+                })==2) return JsonBack(new JsonRtn { code = (long)JSONCode.OK, obj = DateTime.Now.ToString("yyyy-MM-dd HH:mm") });
                 else return JsonOK(-1);
             }
             else
@@ -75,7 +75,7 @@ namespace GARVEDOR.Base.Controllers
                     {"lectno", lectno},
                     {"uno", SUserInfo.UserNo},
                     {"uip", GetUserIP()}
-                })==2) return JsonBack(new JsonRtn { code = 1000, obj = DateTime.Now.ToString("yyyy-MM-dd HH:mm") });
+                })==2) return JsonBack(new JsonRtn { code = (long)JSONCode.OK, obj = DateTime.Now.ToString("yyyy-MM-dd HH:mm") });
                 else return JsonOK(-2);
             }
         }
@@ -188,7 +188,7 @@ namespace GARVEDOR.Base.Controllers
                         continue;
                     }
                 }
-                return JsonBack(new JsonRtn { code=1000, msg="OK", obj = new { complete = completecount, cancel=completecancelcount} });
+                return JsonBack(new JsonRtn { code=(long)JSONCode.OK, msg="OK", obj = new { complete = completecount, cancel=completecancelcount} });
             }
             
         }
@@ -209,8 +209,7 @@ namespace GARVEDOR.Base.Controllers
                         {"uip", GetUserIP() }
                     });
             }
-            var rtn = JsonBack(new JsonRtn { code = 1000, msg = "OK", obj = new { cancel = completecount } });
-            return rtn;
+            return JsonBack(new JsonRtn { code = (long)JSONCode.OK, msg = "OK", obj = new { cancel = completecount } });
         }
         [HttpPost]
         public JsonResult CMInningGetForOff(long? cmino, long? cmisno, long? lectno)
@@ -438,20 +437,20 @@ namespace GARVEDOR.Base.Controllers
         public JsonResult LectEX(long lectno,int exno)
         {
             var ht = new Hashtable();
-            var ht2 = new Hashtable {
+            var args = new Hashtable {
                 {"lectno", lectno },
                 {"exno", exno },
                 {"uno", SUserInfo.UserNo },
                 {"uip", GetUserIP() }
             };
             // First() throws when no exam record matches the lecture and exam.
-            ht.Add("lectex",Dao.Get<LectEX>("lect.lectex",ht2).First());
-            var lectexqs = Dao.Get<LectEXQ>("lect.lectexq", ht2);
+            ht.Add("lectex",Dao.Get<LectEX>("lect.lectex",args).First());
+            var lectexqs = Dao.Get<LectEXQ>("lect.lectexq", args);
             ht.Add("lectexq",lectexqs);
-            // eqnos is built from the question rows and added to ht2 before the answer query runs.
+            // eqnos is built from the question rows and added to args before the answer query runs.
             // That query therefore receives the list of questions for this exam.
-            ht2.Add("eqnos",string.Join(",",lectexqs.Select(s=>s.eqno)));
-            ht.Add("lectexqs",Dao.Get<QuestionItem>("lect.lectexqs", ht2));
+            args.Add("eqnos",string.Join(",",lectexqs.Select(s=>s.eqno)));
+            ht.Add("lectexqs",Dao.Get<QuestionItem>("lect.lectexqs", args));
             ht.Add("qis",Dao.Get<QuestionItem>("cm.questionitems", new Hashtable
             {
                 {"qnos",string.Join(",",lectexqs.Select(s=>s.qno)) }
