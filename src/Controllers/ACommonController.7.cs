@@ -252,18 +252,18 @@ namespace GARVEDOR.Base.Controllers
                 {
                     if (vm.Question.atype == 0 || !string.IsNullOrEmpty(Request["qitext2" + item]))
                     {
-                        var o = new QuestionItem {
+                        var questionItem = new QuestionItem {
                             qino = GetInt(Request["qino" + item]), fgno = GetLong(Request["qifile" + item]) >= 1 ? GetLong(Request["qifile" + item]) : default(long?), 
                             isright = vm.Question.atype == 1 ? 1 : GetInt(Request["chkqi" + item]),
                             qitext = vm.Question.atype == 0 ? Request["qitext" + item] : Request["qitext2" + item]
                         };
                         if (vm.Question.atype == 0) {
                             if (Request.Files.GetMultiple("file" + item).Where(w => !string.IsNullOrEmpty(w.FileName)).Count() > 0) {
-                                o.fgno = SetFile(Request.Files.GetMultiple("file" + item).Where(w => !string.IsNullOrEmpty(w.FileName)).ToList(), o.fgno.GetValueOrDefault(), "questionitem", "fgno", 1);
+                                questionItem.fgno = SetFile(Request.Files.GetMultiple("file" + item).Where(w => !string.IsNullOrEmpty(w.FileName)).ToList(), questionItem.fgno.GetValueOrDefault(), "questionitem", "fgno", 1);
                             }
                         }
-                        vm.Question.rightcount += o.isright;
-                        vm.Question.QIs.Add(o);
+                        vm.Question.rightcount += questionItem.isright;
+                        vm.Question.QIs.Add(questionItem);
                     }
                 }
             }
