@@ -19,6 +19,7 @@ using System.Xml.XPath;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using GARVEDOR.Base.Auth;
+using GARVEDOR.Base.ENUM;
 
 namespace GARVEDOR.Base.Controllers
 {
@@ -86,28 +87,28 @@ namespace GARVEDOR.Base.Controllers
             var comCodes = GetComCodes(codesearch);
             IList<ComCode> subCodes = new List<ComCode>();
 
-            var sss = "";
+            var typejobName = "";
 
-            foreach (var mmg in mainMenuGroup)
+            foreach (var menuGroup in mainMenuGroup)
             {
-                tempList = mainMenuCode.Where(c => c.Value == mmg).Select(c => c.Key).ToList();
+                tempList = mainMenuCode.Where(c => c.Value == menuGroup).Select(c => c.Key).ToList();
                 subCodes = comCodes.Where(c => tempList.Contains(c.cgroup)).ToList();
 
-                var mn = mainMenu[mmg].Split(new char[] { '|' });
+                var menuParts = mainMenu[menuGroup].Split(new char[] { '|' });
                 outLeft = outLeft + "<li class=\"msCont\">\n";
-                outLeft = outLeft + "\t<em>" + mn[0] + "</em>\n";
-                outLeft = outLeft + "\t\t<div class=\"msSel disable\" id=\"msSel" + (mmg + 1).ToString() + "\">\n";
-                outLeft = outLeft + "\t\t\t<span>" + mn[1] + "</span>\n";
+                outLeft = outLeft + "\t<em>" + menuParts[0] + "</em>\n";
+                outLeft = outLeft + "\t\t<div class=\"msSel disable\" id=\"msSel" + (menuGroup + 1).ToString() + "\">\n";
+                outLeft = outLeft + "\t\t\t<span>" + menuParts[1] + "</span>\n";
                 outLeft = outLeft + "\t\t\t<div>\n";
                 outLeft = outLeft + "\t\t\t\t<div>\n";
                 outLeft = outLeft + "\t\t\t\t\t<ul>\n";
 
                 foreach (var c in subCodes)
                 {
-                    sss = "";
-                    if (mmg == 4)
+                    typejobName = "";
+                    if (menuGroup == 4)
                     {
-                        sss = "typejob" + c.ccode.ToString();
+                        typejobName = "typejob" + c.ccode.ToString();
                         c.refcode = c.ccode.ToString();
                         infoYn = true;
                     }
@@ -117,13 +118,13 @@ namespace GARVEDOR.Base.Controllers
                     }
                     if (infoYn)
                     {
-                        if (sss != "")
+                        if (typejobName != "")
                         {
-                            outLeft = outLeft + "\t\t\t\t\t\t<li id=\"" + c.cgroup.Replace("type", "li") + c.refcode + "\" name=\"typejob\" data=\""+ HttpUtility.HtmlEncode(c.cname) +"\"><a href=\"javascript: schIpt('" + (mmg + 1).ToString() + "', '" + c.ccode.ToString() + "', '" + HttpUtility.HtmlEncode(HttpUtility.JavaScriptStringEncode(c.cname)) + "'); \" >" + HttpUtility.HtmlEncode(c.cname) + "</a></li>\n";
+                            outLeft = outLeft + "\t\t\t\t\t\t<li id=\"" + c.cgroup.Replace("type", "li") + c.refcode + "\" name=\"typejob\" data=\""+ HttpUtility.HtmlEncode(c.cname) +"\"><a href=\"javascript: schIpt('" + (menuGroup + 1).ToString() + "', '" + c.ccode.ToString() + "', '" + HttpUtility.HtmlEncode(HttpUtility.JavaScriptStringEncode(c.cname)) + "'); \" >" + HttpUtility.HtmlEncode(c.cname) + "</a></li>\n";
                         }
                         else
                         {
-                            outLeft = outLeft + "\t\t\t\t\t\t<li id=\"" + c.cgroup.Replace("type", "li") + c.refcode + "\"><a href=\"javascript: schIpt('" + (mmg + 1).ToString() + "', '" + c.ccode.ToString() + "', '" + HttpUtility.HtmlEncode(HttpUtility.JavaScriptStringEncode(c.cname)) + "'); \">" + HttpUtility.HtmlEncode(c.cname) + "</a></li>\n";
+                            outLeft = outLeft + "\t\t\t\t\t\t<li id=\"" + c.cgroup.Replace("type", "li") + c.refcode + "\"><a href=\"javascript: schIpt('" + (menuGroup + 1).ToString() + "', '" + c.ccode.ToString() + "', '" + HttpUtility.HtmlEncode(HttpUtility.JavaScriptStringEncode(c.cname)) + "'); \">" + HttpUtility.HtmlEncode(c.cname) + "</a></li>\n";
                         }
                     }
                 }
@@ -137,11 +138,11 @@ namespace GARVEDOR.Base.Controllers
 
             string sFilePath = Server.MapPath("~/") + "\\Content\\homeDepth2.htm";
 
-            StreamWriter SW;
-            SW = new StreamWriter(sFilePath, false, Encoding.UTF8);
-            SW.Write(outLeft);
-            SW.Flush();
-            SW.Close();
+            StreamWriter writer;
+            writer = new StreamWriter(sFilePath, false, Encoding.UTF8);
+            writer.Write(outLeft);
+            writer.Flush();
+            writer.Close();
         }
 
         [HttpPost]
@@ -317,7 +318,7 @@ namespace GARVEDOR.Base.Controllers
                 Dao.Save("common.emailban", vm.EmailSend);
             }
 
-            return JsonBack(new JsonRtn() { code = 1000, obj = sendSuccess, msg = string.Format("<br />전체대상: {0}<br />발송성공: {1}<br />수신거부/이메일주소오류: {2}", list.Count(), sendSuccess, banCount) });
+            return JsonBack(new JsonRtn() { code = (long)JSONCode.OK, obj = sendSuccess, msg = string.Format("<br />전체대상: {0}<br />발송성공: {1}<br />수신거부/이메일주소오류: {2}", list.Count(), sendSuccess, banCount) });
 
         }
 
@@ -393,7 +394,7 @@ namespace GARVEDOR.Base.Controllers
                 Dao.Save("common.emailban", vm.EmailSend);
             }
 
-            return JsonBack(new JsonRtn() { code = 1000, obj = sendSuccess, msg = string.Format("<br />전체대상: {0}<br />발송성공: {1}<br />수신거부/이메일주소오류: {2}", list.Count(), sendSuccess, banCount) });
+            return JsonBack(new JsonRtn() { code = (long)JSONCode.OK, obj = sendSuccess, msg = string.Format("<br />전체대상: {0}<br />발송성공: {1}<br />수신거부/이메일주소오류: {2}", list.Count(), sendSuccess, banCount) });
         }
 
         [HttpPost]
@@ -421,20 +422,18 @@ namespace GARVEDOR.Base.Controllers
         [HttpPost]
         public JsonResult SendPW(long uno, string mno)
         {
-            byte[] rb = new byte[4];
+            byte[] randomBytes = new byte[4];
             using (var rng = new RNGCryptoServiceProvider())
             {
-                rng.GetBytes(rb);
+                rng.GetBytes(randomBytes);
             }
-            int rn = 111111 + (int)(BitConverter.ToUInt32(rb, 0) % (uint)(999999 - 111111));
-            string cur_date = "ad" + rn + "~";
-            string hashed_pw = KISA_SHA256.SHA256Hash(cur_date);
+            int randomNumber = 111111 + (int)(BitConverter.ToUInt32(randomBytes, 0) % (uint)(999999 - 111111));
+            string tempPassword = "ad" + randomNumber + "~";
+            string hashedPassword = KISA_SHA256.SHA256Hash(tempPassword);
 
-            if (Dao.Save("users.adminpass", new System.Collections.Hashtable() { { "AdminNo", uno }, { "UserPass", hashed_pw } }) == 1)
+            if (Dao.Save("users.adminpass", new System.Collections.Hashtable() { { "AdminNo", uno }, { "UserPass", hashedPassword } }) == 1)
             {
-                var tmp_pass = cur_date;
-
-                SendSms(null, mno, null, "[EXAMPLECO] 임시비밀번호를 알려드립니다(확인 후 삭제 요망) [ " + tmp_pass + " ]");
+                SendSms(null, mno, null, "[EXAMPLECO] 임시비밀번호를 알려드립니다(확인 후 삭제 요망) [ " + tempPassword + " ]");
                 return JsonOK(1);
             }
             else
