@@ -2,6 +2,7 @@ using ICSharpCode.SharpZipLib.Zip;
 using log4net;
 using MySql.Data.MySqlClient;
 using GARVEDOR.Base.Auth;
+using GARVEDOR.Base.ENUM;
 using GARVEDOR.Frame;
 using GARVEDOR.Model;
 using System;
@@ -67,7 +68,7 @@ namespace GARVEDOR.Base.Controllers
                 h["ncs"] = Dao.Get<NCS, NCS>("cm.ncs.get", n).First();
             if (n.ndepth > 0)
                 h["ncss"] = Dao.Get<NCS>("cm.ncs.parents." + n.ndepthname, n.ncsno);
-            return JsonBack(new JsonRtn { code = 1000, obj = h });
+            return JsonBack(new JsonRtn { code = (long)JSONCode.OK, obj = h });
         }
 
         public JsonResult NCSDel(NCS n)
@@ -125,8 +126,7 @@ namespace GARVEDOR.Base.Controllers
         public JsonResult NCSBatch(string datas)
         {
             NCS n = new NCS { inquery = "", uno = SUserInfo.UserNo, uip = GetUserIP() };
-            var dd = datas.Split(';');
-            foreach (string s in dd)
+            foreach (string s in datas.Split(';'))
                 n.inquery += ",(" + GetInt(s.Split(':')[0]) + ",'" + MySqlHelper.EscapeString(s.Split(':')[1].Replace("홍길동$김철수", ";").Replace("홍길동$이영희", ":")) + "','" + MySqlHelper.EscapeString(s.Split(':')[1].Replace("홍길동$김철수", ";").Replace("홍길동$이영희", ":")) + "','" + MySqlHelper.EscapeString(s.Split(':')[2].Replace("홍길동$김철수", ";").Replace("홍길동$이영희", ":")) + "',now()," + n.uno + ",now()," + n.uno + ",'" + MySqlHelper.EscapeString(n.uip ?? "") + "')";
 
             return JsonOK(Dao.Save("cm.ncs4.in.batch", n.inquery.Substring(1)));
@@ -135,7 +135,7 @@ namespace GARVEDOR.Base.Controllers
         public JsonResult SEM(int type, string usernos, string title, string msg)
         {
             usernos = ToNumberList(usernos);
-            Memo n = new Memo
+            Memo memo = new Memo
             {
                 mcontents = msg,
                 uno = SUserInfo.UserNo,
@@ -147,7 +147,7 @@ namespace GARVEDOR.Base.Controllers
                 var users = Dao.Get<Users>("users.byusernos", usernos);
                 foreach (var u in users)
                 {
-                    n.Users.Add(new MemoUser { userno = u.userno, smstype = "A", isok = string.IsNullOrEmpty(u.mobile)?-1:1, mobile = (u.mobile ?? "").Replace("-", "") });
+                    memo.Users.Add(new MemoUser { userno = u.userno, smstype = "A", isok = string.IsNullOrEmpty(u.mobile)?-1:1, mobile = (u.mobile ?? "").Replace("-", "") });
                 }
 
                 String[] send = GetConfig("talk").Split(',');
@@ -156,19 +156,19 @@ namespace GARVEDOR.Base.Controllers
                 String sendPhn = send[5];
 
                 StringBuilder sbSms = new StringBuilder();
-                n.mcontents = n.mcontents.Length > 1000 ? n.mcontents.Substring(0, 1000) : n.mcontents;
-                var userss = n.Users.Where(w => w.isok == 1).ToList();
-                if (userss.Count() > 0)
+                memo.mcontents = memo.mcontents.Length > 1000 ? memo.mcontents.Substring(0, 1000) : memo.mcontents;
+                var validUsers = memo.Users.Where(w => w.isok == 1).ToList();
+                if (validUsers.Count() > 0)
                 {
-                    for (int i = 0; i < userss.Count(); i++)
+                    for (int i = 0; i < validUsers.Count(); i++)
                     {
                         if ((i + 1) % 100 == 1)
                         {
                             sbSms = new StringBuilder();
                             sbSms.Append("[");
                         }
-                        sbSms.Append("{\"message_type\": \"AT\", \"phn\": \"" + userss[i].mobile.Replace("-", "") + "\", \"profile\": \"" + sendPhn + "\", \"reserveDt\": \"00000000000000\", \"msg\": \"" + HttpUtility.JavaScriptStringEncode(n.mcontents) + "\", \"tmplId\": \"alimtalktest_001\",\"smsKind\": \"N\"},");
-                        if ((i + 1) % 100 == 0 || i == userss.Count() - 1)
+                        sbSms.Append("{\"message_type\": \"AT\", \"phn\": \"" + validUsers[i].mobile.Replace("-", "") + "\", \"profile\": \"" + sendPhn + "\", \"reserveDt\": \"00000000000000\", \"msg\": \"" + HttpUtility.JavaScriptStringEncode(memo.mcontents) + "\", \"tmplId\": \"alimtalktest_001\",\"smsKind\": \"N\"},");
+                        if ((i + 1) % 100 == 0 || i == validUsers.Count() - 1)
                         {
                             String result = "";
                             HttpWebRequest http;
@@ -182,29 +182,29 @@ namespace GARVEDOR.Base.Controllers
 
                             if (result.StartsWith("nptecherr:"))
                             {
-                                foreach (var u in userss.Skip(i / 100 * 100).Take(100))
+                                foreach (var u in validUsers.Skip(i / 100 * 100).Take(100))
                                     u.isok = -2;
                             }
                             else
                             {
-                                JavaScriptSerializer s = new JavaScriptSerializer();
-                                var rr = s.Deserialize<TalkRtn[]>(result.StartsWith("[") ? result : "[" + result + "]");
-                                foreach (TalkRtn d in rr)
+                                JavaScriptSerializer serializer = new JavaScriptSerializer();
+                                var replies = serializer.Deserialize<TalkRtn[]>(result.StartsWith("[") ? result : "[" + result + "]");
+                                foreach (TalkRtn reply in replies)
                                 {
-                                    if (d.data == null)
+                                    if (reply.data == null)
                                     {
-                                        foreach (var u in userss.Skip(i / 100 * 100).Take(100))
+                                        foreach (var u in validUsers.Skip(i / 100 * 100).Take(100))
                                             u.isok = 0;
                                     }
                                     else
                                     {
-                                        var ee = userss.Where(w => w.mobile.Replace("-", "") == d.data.phn).FirstOrDefault();
-                                        if (ee != null)
+                                        var recipient = validUsers.Where(w => w.mobile.Replace("-", "") == reply.data.phn).FirstOrDefault();
+                                        if (recipient != null)
                                         {
-                                            ee.msgid = d.data.msgid;
-                                            ee.message = d.message;
-                                            if ("fail".Equals(d.code.ToLower()))
-                                                ee.isok = 0;
+                                            recipient.msgid = reply.data.msgid;
+                                            recipient.message = reply.message;
+                                            if ("fail".Equals(reply.code.ToLower()))
+                                                recipient.isok = 0;
                                         }
                                     }
                                 }
@@ -213,15 +213,15 @@ namespace GARVEDOR.Base.Controllers
                     }
                 }
 
-                n.uno = SUserInfo.UserNo;
-                n.uip = GetUserIP();
-                Dao.Insert<Memo>("common.sms.in", n);
-                Dao.Save<Memo>("common.smsuser.in", n);
+                memo.uno = SUserInfo.UserNo;
+                memo.uip = GetUserIP();
+                Dao.Insert<Memo>("common.sms.in", memo);
+                Dao.Save<Memo>("common.smsuser.in", memo);
                 return JsonBack(new JsonRtn
                 {
-                    code = 1000,
-                    obj = userss.Where(w => w.isok == 1).Count(),
-                    msg = string.Format("<br />전체대상: {0}<br />발송성공: {1}<br />휴대폰번호오류: {2}", users.Count(), userss.Where(w => w.isok == 1).Count(), users.Count() - userss.Where(w => w.isok == 1).Count())
+                    code = (long)JSONCode.OK,
+                    obj = validUsers.Where(w => w.isok == 1).Count(),
+                    msg = string.Format("<br />전체대상: {0}<br />발송성공: {1}<br />휴대폰번호오류: {2}", users.Count(), validUsers.Where(w => w.isok == 1).Count(), users.Count() - validUsers.Where(w => w.isok == 1).Count())
                 });
             }
             else if (type == 3)
@@ -229,111 +229,111 @@ namespace GARVEDOR.Base.Controllers
                 var users = Dao.Get<Users>("users.byusernos", usernos);
                 foreach (var u in users)
                 {
-                    n.Users.Add(new MemoUser { userno = u.userno, smstype = "S", isok = string.IsNullOrEmpty(u.mobile) ? -1 : 1, mobile = (u.mobile ?? "").Replace("-", "") });
+                    memo.Users.Add(new MemoUser { userno = u.userno, smstype = "S", isok = string.IsNullOrEmpty(u.mobile) ? -1 : 1, mobile = (u.mobile ?? "").Replace("-", "") });
                 }
 
                 StringBuilder sbSms = new StringBuilder();
                 var sendnum = GetConfig("mtssendnum");
-                bool lms = Encoding.Default.GetBytes(n.mcontents).Length > 90;
+                bool lms = Encoding.Default.GetBytes(memo.mcontents).Length > 90;
 
-                n.mcontents = (n.mcontents.Length > 1000 ? n.mcontents.Substring(0, 1000) : n.mcontents).Replace("\"", "'");
-                var userss = n.Users.Where(w => w.isok == 1).ToList();
-                n.uno = SUserInfo.UserNo;
-                n.uip = GetUserIP();
-                Dao.Insert<Memo>("common.sms.in", n);
+                memo.mcontents = (memo.mcontents.Length > 1000 ? memo.mcontents.Substring(0, 1000) : memo.mcontents).Replace("\"", "'");
+                var validUsers = memo.Users.Where(w => w.isok == 1).ToList();
+                memo.uno = SUserInfo.UserNo;
+                memo.uip = GetUserIP();
+                Dao.Insert<Memo>("common.sms.in", memo);
 
-                if (userss.Count() > 0)
+                if (validUsers.Count() > 0)
                 {
-                    var parameters = new List<MySqlParameter> { new MySqlParameter("@callback", sendnum), new MySqlParameter("@msg", n.mcontents) };
-                    for (var no = 0; no < userss.Count(); no++)
+                    var parameters = new List<MySqlParameter> { new MySqlParameter("@callback", sendnum), new MySqlParameter("@msg", memo.mcontents) };
+                    for (var no = 0; no < validUsers.Count(); no++)
                     {
-                        var rcvno = userss[no].mobile.Replace("-", "");
-                        sbSms.Append(string.Format(",(@phone{0},@callback,@msg, now(),{3},'{1}','{2}')", no, n.mno, userss[no].userno, lms ? 4 : 0));
+                        var rcvno = validUsers[no].mobile.Replace("-", "");
+                        sbSms.Append(string.Format(",(@phone{0},@callback,@msg, now(),{3},'{1}','{2}')", no, memo.mno, validUsers[no].userno, lms ? 4 : 0));
                         parameters.Add(new MySqlParameter("@phone" + no, rcvno));
                     }
                     String mtsdb = GetConfig("mtsdb");
                     using (MySqlConnection conn = new MySqlConnection(mtsdb))
                     {
                         conn.Open();
-                        MySqlCommand command2 = new MySqlCommand("insert into mts_" + (lms ? "m" : "s") + "ms_msg(tran_phone,tran_callback,tran_msg,tran_date,tran_type,tran_etc1,tran_etc2) values" + sbSms.ToString().Substring(1), conn);
-                        command2.Parameters.AddRange(parameters.ToArray());
-                        command2.ExecuteNonQuery();
+                        MySqlCommand command = new MySqlCommand("insert into mts_" + (lms ? "m" : "s") + "ms_msg(tran_phone,tran_callback,tran_msg,tran_date,tran_type,tran_etc1,tran_etc2) values" + sbSms.ToString().Substring(1), conn);
+                        command.Parameters.AddRange(parameters.ToArray());
+                        command.ExecuteNonQuery();
                     }
                 }
 
-                Dao.Save<Memo>("common.smsuser.in", n);
+                Dao.Save<Memo>("common.smsuser.in", memo);
                 return JsonBack(new JsonRtn
                 {
-                    code = 1000,
-                    obj = userss.Where(w => w.isok == 1).Count(),
-                    msg = string.Format("<br />전체대상: {0}<br />발송성공: {1}<br />휴대폰번호오류: {2}", users.Count(), userss.Where(w => w.isok == 1).Count(), users.Count() - userss.Where(w => w.isok == 1).Count())
+                    code = (long)JSONCode.OK,
+                    obj = validUsers.Where(w => w.isok == 1).Count(),
+                    msg = string.Format("<br />전체대상: {0}<br />발송성공: {1}<br />휴대폰번호오류: {2}", users.Count(), validUsers.Where(w => w.isok == 1).Count(), users.Count() - validUsers.Where(w => w.isok == 1).Count())
                 });
             }
             else if (type == 1)
             {
-                EmailSend e = new EmailSend { uno = SUserInfo.UserNo, uip = GetUserIP() };
+                EmailSend mail = new EmailSend { uno = SUserInfo.UserNo, uip = GetUserIP() };
                 var lists = Dao.Get<Lect>("users.getlectbyusernos", usernos).ToList();
-                int ccnt = 0;
+                int sentCount = 0;
 
-                e.rcvcount = lists.Count();
-                e.rcvs = string.Join(";", lists.Select(s => string.Format("{0}:{1}", s.username.Replace(":", "").Replace(";", ""), s.email)));
-                e.uno = SUserInfo.UserNo;
-                e.uip = GetUserIP();
-                e.reademails = "";
+                mail.rcvcount = lists.Count();
+                mail.rcvs = string.Join(";", lists.Select(s => string.Format("{0}:{1}", s.username.Replace(":", "").Replace(";", ""), s.email)));
+                mail.uno = SUserInfo.UserNo;
+                mail.uip = GetUserIP();
+                mail.reademails = "";
                 if (!string.IsNullOrEmpty(title))
-                    e.etitle = "[" + title + "]";
-                e.ehtml = msg.Replace("\n", "<br>");
-                Dao.Insert<EmailSend>("common.emailsend.in", e);
+                    mail.etitle = "[" + title + "]";
+                mail.ehtml = msg.Replace("\n", "<br>");
+                Dao.Insert<EmailSend>("common.emailsend.in", mail);
 
                 var nosend = Dao.Get<EmailSend>("common.emailbanpool", string.Join(",", lists.Select(s => "'" + MySqlHelper.EscapeString(s.email ?? "") + "'")));
-                e.sendeds = "";
-                int nochekc = 0;
+                mail.sendeds = "";
+                int banCount = 0;
 
-                e.ehtml = e.ehtml.Replace("^fronturl^", GetConfig("fronturl")).Replace("../img/mail", GetConfig("fronturl") + "/img/mail");
+                mail.ehtml = mail.ehtml.Replace("^fronturl^", GetConfig("fronturl")).Replace("../img/mail", GetConfig("fronturl") + "/img/mail");
                 var me = Dao.Get<Users>("users.me", SUserInfo.UserNo).First();
                 var master = GetConfig("masteremail");
-                var sendEmail = !Request.IsLocal && !string.IsNullOrEmpty(me.email) && IsEmail(me.email) ? me.email : master.Split(';')[0];
+                var replyEmail = !Request.IsLocal && !string.IsNullOrEmpty(me.email) && IsEmail(me.email) ? me.email : master.Split(';')[0];
 
                 foreach (var l in lists)
                 {
                     if (string.IsNullOrEmpty(l.email) || !IsEmail(l.email) || l.isacceptemail == 0 || nosend.Where(w => w.semail == l.email).FirstOrDefault() != null)
                     {
-                        nochekc++;
+                        banCount++;
                         continue;
                     }
                     else
                     {
-                        if (SendEmail(master.Split(';')[1], GetInt(master.Split(';')[2]), master.Split(';')[3], master.Split(';')[4], 999, l.email, sendEmail, SUserInfo.UserName, e.etitle, e.ehtml, "", "0:" + e.sendno) > 0)
+                        if (SendEmail(master.Split(';')[1], GetInt(master.Split(';')[2]), master.Split(';')[3], master.Split(';')[4], 999, l.email, replyEmail, SUserInfo.UserName, mail.etitle, mail.ehtml, "", "0:" + mail.sendno) > 0)
                         {
-                            ccnt++;
-                            e.sendeds += ";" + l.email;
+                            sentCount++;
+                            mail.sendeds += ";" + l.email;
                         }
                     }
                 }
 
-                if (ccnt > 0)
+                if (sentCount > 0)
                 {
-                    e.readcount = ccnt;
-                    e.sendeds = e.sendeds.Substring(1);
-                    Dao.Save<EmailSend>("common.emailsendok", e);
+                    mail.readcount = sentCount;
+                    mail.sendeds = mail.sendeds.Substring(1);
+                    Dao.Save<EmailSend>("common.emailsendok", mail);
                 }
 
-                return JsonBack(new JsonRtn { code = 1000, obj = ccnt, msg = string.Format("<br />전체대상: {0}<br />발송성공: {1}<br />수신거부/이메일주소오류: {2}", lists.Count(), ccnt, nochekc) });
+                return JsonBack(new JsonRtn { code = (long)JSONCode.OK, obj = sentCount, msg = string.Format("<br />전체대상: {0}<br />발송성공: {1}<br />수신거부/이메일주소오류: {2}", lists.Count(), sentCount, banCount) });
             }
             else if (type == 2)
             {
                 if (!string.IsNullOrEmpty(title))
-                    n.mtitle = "[" + title + "]";
-                n.mcontents = msg;
-                n.usernos = usernos;
-                n.uno = SUserInfo.UserNo;
-                n.uip = GetUserIP();
-                int ret1 = Dao.Save<Memo>("common.memo.insertmulti", n) - 1;
+                    memo.mtitle = "[" + title + "]";
+                memo.mcontents = msg;
+                memo.usernos = usernos;
+                memo.uno = SUserInfo.UserNo;
+                memo.uip = GetUserIP();
+                int sentCount = Dao.Save<Memo>("common.memo.insertmulti", memo) - 1;
                 return JsonBack(new JsonRtn
                 {
-                    code = 1000,
-                    obj = ret1,
-                    msg = string.Format("<br />전체대상: {0}<br />발송성공: {1}<br />수신거부/이메일주소오류: {2}", usernos.Split(',').Length, ret1, 0)
+                    code = (long)JSONCode.OK,
+                    obj = sentCount,
+                    msg = string.Format("<br />전체대상: {0}<br />발송성공: {1}<br />수신거부/이메일주소오류: {2}", usernos.Split(',').Length, sentCount, 0)
                 });
             }
             return JsonOK(0);
@@ -371,7 +371,7 @@ namespace GARVEDOR.Base.Controllers
         [HttpPost]
         public JsonResult DayTerm(DateTime s, DateTime e)
         {
-            return JsonBack(new JsonRtn { code = 1000, obj = (e - s).TotalDays });
+            return JsonBack(new JsonRtn { code = (long)JSONCode.OK, obj = (e - s).TotalDays });
         }
 
         [HttpPost]
@@ -380,7 +380,7 @@ namespace GARVEDOR.Base.Controllers
             var d = Dao.Get<Data>("sys.ncs.check." + (ndepth == 0 ? "t" : ndepth == 1 ? "m" : ndepth == 2 ? "b" : ndepth == 3 ? "d" : "x"), ncsno).First();
             if (d.intval > 0)
                 return JsonOK(-1);
-            return JsonBack(new JsonRtn { code = 1000, obj = d.intval2 });
+            return JsonBack(new JsonRtn { code = (long)JSONCode.OK, obj = d.intval2 });
         }
 
         [HttpPost]
@@ -392,14 +392,13 @@ namespace GARVEDOR.Base.Controllers
         [HttpPost]
         public JsonResult delfileOk(int sdno, long lectno)
         {
-            int ret = Dao.Save("lect.lectsd.del", new Hashtable()
+            return JsonOK(Dao.Save("lect.lectsd.del", new Hashtable()
             {
                 { "sdno", sdno },
                 { "lectno", lectno },
                 { "uno",SUserInfo.UserNo },
                 { "uip",GetUserIP()}
-            });
-            return JsonOK(ret);
+            }));
         }
     }
 }
