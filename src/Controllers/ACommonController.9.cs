@@ -35,7 +35,7 @@ namespace GARVEDOR.Base.Controllers
                     {
                         case "examuserregbatch":
                             var ds = new ExcelToEntity(uploadfile).Read<ExamUser>(2, 1).ToList();
-                            var dsAppend = ((GARVEDOR.Frame.Dao)Dao).Get<ExamUser>("exam.examusers", new Hashtable { { "exno", intval } });
+                            var dsAppend = Dao.Get<ExamUser>("exam.examusers", new Hashtable { { "exno", intval } });
 
                             if (ds.Count() < 1)
                             {
@@ -74,7 +74,7 @@ namespace GARVEDOR.Base.Controllers
                             }
 
                             var userids = string.Join(",", ds.Where(w => w.value == "정상").Select(s => ToSqlLiteral(s.userid)));
-                            var users = ((GARVEDOR.Frame.Dao)Dao).Get<Users>("users.usersbyuserids",
+                            var users = Dao.Get<Users>("users.usersbyuserids",
                                            new Hashtable { { "usertype", 1 }, { "userids", userids } });
 
                             foreach (var item in ds.Where(w => w.value == "정상").ToList())
@@ -95,7 +95,7 @@ namespace GARVEDOR.Base.Controllers
                             }
 
                             // First() throws if the exam does not exist, and the catch reports it.
-                            var oExam = ((GARVEDOR.Frame.Dao)Dao).Get<Exam>("exam.exams", new Hashtable { { "exno", intval } }).First();
+                            var oExam = Dao.Get<Exam>("exam.exams", new Hashtable { { "exno", intval } }).First();
                             var listExam = new ExamUser
                             {
                                 exno = intval,
@@ -122,7 +122,7 @@ namespace GARVEDOR.Base.Controllers
                                 }
                             }
 
-                            o = JsonOK(((GARVEDOR.Frame.Dao)Dao).Save<ExamUser>("exam.examuser.regbatch", listExam), false);
+                            o = JsonOK(Dao.Save<ExamUser>("exam.examuser.regbatch", listExam), false);
 
                             break;
                         case "examuserbatch":
@@ -141,7 +141,7 @@ namespace GARVEDOR.Base.Controllers
                                 break;
                             }
 
-                            var listAppendExam = ((GARVEDOR.Frame.Dao)Dao).Get<ExamUser>("exam.examusers",
+                            var listAppendExam = Dao.Get<ExamUser>("exam.examusers",
                                 new Hashtable
                                 {
                                     { "exno", intval },
@@ -312,7 +312,7 @@ namespace GARVEDOR.Base.Controllers
                                 .Where(w => w.value == "정상")
                                 .Select(s => ToSqlLiteral(s.userid)));
 
-                            var savedUsers = ((GARVEDOR.Frame.Dao)Dao).Get<Users>("users.usersbyuserids",
+                            var savedUsers = Dao.Get<Users>("users.usersbyuserids",
                                            new Hashtable { { "usertype", 1 }, { "userids", userIds } });
 
                             foreach (var item in listLect
@@ -343,7 +343,7 @@ namespace GARVEDOR.Base.Controllers
                                 break;
                             }
 
-                            var cms = ((GARVEDOR.Frame.Dao)Dao).Get<CM>("cm.cmpcsbycmnos",
+                            var cms = Dao.Get<CM>("cm.cmpcsbycmnos",
                                     new Hashtable
                                     {
                                          { "pcnos", String.Join(",",  listLect.Where(w=>w.value=="정상"&&w.pcno!=null).Select(s=>s.pcno.Value ))  }
@@ -366,7 +366,7 @@ namespace GARVEDOR.Base.Controllers
                                     if (string.IsNullOrEmpty(item.cmno2.Trim()))
                                     {
 
-                                        var duplicateCheck = ((GARVEDOR.Frame.Dao)Dao).Get<Lect>(
+                                        var duplicateCheck = Dao.Get<Lect>(
                                        "lect.checkuser3"
                                        , new Hashtable
                                        {
@@ -397,7 +397,7 @@ namespace GARVEDOR.Base.Controllers
                                     else
                                     {
                                         item.cname = cm.cname;
-                                        var duplicateCheck = ((GARVEDOR.Frame.Dao)Dao).Get<Lect>(
+                                        var duplicateCheck = Dao.Get<Lect>(
                                            "lect.checkuser2"
                                            , new Hashtable
                                            {
@@ -435,7 +435,7 @@ namespace GARVEDOR.Base.Controllers
 
                             if (cmsCheck.Count() > 0)
                             {
-                                cms = ((GARVEDOR.Frame.Dao)Dao).Get<CM>("cm.cmsbycmnos",
+                                cms = Dao.Get<CM>("cm.cmsbycmnos",
                                    new Hashtable
                                    {
                                     {"ismaster" , 0},
@@ -468,7 +468,7 @@ namespace GARVEDOR.Base.Controllers
                             }
                             // This runs even when no plain-course rows remain, which then passes
                             // an empty cmnos string to the query.
-                            var duplicatecheck2 = ((GARVEDOR.Frame.Dao)Dao).Get<Lect>(
+                            var duplicatecheck2 = Dao.Get<Lect>(
                                     "lect.checkuser2"
                                     , new Hashtable
                                     {
@@ -549,7 +549,7 @@ namespace GARVEDOR.Base.Controllers
                                 break;
                             }
 
-                            var lstNCS3 = ((GARVEDOR.Frame.Dao)Dao).Get<NCS>("cm.ncs3.check",
+                            var lstNCS3 = Dao.Get<NCS>("cm.ncs3.check",
                                 new Hashtable
                                 {
                                     { "ntype", intval },
@@ -587,7 +587,7 @@ namespace GARVEDOR.Base.Controllers
                             // matched as ",code," to avoid partial hits, such as 12 within 123.
                             foreach (var item in surveys)
                             {
-                                var lstNCS4Exist = ((GARVEDOR.Frame.Dao)Dao).Get<NCS>("cm.ncs4.check",
+                                var lstNCS4Exist = Dao.Get<NCS>("cm.ncs4.check",
                                                 new Hashtable
                                                 {
                                             { "ndno", item },
@@ -626,7 +626,7 @@ namespace GARVEDOR.Base.Controllers
                                 string telno = item.telno;
                                 int num = 0;
 
-                                if (userid.ToString().Trim().Length < 4)
+                                if (userid.Trim().Length < 4)
                                 {
                                     o = JsonBack(new JsonRtn { code = 1, msg = "ID의 길이는 4자이상이여야 합니다. 확인 후 다시 업로드해주세요. ", obj = "" });
                                     return o;
@@ -651,10 +651,10 @@ namespace GARVEDOR.Base.Controllers
 
                             // This first query's result is replaced immediately by the next
                             // assignment.
-                            var t1 = ((GARVEDOR.Frame.Dao)Dao).Get<Users>("users.usersall", new Hashtable { });
+                            var t1 = Dao.Get<Users>("users.usersall", new Hashtable { });
 
                             var tmp90 = string.Join(",", lstUser.Select(s => ToSqlLiteral(s.userid)).Distinct());
-                            t1 = ((GARVEDOR.Frame.Dao)Dao).Get<Users>("users.batchcheck", new Hashtable {
+                            t1 = Dao.Get<Users>("users.batchcheck", new Hashtable {
                                     { "userids",tmp90 }
                                 });
 
@@ -667,7 +667,7 @@ namespace GARVEDOR.Base.Controllers
                             }
 
                             var tmp91 = string.Join(",", lstUser.Select(s => ToSqlLiteral(s.email)).Distinct());
-                            t1 = ((GARVEDOR.Frame.Dao)Dao).Get<Users>("users.batchcheck", new Hashtable {
+                            t1 = Dao.Get<Users>("users.batchcheck", new Hashtable {
                                     { "emails",tmp91 }
                                 });
 
@@ -700,14 +700,14 @@ namespace GARVEDOR.Base.Controllers
 
                             var data1 = new Users { Us = lstUser, uno = SUserInfo.UserNo, uip = GetUserIP() };
 
-                            o = JsonOK(((GARVEDOR.Frame.Dao)Dao).Save<Users>("users.batch", data1), false);
+                            o = JsonOK(Dao.Save<Users>("users.batch", data1), false);
                             break;
                         case "cminningbatch":
                             // When intval2 is 0, the batch is refused if the course already has
                             // enrolments. The same mode also normalises offline dates below.
                             if (intval2 == 0)
                             {
-                                var ccount = ((GARVEDOR.Frame.Dao)Dao).Get<int>("lect.check.count", new Hashtable { { "cmno", intval } }).First();
+                                var ccount = Dao.Get<int>("lect.check.count", new Hashtable { { "cmno", intval } }).First();
                                 if (ccount > 0)
                                 {
                                     o = JsonBack(new JsonRtn { code = 1, msg = "수강신청인원이 있을 경우 사용이 불가능합니다. 개별회차 등록/수정기능을 이용해주세요.", obj = "" });
@@ -724,7 +724,7 @@ namespace GARVEDOR.Base.Controllers
                             var oCMInning = new CMInning
                             {
                                 cmno = intval,
-                                uno = (long)SUserInfo.UserNo,
+                                uno = SUserInfo.UserNo,
                                 uip = GetUserIP(),
                                 Ds = new List<CMInning>()
                             };
@@ -734,7 +734,7 @@ namespace GARVEDOR.Base.Controllers
                             // instead, so the query never receives an empty IN list. listData
                             // holds instructors (dtype 1) and contents (dtype 2), matched by
                             // strval.
-                            var listData = ((GARVEDOR.Frame.Dao)Dao).Get<Data>("cm.datafor.cminningcheck", new Hashtable
+                            var listData = Dao.Get<Data>("cm.datafor.cminningcheck", new Hashtable
                             {
                                 {"cmno" , intval },
                                 {"ccode", string.IsNullOrEmpty(string.Join(",",lstUpload.Where(w=>!string.IsNullOrEmpty(w.col11))
@@ -745,9 +745,9 @@ namespace GARVEDOR.Base.Controllers
                                 },
                                 { "isuse", 1 }
                             });
-                            var iList = ((GARVEDOR.Frame.Dao)Dao).Get<int>("cm.cminnigscd.exists", new Hashtable { { "cmno", intval } });
+                            var iList = Dao.Get<int>("cm.cminnigscd.exists", new Hashtable { { "cmno", intval } });
                             var cmseq = "";
-                            var cshape = ((GARVEDOR.Frame.Dao)Dao).Get<CM>("cm.cmcshape", new Hashtable { { "cmno", intval } }).FirstOrDefault();
+                            var cshape = Dao.Get<CM>("cm.cmcshape", new Hashtable { { "cmno", intval } }).FirstOrDefault();
 
                             foreach (var item in lstUpload)
                             {
@@ -887,7 +887,7 @@ namespace GARVEDOR.Base.Controllers
                                     });
                                 }
                             }
-                            o = JsonOK(((GARVEDOR.Frame.Dao)Dao).Save<CMInning>("cm.cminning.batch", oCMInning), false);
+                            o = JsonOK(Dao.Save<CMInning>("cm.cminning.batch", oCMInning), false);
                             break;
                         case "questionbatch":
                             var t4 = new ExcelToEntity(uploadfile).Read<Question>(2, 1).ToList();
@@ -901,7 +901,7 @@ namespace GARVEDOR.Base.Controllers
                             }
 
 
-                            var cmnos = ((GARVEDOR.Frame.Dao)Dao).Get<CM>("cm.cms", new Hashtable { { "ismaster", 1 }, { "orderby", "a.cname" } });
+                            var cmnos = Dao.Get<CM>("cm.cms", new Hashtable { { "ismaster", 1 }, { "orderby", "a.cname" } });
 
 
                             var strCmnos = String.Join("", cmnos.Select(s => "," + s.cmno + ",")) ?? "";
@@ -944,7 +944,7 @@ namespace GARVEDOR.Base.Controllers
                                 rno++;
                             }
 
-                            var comCodes = ((GARVEDOR.Frame.Dao)Dao).Get<ComCode>("sys.comcode.list", new Hashtable { { "all", 1 } });
+                            var comCodes = Dao.Get<ComCode>("sys.comcode.list", new Hashtable { { "all", 1 } });
 
                             var diffs = t4.Where(w => !string.IsNullOrEmpty(w.qdiffname.Trim())).ToList().Select(s => s.qdiffname).Distinct();
                             var classcodes11 = t4.Where(w => !string.IsNullOrEmpty(w.ccname1.Trim())).ToList().Select(s => s.ccname1).Distinct();
@@ -1157,7 +1157,7 @@ namespace GARVEDOR.Base.Controllers
                                 item.rightcount = item.QIs.Count(w => w.isright == 1);
                             }
 
-                            o = JsonOK((long)this.Dao.SaveQuestionBatch(t4, (long)SUserInfo.UserNo, GetUserIP()), false);
+                            o = JsonOK(Dao.SaveQuestionBatch(t4, SUserInfo.UserNo, GetUserIP()), false);
                             break;
                         case "contentsbatch":
                             var t21 = new ExcelToEntity(uploadfile).Read<CT>(2, 1).ToList();
@@ -1169,7 +1169,7 @@ namespace GARVEDOR.Base.Controllers
                             }
 
 
-                            var cmnos21 = ((GARVEDOR.Frame.Dao)Dao).Get<CM>("cm.cms", new Hashtable
+                            var cmnos21 = Dao.Get<CM>("cm.cms", new Hashtable
                             {
                                 {"ismaster" ,1},
                                 { "orderby", "a.cname" },
@@ -1213,7 +1213,7 @@ namespace GARVEDOR.Base.Controllers
                                 break;
                             }
 
-                            var comCodes21 = ((GARVEDOR.Frame.Dao)Dao).Get<ComCode>("sys.comcode.list", new Hashtable { { "all", 1 } });
+                            var comCodes21 = Dao.Get<ComCode>("sys.comcode.list", new Hashtable { { "all", 1 } });
 
                             var diffs21 = t21.Where(w => !string.IsNullOrEmpty(w.qdiffname)).Select(s => s.qdiffname).Distinct();
                             var classcodes211 = t21.Where(w => !string.IsNullOrEmpty(w.ccname1)).Select(s => s.ccname1).Distinct();
@@ -1308,7 +1308,7 @@ namespace GARVEDOR.Base.Controllers
                             IList<Data> validCheck = new List<Data>();
                             if (t21.Count(w => !string.IsNullOrEmpty(w.ccode)) > 0)
                             {
-                                validCheck = ((GARVEDOR.Frame.Dao)Dao).Get<Data>("cm.check.ctccode", new Hashtable
+                                validCheck = Dao.Get<Data>("cm.check.ctccode", new Hashtable
                                 {
                                     {"ccodes", string.Join(",", t21.Where(w=>!string.IsNullOrEmpty(w.cmno2)&& !string.IsNullOrEmpty(w.ccode))
                                         .Select(s=>ToSqlLiteral(s.ccode)).Distinct()) }
@@ -1354,7 +1354,7 @@ namespace GARVEDOR.Base.Controllers
                                         tfurl = item.tfurl,
                                         ismenu = GetInt(item.ismenu2),
                                         isuse = GetInt(item.isuse2),
-                                        uno = (long)SUserInfo.UserNo,
+                                        uno = SUserInfo.UserNo,
                                         uip = strIP211
                                     });
 
@@ -1402,7 +1402,7 @@ namespace GARVEDOR.Base.Controllers
 
                             }
 
-                            o = JsonOK((long)this.Dao.SaveContentsBatch(listAddContents), false);
+                            o = JsonOK(Dao.SaveContentsBatch(listAddContents), false);
                             break;
                         case "documentbatch":
                             var t3 = new ExcelToEntity(uploadfile).Read<Document>(2, 1).ToList();
@@ -1483,7 +1483,7 @@ namespace GARVEDOR.Base.Controllers
                                 lstUser3.Add(item5);
                                 if (cnt1 > cntAll)
                                 {
-                                    t1s3 += ((GARVEDOR.Frame.Dao)Dao).Save("cr.documnetspast.batch", new Hashtable { { "Ds", lstUser3 } });
+                                    t1s3 += Dao.Save("cr.documnetspast.batch", new Hashtable { { "Ds", lstUser3 } });
                                     cnt1 = 0;
                                     lstUser3 = new List<Document>();
                                 }
@@ -1492,9 +1492,9 @@ namespace GARVEDOR.Base.Controllers
                             // saved twice, because the list is replaced after each flush.
                             if (lstUser3.Count() > 0)
                             {
-                                t1s3 += ((GARVEDOR.Frame.Dao)Dao).Save("cr.documnetspast.batch", new Hashtable { { "Ds", lstUser3 } });
+                                t1s3 += Dao.Save("cr.documnetspast.batch", new Hashtable { { "Ds", lstUser3 } });
                             }
-                            o = JsonOK((long)t1s3, false);
+                            o = JsonOK(t1s3, false);
                             break;
                         case "gradeuploadbatch":
                             var lstGradeUpload = new ExcelToEntity(uploadfile).Read<Lect>(2, 1).ToList();
@@ -1521,7 +1521,7 @@ namespace GARVEDOR.Base.Controllers
                                 }
                                 else
                                 {
-                                    var tmpUserInfo = ((GARVEDOR.Frame.Dao)Dao).Get<Users>("users.users", new Hashtable { { "usertype", 1 }, { "userpno", item.userpno.Replace("-", "") } });
+                                    var tmpUserInfo = Dao.Get<Users>("users.users", new Hashtable { { "usertype", 1 }, { "userpno", item.userpno.Replace("-", "") } });
                                     // Only an exact single match is accepted. Zero or several
                                     // users with the same resident number both count as a
                                     // mismatch.
@@ -1548,7 +1548,7 @@ namespace GARVEDOR.Base.Controllers
                                 }
                                 else
                                 {
-                                    var tmpUserEduInfo = ((GARVEDOR.Frame.Dao)Dao).Get<LectEX>("lect.lectex.forgradeupload", new Hashtable { { "userno", item.userno }, { "stime", item.stime } });
+                                    var tmpUserEduInfo = Dao.Get<LectEX>("lect.lectex.forgradeupload", new Hashtable { { "userno", item.userno }, { "stime", item.stime } });
 
                                     // A zero or multi-row result for this user and end date is
                                     // treated as no matching course.
