@@ -8,6 +8,7 @@ using System.Web;
 using System.Web.Mvc;
 using ICSharpCode.SharpZipLib.Zip;
 using GARVEDOR.Base.Lib;
+using GARVEDOR.Base.ENUM;
 using GARVEDOR.Model;
 
 #endregion
@@ -209,7 +210,7 @@ namespace GARVEDOR.Base.Controllers
 
                             // Only validates and converts the rows. Code 1000 returns them with
                             // per-row status and nothing is saved.
-                            o = JsonBack(new JsonRtn { code = 1000, obj = listExamUser });
+                            o = JsonBack(new JsonRtn { code = (long)JSONCode.OK, obj = listExamUser });
                             break;
                         case "lectbatch":
 
@@ -302,7 +303,7 @@ namespace GARVEDOR.Base.Controllers
                             {
                                 o = JsonBack(new JsonRtn
                                 {
-                                    code = 1000,
+                                    code = (long)JSONCode.OK,
                                     obj = listLect
                                 });
                                 break;
@@ -337,7 +338,7 @@ namespace GARVEDOR.Base.Controllers
                             {
                                 o = JsonBack(new JsonRtn
                                 {
-                                    code = 1000,
+                                    code = (long)JSONCode.OK,
                                     obj = listLect
                                 });
                                 break;
@@ -423,7 +424,7 @@ namespace GARVEDOR.Base.Controllers
                             {
                                 o = JsonBack(new JsonRtn
                                 {
-                                    code = 1000,
+                                    code = (long)JSONCode.OK,
                                     obj = listLect
                                 });
                                 break;
@@ -461,7 +462,7 @@ namespace GARVEDOR.Base.Controllers
                             {
                                 o = JsonBack(new JsonRtn
                                 {
-                                    code = 1000,
+                                    code = (long)JSONCode.OK,
                                     obj = listLect
                                 });
                                 break;
@@ -492,13 +493,13 @@ namespace GARVEDOR.Base.Controllers
                             {
                                 o = JsonBack(new JsonRtn
                                 {
-                                    code = 1000,
+                                    code = (long)JSONCode.OK,
                                     obj = listLect
                                 });
                                 break;
                             }
 
-                            o = JsonBack(new JsonRtn { code = 1000, obj = listLect });
+                            o = JsonBack(new JsonRtn { code = (long)JSONCode.OK, obj = listLect });
                             break;
                         case "ncs4batch":
                             var lstNCS4 = new ExcelToEntity(uploadfile).Read<NCS>(2, 1).ToList();
@@ -545,7 +546,7 @@ namespace GARVEDOR.Base.Controllers
 
                             if (lstNCS4.Count(w => w.value == "정상") < 1)
                             {
-                                o = JsonBack(new JsonRtn { code = 1000, obj = lstNCS4 });
+                                o = JsonBack(new JsonRtn { code = (long)JSONCode.OK, obj = lstNCS4 });
                                 break;
                             }
 
@@ -575,7 +576,7 @@ namespace GARVEDOR.Base.Controllers
 
                             if (lstNCS4.Count(w => w.value == "정상") < 1)
                             {
-                                o = JsonBack(new JsonRtn { code = 1000, obj = lstNCS4 });
+                                o = JsonBack(new JsonRtn { code = (long)JSONCode.OK, obj = lstNCS4 });
                                 break;
                             }
 
@@ -604,7 +605,7 @@ namespace GARVEDOR.Base.Controllers
                                 }
                             }
 
-                            o = JsonBack(new JsonRtn { code = 1000, obj = lstNCS4 });
+                            o = JsonBack(new JsonRtn { code = (long)JSONCode.OK, obj = lstNCS4 });
                             break;
                         case "userbatch":
 
@@ -1598,7 +1599,7 @@ namespace GARVEDOR.Base.Controllers
                                 }
                             }
                            
-                            o = JsonBack(new JsonRtn { code = 1000, obj = lstGradeUpload });
+                            o = JsonBack(new JsonRtn { code = (long)JSONCode.OK, obj = lstGradeUpload });
                             break;
                     }
                 }
