@@ -35,10 +35,10 @@ namespace GARVEDOR.Base.Controllers
                     switch (uploadjob)
                     {
                         case "examuserregbatch":
-                            var ds = new ExcelToEntity(uploadfile).Read<ExamUser>(2, 1).ToList();
-                            var dsAppend = Dao.Get<ExamUser>("exam.examusers", new Hashtable { { "exno", intval } });
+                            var uploadUsers = new ExcelToEntity(uploadfile).Read<ExamUser>(2, 1).ToList();
+                            var registeredUsers = Dao.Get<ExamUser>("exam.examusers", new Hashtable { { "exno", intval } });
 
-                            if (ds.Count() < 1)
+                            if (uploadUsers.Count() < 1)
                             {
                                 o = JsonBack(new JsonRtn { code = 1, msg = "데이터가 없습니다." });
                                 break;
@@ -46,7 +46,7 @@ namespace GARVEDOR.Base.Controllers
 
                             var idx = 1;
 
-                            foreach (var item in ds)
+                            foreach (var item in uploadUsers)
                             {
                                 item.rno = idx++;
                                 item.value = "정상";
@@ -59,14 +59,14 @@ namespace GARVEDOR.Base.Controllers
 
                                 // This compares untrimmed userids, so " a" and "a" are not treated
                                 // as duplicates. It is O(n²) over the sheet.
-                                if (ds.Where(w => w.userid == item.userid).Count() > 1)
+                                if (uploadUsers.Where(w => w.userid == item.userid).Count() > 1)
                                 {
 
                                     o = JsonBack(new JsonRtn { code = 1, msg = (idx - 1) + "번째 데이터의 대상자가 중복됩니다." });
                                     return o;
                                 }
 
-                                if (dsAppend.Where(w => w.userid == item.userid).Count() > 0)
+                                if (registeredUsers.Where(w => w.userid == item.userid).Count() > 0)
                                 {
 
                                     o = JsonBack(new JsonRtn { code = 1, msg = (idx - 1) + "번째 데이터의 회원이 이미 등록되어 있습니다." });
@@ -74,11 +74,11 @@ namespace GARVEDOR.Base.Controllers
                                 }
                             }
 
-                            var userids = string.Join(",", ds.Where(w => w.value == "정상").Select(s => ToSqlLiteral(s.userid)));
+                            var userids = string.Join(",", uploadUsers.Where(w => w.value == "정상").Select(s => ToSqlLiteral(s.userid)));
                             var users = Dao.Get<Users>("users.usersbyuserids",
                                            new Hashtable { { "usertype", 1 }, { "userids", userids } });
 
-                            foreach (var item in ds.Where(w => w.value == "정상").ToList())
+                            foreach (var item in uploadUsers.Where(w => w.value == "정상").ToList())
                             {
                                 var user = users.Where(w => w.userid == item.userid).FirstOrDefault();
                                 // A site admin may only enrol users from their own asno. Otherwise
@@ -97,7 +97,7 @@ namespace GARVEDOR.Base.Controllers
 
                             // First() throws if the exam does not exist, and the catch reports it.
                             var oExam = Dao.Get<Exam>("exam.exams", new Hashtable { { "exno", intval } }).First();
-                            var listExam = new ExamUser
+                            var examUserBatch = new ExamUser
                             {
                                 exno = intval,
                                 uip = GetUserIP(),
@@ -107,13 +107,13 @@ namespace GARVEDOR.Base.Controllers
                                 Ds = new List<ExamUser>()
                             };
 
-                            foreach (var item in ds.Where(w => w.value == "정상"))
+                            foreach (var item in uploadUsers.Where(w => w.value == "정상"))
                             {
                                 // Rows without a resolved userno are silently left out of the
                                 // saved batch.
                                 if (item.userno > 0)
                                 {
-                                    listExam.Ds.Add(new ExamUser
+                                    examUserBatch.Ds.Add(new ExamUser
                                     {
                                         userno = item.userno,
                                         status = 1,
@@ -123,7 +123,7 @@ namespace GARVEDOR.Base.Controllers
                                 }
                             }
 
-                            o = JsonOK(Dao.Save<ExamUser>("exam.examuser.regbatch", listExam), false);
+                            o = JsonOK(Dao.Save<ExamUser>("exam.examuser.regbatch", examUserBatch), false);
 
                             break;
                         case "examuserbatch":
@@ -580,27 +580,27 @@ namespace GARVEDOR.Base.Controllers
                                 break;
                             }
 
-                            var surveys = lstNCS4.Where(w => w.value == "정상")
+                            var ndnos = lstNCS4.Where(w => w.value == "정상")
                                                     .Select(s => s.ndno)
                                                     .Distinct();
 
                             // Queries once per distinct parent ndno. Existing unit codes are
                             // matched as ",code," to avoid partial hits, such as 12 within 123.
-                            foreach (var item in surveys)
+                            foreach (var ndno in ndnos)
                             {
                                 var lstNCS4Exist = Dao.Get<NCS>("cm.ncs4.check",
                                                 new Hashtable
                                                 {
-                                            { "ndno", item },
-                                            { "ucodes", string.Join(",", lstNCS4.Where(w => w.ndno== item).Select(s => ToSqlLiteral(s.ncscode))) }
+                                            { "ndno", ndno },
+                                            { "ucodes", string.Join(",", lstNCS4.Where(w => w.ndno== ndno).Select(s => ToSqlLiteral(s.ncscode))) }
                                                 });
 
                                 if (lstNCS4Exist.Count() > 0)
                                 {
                                     var strUcodes = "," + string.Join(",", lstNCS4Exist.Select(s => s.ucode)) + ",";
-                                    foreach (var item2 in lstNCS4.Where(w => w.ndno == item && strUcodes.Contains("," + w.ncscode + ",")))
+                                    foreach (var row in lstNCS4.Where(w => w.ndno == ndno && strUcodes.Contains("," + w.ncscode + ",")))
                                     {
-                                        item2.value = "중복";
+                                        row.value = "중복";
                                     }
                                 }
                             }
