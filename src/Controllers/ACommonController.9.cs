@@ -609,8 +609,7 @@ namespace GARVEDOR.Base.Controllers
                             break;
                         case "userbatch":
 
-                            var t10 = new ExcelToEntity(uploadfile).Read<Users>(2, 1).ToList();
-                            var lstUser = t10.ToList();
+                            var lstUser = new ExcelToEntity(uploadfile).Read<Users>(2, 1).ToList();
 
                             // The required-field message does not name asno2, although a blank
                             // asno2 also triggers it.
@@ -625,7 +624,7 @@ namespace GARVEDOR.Base.Controllers
                                 string userid = item.userid;
                                 string handphone = item.mobile;
                                 string telno = item.telno;
-                                int num = 0;
+                                int number = 0;
 
                                 if (userid.Trim().Length < 4)
                                 {
@@ -636,14 +635,14 @@ namespace GARVEDOR.Base.Controllers
                                 // The digits must fit Int32. An 11-digit mobile with a leading 0,
                                 // such as 010 followed by 8 digits, is at most about 1.1e9, which
                                 // fits. A longer number fails and is reported as non-numeric.
-                                if (!string.IsNullOrEmpty(item.mobile.Trim()) && !Int32.TryParse((handphone.Trim() ?? "").Replace("-", ""), out num))
+                                if (!string.IsNullOrEmpty(item.mobile.Trim()) && !Int32.TryParse((handphone.Trim() ?? "").Replace("-", ""), out number))
                                 {
                                     o = JsonBack(new JsonRtn { code = 1, msg = "핸드폰 번호는 - 를 제외한 숫자만 입력하여야 합니다. 확인 후 다시 업로드해주세요. ", obj = "" });
                                     return o;
                                 }
 
                                 // A blank telno reads as "" (ExcelToEntity) and is not checked.
-                                if (!String.IsNullOrEmpty(item.telno.Trim()) && !Int32.TryParse((telno.Trim() ?? "").Replace("-", ""), out num))
+                                if (!String.IsNullOrEmpty(item.telno.Trim()) && !Int32.TryParse((telno.Trim() ?? "").Replace("-", ""), out number))
                                 {
                                     o = JsonBack(new JsonRtn { code = 1, msg = "연락처는 - 를 제외한 숫자만 입력하여야 합니다. 확인 후 다시 업로드해주세요. ", obj = "" });
                                     return o;
@@ -652,29 +651,29 @@ namespace GARVEDOR.Base.Controllers
 
                             // This first query's result is replaced immediately by the next
                             // assignment.
-                            var t1 = Dao.Get<Users>("users.usersall", new Hashtable { });
+                            var existingUsers = Dao.Get<Users>("users.usersall", new Hashtable { });
 
-                            var tmp90 = string.Join(",", lstUser.Select(s => ToSqlLiteral(s.userid)).Distinct());
-                            t1 = Dao.Get<Users>("users.batchcheck", new Hashtable {
-                                    { "userids",tmp90 }
+                            var sheetUserids = string.Join(",", lstUser.Select(s => ToSqlLiteral(s.userid)).Distinct());
+                            existingUsers = Dao.Get<Users>("users.batchcheck", new Hashtable {
+                                    { "userids",sheetUserids }
                                 });
 
                             // Any existing userid rejects the whole batch and lists the clashes.
                             // Duplicates inside the sheet itself are not checked here.
-                            if (t1.Count() > 0)
+                            if (existingUsers.Count() > 0)
                             {
-                                o = JsonBack(new JsonRtn { code = 1, msg = "이미 등록된 아이디가 있습니다.<br />" + string.Join(",", t1.Select(s => s.userid)), obj = "" });
+                                o = JsonBack(new JsonRtn { code = 1, msg = "이미 등록된 아이디가 있습니다.<br />" + string.Join(",", existingUsers.Select(s => s.userid)), obj = "" });
                                 break;
                             }
 
-                            var tmp91 = string.Join(",", lstUser.Select(s => ToSqlLiteral(s.email)).Distinct());
-                            t1 = Dao.Get<Users>("users.batchcheck", new Hashtable {
-                                    { "emails",tmp91 }
+                            var sheetEmails = string.Join(",", lstUser.Select(s => ToSqlLiteral(s.email)).Distinct());
+                            existingUsers = Dao.Get<Users>("users.batchcheck", new Hashtable {
+                                    { "emails",sheetEmails }
                                 });
 
-                            if (t1.Count() > 0)
+                            if (existingUsers.Count() > 0)
                             {
-                                o = JsonBack(new JsonRtn { code = 1, msg = "이미 등록된 이메일주소가 있습니다.<br />" + string.Join(",", t1.Select(s => s.email)), obj = "" });
+                                o = JsonBack(new JsonRtn { code = 1, msg = "이미 등록된 이메일주소가 있습니다.<br />" + string.Join(",", existingUsers.Select(s => s.email)), obj = "" });
                                 break;
                             }
 
@@ -699,17 +698,17 @@ namespace GARVEDOR.Base.Controllers
                                 item.uduty = String.IsNullOrEmpty(item.uduty) ? "" : item.uduty;
                             }
 
-                            var data1 = new Users { Us = lstUser, uno = SUserInfo.UserNo, uip = GetUserIP() };
+                            var userBatch = new Users { Us = lstUser, uno = SUserInfo.UserNo, uip = GetUserIP() };
 
-                            o = JsonOK(Dao.Save<Users>("users.batch", data1), false);
+                            o = JsonOK(Dao.Save<Users>("users.batch", userBatch), false);
                             break;
                         case "cminningbatch":
                             // When intval2 is 0, the batch is refused if the course already has
                             // enrolments. The same mode also normalises offline dates below.
                             if (intval2 == 0)
                             {
-                                var ccount = Dao.Get<int>("lect.check.count", new Hashtable { { "cmno", intval } }).First();
-                                if (ccount > 0)
+                                var lectCount = Dao.Get<int>("lect.check.count", new Hashtable { { "cmno", intval } }).First();
+                                if (lectCount > 0)
                                 {
                                     o = JsonBack(new JsonRtn { code = 1, msg = "수강신청인원이 있을 경우 사용이 불가능합니다. 개별회차 등록/수정기능을 이용해주세요.", obj = "" });
                                     break;
@@ -746,7 +745,7 @@ namespace GARVEDOR.Base.Controllers
                                 },
                                 { "isuse", 1 }
                             });
-                            var iList = Dao.Get<int>("cm.cminnigscd.exists", new Hashtable { { "cmno", intval } });
+                            var scheduleExists = Dao.Get<int>("cm.cminnigscd.exists", new Hashtable { { "cmno", intval } });
                             var cmseq = "";
                             var cshape = Dao.Get<CM>("cm.cmcshape", new Hashtable { { "cmno", intval } }).FirstOrDefault();
 
@@ -763,9 +762,9 @@ namespace GARVEDOR.Base.Controllers
                                         // Offline dates are reformatted as yyyy-MM-dd. An
                                         // unparseable date becomes "", which the learning-point
                                         // check rejects when intval2 is 0 or 1.
-                                        if (DateTime.TryParse(item.col16, out DateTime tmpDtVal))
+                                        if (DateTime.TryParse(item.col16, out DateTime offlineDate))
                                         {
-                                            item.col16 = tmpDtVal.ToString("yyyy-MM-dd");
+                                            item.col16 = offlineDate.ToString("yyyy-MM-dd");
                                         }
                                         else
                                         {
@@ -776,7 +775,7 @@ namespace GARVEDOR.Base.Controllers
                                 // The schedule-exists check runs inside the loop but ends the
                                 // request on the first row. An empty upload skips it and saves an
                                 // empty batch.
-                                if (iList.FirstOrDefault() > 0)
+                                if (scheduleExists.FirstOrDefault() > 0)
                                 {
                                     o = JsonBack(new JsonRtn { code = 1, msg = "교육일정이 등록되어 있어 회차 일괄등록이 불가합니다." });
                                     return o;
