@@ -890,38 +890,38 @@ namespace GARVEDOR.Base.Controllers
                             o = JsonOK(Dao.Save<CMInning>("cm.cminning.batch", oCMInning), false);
                             break;
                         case "questionbatch":
-                            var t4 = new ExcelToEntity(uploadfile).Read<Question>(2, 1).ToList();
+                            var questions = new ExcelToEntity(uploadfile).Read<Question>(2, 1).ToList();
                             var rno = 1;
 
 
-                            if (t4.Count() > 1000)
+                            if (questions.Count() > 1000)
                             {
                                 o = JsonBack(new JsonRtn { code = 1, msg = "1000개 이하의 데이터만 업로드해주세요.", obj = "" });
                                 break;
                             }
 
 
-                            var cmnos = Dao.Get<CM>("cm.cms", new Hashtable { { "ismaster", 1 }, { "orderby", "a.cname" } });
+                            var masterCourses = Dao.Get<CM>("cm.cms", new Hashtable { { "ismaster", 1 }, { "orderby", "a.cname" } });
 
 
-                            var strCmnos = String.Join("", cmnos.Select(s => "," + s.cmno + ",")) ?? "";
+                            var strCmnos = String.Join("", masterCourses.Select(s => "," + s.cmno + ",")) ?? "";
 
                             // Each cmno2 must appear as ",n," in the comma-wrapped course list. A
                             // blank cmno2 looks for ",," and only passes if adjacent entries
                             // happen to create it.
                             if (strCmnos != ""
-                                && t4.Count(w => !("," + strCmnos + ",").Contains(("," + w.cmno2 + ","))) > 0)
+                                && questions.Count(w => !("," + strCmnos + ",").Contains(("," + w.cmno2 + ","))) > 0)
                             {
 
-                                o = JsonBack(new JsonRtn { code = 1, msg = "존재하지 않는 과정코드입니다." + String.Join(", ", t4.Where(w => !("," + strCmnos + ",").Contains(("," + w.cmno2 + ","))).Select(s => s.cmno2)), obj = "" });
+                                o = JsonBack(new JsonRtn { code = 1, msg = "존재하지 않는 과정코드입니다." + String.Join(", ", questions.Where(w => !("," + strCmnos + ",").Contains(("," + w.cmno2 + ","))).Select(s => s.cmno2)), obj = "" });
                                 break;
                             }
 
-                            foreach (var v1 in t4.ToList())
+                            foreach (var question in questions.ToList())
                             {
 
 
-                                if (String.IsNullOrEmpty(v1.qtext))
+                                if (String.IsNullOrEmpty(question.qtext))
                                 {
                                     o = JsonBack(new JsonRtn { code = 1, msg = "문제는 필수값입니다. " + rno + "번째 문제를 확인해주세요" });
                                     return o;
@@ -929,13 +929,13 @@ namespace GARVEDOR.Base.Controllers
 
                                 // Multiple choice (atype 0) needs option 1, option 2 and an
                                 // answer, ignoring spaces (a blank cell reads as "").
-                                if (v1.atype == 0 && (String.IsNullOrEmpty(v1.qitext1.Replace(" ", "")) || String.IsNullOrEmpty(v1.qitext2.Replace(" ", "")) || String.IsNullOrEmpty(v1.isrights.Replace(" ", ""))))
+                                if (question.atype == 0 && (String.IsNullOrEmpty(question.qitext1.Replace(" ", "")) || String.IsNullOrEmpty(question.qitext2.Replace(" ", "")) || String.IsNullOrEmpty(question.isrights.Replace(" ", ""))))
                                 {
                                     o = JsonBack(new JsonRtn { code = 1, msg = "객관식은 최소한 보기 2개와 답을 입력해야합니다. " + rno + "번째 문제를 확인해주세요" });
                                     return o;
                                 }
 
-                                if (v1.atype == 1 && String.IsNullOrEmpty(v1.qitext1.Replace(" ", "")))
+                                if (question.atype == 1 && String.IsNullOrEmpty(question.qitext1.Replace(" ", "")))
                                 {
                                     o = JsonBack(new JsonRtn { code = 1, msg = "주관식과 단답형은 답을 입력해야합니다. " + rno + "번째 문제를 확인해주세요" });
                                     return o;
@@ -946,12 +946,12 @@ namespace GARVEDOR.Base.Controllers
 
                             var comCodes = Dao.Get<ComCode>("sys.comcode.list", new Hashtable { { "all", 1 } });
 
-                            var diffs = t4.Where(w => !string.IsNullOrEmpty(w.qdiffname.Trim())).ToList().Select(s => s.qdiffname).Distinct();
-                            var classcodes11 = t4.Where(w => !string.IsNullOrEmpty(w.ccname1.Trim())).ToList().Select(s => s.ccname1).Distinct();
-                            var classcodes12 = t4.Where(w => !string.IsNullOrEmpty(w.ccname2.Trim())).ToList().Select(s => s.ccname2).Distinct();
-                            var classcodes13 = t4.Where(w => !string.IsNullOrEmpty(w.ccname3.Trim())).ToList().Select(s => s.ccname3).Distinct();
-                            var classcodes14 = t4.Where(w => !string.IsNullOrEmpty(w.ccname4.Trim())).ToList().Select(s => s.ccname4).Distinct();
-                            var classcodes15 = t4.Where(w => !string.IsNullOrEmpty(w.ccname5.Trim())).ToList().Select(s => s.ccname5).Distinct();
+                            var diffs = questions.Where(w => !string.IsNullOrEmpty(w.qdiffname.Trim())).ToList().Select(s => s.qdiffname).Distinct();
+                            var classcodes11 = questions.Where(w => !string.IsNullOrEmpty(w.ccname1.Trim())).ToList().Select(s => s.ccname1).Distinct();
+                            var classcodes12 = questions.Where(w => !string.IsNullOrEmpty(w.ccname2.Trim())).ToList().Select(s => s.ccname2).Distinct();
+                            var classcodes13 = questions.Where(w => !string.IsNullOrEmpty(w.ccname3.Trim())).ToList().Select(s => s.ccname3).Distinct();
+                            var classcodes14 = questions.Where(w => !string.IsNullOrEmpty(w.ccname4.Trim())).ToList().Select(s => s.ccname4).Distinct();
+                            var classcodes15 = questions.Where(w => !string.IsNullOrEmpty(w.ccname5.Trim())).ToList().Select(s => s.ccname5).Distinct();
 
                             var strDiff = "";
                             var strClass1="";
@@ -1029,7 +1029,7 @@ namespace GARVEDOR.Base.Controllers
                                 break;
                             }
 
-                            foreach (var item in t4.ToList())
+                            foreach (var item in questions.ToList())
                             {
                                 item.cmno = String.IsNullOrEmpty(item.cmno2) ? (int?)null : GetInt(item.cmno2);
 
@@ -1157,57 +1157,57 @@ namespace GARVEDOR.Base.Controllers
                                 item.rightcount = item.QIs.Count(w => w.isright == 1);
                             }
 
-                            o = JsonOK(Dao.SaveQuestionBatch(t4, SUserInfo.UserNo, GetUserIP()), false);
+                            o = JsonOK(Dao.SaveQuestionBatch(questions, SUserInfo.UserNo, GetUserIP()), false);
                             break;
                         case "contentsbatch":
-                            var t21 = new ExcelToEntity(uploadfile).Read<CT>(2, 1).ToList();
+                            var contentRows = new ExcelToEntity(uploadfile).Read<CT>(2, 1).ToList();
 
-                            if (t21.Count() > 1000)
+                            if (contentRows.Count() > 1000)
                             {
                                 o = JsonBack(new JsonRtn { code = 1, msg = "1000개 이하의 데이터만 업로드해주세요.", obj = "" });
                                 break;
                             }
 
 
-                            var cmnos21 = Dao.Get<CM>("cm.cms", new Hashtable
+                            var masterCourses21 = Dao.Get<CM>("cm.cms", new Hashtable
                             {
                                 {"ismaster" ,1},
                                 { "orderby", "a.cname" },
                                 {"cshapes", "0,2" }
                             });
 
-                            var strCmnos21 = String.Join("", cmnos21.Select(s => "," + s.cmno + ",")) ?? "";
+                            var strCmnos21 = String.Join("", masterCourses21.Select(s => "," + s.cmno + ",")) ?? "";
 
                             // An empty course list disables this check entirely. When it applies,
                             // each cmno2 must appear as ",n," in the joined list. For example,
                             // with courses 3 and 12, strCmnos is ",3,,12," and ",1," does not
                             // match inside it.
                             if (strCmnos21 != ""
-                                && t21.Count(w => !("," + strCmnos21 + ",").Contains(("," + w.cmno2 + ","))) > 0)
+                                && contentRows.Count(w => !("," + strCmnos21 + ",").Contains(("," + w.cmno2 + ","))) > 0)
                             {
 
-                                o = JsonBack(new JsonRtn { code = 1, msg = "존재하지 않는 과정코드입니다." + String.Join(", ", t21.Where(w => !("," + strCmnos21 + ",").Contains(("," + w.cmno2 + ","))).Select(s => s.cmno2)), obj = "" });
+                                o = JsonBack(new JsonRtn { code = 1, msg = "존재하지 않는 과정코드입니다." + String.Join(", ", contentRows.Where(w => !("," + strCmnos21 + ",").Contains(("," + w.cmno2 + ","))).Select(s => s.cmno2)), obj = "" });
                                 break;
                             }
 
-                            if (t21.Count(w => string.IsNullOrEmpty(w.cpname)) > 0)
+                            if (contentRows.Count(w => string.IsNullOrEmpty(w.cpname)) > 0)
                             {
                                 o = JsonBack(new JsonRtn { code = 1, msg = "페이지제목이 비어있는 행이 있습니다." });
                                 break;
                             }
-                            if (t21.Count(w => string.IsNullOrEmpty(w.srcp)) > 0)
+                            if (contentRows.Count(w => string.IsNullOrEmpty(w.srcp)) > 0)
                             {
                                 o = JsonBack(new JsonRtn { code = 1, msg = "PC URL이 비어있는 행이 있습니다." });
                                 break;
                             }
-                            if (t21.Count(w => string.IsNullOrEmpty(w.srcm)) > 0)
+                            if (contentRows.Count(w => string.IsNullOrEmpty(w.srcm)) > 0)
                             {
                                 o = JsonBack(new JsonRtn { code = 1, msg = "Mobile URL이 비어있는 행이 있습니다." });
                                 break;
                             }
                             // A row that starts a content item (non-empty ctindex) must state
                             // isuse. Page-only rows may leave it blank.
-                            if (t21.Count(w => !string.IsNullOrEmpty(w.ctindex) && string.IsNullOrEmpty(w.isuse2)) > 0)
+                            if (contentRows.Count(w => !string.IsNullOrEmpty(w.ctindex) && string.IsNullOrEmpty(w.isuse2)) > 0)
                             {
                                 o = JsonBack(new JsonRtn { code = 1, msg = "콘텐츠 사용여부가 비어있는 행이 있습니다." });
                                 break;
@@ -1215,12 +1215,12 @@ namespace GARVEDOR.Base.Controllers
 
                             var comCodes21 = Dao.Get<ComCode>("sys.comcode.list", new Hashtable { { "all", 1 } });
 
-                            var diffs21 = t21.Where(w => !string.IsNullOrEmpty(w.qdiffname)).Select(s => s.qdiffname).Distinct();
-                            var classcodes211 = t21.Where(w => !string.IsNullOrEmpty(w.ccname1)).Select(s => s.ccname1).Distinct();
-                            var classcodes212 = t21.Where(w => !string.IsNullOrEmpty(w.ccname2)).Select(s => s.ccname2).Distinct();
-                            var classcodes213 = t21.Where(w => !string.IsNullOrEmpty(w.ccname3)).Select(s => s.ccname3).Distinct();
-                            var classcodes214 = t21.Where(w => !string.IsNullOrEmpty(w.ccname4)).Select(s => s.ccname4).Distinct();
-                            var classcodes215 = t21.Where(w => !string.IsNullOrEmpty(w.ccname5)).Select(s => s.ccname5).Distinct();
+                            var diffs21 = contentRows.Where(w => !string.IsNullOrEmpty(w.qdiffname)).Select(s => s.qdiffname).Distinct();
+                            var classcodes211 = contentRows.Where(w => !string.IsNullOrEmpty(w.ccname1)).Select(s => s.ccname1).Distinct();
+                            var classcodes212 = contentRows.Where(w => !string.IsNullOrEmpty(w.ccname2)).Select(s => s.ccname2).Distinct();
+                            var classcodes213 = contentRows.Where(w => !string.IsNullOrEmpty(w.ccname3)).Select(s => s.ccname3).Distinct();
+                            var classcodes214 = contentRows.Where(w => !string.IsNullOrEmpty(w.ccname4)).Select(s => s.ccname4).Distinct();
+                            var classcodes215 = contentRows.Where(w => !string.IsNullOrEmpty(w.ccname5)).Select(s => s.ccname5).Distinct();
 
                             var strDiff4 = "";
                             var strClass1_4 = "";
@@ -1299,18 +1299,18 @@ namespace GARVEDOR.Base.Controllers
 
                             // ccode must be unique within the upload, among rows that have a
                             // course code. It is checked before the database lookup below.
-                            if (t21.Where(w => !string.IsNullOrEmpty(w.cmno2) && !string.IsNullOrEmpty(w.ccode)).GroupBy(g => g.ccode).Where(w => w.Count() > 1).Count() > 0)
+                            if (contentRows.Where(w => !string.IsNullOrEmpty(w.cmno2) && !string.IsNullOrEmpty(w.ccode)).GroupBy(g => g.ccode).Where(w => w.Count() > 1).Count() > 0)
                             {
-                                o = JsonBack(new JsonRtn { code = 1, msg = "콘텐츠코드가 중복입니다." + String.Join(", ", t21.Where(w => !string.IsNullOrEmpty(w.cmno2) && w.ccode != null).GroupBy(g => g.ccode).Where(w => w.Count() > 1).Select(s => s.Key)) });
+                                o = JsonBack(new JsonRtn { code = 1, msg = "콘텐츠코드가 중복입니다." + String.Join(", ", contentRows.Where(w => !string.IsNullOrEmpty(w.cmno2) && w.ccode != null).GroupBy(g => g.ccode).Where(w => w.Count() > 1).Select(s => s.Key)) });
                                 break;
                             }
 
                             IList<Data> validCheck = new List<Data>();
-                            if (t21.Count(w => !string.IsNullOrEmpty(w.ccode)) > 0)
+                            if (contentRows.Count(w => !string.IsNullOrEmpty(w.ccode)) > 0)
                             {
                                 validCheck = Dao.Get<Data>("cm.check.ctccode", new Hashtable
                                 {
-                                    {"ccodes", string.Join(",", t21.Where(w=>!string.IsNullOrEmpty(w.cmno2)&& !string.IsNullOrEmpty(w.ccode))
+                                    {"ccodes", string.Join(",", contentRows.Where(w=>!string.IsNullOrEmpty(w.cmno2)&& !string.IsNullOrEmpty(w.ccode))
                                         .Select(s=>ToSqlLiteral(s.ccode)).Distinct()) }
                                 });
                             }
@@ -1324,19 +1324,19 @@ namespace GARVEDOR.Base.Controllers
                             // -1 serves as the "no content yet" marker. GetInt results are
                             // compared to it, so an index that parses to -1 would not start a new
                             // item.
-                            var tmpIdx211 = -1;
-                            var strIP211 = GetUserIP();
+                            var currentIndex = -1;
+                            var userIP = GetUserIP();
                             // Consecutive rows that share a ctindex form one content item with
                             // several pages. A row with a new non-empty ctindex starts a new item.
                             // A blank ctindex appends a page to the previous item. If the first
                             // row has a blank ctindex, indexing listAddContents[-1] throws, which
                             // is caught as an error reply.
-                            foreach (var item in t21.ToList())
+                            foreach (var item in contentRows.ToList())
                             {
                                 if (!String.IsNullOrEmpty(item.ctindex)
-                                    && GetInt(item.ctindex) != tmpIdx211)
+                                    && GetInt(item.ctindex) != currentIndex)
                                 {
-                                    tmpIdx211 = GetInt(item.ctindex);
+                                    currentIndex = GetInt(item.ctindex);
 
                                     listAddContents.Add(new CT
                                     {
@@ -1355,7 +1355,7 @@ namespace GARVEDOR.Base.Controllers
                                         ismenu = GetInt(item.ismenu2),
                                         isuse = GetInt(item.isuse2),
                                         uno = SUserInfo.UserNo,
-                                        uip = strIP211
+                                        uip = userIP
                                     });
 
                                     listAddContents[listAddContents.Count - 1].Ds = new List<CTPage>();
@@ -1374,29 +1374,29 @@ namespace GARVEDOR.Base.Controllers
                                 // example, 1,2,2 fails as a duplicate and 1,3 fails as
                                 // non-sequential.
                                 var pattern = ",";
-                                var cc = 0;
-                                foreach (var ck in listAddContents[listAddContents.Count - 1].Ds)
+                                var pageNo = 0;
+                                foreach (var page in listAddContents[listAddContents.Count - 1].Ds)
                                 {
-                                    cc++;
+                                    pageNo++;
                                     // pattern still equals "," only on the first page, so this
                                     // enforces that the first page is 1.
-                                    if (pattern == "," && ck.pseq != 1)
+                                    if (pattern == "," && page.pseq != 1)
                                     {
                                         o = JsonBack(new JsonRtn { code = 1, msg = "페이지순서는 1부터 시작해야합니다." });
                                         return o;
                                     }
-                                    if (pattern.Contains("," + ck.pseq + ","))
+                                    if (pattern.Contains("," + page.pseq + ","))
                                     {
                                         o = JsonBack(new JsonRtn { code = 1, msg = "페이지순서가 중복되었습니다." });
                                         return o;
                                     }
-                                    if (cc != ck.pseq)
+                                    if (pageNo != page.pseq)
                                     {
                                         o = JsonBack(new JsonRtn { code = 1, msg = "페이지순서는 순차값이어야합니다." });
                                         return o;
                                     }
 
-                                    pattern += ck.pseq + ",";
+                                    pattern += page.pseq + ",";
                                 }
 
 
