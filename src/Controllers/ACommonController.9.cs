@@ -1405,15 +1405,15 @@ namespace GARVEDOR.Base.Controllers
                             o = JsonOK(Dao.SaveContentsBatch(listAddContents), false);
                             break;
                         case "documentbatch":
-                            var t3 = new ExcelToEntity(uploadfile).Read<Document>(2, 1).ToList();
-                            if (t3.Count() < 1)
+                            var documents = new ExcelToEntity(uploadfile).Read<Document>(2, 1).ToList();
+                            if (documents.Count() < 1)
                             {
                                 o = JsonBack(new JsonRtn { code = 1, msg = "데이터가 없습니다." });
                                 break;
                             }
                             var rnnum = 1;
 
-                            foreach (var item in t3)
+                            foreach (var item in documents)
                             {
                                 item.userpno = item.userpno.Replace("-", "");
                                 item.ssdatestring = item.ssdatestring.Replace("-", "").Trim();
@@ -1469,32 +1469,32 @@ namespace GARVEDOR.Base.Controllers
                                 }
                             }
 
-                            var t1s3 = 0;
-                            var cnt1 = 0;
-                            var cntAll = 5;
-                            var lstUser3 = new List<Document>();
+                            var savedCount = 0;
+                            var chunkCount = 0;
+                            var chunkMax = 5;
+                            var chunk = new List<Document>();
 
-                            // Saves in chunks. cnt1 reaches cntAll + 1 before a flush, so each
+                            // Saves in chunks. chunkCount reaches chunkMax + 1 before a flush, so each
                             // full chunk holds 6 rows, and 13 rows are saved as 6 + 6 + 1. The
                             // trailing block saves the remainder.
-                            foreach (var item5 in t3)
+                            foreach (var document in documents)
                             {
-                                cnt1 += 1;
-                                lstUser3.Add(item5);
-                                if (cnt1 > cntAll)
+                                chunkCount += 1;
+                                chunk.Add(document);
+                                if (chunkCount > chunkMax)
                                 {
-                                    t1s3 += Dao.Save("cr.documnetspast.batch", new Hashtable { { "Ds", lstUser3 } });
-                                    cnt1 = 0;
-                                    lstUser3 = new List<Document>();
+                                    savedCount += Dao.Save("cr.documnetspast.batch", new Hashtable { { "Ds", chunk } });
+                                    chunkCount = 0;
+                                    chunk = new List<Document>();
                                 }
                             }
                             // Saves any leftover rows that did not fill a whole chunk. Nothing is
                             // saved twice, because the list is replaced after each flush.
-                            if (lstUser3.Count() > 0)
+                            if (chunk.Count() > 0)
                             {
-                                t1s3 += Dao.Save("cr.documnetspast.batch", new Hashtable { { "Ds", lstUser3 } });
+                                savedCount += Dao.Save("cr.documnetspast.batch", new Hashtable { { "Ds", chunk } });
                             }
-                            o = JsonOK(t1s3, false);
+                            o = JsonOK(savedCount, false);
                             break;
                         case "gradeuploadbatch":
                             var lstGradeUpload = new ExcelToEntity(uploadfile).Read<Lect>(2, 1).ToList();
