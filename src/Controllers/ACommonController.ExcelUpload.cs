@@ -8,6 +8,7 @@ using System.Web;
 using System.Web.Mvc;
 using ICSharpCode.SharpZipLib.Zip;
 using GARVEDOR.Base.Lib;
+using GARVEDOR.Base.ENUM;
 using GARVEDOR.Model;
 
 #endregion
@@ -34,10 +35,10 @@ namespace GARVEDOR.Base.Controllers
                     switch (uploadjob)
                     {
                         case "examuserregbatch":
-                            var ds = new ExcelToEntity(uploadfile).Read<ExamUser>(2, 1).ToList();
-                            var dsAppend = ((GARVEDOR.Frame.Dao)Dao).Get<ExamUser>("exam.examusers", new Hashtable { { "exno", intval } });
+                            var uploadUsers = new ExcelToEntity(uploadfile).Read<ExamUser>(2, 1).ToList();
+                            var registeredUsers = Dao.Get<ExamUser>("exam.examusers", new Hashtable { { "exno", intval } });
 
-                            if (ds.Count() < 1)
+                            if (uploadUsers.Count() < 1)
                             {
                                 o = JsonBack(new JsonRtn { code = 1, msg = "데이터가 없습니다." });
                                 break;
@@ -45,7 +46,7 @@ namespace GARVEDOR.Base.Controllers
 
                             var idx = 1;
 
-                            foreach (var item in ds)
+                            foreach (var item in uploadUsers)
                             {
                                 item.rno = idx++;
                                 item.value = "정상";
@@ -58,14 +59,14 @@ namespace GARVEDOR.Base.Controllers
 
                                 // This compares untrimmed userids, so " a" and "a" are not treated
                                 // as duplicates. It is O(n²) over the sheet.
-                                if (ds.Where(w => w.userid == item.userid).Count() > 1)
+                                if (uploadUsers.Where(w => w.userid == item.userid).Count() > 1)
                                 {
 
                                     o = JsonBack(new JsonRtn { code = 1, msg = (idx - 1) + "번째 데이터의 대상자가 중복됩니다." });
                                     return o;
                                 }
 
-                                if (dsAppend.Where(w => w.userid == item.userid).Count() > 0)
+                                if (registeredUsers.Where(w => w.userid == item.userid).Count() > 0)
                                 {
 
                                     o = JsonBack(new JsonRtn { code = 1, msg = (idx - 1) + "번째 데이터의 회원이 이미 등록되어 있습니다." });
@@ -73,11 +74,11 @@ namespace GARVEDOR.Base.Controllers
                                 }
                             }
 
-                            var userids = string.Join(",", ds.Where(w => w.value == "정상").Select(s => ToSqlLiteral(s.userid)));
-                            var users = ((GARVEDOR.Frame.Dao)Dao).Get<Users>("users.usersbyuserids",
+                            var userids = string.Join(",", uploadUsers.Where(w => w.value == "정상").Select(s => ToSqlLiteral(s.userid)));
+                            var users = Dao.Get<Users>("users.usersbyuserids",
                                            new Hashtable { { "usertype", 1 }, { "userids", userids } });
 
-                            foreach (var item in ds.Where(w => w.value == "정상").ToList())
+                            foreach (var item in uploadUsers.Where(w => w.value == "정상").ToList())
                             {
                                 var user = users.Where(w => w.userid == item.userid).FirstOrDefault();
                                 // A site admin may only enrol users from their own asno. Otherwise
@@ -95,8 +96,8 @@ namespace GARVEDOR.Base.Controllers
                             }
 
                             // First() throws if the exam does not exist, and the catch reports it.
-                            var oExam = ((GARVEDOR.Frame.Dao)Dao).Get<Exam>("exam.exams", new Hashtable { { "exno", intval } }).First();
-                            var listExam = new ExamUser
+                            var oExam = Dao.Get<Exam>("exam.exams", new Hashtable { { "exno", intval } }).First();
+                            var examUserBatch = new ExamUser
                             {
                                 exno = intval,
                                 uip = GetUserIP(),
@@ -106,13 +107,13 @@ namespace GARVEDOR.Base.Controllers
                                 Ds = new List<ExamUser>()
                             };
 
-                            foreach (var item in ds.Where(w => w.value == "정상"))
+                            foreach (var item in uploadUsers.Where(w => w.value == "정상"))
                             {
                                 // Rows without a resolved userno are silently left out of the
                                 // saved batch.
                                 if (item.userno > 0)
                                 {
-                                    listExam.Ds.Add(new ExamUser
+                                    examUserBatch.Ds.Add(new ExamUser
                                     {
                                         userno = item.userno,
                                         status = 1,
@@ -122,7 +123,7 @@ namespace GARVEDOR.Base.Controllers
                                 }
                             }
 
-                            o = JsonOK(((GARVEDOR.Frame.Dao)Dao).Save<ExamUser>("exam.examuser.regbatch", listExam), false);
+                            o = JsonOK(Dao.Save<ExamUser>("exam.examuser.regbatch", examUserBatch), false);
 
                             break;
                         case "examuserbatch":
@@ -141,7 +142,7 @@ namespace GARVEDOR.Base.Controllers
                                 break;
                             }
 
-                            var listAppendExam = ((GARVEDOR.Frame.Dao)Dao).Get<ExamUser>("exam.examusers",
+                            var listAppendExam = Dao.Get<ExamUser>("exam.examusers",
                                 new Hashtable
                                 {
                                     { "exno", intval },
@@ -209,7 +210,7 @@ namespace GARVEDOR.Base.Controllers
 
                             // Only validates and converts the rows. Code 1000 returns them with
                             // per-row status and nothing is saved.
-                            o = JsonBack(new JsonRtn { code = 1000, obj = listExamUser });
+                            o = JsonBack(new JsonRtn { code = (long)JSONCode.OK, obj = listExamUser });
                             break;
                         case "lectbatch":
 
@@ -302,7 +303,7 @@ namespace GARVEDOR.Base.Controllers
                             {
                                 o = JsonBack(new JsonRtn
                                 {
-                                    code = 1000,
+                                    code = (long)JSONCode.OK,
                                     obj = listLect
                                 });
                                 break;
@@ -312,7 +313,7 @@ namespace GARVEDOR.Base.Controllers
                                 .Where(w => w.value == "정상")
                                 .Select(s => ToSqlLiteral(s.userid)));
 
-                            var savedUsers = ((GARVEDOR.Frame.Dao)Dao).Get<Users>("users.usersbyuserids",
+                            var savedUsers = Dao.Get<Users>("users.usersbyuserids",
                                            new Hashtable { { "usertype", 1 }, { "userids", userIds } });
 
                             foreach (var item in listLect
@@ -337,13 +338,13 @@ namespace GARVEDOR.Base.Controllers
                             {
                                 o = JsonBack(new JsonRtn
                                 {
-                                    code = 1000,
+                                    code = (long)JSONCode.OK,
                                     obj = listLect
                                 });
                                 break;
                             }
 
-                            var cms = ((GARVEDOR.Frame.Dao)Dao).Get<CM>("cm.cmpcsbycmnos",
+                            var cms = Dao.Get<CM>("cm.cmpcsbycmnos",
                                     new Hashtable
                                     {
                                          { "pcnos", String.Join(",",  listLect.Where(w=>w.value=="정상"&&w.pcno!=null).Select(s=>s.pcno.Value ))  }
@@ -366,7 +367,7 @@ namespace GARVEDOR.Base.Controllers
                                     if (string.IsNullOrEmpty(item.cmno2.Trim()))
                                     {
 
-                                        var duplicateCheck = ((GARVEDOR.Frame.Dao)Dao).Get<Lect>(
+                                        var duplicateCheck = Dao.Get<Lect>(
                                        "lect.checkuser3"
                                        , new Hashtable
                                        {
@@ -397,7 +398,7 @@ namespace GARVEDOR.Base.Controllers
                                     else
                                     {
                                         item.cname = cm.cname;
-                                        var duplicateCheck = ((GARVEDOR.Frame.Dao)Dao).Get<Lect>(
+                                        var duplicateCheck = Dao.Get<Lect>(
                                            "lect.checkuser2"
                                            , new Hashtable
                                            {
@@ -423,7 +424,7 @@ namespace GARVEDOR.Base.Controllers
                             {
                                 o = JsonBack(new JsonRtn
                                 {
-                                    code = 1000,
+                                    code = (long)JSONCode.OK,
                                     obj = listLect
                                 });
                                 break;
@@ -435,7 +436,7 @@ namespace GARVEDOR.Base.Controllers
 
                             if (cmsCheck.Count() > 0)
                             {
-                                cms = ((GARVEDOR.Frame.Dao)Dao).Get<CM>("cm.cmsbycmnos",
+                                cms = Dao.Get<CM>("cm.cmsbycmnos",
                                    new Hashtable
                                    {
                                     {"ismaster" , 0},
@@ -461,14 +462,14 @@ namespace GARVEDOR.Base.Controllers
                             {
                                 o = JsonBack(new JsonRtn
                                 {
-                                    code = 1000,
+                                    code = (long)JSONCode.OK,
                                     obj = listLect
                                 });
                                 break;
                             }
                             // This runs even when no plain-course rows remain, which then passes
                             // an empty cmnos string to the query.
-                            var duplicatecheck2 = ((GARVEDOR.Frame.Dao)Dao).Get<Lect>(
+                            var duplicatecheck2 = Dao.Get<Lect>(
                                     "lect.checkuser2"
                                     , new Hashtable
                                     {
@@ -492,13 +493,13 @@ namespace GARVEDOR.Base.Controllers
                             {
                                 o = JsonBack(new JsonRtn
                                 {
-                                    code = 1000,
+                                    code = (long)JSONCode.OK,
                                     obj = listLect
                                 });
                                 break;
                             }
 
-                            o = JsonBack(new JsonRtn { code = 1000, obj = listLect });
+                            o = JsonBack(new JsonRtn { code = (long)JSONCode.OK, obj = listLect });
                             break;
                         case "ncs4batch":
                             var lstNCS4 = new ExcelToEntity(uploadfile).Read<NCS>(2, 1).ToList();
@@ -545,11 +546,11 @@ namespace GARVEDOR.Base.Controllers
 
                             if (lstNCS4.Count(w => w.value == "정상") < 1)
                             {
-                                o = JsonBack(new JsonRtn { code = 1000, obj = lstNCS4 });
+                                o = JsonBack(new JsonRtn { code = (long)JSONCode.OK, obj = lstNCS4 });
                                 break;
                             }
 
-                            var lstNCS3 = ((GARVEDOR.Frame.Dao)Dao).Get<NCS>("cm.ncs3.check",
+                            var lstNCS3 = Dao.Get<NCS>("cm.ncs3.check",
                                 new Hashtable
                                 {
                                     { "ntype", intval },
@@ -575,41 +576,40 @@ namespace GARVEDOR.Base.Controllers
 
                             if (lstNCS4.Count(w => w.value == "정상") < 1)
                             {
-                                o = JsonBack(new JsonRtn { code = 1000, obj = lstNCS4 });
+                                o = JsonBack(new JsonRtn { code = (long)JSONCode.OK, obj = lstNCS4 });
                                 break;
                             }
 
-                            var surveys = lstNCS4.Where(w => w.value == "정상")
+                            var ndnos = lstNCS4.Where(w => w.value == "정상")
                                                     .Select(s => s.ndno)
                                                     .Distinct();
 
                             // Queries once per distinct parent ndno. Existing unit codes are
                             // matched as ",code," to avoid partial hits, such as 12 within 123.
-                            foreach (var item in surveys)
+                            foreach (var ndno in ndnos)
                             {
-                                var lstNCS4Exist = ((GARVEDOR.Frame.Dao)Dao).Get<NCS>("cm.ncs4.check",
+                                var lstNCS4Exist = Dao.Get<NCS>("cm.ncs4.check",
                                                 new Hashtable
                                                 {
-                                            { "ndno", item },
-                                            { "ucodes", string.Join(",", lstNCS4.Where(w => w.ndno== item).Select(s => ToSqlLiteral(s.ncscode))) }
+                                            { "ndno", ndno },
+                                            { "ucodes", string.Join(",", lstNCS4.Where(w => w.ndno== ndno).Select(s => ToSqlLiteral(s.ncscode))) }
                                                 });
 
                                 if (lstNCS4Exist.Count() > 0)
                                 {
                                     var strUcodes = "," + string.Join(",", lstNCS4Exist.Select(s => s.ucode)) + ",";
-                                    foreach (var item2 in lstNCS4.Where(w => w.ndno == item && strUcodes.Contains("," + w.ncscode + ",")))
+                                    foreach (var row in lstNCS4.Where(w => w.ndno == ndno && strUcodes.Contains("," + w.ncscode + ",")))
                                     {
-                                        item2.value = "중복";
+                                        row.value = "중복";
                                     }
                                 }
                             }
 
-                            o = JsonBack(new JsonRtn { code = 1000, obj = lstNCS4 });
+                            o = JsonBack(new JsonRtn { code = (long)JSONCode.OK, obj = lstNCS4 });
                             break;
                         case "userbatch":
 
-                            var t10 = new ExcelToEntity(uploadfile).Read<Users>(2, 1).ToList();
-                            var lstUser = t10.ToList();
+                            var lstUser = new ExcelToEntity(uploadfile).Read<Users>(2, 1).ToList();
 
                             // The required-field message does not name asno2, although a blank
                             // asno2 also triggers it.
@@ -624,9 +624,9 @@ namespace GARVEDOR.Base.Controllers
                                 string userid = item.userid;
                                 string handphone = item.mobile;
                                 string telno = item.telno;
-                                int num = 0;
+                                int number = 0;
 
-                                if (userid.ToString().Trim().Length < 4)
+                                if (userid.Trim().Length < 4)
                                 {
                                     o = JsonBack(new JsonRtn { code = 1, msg = "ID의 길이는 4자이상이여야 합니다. 확인 후 다시 업로드해주세요. ", obj = "" });
                                     return o;
@@ -635,14 +635,14 @@ namespace GARVEDOR.Base.Controllers
                                 // The digits must fit Int32. An 11-digit mobile with a leading 0,
                                 // such as 010 followed by 8 digits, is at most about 1.1e9, which
                                 // fits. A longer number fails and is reported as non-numeric.
-                                if (!string.IsNullOrEmpty(item.mobile.Trim()) && !Int32.TryParse((handphone.Trim() ?? "").Replace("-", ""), out num))
+                                if (!string.IsNullOrEmpty(item.mobile.Trim()) && !Int32.TryParse((handphone.Trim() ?? "").Replace("-", ""), out number))
                                 {
                                     o = JsonBack(new JsonRtn { code = 1, msg = "핸드폰 번호는 - 를 제외한 숫자만 입력하여야 합니다. 확인 후 다시 업로드해주세요. ", obj = "" });
                                     return o;
                                 }
 
                                 // A blank telno reads as "" (ExcelToEntity) and is not checked.
-                                if (!String.IsNullOrEmpty(item.telno.Trim()) && !Int32.TryParse((telno.Trim() ?? "").Replace("-", ""), out num))
+                                if (!String.IsNullOrEmpty(item.telno.Trim()) && !Int32.TryParse((telno.Trim() ?? "").Replace("-", ""), out number))
                                 {
                                     o = JsonBack(new JsonRtn { code = 1, msg = "연락처는 - 를 제외한 숫자만 입력하여야 합니다. 확인 후 다시 업로드해주세요. ", obj = "" });
                                     return o;
@@ -651,29 +651,29 @@ namespace GARVEDOR.Base.Controllers
 
                             // This first query's result is replaced immediately by the next
                             // assignment.
-                            var t1 = ((GARVEDOR.Frame.Dao)Dao).Get<Users>("users.usersall", new Hashtable { });
+                            var existingUsers = Dao.Get<Users>("users.usersall", new Hashtable { });
 
-                            var tmp90 = string.Join(",", lstUser.Select(s => ToSqlLiteral(s.userid)).Distinct());
-                            t1 = ((GARVEDOR.Frame.Dao)Dao).Get<Users>("users.batchcheck", new Hashtable {
-                                    { "userids",tmp90 }
+                            var sheetUserids = string.Join(",", lstUser.Select(s => ToSqlLiteral(s.userid)).Distinct());
+                            existingUsers = Dao.Get<Users>("users.batchcheck", new Hashtable {
+                                    { "userids",sheetUserids }
                                 });
 
                             // Any existing userid rejects the whole batch and lists the clashes.
                             // Duplicates inside the sheet itself are not checked here.
-                            if (t1.Count() > 0)
+                            if (existingUsers.Count() > 0)
                             {
-                                o = JsonBack(new JsonRtn { code = 1, msg = "이미 등록된 아이디가 있습니다.<br />" + string.Join(",", t1.Select(s => s.userid)), obj = "" });
+                                o = JsonBack(new JsonRtn { code = 1, msg = "이미 등록된 아이디가 있습니다.<br />" + string.Join(",", existingUsers.Select(s => s.userid)), obj = "" });
                                 break;
                             }
 
-                            var tmp91 = string.Join(",", lstUser.Select(s => ToSqlLiteral(s.email)).Distinct());
-                            t1 = ((GARVEDOR.Frame.Dao)Dao).Get<Users>("users.batchcheck", new Hashtable {
-                                    { "emails",tmp91 }
+                            var sheetEmails = string.Join(",", lstUser.Select(s => ToSqlLiteral(s.email)).Distinct());
+                            existingUsers = Dao.Get<Users>("users.batchcheck", new Hashtable {
+                                    { "emails",sheetEmails }
                                 });
 
-                            if (t1.Count() > 0)
+                            if (existingUsers.Count() > 0)
                             {
-                                o = JsonBack(new JsonRtn { code = 1, msg = "이미 등록된 이메일주소가 있습니다.<br />" + string.Join(",", t1.Select(s => s.email)), obj = "" });
+                                o = JsonBack(new JsonRtn { code = 1, msg = "이미 등록된 이메일주소가 있습니다.<br />" + string.Join(",", existingUsers.Select(s => s.email)), obj = "" });
                                 break;
                             }
 
@@ -698,17 +698,17 @@ namespace GARVEDOR.Base.Controllers
                                 item.uduty = String.IsNullOrEmpty(item.uduty) ? "" : item.uduty;
                             }
 
-                            var data1 = new Users { Us = lstUser, uno = SUserInfo.UserNo, uip = GetUserIP() };
+                            var userBatch = new Users { Us = lstUser, uno = SUserInfo.UserNo, uip = GetUserIP() };
 
-                            o = JsonOK(((GARVEDOR.Frame.Dao)Dao).Save<Users>("users.batch", data1), false);
+                            o = JsonOK(Dao.Save<Users>("users.batch", userBatch), false);
                             break;
                         case "cminningbatch":
                             // When intval2 is 0, the batch is refused if the course already has
                             // enrolments. The same mode also normalises offline dates below.
                             if (intval2 == 0)
                             {
-                                var ccount = ((GARVEDOR.Frame.Dao)Dao).Get<int>("lect.check.count", new Hashtable { { "cmno", intval } }).First();
-                                if (ccount > 0)
+                                var lectCount = Dao.Get<int>("lect.check.count", new Hashtable { { "cmno", intval } }).First();
+                                if (lectCount > 0)
                                 {
                                     o = JsonBack(new JsonRtn { code = 1, msg = "수강신청인원이 있을 경우 사용이 불가능합니다. 개별회차 등록/수정기능을 이용해주세요.", obj = "" });
                                     break;
@@ -724,7 +724,7 @@ namespace GARVEDOR.Base.Controllers
                             var oCMInning = new CMInning
                             {
                                 cmno = intval,
-                                uno = (long)SUserInfo.UserNo,
+                                uno = SUserInfo.UserNo,
                                 uip = GetUserIP(),
                                 Ds = new List<CMInning>()
                             };
@@ -734,7 +734,7 @@ namespace GARVEDOR.Base.Controllers
                             // instead, so the query never receives an empty IN list. listData
                             // holds instructors (dtype 1) and contents (dtype 2), matched by
                             // strval.
-                            var listData = ((GARVEDOR.Frame.Dao)Dao).Get<Data>("cm.datafor.cminningcheck", new Hashtable
+                            var listData = Dao.Get<Data>("cm.datafor.cminningcheck", new Hashtable
                             {
                                 {"cmno" , intval },
                                 {"ccode", string.IsNullOrEmpty(string.Join(",",lstUpload.Where(w=>!string.IsNullOrEmpty(w.col11))
@@ -745,9 +745,9 @@ namespace GARVEDOR.Base.Controllers
                                 },
                                 { "isuse", 1 }
                             });
-                            var iList = ((GARVEDOR.Frame.Dao)Dao).Get<int>("cm.cminnigscd.exists", new Hashtable { { "cmno", intval } });
+                            var scheduleExists = Dao.Get<int>("cm.cminnigscd.exists", new Hashtable { { "cmno", intval } });
                             var cmseq = "";
-                            var cshape = ((GARVEDOR.Frame.Dao)Dao).Get<CM>("cm.cmcshape", new Hashtable { { "cmno", intval } }).FirstOrDefault();
+                            var cshape = Dao.Get<CM>("cm.cmcshape", new Hashtable { { "cmno", intval } }).FirstOrDefault();
 
                             foreach (var item in lstUpload)
                             {
@@ -762,9 +762,9 @@ namespace GARVEDOR.Base.Controllers
                                         // Offline dates are reformatted as yyyy-MM-dd. An
                                         // unparseable date becomes "", which the learning-point
                                         // check rejects when intval2 is 0 or 1.
-                                        if (DateTime.TryParse(item.col16, out DateTime tmpDtVal))
+                                        if (DateTime.TryParse(item.col16, out DateTime offlineDate))
                                         {
-                                            item.col16 = tmpDtVal.ToString("yyyy-MM-dd");
+                                            item.col16 = offlineDate.ToString("yyyy-MM-dd");
                                         }
                                         else
                                         {
@@ -775,7 +775,7 @@ namespace GARVEDOR.Base.Controllers
                                 // The schedule-exists check runs inside the loop but ends the
                                 // request on the first row. An empty upload skips it and saves an
                                 // empty batch.
-                                if (iList.FirstOrDefault() > 0)
+                                if (scheduleExists.FirstOrDefault() > 0)
                                 {
                                     o = JsonBack(new JsonRtn { code = 1, msg = "교육일정이 등록되어 있어 회차 일괄등록이 불가합니다." });
                                     return o;
@@ -887,41 +887,41 @@ namespace GARVEDOR.Base.Controllers
                                     });
                                 }
                             }
-                            o = JsonOK(((GARVEDOR.Frame.Dao)Dao).Save<CMInning>("cm.cminning.batch", oCMInning), false);
+                            o = JsonOK(Dao.Save<CMInning>("cm.cminning.batch", oCMInning), false);
                             break;
                         case "questionbatch":
-                            var t4 = new ExcelToEntity(uploadfile).Read<Question>(2, 1).ToList();
+                            var questions = new ExcelToEntity(uploadfile).Read<Question>(2, 1).ToList();
                             var rno = 1;
 
 
-                            if (t4.Count() > 1000)
+                            if (questions.Count() > 1000)
                             {
                                 o = JsonBack(new JsonRtn { code = 1, msg = "1000개 이하의 데이터만 업로드해주세요.", obj = "" });
                                 break;
                             }
 
 
-                            var cmnos = ((GARVEDOR.Frame.Dao)Dao).Get<CM>("cm.cms", new Hashtable { { "ismaster", 1 }, { "orderby", "a.cname" } });
+                            var masterCourses = Dao.Get<CM>("cm.cms", new Hashtable { { "ismaster", 1 }, { "orderby", "a.cname" } });
 
 
-                            var strCmnos = String.Join("", cmnos.Select(s => "," + s.cmno + ",")) ?? "";
+                            var strCmnos = String.Join("", masterCourses.Select(s => "," + s.cmno + ",")) ?? "";
 
                             // Each cmno2 must appear as ",n," in the comma-wrapped course list. A
                             // blank cmno2 looks for ",," and only passes if adjacent entries
                             // happen to create it.
                             if (strCmnos != ""
-                                && t4.Count(w => !("," + strCmnos + ",").Contains(("," + w.cmno2 + ","))) > 0)
+                                && questions.Count(w => !("," + strCmnos + ",").Contains(("," + w.cmno2 + ","))) > 0)
                             {
 
-                                o = JsonBack(new JsonRtn { code = 1, msg = "존재하지 않는 과정코드입니다." + String.Join(", ", t4.Where(w => !("," + strCmnos + ",").Contains(("," + w.cmno2 + ","))).Select(s => s.cmno2)), obj = "" });
+                                o = JsonBack(new JsonRtn { code = 1, msg = "존재하지 않는 과정코드입니다." + String.Join(", ", questions.Where(w => !("," + strCmnos + ",").Contains(("," + w.cmno2 + ","))).Select(s => s.cmno2)), obj = "" });
                                 break;
                             }
 
-                            foreach (var v1 in t4.ToList())
+                            foreach (var question in questions.ToList())
                             {
 
 
-                                if (String.IsNullOrEmpty(v1.qtext))
+                                if (String.IsNullOrEmpty(question.qtext))
                                 {
                                     o = JsonBack(new JsonRtn { code = 1, msg = "문제는 필수값입니다. " + rno + "번째 문제를 확인해주세요" });
                                     return o;
@@ -929,13 +929,13 @@ namespace GARVEDOR.Base.Controllers
 
                                 // Multiple choice (atype 0) needs option 1, option 2 and an
                                 // answer, ignoring spaces (a blank cell reads as "").
-                                if (v1.atype == 0 && (String.IsNullOrEmpty(v1.qitext1.Replace(" ", "")) || String.IsNullOrEmpty(v1.qitext2.Replace(" ", "")) || String.IsNullOrEmpty(v1.isrights.Replace(" ", ""))))
+                                if (question.atype == 0 && (String.IsNullOrEmpty(question.qitext1.Replace(" ", "")) || String.IsNullOrEmpty(question.qitext2.Replace(" ", "")) || String.IsNullOrEmpty(question.isrights.Replace(" ", ""))))
                                 {
                                     o = JsonBack(new JsonRtn { code = 1, msg = "객관식은 최소한 보기 2개와 답을 입력해야합니다. " + rno + "번째 문제를 확인해주세요" });
                                     return o;
                                 }
 
-                                if (v1.atype == 1 && String.IsNullOrEmpty(v1.qitext1.Replace(" ", "")))
+                                if (question.atype == 1 && String.IsNullOrEmpty(question.qitext1.Replace(" ", "")))
                                 {
                                     o = JsonBack(new JsonRtn { code = 1, msg = "주관식과 단답형은 답을 입력해야합니다. " + rno + "번째 문제를 확인해주세요" });
                                     return o;
@@ -944,14 +944,14 @@ namespace GARVEDOR.Base.Controllers
                                 rno++;
                             }
 
-                            var comCodes = ((GARVEDOR.Frame.Dao)Dao).Get<ComCode>("sys.comcode.list", new Hashtable { { "all", 1 } });
+                            var comCodes = Dao.Get<ComCode>("sys.comcode.list", new Hashtable { { "all", 1 } });
 
-                            var diffs = t4.Where(w => !string.IsNullOrEmpty(w.qdiffname.Trim())).ToList().Select(s => s.qdiffname).Distinct();
-                            var classcodes11 = t4.Where(w => !string.IsNullOrEmpty(w.ccname1.Trim())).ToList().Select(s => s.ccname1).Distinct();
-                            var classcodes12 = t4.Where(w => !string.IsNullOrEmpty(w.ccname2.Trim())).ToList().Select(s => s.ccname2).Distinct();
-                            var classcodes13 = t4.Where(w => !string.IsNullOrEmpty(w.ccname3.Trim())).ToList().Select(s => s.ccname3).Distinct();
-                            var classcodes14 = t4.Where(w => !string.IsNullOrEmpty(w.ccname4.Trim())).ToList().Select(s => s.ccname4).Distinct();
-                            var classcodes15 = t4.Where(w => !string.IsNullOrEmpty(w.ccname5.Trim())).ToList().Select(s => s.ccname5).Distinct();
+                            var diffs = questions.Where(w => !string.IsNullOrEmpty(w.qdiffname.Trim())).ToList().Select(s => s.qdiffname).Distinct();
+                            var classcodes11 = questions.Where(w => !string.IsNullOrEmpty(w.ccname1.Trim())).ToList().Select(s => s.ccname1).Distinct();
+                            var classcodes12 = questions.Where(w => !string.IsNullOrEmpty(w.ccname2.Trim())).ToList().Select(s => s.ccname2).Distinct();
+                            var classcodes13 = questions.Where(w => !string.IsNullOrEmpty(w.ccname3.Trim())).ToList().Select(s => s.ccname3).Distinct();
+                            var classcodes14 = questions.Where(w => !string.IsNullOrEmpty(w.ccname4.Trim())).ToList().Select(s => s.ccname4).Distinct();
+                            var classcodes15 = questions.Where(w => !string.IsNullOrEmpty(w.ccname5.Trim())).ToList().Select(s => s.ccname5).Distinct();
 
                             var strDiff = "";
                             var strClass1="";
@@ -1029,7 +1029,7 @@ namespace GARVEDOR.Base.Controllers
                                 break;
                             }
 
-                            foreach (var item in t4.ToList())
+                            foreach (var item in questions.ToList())
                             {
                                 item.cmno = String.IsNullOrEmpty(item.cmno2) ? (int?)null : GetInt(item.cmno2);
 
@@ -1157,70 +1157,70 @@ namespace GARVEDOR.Base.Controllers
                                 item.rightcount = item.QIs.Count(w => w.isright == 1);
                             }
 
-                            o = JsonOK((long)this.Dao.SaveQuestionBatch(t4, (long)SUserInfo.UserNo, GetUserIP()), false);
+                            o = JsonOK(Dao.SaveQuestionBatch(questions, SUserInfo.UserNo, GetUserIP()), false);
                             break;
                         case "contentsbatch":
-                            var t21 = new ExcelToEntity(uploadfile).Read<CT>(2, 1).ToList();
+                            var contentRows = new ExcelToEntity(uploadfile).Read<CT>(2, 1).ToList();
 
-                            if (t21.Count() > 1000)
+                            if (contentRows.Count() > 1000)
                             {
                                 o = JsonBack(new JsonRtn { code = 1, msg = "1000개 이하의 데이터만 업로드해주세요.", obj = "" });
                                 break;
                             }
 
 
-                            var cmnos21 = ((GARVEDOR.Frame.Dao)Dao).Get<CM>("cm.cms", new Hashtable
+                            var masterCourses21 = Dao.Get<CM>("cm.cms", new Hashtable
                             {
                                 {"ismaster" ,1},
                                 { "orderby", "a.cname" },
                                 {"cshapes", "0,2" }
                             });
 
-                            var strCmnos21 = String.Join("", cmnos21.Select(s => "," + s.cmno + ",")) ?? "";
+                            var strCmnos21 = String.Join("", masterCourses21.Select(s => "," + s.cmno + ",")) ?? "";
 
                             // An empty course list disables this check entirely. When it applies,
                             // each cmno2 must appear as ",n," in the joined list. For example,
                             // with courses 3 and 12, strCmnos is ",3,,12," and ",1," does not
                             // match inside it.
                             if (strCmnos21 != ""
-                                && t21.Count(w => !("," + strCmnos21 + ",").Contains(("," + w.cmno2 + ","))) > 0)
+                                && contentRows.Count(w => !("," + strCmnos21 + ",").Contains(("," + w.cmno2 + ","))) > 0)
                             {
 
-                                o = JsonBack(new JsonRtn { code = 1, msg = "존재하지 않는 과정코드입니다." + String.Join(", ", t21.Where(w => !("," + strCmnos21 + ",").Contains(("," + w.cmno2 + ","))).Select(s => s.cmno2)), obj = "" });
+                                o = JsonBack(new JsonRtn { code = 1, msg = "존재하지 않는 과정코드입니다." + String.Join(", ", contentRows.Where(w => !("," + strCmnos21 + ",").Contains(("," + w.cmno2 + ","))).Select(s => s.cmno2)), obj = "" });
                                 break;
                             }
 
-                            if (t21.Count(w => string.IsNullOrEmpty(w.cpname)) > 0)
+                            if (contentRows.Count(w => string.IsNullOrEmpty(w.cpname)) > 0)
                             {
                                 o = JsonBack(new JsonRtn { code = 1, msg = "페이지제목이 비어있는 행이 있습니다." });
                                 break;
                             }
-                            if (t21.Count(w => string.IsNullOrEmpty(w.srcp)) > 0)
+                            if (contentRows.Count(w => string.IsNullOrEmpty(w.srcp)) > 0)
                             {
                                 o = JsonBack(new JsonRtn { code = 1, msg = "PC URL이 비어있는 행이 있습니다." });
                                 break;
                             }
-                            if (t21.Count(w => string.IsNullOrEmpty(w.srcm)) > 0)
+                            if (contentRows.Count(w => string.IsNullOrEmpty(w.srcm)) > 0)
                             {
                                 o = JsonBack(new JsonRtn { code = 1, msg = "Mobile URL이 비어있는 행이 있습니다." });
                                 break;
                             }
                             // A row that starts a content item (non-empty ctindex) must state
                             // isuse. Page-only rows may leave it blank.
-                            if (t21.Count(w => !string.IsNullOrEmpty(w.ctindex) && string.IsNullOrEmpty(w.isuse2)) > 0)
+                            if (contentRows.Count(w => !string.IsNullOrEmpty(w.ctindex) && string.IsNullOrEmpty(w.isuse2)) > 0)
                             {
                                 o = JsonBack(new JsonRtn { code = 1, msg = "콘텐츠 사용여부가 비어있는 행이 있습니다." });
                                 break;
                             }
 
-                            var comCodes21 = ((GARVEDOR.Frame.Dao)Dao).Get<ComCode>("sys.comcode.list", new Hashtable { { "all", 1 } });
+                            var comCodes21 = Dao.Get<ComCode>("sys.comcode.list", new Hashtable { { "all", 1 } });
 
-                            var diffs21 = t21.Where(w => !string.IsNullOrEmpty(w.qdiffname)).Select(s => s.qdiffname).Distinct();
-                            var classcodes211 = t21.Where(w => !string.IsNullOrEmpty(w.ccname1)).Select(s => s.ccname1).Distinct();
-                            var classcodes212 = t21.Where(w => !string.IsNullOrEmpty(w.ccname2)).Select(s => s.ccname2).Distinct();
-                            var classcodes213 = t21.Where(w => !string.IsNullOrEmpty(w.ccname3)).Select(s => s.ccname3).Distinct();
-                            var classcodes214 = t21.Where(w => !string.IsNullOrEmpty(w.ccname4)).Select(s => s.ccname4).Distinct();
-                            var classcodes215 = t21.Where(w => !string.IsNullOrEmpty(w.ccname5)).Select(s => s.ccname5).Distinct();
+                            var diffs21 = contentRows.Where(w => !string.IsNullOrEmpty(w.qdiffname)).Select(s => s.qdiffname).Distinct();
+                            var classcodes211 = contentRows.Where(w => !string.IsNullOrEmpty(w.ccname1)).Select(s => s.ccname1).Distinct();
+                            var classcodes212 = contentRows.Where(w => !string.IsNullOrEmpty(w.ccname2)).Select(s => s.ccname2).Distinct();
+                            var classcodes213 = contentRows.Where(w => !string.IsNullOrEmpty(w.ccname3)).Select(s => s.ccname3).Distinct();
+                            var classcodes214 = contentRows.Where(w => !string.IsNullOrEmpty(w.ccname4)).Select(s => s.ccname4).Distinct();
+                            var classcodes215 = contentRows.Where(w => !string.IsNullOrEmpty(w.ccname5)).Select(s => s.ccname5).Distinct();
 
                             var strDiff4 = "";
                             var strClass1_4 = "";
@@ -1299,18 +1299,18 @@ namespace GARVEDOR.Base.Controllers
 
                             // ccode must be unique within the upload, among rows that have a
                             // course code. It is checked before the database lookup below.
-                            if (t21.Where(w => !string.IsNullOrEmpty(w.cmno2) && !string.IsNullOrEmpty(w.ccode)).GroupBy(g => g.ccode).Where(w => w.Count() > 1).Count() > 0)
+                            if (contentRows.Where(w => !string.IsNullOrEmpty(w.cmno2) && !string.IsNullOrEmpty(w.ccode)).GroupBy(g => g.ccode).Where(w => w.Count() > 1).Count() > 0)
                             {
-                                o = JsonBack(new JsonRtn { code = 1, msg = "콘텐츠코드가 중복입니다." + String.Join(", ", t21.Where(w => !string.IsNullOrEmpty(w.cmno2) && w.ccode != null).GroupBy(g => g.ccode).Where(w => w.Count() > 1).Select(s => s.Key)) });
+                                o = JsonBack(new JsonRtn { code = 1, msg = "콘텐츠코드가 중복입니다." + String.Join(", ", contentRows.Where(w => !string.IsNullOrEmpty(w.cmno2) && w.ccode != null).GroupBy(g => g.ccode).Where(w => w.Count() > 1).Select(s => s.Key)) });
                                 break;
                             }
 
                             IList<Data> validCheck = new List<Data>();
-                            if (t21.Count(w => !string.IsNullOrEmpty(w.ccode)) > 0)
+                            if (contentRows.Count(w => !string.IsNullOrEmpty(w.ccode)) > 0)
                             {
-                                validCheck = ((GARVEDOR.Frame.Dao)Dao).Get<Data>("cm.check.ctccode", new Hashtable
+                                validCheck = Dao.Get<Data>("cm.check.ctccode", new Hashtable
                                 {
-                                    {"ccodes", string.Join(",", t21.Where(w=>!string.IsNullOrEmpty(w.cmno2)&& !string.IsNullOrEmpty(w.ccode))
+                                    {"ccodes", string.Join(",", contentRows.Where(w=>!string.IsNullOrEmpty(w.cmno2)&& !string.IsNullOrEmpty(w.ccode))
                                         .Select(s=>ToSqlLiteral(s.ccode)).Distinct()) }
                                 });
                             }
@@ -1324,19 +1324,19 @@ namespace GARVEDOR.Base.Controllers
                             // -1 serves as the "no content yet" marker. GetInt results are
                             // compared to it, so an index that parses to -1 would not start a new
                             // item.
-                            var tmpIdx211 = -1;
-                            var strIP211 = GetUserIP();
+                            var currentIndex = -1;
+                            var userIP = GetUserIP();
                             // Consecutive rows that share a ctindex form one content item with
                             // several pages. A row with a new non-empty ctindex starts a new item.
                             // A blank ctindex appends a page to the previous item. If the first
                             // row has a blank ctindex, indexing listAddContents[-1] throws, which
                             // is caught as an error reply.
-                            foreach (var item in t21.ToList())
+                            foreach (var item in contentRows.ToList())
                             {
                                 if (!String.IsNullOrEmpty(item.ctindex)
-                                    && GetInt(item.ctindex) != tmpIdx211)
+                                    && GetInt(item.ctindex) != currentIndex)
                                 {
-                                    tmpIdx211 = GetInt(item.ctindex);
+                                    currentIndex = GetInt(item.ctindex);
 
                                     listAddContents.Add(new CT
                                     {
@@ -1354,8 +1354,8 @@ namespace GARVEDOR.Base.Controllers
                                         tfurl = item.tfurl,
                                         ismenu = GetInt(item.ismenu2),
                                         isuse = GetInt(item.isuse2),
-                                        uno = (long)SUserInfo.UserNo,
-                                        uip = strIP211
+                                        uno = SUserInfo.UserNo,
+                                        uip = userIP
                                     });
 
                                     listAddContents[listAddContents.Count - 1].Ds = new List<CTPage>();
@@ -1374,46 +1374,46 @@ namespace GARVEDOR.Base.Controllers
                                 // example, 1,2,2 fails as a duplicate and 1,3 fails as
                                 // non-sequential.
                                 var pattern = ",";
-                                var cc = 0;
-                                foreach (var ck in listAddContents[listAddContents.Count - 1].Ds)
+                                var pageNo = 0;
+                                foreach (var page in listAddContents[listAddContents.Count - 1].Ds)
                                 {
-                                    cc++;
+                                    pageNo++;
                                     // pattern still equals "," only on the first page, so this
                                     // enforces that the first page is 1.
-                                    if (pattern == "," && ck.pseq != 1)
+                                    if (pattern == "," && page.pseq != 1)
                                     {
                                         o = JsonBack(new JsonRtn { code = 1, msg = "페이지순서는 1부터 시작해야합니다." });
                                         return o;
                                     }
-                                    if (pattern.Contains("," + ck.pseq + ","))
+                                    if (pattern.Contains("," + page.pseq + ","))
                                     {
                                         o = JsonBack(new JsonRtn { code = 1, msg = "페이지순서가 중복되었습니다." });
                                         return o;
                                     }
-                                    if (cc != ck.pseq)
+                                    if (pageNo != page.pseq)
                                     {
                                         o = JsonBack(new JsonRtn { code = 1, msg = "페이지순서는 순차값이어야합니다." });
                                         return o;
                                     }
 
-                                    pattern += ck.pseq + ",";
+                                    pattern += page.pseq + ",";
                                 }
 
 
                             }
 
-                            o = JsonOK((long)this.Dao.SaveContentsBatch(listAddContents), false);
+                            o = JsonOK(Dao.SaveContentsBatch(listAddContents), false);
                             break;
                         case "documentbatch":
-                            var t3 = new ExcelToEntity(uploadfile).Read<Document>(2, 1).ToList();
-                            if (t3.Count() < 1)
+                            var documents = new ExcelToEntity(uploadfile).Read<Document>(2, 1).ToList();
+                            if (documents.Count() < 1)
                             {
                                 o = JsonBack(new JsonRtn { code = 1, msg = "데이터가 없습니다." });
                                 break;
                             }
                             var rnnum = 1;
 
-                            foreach (var item in t3)
+                            foreach (var item in documents)
                             {
                                 item.userpno = item.userpno.Replace("-", "");
                                 item.ssdatestring = item.ssdatestring.Replace("-", "").Trim();
@@ -1469,32 +1469,32 @@ namespace GARVEDOR.Base.Controllers
                                 }
                             }
 
-                            var t1s3 = 0;
-                            var cnt1 = 0;
-                            var cntAll = 5;
-                            var lstUser3 = new List<Document>();
+                            var savedCount = 0;
+                            var chunkCount = 0;
+                            var chunkMax = 5;
+                            var chunk = new List<Document>();
 
-                            // Saves in chunks. cnt1 reaches cntAll + 1 before a flush, so each
+                            // Saves in chunks. chunkCount reaches chunkMax + 1 before a flush, so each
                             // full chunk holds 6 rows, and 13 rows are saved as 6 + 6 + 1. The
                             // trailing block saves the remainder.
-                            foreach (var item5 in t3)
+                            foreach (var document in documents)
                             {
-                                cnt1 += 1;
-                                lstUser3.Add(item5);
-                                if (cnt1 > cntAll)
+                                chunkCount += 1;
+                                chunk.Add(document);
+                                if (chunkCount > chunkMax)
                                 {
-                                    t1s3 += ((GARVEDOR.Frame.Dao)Dao).Save("cr.documnetspast.batch", new Hashtable { { "Ds", lstUser3 } });
-                                    cnt1 = 0;
-                                    lstUser3 = new List<Document>();
+                                    savedCount += Dao.Save("cr.documnetspast.batch", new Hashtable { { "Ds", chunk } });
+                                    chunkCount = 0;
+                                    chunk = new List<Document>();
                                 }
                             }
                             // Saves any leftover rows that did not fill a whole chunk. Nothing is
                             // saved twice, because the list is replaced after each flush.
-                            if (lstUser3.Count() > 0)
+                            if (chunk.Count() > 0)
                             {
-                                t1s3 += ((GARVEDOR.Frame.Dao)Dao).Save("cr.documnetspast.batch", new Hashtable { { "Ds", lstUser3 } });
+                                savedCount += Dao.Save("cr.documnetspast.batch", new Hashtable { { "Ds", chunk } });
                             }
-                            o = JsonOK((long)t1s3, false);
+                            o = JsonOK(savedCount, false);
                             break;
                         case "gradeuploadbatch":
                             var lstGradeUpload = new ExcelToEntity(uploadfile).Read<Lect>(2, 1).ToList();
@@ -1521,7 +1521,7 @@ namespace GARVEDOR.Base.Controllers
                                 }
                                 else
                                 {
-                                    var tmpUserInfo = ((GARVEDOR.Frame.Dao)Dao).Get<Users>("users.users", new Hashtable { { "usertype", 1 }, { "userpno", item.userpno.Replace("-", "") } });
+                                    var tmpUserInfo = Dao.Get<Users>("users.users", new Hashtable { { "usertype", 1 }, { "userpno", item.userpno.Replace("-", "") } });
                                     // Only an exact single match is accepted. Zero or several
                                     // users with the same resident number both count as a
                                     // mismatch.
@@ -1548,7 +1548,7 @@ namespace GARVEDOR.Base.Controllers
                                 }
                                 else
                                 {
-                                    var tmpUserEduInfo = ((GARVEDOR.Frame.Dao)Dao).Get<LectEX>("lect.lectex.forgradeupload", new Hashtable { { "userno", item.userno }, { "stime", item.stime } });
+                                    var tmpUserEduInfo = Dao.Get<LectEX>("lect.lectex.forgradeupload", new Hashtable { { "userno", item.userno }, { "stime", item.stime } });
 
                                     // A zero or multi-row result for this user and end date is
                                     // treated as no matching course.
@@ -1598,7 +1598,7 @@ namespace GARVEDOR.Base.Controllers
                                 }
                             }
                            
-                            o = JsonBack(new JsonRtn { code = 1000, obj = lstGradeUpload });
+                            o = JsonBack(new JsonRtn { code = (long)JSONCode.OK, obj = lstGradeUpload });
                             break;
                     }
                 }
